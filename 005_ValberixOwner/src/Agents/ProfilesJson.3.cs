@@ -1,0 +1,45 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Valberix.Owner.Agents;
+
+// Reading throws when a non-nullable member holds null, when a required constructor parameter is
+// missing, or when a number arrives as a quoted string; unknown fields are skipped rather than
+// rejected. Only the types listed below can be read or written through this context, so each new
+// stored shape needs its own entry.
+[JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    RespectNullableAnnotations = true,
+    RespectRequiredConstructorParameters = true,
+    NumberHandling = JsonNumberHandling.Strict,
+    UnmappedMemberHandling = JsonUnmappedMemberHandling.Skip,
+    GenerationMode = JsonSourceGenerationMode.Metadata)]
+[JsonSerializable(typeof(ProfileList))]
+[JsonSerializable(typeof(AgentProfile))]
+[JsonSerializable(typeof(ProfileSection))]
+[JsonSerializable(typeof(ProfileInput))]
+[JsonSerializable(typeof(ProfileSaveAsk))]
+[JsonSerializable(typeof(ProfileReceipt))]
+[JsonSerializable(typeof(AgentMemory))]
+[JsonSerializable(typeof(MemoryLesson))]
+[JsonSerializable(typeof(AgentNotes))]
+[JsonSerializable(typeof(NoteVersion))]
+[JsonSerializable(typeof(TriggerList))]
+[JsonSerializable(typeof(TriggerLimits))]
+[JsonSerializable(typeof(FleetTrigger))]
+[JsonSerializable(typeof(TriggerArmed))]
+[JsonSerializable(typeof(TriggerSchedule))]
+[JsonSerializable(typeof(TriggerTask))]
+[JsonSerializable(typeof(TriggerSend))]
+[JsonSerializable(typeof(TriggerCheck))]
+[JsonSerializable(typeof(TriggerCheckCondition))]
+[JsonSerializable(typeof(TriggerCheckApproval))]
+[JsonSerializable(typeof(TriggerRun))]
+[JsonSerializable(typeof(DefaultModelsPage))]
+[JsonSerializable(typeof(ModelDefaultSetting))]
+[JsonSerializable(typeof(DefaultModelOption))]
+[JsonSerializable(typeof(RuntimeDefaultModelFact))]
+[JsonSerializable(typeof(DefaultModelsSaveAsk))]
+[JsonSerializable(typeof(SettingsReceipt))]
+internal sealed partial class ProfilesJson : JsonSerializerContext;

@@ -1,0 +1,27 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Valberix.Owner.Servers
+{
+    // FA: JSON-SOURCE-GENERATION — serializer metadata is emitted explicitly for
+    // the Owner wire records instead of being discovered by an opaque runtime.
+    [JsonSourceGenerationOptions(
+        PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        RespectNullableAnnotations = true,
+        RespectRequiredConstructorParameters = true,
+        NumberHandling = JsonNumberHandling.Strict,
+        UnmappedMemberHandling = JsonUnmappedMemberHandling.Skip,
+        GenerationMode = JsonSourceGenerationMode.Metadata)]
+    [JsonSerializable(typeof(FleetHealth))]
+    [JsonSerializable(typeof(CapacityReport))]
+    [JsonSerializable(typeof(VerifyCheck[]))]
+    [JsonSerializable(typeof(RemoveServerAsk))]
+    [JsonSerializable(typeof(ServerRemoveReceipt))]
+    [JsonSerializable(typeof(KeepShapeAsk))]
+    [JsonSerializable(typeof(FleetShapeReceipt))]
+    [JsonSerializable(typeof(MachineCommandAsk))]
+    [JsonSerializable(typeof(MachineUpdateReceipt))]
+    [JsonSerializable(typeof(ManagerStartReceipt))]
+    internal sealed partial class ServersJson : JsonSerializerContext;
+}
