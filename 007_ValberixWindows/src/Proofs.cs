@@ -86,7 +86,7 @@ public static class Readings
         timer.IsRepeating = false;
         // The line is written before the four-second sleep, so the log shows the freeze before it
         // starts.
-        Valberix.Windows.Fleet.UiQueue.OnTick(timer, () => { Write("ui-thread-blocked 4000"); Thread.Sleep(4000); });
+        Valberix.Windows.UiQueue.OnTick(timer, () => { Write("ui-thread-blocked 4000"); Thread.Sleep(4000); });
         timer.Start();
     }
 
@@ -103,7 +103,7 @@ public static class Readings
         scrollTimer = timer;
         timer.Interval = TimeSpan.FromSeconds(5);
         timer.IsRepeating = false;
-        Valberix.Windows.Fleet.UiQueue.OnTick(timer, () =>
+        Valberix.Windows.UiQueue.OnTick(timer, () =>
         {
             var rest = new List<double>();
             var intervals = new List<double>();

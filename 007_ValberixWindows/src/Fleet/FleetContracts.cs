@@ -66,6 +66,6 @@ internal interface IRootRoundWork
     Task<bool?> RunAsync(RootRoundKind kind, RoundPlace place, StoreState state, CancellationToken cancel);
 }
 
-internal enum OwnerKeyState { Held, None, Unavailable, Gone }
+// OwnerKeyState is built in IFleetIndex.cs.
 
 internal enum RootRoundKind { Vault, Access, Root }

@@ -109,7 +109,7 @@ internal sealed class AnswerBadgeView : Grid {
             motion = Board(Part(capsule, "Opacity", 1, 0, 0.12));
             // A Show with a new model during the fade clears leaving, so this late completion does
             // nothing and leaves the new badge visible.
-            Fleet.UiQueue.OnCompleted(motion, () => {
+            UiQueue.OnCompleted(motion, () => {
                 if (!leaving) return;
                 leaving = false;
                 Visibility = Visibility.Collapsed;

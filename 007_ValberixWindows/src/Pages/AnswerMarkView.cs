@@ -159,7 +159,7 @@ internal sealed class AnswerMarkView : Grid
             tagRest.IsRepeating = false;
             // The tick checks the phase again, so it cannot open a tag after the pointer has left
             // or a press has silenced it.
-            Fleet.UiQueue.OnTick(tagRest, () => { if (phase is TagPhase.Resting) OpenTag(); });
+            UiQueue.OnTick(tagRest, () => { if (phase is TagPhase.Resting) OpenTag(); });
         }
         phase = TagPhase.Resting;
         tagRest.Stop();
@@ -390,7 +390,7 @@ internal sealed class AnswerMarkView : Grid
         // own queue. Rest then Turn applies the new setting either way.
         DispatcherQueue queue = DispatcherQueue;
         if (queue is null) return;
-        Fleet.UiQueue.Enqueue(queue, () => { Rest(); Turn(); });
+        UiQueue.Enqueue(queue, () => { Rest(); Turn(); });
     }
 
     /// <summary>

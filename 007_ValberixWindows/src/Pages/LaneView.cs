@@ -20,8 +20,7 @@ using Valberix.Core;
 
 namespace Valberix.Windows.Pages
 {
-    /// <summary>What Enter does in the composer.</summary>
-    internal enum EnterDoes { Theirs, Send, NewLine, Nothing }
+    // What Enter does in the composer (EnterDoes) is built in ChatPage.ComposerKeys.cs.
 
     /// <summary>One kind of transcript row.</summary>
     internal enum RowKind

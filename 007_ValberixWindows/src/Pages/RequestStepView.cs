@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Valberix.Core;
-using Valberix.Core.Cards;
 using Valberix.Owner;
 using Valberix.Owner.Vault;
 using Valberix.Windows.Marks;

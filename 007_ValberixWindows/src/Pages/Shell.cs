@@ -12,8 +12,6 @@ using Microsoft.UI.Xaml.Navigation;
 using Valberix.Core;
 using Valberix.Owner;
 using Valberix.Windows.Marks;
-using Valberix.Windows.Settings;
-using Valberix.Windows.Settings.SettingsApp;
 using Valberix.Windows.Fleet;
 using Valberix.Remote;
 using Microsoft.UI.Dispatching;

@@ -179,7 +179,7 @@ internal sealed class ThreadList
 			if (measureQueued) return;
 			measureQueued = true;
 			// Low priority so the measure runs after the pending layout passes.
-			Fleet.UiQueue.Enqueue(Scroll.DispatcherQueue, Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
+			UiQueue.Enqueue(Scroll.DispatcherQueue, Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
 			{
 				measureQueued = false;
 				if (!detached) Measure();
@@ -294,7 +294,7 @@ internal sealed class ThreadList
 		followRoom |= room;
 		if (followQueued) return;
 		followQueued = true;
-		Fleet.UiQueue.Enqueue(Scroll.DispatcherQueue, () =>
+		UiQueue.Enqueue(Scroll.DispatcherQueue, () =>
 		{
 			bool justRoom = followRoom;
 			followQueued = followRoom = false;

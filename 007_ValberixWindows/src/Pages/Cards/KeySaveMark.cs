@@ -8,8 +8,6 @@ using Microsoft.UI.Xaml.Automation;
 using Windows.Foundation;
 using Windows.UI.ViewManagement;
 using Valberix.Windows.Marks;
-using Valberix.Windows.Motion;
-using Valberix.Windows.Pages.Settings;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Valberix.Windows.Pages.Cards;

@@ -1,7 +1,6 @@
 using Valberix.Setup.FirstRun;
-using Valberix.Setup.FirstRun.ServersSketch;
+using static Valberix.Setup.FirstRun.ServersSketch;
 using Valberix.Setup.Install;
-using Valberix.Windows.Chrome;
 using Valberix.Windows.Marks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;

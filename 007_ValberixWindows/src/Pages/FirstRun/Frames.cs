@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Valberix.Core;
-using Valberix.Windows.Shell;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;

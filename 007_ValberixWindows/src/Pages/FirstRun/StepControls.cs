@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Valberix.Core;
-using Valberix.Windows.Shell;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.IO;

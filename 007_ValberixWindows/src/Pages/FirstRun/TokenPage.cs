@@ -1,6 +1,5 @@
 using System.Linq;
 
-using Valberix.Core.Brand;
 using Valberix.Owner;
 using Valberix.Setup.Cloud;
 using Valberix.Setup.FirstRun;

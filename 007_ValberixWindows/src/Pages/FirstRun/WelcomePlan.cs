@@ -1,6 +1,4 @@
 using Valberix.Core;
-using Valberix.Windows.Pages.Settings;
-using Valberix.Windows.Setup;
 
 namespace Valberix.Windows.Pages.FirstRun;
 

@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using FirstRunLook = Valberix.Windows.Pages.FirstRun.Look;
+using FirstRunLook = Valberix.Windows.Pages.Look;
 using FirstRunStepLook = Valberix.Windows.Pages.FirstRun.StepLook;
 using FirstRunStepControls = Valberix.Windows.Pages.FirstRun.StepControls;
 

@@ -14,6 +14,8 @@ using Valberix.Setup.FirstRun;
 using Valberix.Windows.Fleet;
 using Valberix.Windows.Pages.FirstRun;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Windows.UI.ViewManagement;
 
 namespace Valberix.Windows.Pages.Agents.Setup;

@@ -1,4 +1,4 @@
-using Valberix.Setup.AgentSetup.Agents;
+using Valberix.Setup.Agents;
 using Valberix.Windows.Fleet;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
