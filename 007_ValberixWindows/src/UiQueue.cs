@@ -3,6 +3,7 @@ using Microsoft.UI.Composition;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml.Media.Animation;
+using Valberix.Windows.Fleet;
 
 namespace Valberix.Windows;
 

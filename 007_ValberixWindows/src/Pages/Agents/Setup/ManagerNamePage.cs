@@ -4,6 +4,7 @@ using Valberix.Setup.FirstRun;
 using Valberix.Windows.Pages.FirstRun;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 
