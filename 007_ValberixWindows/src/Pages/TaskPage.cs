@@ -329,7 +329,7 @@ internal sealed class TaskPage : Grid, IPageView, IThreadContext, IAnswers
         }
 
         if (model.WaitingLabel is { } waitingLabel && model.WaitingValue is { } waitingValue)
-            Add("waiting-for", RowKind.Waiting, new DetailRow(waitingLabel, waitingValue, model.WaitingAgent is { } who ? MarkLook.Of(next.MarkOf(who), next.StatusOf(who, at).MarkState) : null));
+            Add("waiting-for", RowKind.Detail, new DetailRow(waitingLabel, waitingValue, model.WaitingAgent is { } who ? MarkLook.Of(next.MarkOf(who), next.StatusOf(who, at).MarkState) : null));
         if (model.Result is { } answer)
         {
             Add("rule", RowKind.Rule, new RuleRow(), 21);
