@@ -232,8 +232,8 @@ internal sealed class StoreKeyForms(OwnerStore store, ISecretBox? box) : IKeyFor
         if (!Valberix.Owner.Vault.SecretForm.IsOffered(store.State.Fleet?.UiFeatures ?? Array.Empty<string>())) return null;
         var calls = Valberix.Owner.Vault.VaultCalls.Of(store);
         return new Valberix.Owner.Vault.SecretForm(preset, calls, pins,
-            new Valberix.Owner.Vault.VaultSigning(calls, OwnerKey, clock), keyText: Valberix.Core.KeyInText.Contains,
-            name: (string name) => store.State.Names.Label(name), say: store.SayAsync);
+            new Valberix.Owner.Vault.VaultSigning(calls, OwnerKey, clock), looksLikeKey: Valberix.Core.KeyInText.Contains,
+            label: (string name) => store.State.Names.Label(name), say: store.SayAsync);
     }
 
     // grants an agent read access to a model account, signed with the owner key.

@@ -19,12 +19,12 @@ internal sealed class AgentPanelView : Grid {
     static readonly Dictionary<string, Microsoft.UI.Xaml.Media.Imaging.BitmapImage> Logos = new();
 
     readonly AgentGlyph mark = new AgentGlyph { Side = 48 };
-    readonly TextBlock label = Look.Words("", 14, 20, null, semi: true), role = Look.Words("", 12, 16, Look.Muted);
+    readonly TextBlock label = Look.Words("", 14, 20, null, semibold: true), role = Look.Words("", 12, 16, Look.Muted);
     // Notes under the agent's card, only ever shown when there is something to say.
     readonly TextBlock limit = Look.Words("", 12, 16, Look.Orange, italic: true);
     readonly TextBlock warning = Look.Words("", 12, 16, Look.Orange, italic: true);
     // The usage card's heading, worded by the panel.
-    readonly TextBlock usageHeading = Look.Words("", 14, 20, null, semi: true);
+    readonly TextBlock usageHeading = Look.Words("", 14, 20, null, semibold: true);
     readonly StackPanel usageRows = new();
     readonly Border usage;
     /// <summary>
@@ -33,7 +33,7 @@ internal sealed class AgentPanelView : Grid {
     /// nothing, which is correct because there are no rows.
     /// </summary>
     ValueList<UsageRow> shownUsage = ValueList<UsageRow>.Empty;   // the rows last turned into widgets
-    readonly TextBlock runsOn = Look.Words("Runs on", 14, 20, null, semi: true);
+    readonly TextBlock runsOn = Look.Words("Runs on", 14, 20, null, semibold: true);
     readonly Microsoft.UI.Xaml.Controls.Image logo = new() { Width = 24, Height = 24, Margin = new Thickness(-4, 0, -4, 0) };
     readonly TextBlock provider = Look.Words("", 14, 20), machine = Look.Words("", 14, 20);
     readonly Border rule = new() { Height = 1, Background = Look.Line };

@@ -203,7 +203,7 @@ internal sealed class AnswerParts {
 
     private FrameworkElement TalkRow(TalkLine line)
     {
-        var text = Blocks.Selectable(line.Text, selectable: false, fontSize: step ? 15 : 14,
+        var text = Look.Words(line.Text, step ? 15 : 14,
             lineHeight: step ? 21 : 20);
         FrameworkElement row;
         if (line.Own)
@@ -517,7 +517,8 @@ internal sealed class AnswerParts {
 
     private FrameworkElement OptionWords(string label)
     {
-        var words = Look.Words(label, step ? 15 : 14, 20, Look.Muted, parsed: true);
+        var words = Look.Words(label, step ? 15 : 14, 20, Look.Muted);
+        Blocks.Fill(words, label, Look.Muted);
         AutomationProperties.SetName(words, label);
         return new Border
         {
@@ -540,7 +541,8 @@ internal sealed class AnswerParts {
         // Both the gives and the primary option get the white face; only gives adds the leading
         // icon.
         var given = gives || primary;
-        var words = Look.Words(label, step ? 15 : 14, 20, given ? OnWhite : null, parsed: true);
+        var words = Look.Words(label, step ? 15 : 14, 20, given ? OnWhite : null);
+        Blocks.Fill(words, label, given ? OnWhite : null);
         var check = new Border
         {
             Width = 16, Height = 16, CornerRadius = new CornerRadius(3),

@@ -298,7 +298,7 @@ internal sealed class ChatPage : Grid, IPageView, IThreadContext, IAnswers
         thread.ReduceMotion = reduceMotion;
         // Rows are anchored to the end only on the first show. Later shows keep the reader's
         // scroll position.
-        thread.Show(Rows(model, next, at), anchored: !loaded);
+        thread.Show(Rows(model, next, at), opening: !loaded);
         // This is set only after thread.Show, so the first show still counts as a remount.
         loaded = true;
     }

@@ -124,7 +124,7 @@ internal sealed class OwnRowView : RowView
     private readonly IThreadContext? context;
     private readonly Border bubble;
     private readonly Grid bubbleCell;
-    private readonly TextBlock words = Blocks.Selectable("", label: null, size: 14, lineHeight: 20);
+    private readonly TextBlock words = Blocks.Selectable("", brush: null, size: 14, lineHeight: 20);
     private readonly AiSessionMark mark = new();
 
     private readonly StackPanel files = new()
@@ -195,7 +195,7 @@ internal sealed class ReplyRowView : RowView
 {
     private readonly IThreadContext? context;
     private readonly ContentControl content = new() { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-    private readonly TextBlock paragraph = Blocks.Selectable("", label: null, size: 14, lineHeight: 22);
+    private readonly TextBlock paragraph = Blocks.Selectable("", brush: null, size: 14, lineHeight: 22);
     private readonly MessageFooter footer = new(false);
 
     public ReplyRowView(IThreadContext? context = null)
@@ -229,7 +229,7 @@ internal sealed class ReplyRowView : RowView
             content.Content = paragraph;
             return;
         }
-        content.Content = Blocks.Of(blocks, text, faint: false, onQuotable: context is null ? null : context.AttachQuotable);
+        content.Content = Blocks.Of(blocks, text, onText: context is null ? null : context.AttachQuotable);
     }
 }
 

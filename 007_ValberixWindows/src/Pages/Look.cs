@@ -76,6 +76,8 @@ internal static class Look
 
     public static readonly FontFamily TextFont    = new("Segoe UI Variable Text");
     public static readonly FontFamily Display     = new("Segoe UI Variable Display");
+    /// Code and key text.
+    public static readonly FontFamily MonoFont    = new("Cascadia Mono, Consolas");
 
     /// The page heading: display face, semibold, one line.
     public static TextBlock PageTitle(string words)
@@ -116,7 +118,9 @@ internal static class Look
     /// A body text block: fixed line height, text colour unless a brush is
     /// given, and an ellipsis instead of wrapping when wrap is off.
     public static TextBlock Words(string words, double size = 14, double lineHeight = 20,
-                                  Brush brush = null, bool semibold = false, bool wrap = true)
+                                  Brush brush = null, bool semibold = false, bool wrap = true,
+                                  bool italic = false, bool heavy = false, bool mono = false,
+                                  bool selectable = false, bool centered = false, bool heading = false)
     {
         // BlockLineHeight keeps every line exactly lineHeight tall whatever the font metrics.
         // Trimming only applies when wrapping is off.
@@ -129,6 +133,13 @@ internal static class Look
             TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis
         };
         if (semibold) block.FontWeight = FontWeights.SemiBold;
+        if (heavy) block.FontWeight = FontWeights.Bold;
+        if (italic) block.FontStyle = global::Windows.UI.Text.FontStyle.Italic;
+        if (mono) block.FontFamily = MonoFont;
+        if (selectable) block.IsTextSelectionEnabled = true;
+        if (centered) block.TextAlignment = TextAlignment.Center;
+        if (heading) Microsoft.UI.Xaml.Automation.AutomationProperties.SetHeadingLevel(block,
+            Microsoft.UI.Xaml.Automation.Peers.AutomationHeadingLevel.Level2);
         return block;
     }
 

@@ -291,9 +291,9 @@ internal sealed partial class RequestCardView : Grid
                     Padding = new Thickness(10, 0, 0, 0),
                     Child = step
                         ? Blocks.Of(question.Blocks, question.Text, false,
-                            Blocks.Measure.Step, variables: question.Values)
+                            Blocks.Measure.Step, values: question.Values)
                         : Blocks.Of(question.Blocks, question.Text, false,
-                            null, true, variables: question.Values),
+                            null, true, values: question.Values),
                 });
             target.Children.Add(row);
         }

@@ -50,13 +50,13 @@ internal sealed class RequestStepView : StackPanel
       this.answers = answers;
       Width = 540;
       HorizontalAlignment = HorizontalAlignment.Center;
-      parts = new AnswerParts(answers, readAloud: true);
+      parts = new AnswerParts(answers, step: true);
       keyForm = new KeyFormPlace(answers, KeyFormAt.Step) { Margin = new(0, 24, 0, 0) };
       // A change in the key form re-shows the current step with the last sendable flag.
       keyForm.Changed += () => { if (step is { } a) Show(a, canSend); };
       mark = new AgentGlyph { Side = 48, HorizontalAlignment = HorizontalAlignment.Center };
-      marks = new QuestionMarks(answers, readAloud: true) { Margin = new(0, 16, 0, 0) };
-      title = Look.Words("", 20, 28, heading: true, bold: true);
+      marks = new QuestionMarks(answers, step: true) { Margin = new(0, 16, 0, 0) };
+      title = Look.Words("", 20, 28, heading: true, semibold: true);
       title.FontFamily = Look.Display;
       title.TextAlignment = TextAlignment.Center;
       title.Margin = new(0, 14, 0, 0);
@@ -64,7 +64,7 @@ internal sealed class RequestStepView : StackPanel
       fromWords = Look.Words("", 12, 16, Look.Muted);
       hourglass = Icons.Of(Icons.Hourglass, Look.Orange, 16);
       from = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center, Children = { fromWords, hourglass } };
-      later = Buttons.IconOnly(Icons.Clock, "Later", 22, padding: 12, foreground: Look.Muted);
+      later = Buttons.IconOnly(Icons.Clock, "Later", 22, size: 12, ink: Look.Muted);
       later.HorizontalAlignment = HorizontalAlignment.Right;
       later.Visibility = Visibility.Collapsed;
       later.Click += (_, _) => OpenLater();
@@ -292,7 +292,7 @@ internal sealed class RequestStepView : StackPanel
                more.Children.Add(Blocks.Of(body.DetailsBlocks, taken2, body.DetailsIsScript, Blocks.Measure.Step, false, true, false, body.DetailsValues));
             if (body.TodoBehind is { } todo)
             {
-               more.Children.Add(Look.Words(body.TodoLabel, 15, 23, Look.Muted, heading: true, bold: true));
+               more.Children.Add(Look.Words(body.TodoLabel, 15, 23, Look.Muted, heading: true, semibold: true));
                more.Children.Add(Blocks.Of(body.TodoBehindBlocks, todo, false, Blocks.Measure.Step, false, true, false, body.TodoBehindValues));
             }
             if (body.AskedQuestions.Count > 0)
@@ -300,7 +300,7 @@ internal sealed class RequestStepView : StackPanel
                var folds = new StackPanel { Spacing = 8 };
                // Folding an asked question re-shows the step, which rebuilds this panel through
                // the folds key.
-               RequestCardView.FillAskedQuestions(folds, next.Id, body.AskedQuestions, answers, filling: true, changed: () => { if (step is { } held) Show(held, canSend); });
+               RequestCardView.FillAskedQuestions(folds, next.Id, body.AskedQuestions, answers, step: true, onToggle: () => { if (step is { } held) Show(held, canSend); });
                more.Children.Add(folds);
             }
          }

@@ -76,7 +76,7 @@ internal static class Buttons
 
     public static Button Plain(string words, Icon? icon = null, Brush? ink = null)
     {
-        var label = Look.Words(words, ink: ink);
+        var label = Look.Words(words, brush: ink);
         label.VerticalAlignment = VerticalAlignment.Center;
         UIElement content = label;
         // Without an icon the label is the face's direct child. With one, the child is a panel
@@ -195,10 +195,10 @@ internal sealed class LineBand : Grid
 internal sealed class PendingBarView : Grid
 {
     private readonly PageServices services;
-    private readonly TextBlock state = Look.Words("", size: 12, line: 16, ink: Look.Orange, bold: true, wrap: true);
-    private readonly TextBlock why = Look.Words("", size: 12, line: 16, wrap: true);
-    private readonly TextBlock otherHub = Look.Words("", size: 12, line: 16, wrap: true);
-    private readonly TextBlock text = Look.Words("", size: 12, line: 16, wrap: true);
+    private readonly TextBlock state = Look.Words("", size: 12, lineHeight: 16, brush: Look.Orange, semibold: true, wrap: true);
+    private readonly TextBlock why = Look.Words("", size: 12, lineHeight: 16, wrap: true);
+    private readonly TextBlock otherHub = Look.Words("", size: 12, lineHeight: 16, wrap: true);
+    private readonly TextBlock text = Look.Words("", size: 12, lineHeight: 16, wrap: true);
     private readonly StackPanel files = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
     private readonly StackPanel actions = new() { Orientation = Orientation.Horizontal, Spacing = 8,
         Margin = new Thickness(0, 2, 0, 0) };

@@ -67,7 +67,7 @@ internal sealed class TaskPage : Grid, IPageView, IThreadContext, IAnswers
         this.id = id;
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        thread = new ThreadList(this, new Thickness(0, 14, 0, 12), rightPad: 0);
+        thread = new ThreadList(this, new Thickness(0, 14, 0, 12), endRoom: 0);
         // Starts with the guided layout. The first Show calls Lift and corrects it.
         thread.Scroll.Margin = new Thickness(0, 0, 0, 104);
 

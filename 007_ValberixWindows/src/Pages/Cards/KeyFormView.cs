@@ -1023,7 +1023,7 @@ internal sealed class KeyFormView : StackPanel
 
         if (alone)
             clarifyBox.Margin = new Thickness(0, look.ClarifyBox ? 0 : 0, 0, 0);
-        clarifyBox.Show(look.ClarifyPlaceholder, empty: false, doing: look.CanClarify);
+        clarifyBox.Show(look.ClarifyPlaceholder, plus: false, send: look.CanClarify);
         // While the form is busy, the correction box takes no input.
         clarifyBox.IsHitTestVisible = !h.Form.Busy;
 

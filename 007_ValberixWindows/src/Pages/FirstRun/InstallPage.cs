@@ -222,7 +222,7 @@ internal sealed class InstallPage : IStepView
         var card = SetupParts.Card(new[]
         {
             new SetupParts.Row(SetupParts.WarningGlyph, "The install stopped", null, install.Failure,
-                id: "install-stopped", markSize: 14, wrap: true),
+                Id: "install-stopped", TitleSize: 14, Tall: true),
         }, 460);
         // Places the actions in a second auto row of the row's grid, under the text and spanning
         // two columns; if the card does not have that shape the button is not shown.
@@ -248,7 +248,7 @@ internal sealed class InstallPage : IStepView
             panel.Children.Add(SetupParts.Card(new[]
             {
                 new SetupParts.Row(SetupParts.WarningGlyph, row.Words, row.Line, screen.Warning,
-                    id: row.Id, markSize: 14, wrap: true, gap: 12),
+                    Id: row.Id, TitleSize: 14, Tall: true, DetailSize: 12),
             }, 460));
         }
 
@@ -350,9 +350,9 @@ internal sealed class InstallPage : IStepView
         // The first row states where it stopped; later rows carry the open button.
         return SetupParts.Card(controls.Select((row, at) => at == 0
             ? new SetupParts.Row(SetupParts.WarningGlyph, row.Words,
-                id: row.Id, markSize: 14)
-            : new SetupParts.Row(NetworkGlyph, row.Words, id: row.Id,
-                action: press, height: 56, markSize: 14)), 460);
+                Id: row.Id, TitleSize: 14)
+            : new SetupParts.Row(NetworkGlyph, row.Words, Id: row.Id,
+                Accessory: press, MinHeight: 56, TitleSize: 14)), 460);
     }
 
     /// <summary>

@@ -140,7 +140,7 @@ internal static class StepControls
             element.VerticalAlignment = VerticalAlignment.Center;
         }
         line.Children.Add(mark);
-        TextBlock main = Look.Words(words, 15, 20, breaks: true, wrap: true);
+        TextBlock main = Look.Words(words, 15, 20, wrap: true);
         main.VerticalAlignment = VerticalAlignment.Center;
         FrameworkElement copy = main;
         if (under != null)

@@ -48,11 +48,12 @@ internal static class StepLook
         Brush? brush = null,
         double size = 15,
         double line = 21,
-        bool semibold = false)
+        bool semibold = false,
+        bool heavy = false)
     {
         // TextAlignment centres the wrapped lines within the block, and HorizontalAlignment
         // centres the block in its parent. Both are needed.
-        TextBlock label = Look.Words(words, size, line, brush, semibold, true);
+        TextBlock label = Look.Words(words, size, line, brush, semibold, true, heavy: heavy);
         label.TextAlignment = TextAlignment.Center;
         label.HorizontalAlignment = HorizontalAlignment.Center;
         return label;

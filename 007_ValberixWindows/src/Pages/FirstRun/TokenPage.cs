@@ -48,12 +48,12 @@ internal sealed class TokenPage : IStepView
         // Fleet is 800 wide, Build 700, and the token and list modes 460.
         column.Width = shown.Mode switch { TokenMode.Fleet => 800, TokenMode.Build => 700, _ => 460 };
         // On the build page the waits come from the build view and no detail is shown.
-        column.Show(screen.Title, buildPage ? build.Waits(state) : screen.Waits, detail: buildPage ? null : screen.Detail, host.ReduceMotion());
+        column.Show(screen.Title, buildPage ? build.Waits(state) : screen.Waits, line: buildPage ? null : screen.Detail, host.ReduceMotion());
         if (shown.NewViewAfter(view))
         {
             // This must run before view is replaced, since it tests the mode being left. It fires
             // once, on the switch away from Build.
-            if (view?.Mode == TokenMode.Build && !buildPage) build.Tick(claim: false);
+            if (view?.Mode == TokenMode.Build && !buildPage) build.Tick(on: false);
             view = shown;
             // Build has just cleared the controls, so the drawn key is dropped. Otherwise an
             // unchanged key would make ShowFleet or ShowList return early and leave the column
@@ -182,10 +182,10 @@ internal sealed class TokenPage : IStepView
         }
         var rows = new System.Collections.Generic.List<SetupParts.Row>();
         foreach (SetupControl server in screen.Controls.Where(c => c.Kind == SetupControlKind.Option && c.Id != "cloud-choice-new"))
-            rows.Add(new SetupParts.Row(Radio(false), server.Words, server.Line, height: 56, test: server.Id));
+            rows.Add(new SetupParts.Row(Radio(false), server.Words, server.Line, MinHeight: 56, Id: server.Id));
         // The new server row goes last and is the only one marked on. The dimming below relies on
         // this order.
-        rows.Add(new SetupParts.Row(Radio(true), "New server", serverCard.Words, height: 56, test: serverCard.Id));
+        rows.Add(new SetupParts.Row(Radio(true), "New server", serverCard.Words, MinHeight: 56, Id: serverCard.Id));
         Border card = SetupParts.Card(rows);
         if (card.Child is StackPanel cards)
             for (int i = 0; i < cards.Children.Count - 1; i++)
@@ -217,5 +217,5 @@ internal sealed class TokenPage : IStepView
         return paste?.Enter() == true;
     }
 
-    public void Left() => build.Tick(claim: false);
+    public void Left() => build.Tick(on: false);
 }

@@ -1,3 +1,4 @@
+using Valberix.App.Design;
 using System;
 using System.Linq;
 using Valberix.Core.Members;

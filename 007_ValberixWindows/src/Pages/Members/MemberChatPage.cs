@@ -63,8 +63,8 @@ internal sealed class MemberChatPage : IMemberPage
         page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
         pillMark = new AgentGlyph { Side = 22, VerticalAlignment = VerticalAlignment.Center };
-        pillWords = Look.Words("", 14, 20, bold: true);
-        notSent = Look.Words("", 12, 16, Look.Orange, variant: true);
+        pillWords = Look.Words("", 14, 20, semibold: true);
+        notSent = Look.Words("", 12, 16, Look.Orange);
 
         // While the link has gone silent, a band above the chat says that the company
         // itself does not answer here.
@@ -76,7 +76,7 @@ internal sealed class MemberChatPage : IMemberPage
             Padding = new Thickness(16, 9, 16, 9),
             Visibility = Visibility.Collapsed,
         };
-        bandWords = Look.Words("", 12, 16, Look.Muted, variant: true);
+        bandWords = Look.Words("", 12, 16, Look.Muted);
         bandWords.TextAlignment = TextAlignment.Center;
         band.Child = bandWords;
         page.Children.Add(band);
@@ -136,7 +136,7 @@ internal sealed class MemberChatPage : IMemberPage
         composer.Typed += text =>
         {
             // Same rule as in Show: the placeholder state follows whether the text is blank.
-            composer.Show(placeholder, false, where: text.Trim().Length > 0);
+            composer.Show(placeholder, false, send: text.Trim().Length > 0);
         };
         composer.Sent += Send;
 
@@ -251,7 +251,7 @@ internal sealed class MemberChatPage : IMemberPage
         placeholder = MemberWords.Message(name.Title);
         // Re-shown on every snapshot so a name change reaches the box. The last argument is true
         // while the box holds non-blank text.
-        composer.Show(placeholder, false, where: composer.Text.Trim().Length > 0);
+        composer.Show(placeholder, false, send: composer.Text.Trim().Length > 0);
 
         var keptChat = conversation.Conversations.GetValueOrDefault(agent);
         // Pinned only if you were at the end: reading back up should not be yanked.
@@ -382,7 +382,7 @@ internal sealed class MemberChatPage : IMemberPage
     // The agent's words sit on the page itself rather than in a bubble.
     static TextBlock AgentWords(string text, SharedAgentName name)
     {
-        var words = Look.Words(text, 14, 22, variant: true);
+        var words = Look.Words(text, 14, 22);
         words.IsTextSelectionEnabled = true;
         words.Margin = new Thickness(0, 0, 0, 18);
         AutomationProperties.SetName(words, name.Title + ": " + text);
@@ -391,7 +391,7 @@ internal sealed class MemberChatPage : IMemberPage
 
     static Border Bubble(string text, double opacity)
     {
-        var words = Look.Words(text, 14, 22, variant: true);
+        var words = Look.Words(text, 14, 22);
         words.IsTextSelectionEnabled = true;
         return new Border
         {

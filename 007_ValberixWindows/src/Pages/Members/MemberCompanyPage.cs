@@ -1,3 +1,4 @@
+using Valberix.App.Design;
 using Valberix.Core;
 using Valberix.Core.Members;
 using Valberix.Setup;

@@ -22,7 +22,7 @@ internal static class MemberLook
     /// <summary>A display-weight sentence at the top of a page.</summary>
     public static TextBlock Title(string words)
     {
-        var text = StepLook.Words(words, null, 24, 32, bold: true);
+        var text = StepLook.Words(words, null, 24, 32, semibold: true);
         text.FontFamily = Look.Display;
         AutomationProperties.SetHeadingLevel(text, AutomationHeadingLevel.Level1);
         return text;

@@ -1,3 +1,4 @@
+using Valberix.App.Design;
 using Valberix.Core;
 using Valberix.Core.Members;
 using Valberix.Windows.Pages.FirstRun;
@@ -119,7 +120,7 @@ internal sealed class MemberOfferPage : IMemberPage
         {
             // Only this branch creates the box, so name is non-null exactly when the invite
             // carries no name.
-            name = new MemberBox("Your name", 340, 44, 15)
+            name = new MemberBox("Your name", 340, 44, 15, centred: false)
             {
                 Margin = new Thickness(0, 16, 0, 0),
             };
@@ -175,7 +176,7 @@ internal sealed class MemberOfferPage : IMemberPage
         logoDrawn = key;
         // Prefers the small logo and falls back to the full one when there is no small one or it
         // returns null.
-        var entry = offer.HasLogo128 ? context.Members.Logo(link, small: true) : null;
+        var entry = offer.HasLogo128 ? context.Members.Logo(link, large: false) : null;
         entry ??= offer.HasLogo ? context.Members.Logo(link, small: false) : null;
         var tile = MemberLook.Logo(entry, 64);
         logo.Content = tile;
@@ -191,7 +192,7 @@ internal sealed class MemberOfferPage : IMemberPage
         mark.HorizontalAlignment = HorizontalAlignment.Center;
         mark.Margin = new Thickness(0, 0, 0, 10);
         spec.Children.Add(mark);
-        var title = StepLook.Words(agent.Title, bold: true);
+        var title = StepLook.Words(agent.Title, semibold: true);
         title.TextWrapping = TextWrapping.NoWrap;
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         spec.Children.Add(title);

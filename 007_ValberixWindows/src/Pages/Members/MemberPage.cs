@@ -1,3 +1,4 @@
+using Valberix.App.Design;
 using Valberix.Core;
 using Valberix.Core.Members;
 using Valberix.Windows.Marks;
@@ -39,12 +40,12 @@ internal sealed class MemberCheckPage : IMemberPage
         SharedLinkWords words = context.Members.Words;
         column.Children.Add(MemberLook.Title(words.CheckTitle));
 
-        digits = new("0000", 140, 48, 22, grouped: true, monospace: true, null) { Margin = new(0, 22, 0, 0) };
+        digits = new("0000", 140, 48, 22, centred: true, spaced: true, null) { Margin = new(0, 22, 0, 0) };
         digits.Box.MaxLength = 8;
         digits.Box.TextChanged += (_, _) => Typed();
         column.Children.Add(digits);
 
-        line = MemberLook.Muted(words.CheckLine(kind), wrap: true);
+        line = MemberLook.Muted(words.CheckLine(kind));
         // wrong is built by its field initializer, which runs before this constructor body.
         wrong.Margin = line.Margin = new(0, 16, 0, 0);
         column.Children.Add(line);
@@ -111,7 +112,7 @@ internal sealed class MemberCodePage : IMemberPage
     private readonly MemberBox field;
     private readonly StackPanel column = new() { Width = 500 };
     private readonly TextBlock line = FirstRun.StepControls.Warning("");
-    private readonly ShimmerText looking = MemberLook.Moving("Looking up code…", 15, 21, shimmer: false);
+    private readonly ShimmerText looking = MemberLook.Moving("Looking up code…", 15, 21);
 
     // The code being looked up.
     private string? code;
@@ -125,7 +126,7 @@ internal sealed class MemberCodePage : IMemberPage
 
         Button paste = Capsules.Outline("Paste", null);
         paste.Click += (_, _) => { if (PasteGuard.Clipboard(100001) is { } text) Take(text); };
-        field = new("XXXX-XXXX", 380, input: 50, glyphs: 22, grouped: false, monospace: true, end: paste);
+        field = new("XXXX-XXXX", 380, height: 50, size: 22, centred: false, spaced: false, inside: paste);
         field.Box.TextChanged += (_, _) => Typed();
         field.Box.KeyDown += (_, e) =>
         {
@@ -137,7 +138,7 @@ internal sealed class MemberCodePage : IMemberPage
         };
 
         column.Children.Add(MemberLook.Title("Join with a code"));
-        TextBlock aside = MemberLook.Muted("Ask the person who runs Valberix at your company for a code.", wrap: true);
+        TextBlock aside = MemberLook.Muted("Ask the person who runs Valberix at your company for a code.");
         aside.Margin = new(0, 10, 0, 0);
         column.Children.Add(aside);
 

@@ -26,8 +26,8 @@ internal sealed class MemberReachPage : IMemberPage
     /// <summary>
     /// Shimmer starts off and is switched on only by Show, while a request is pending.
     /// </summary>
-    private readonly ShimmerText connecting = MemberLook.Moving("Connecting…", 15, 21, motion: false);
-    private readonly TextBlock said = MemberLook.Muted(string.Empty, wrap: true);
+    private readonly ShimmerText connecting = MemberLook.Moving("Connecting…", 15, 21);
+    private readonly TextBlock said = MemberLook.Muted(string.Empty);
 
     public MemberReachPage(MemberContext context, Guid link, Action onlyHere)
     {
@@ -112,7 +112,7 @@ internal sealed class MemberReachPage : IMemberPage
                 Children =
                 {
                     Icons.Of(brand, 20),
-                    Look.Words(MemberWords.AppName(app), size: 15, line: 20),
+                    Look.Words(MemberWords.AppName(app), size: 15, lineHeight: 20),
                 },
             },
         };

@@ -222,7 +222,7 @@ internal sealed class ManagerSetupPage : Grid {
             : (shown.Making ? "making:" : "agent:") + view.Agent;
         if (mark != markOf) {
             markOf = mark;
-            column.Mark = isName ? StepLook.AgentMark(ManagerNamePage.MarkOf(view), size: 72)
+            column.Mark = isName ? StepLook.AgentMark(ManagerNamePage.MarkOf(view), side: 72)
                 : shown.Logo is string icon ? ProviderPage.Logo(icon, 48, 12)
                 : StepLook.AgentMark(view.Agent, shown.Making ? 96 : 48);
         }
