@@ -632,8 +632,8 @@ internal sealed class RootRounds
         var settings = RootRoundWork.AppSettings(() => VaultCalls.Of(store).Held(), box, tailnet, log.Write) with { Vault = vault };
 
         // Without these, nothing is kept and renames are not followed.
-        settings.KeptOf = keptOf ?? ((_, _) => null);
-        settings.FollowRenames = followRenames ?? ((_, _) => { });
+        settings = settings with { KeptOf = keptOf ?? ((_, _) => null) };
+        settings = settings with { FollowRenames = followRenames ?? ((_, _) => { }) };
 
         // WaitAsync only ends the wait at cancellation; the store's refresh is given no token and
         // goes on.

@@ -6,7 +6,7 @@ namespace Valberix.Windows.Pages;
 /// <summary>A view with the status band over it and, where given, the pending bar under the band.</summary>
 internal static class Banded
 {
-    public static FrameworkElement Wrap(FrameworkElement view, LineBand band, PendingBarView? bar = null)
+    public static Grid Wrap(FrameworkElement view, LineBand band, PendingBarView? bar = null)
     {
         var grid = new Grid
         {

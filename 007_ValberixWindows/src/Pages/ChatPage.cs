@@ -288,7 +288,7 @@ internal sealed class ChatPage : Grid, IPageView, IThreadContext, IAnswers
         // The chips are rebuilt on every show. A picked picture finds its thumbnail through Thumb.
         composer.ShowChips(model.Composer.Chips.Select(chip => (UIElement)new FileChipView(
             chip, Chip, Thumb(chip))).ToList());
-        var (cTop, cSink) = Look.Tint(MarkLook.Of(next.MarkOf(agent)));
+        var (cTop, cSink) = Look.Tint(MarkLook.Of(next.MarkOf(agent), next.StatusOf(agent, at).MarkState));
         composer.Tint(cTop, cSink);
         // A remount seeds the box and records what it drew, so Sync does
         // not read its own first paint back as an edit made elsewhere.
@@ -456,7 +456,7 @@ internal sealed class ChatPage : Grid, IPageView, IThreadContext, IAnswers
 
     // The key forms are the source's, when it has them, with the state
     // this page shows.
-    public (IKeyForms Source, StoreState State)? KeyForms =>
+    public (IKeyForms keys, StoreState state)? KeyForms =>
         source is IKeyForms forms ? (forms, state) : null;
 
     // The need's own agent holds the key.

@@ -38,7 +38,7 @@ internal interface IAnswers {
     void KeepKey(string box) { }
     KeyHoldModel? PasteHold(long need) => null;
     bool SaveKey(long need, string key) => false;
-    (IKeyForms, StoreState)? KeyForms => null;
+    (IKeyForms keys, StoreState state)? KeyForms => null;
     void Undo(long need) { }
     void OpenTask(long task) { }
     void Pause(long task) { }

@@ -297,7 +297,7 @@ internal sealed class NeedsPage : Grid, IPageView, IAnswers, ILaneContext
     public void KeepKey(string box) => source.KeepKey(box);
 
     /// <summary>The fleet's key forms, with the state they read, if the source has them.</summary>
-    public (IKeyForms, StoreState)? KeyForms
+    public (IKeyForms keys, StoreState state)? KeyForms
         => source is IKeyForms forms ? (forms, state) : null;
 
     public KeyHoldModel? PasteHold(long need)

@@ -80,9 +80,9 @@ internal sealed partial class RequestCardView : Grid
     public RequestCardView(IAnswers answers)
     {
         this.answers = answers;
-        parts = new AnswerParts(answers);
-        marks = new QuestionMarks(answers);
-        keyForm = new KeyFormPlace(answers);
+        parts = new AnswerParts(answers, step: false);
+        marks = new QuestionMarks(answers, step: false);
+        keyForm = new KeyFormPlace(answers, KeyFormAt.Card);
         // A change in the key form redraws the card it belongs to, with the same send state.
         // Before any card is shown there is nothing to redraw.
         keyForm.Changed += () => { if (card is { } entry) Show(entry, canSend); };

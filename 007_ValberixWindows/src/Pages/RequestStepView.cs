@@ -321,7 +321,7 @@ internal sealed class RequestStepView : StackPanel
       if (next.Answers == GiveAKey)
       {
          keyForm.Find(next.Id);
-         keyForm.Show(next.Id, keyForm.ShowsForm(!next.Ended), enabled: false, clear: false);
+         keyForm.Show(next.Id, keyForm.ShowsForm(!next.Ended), expanded: false, headShows: false);
       }
       else keyForm.Visibility = Visibility.Collapsed;
       parts.ShowClarify(next.Id, next.Talk, next.Clarify);

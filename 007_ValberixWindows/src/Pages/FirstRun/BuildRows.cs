@@ -72,9 +72,9 @@ internal static class BuildRows
     /// arrive.
     /// </summary>
     public static readonly IReadOnlyList<string> HubPlan = InstallPlan
-        .Hub(new InstallTarget("server", "root", 22, false), "")
+        .Hub(new InstallTarget("server", "root", 22, false), "", null)
         .Steps.Select(s => s.Id).ToList();
     public static readonly IReadOnlyList<string> JoinPlan = InstallPlan
-        .Join(new InstallTarget("server", "root", 22, false), "", "")
+        .Join(new InstallTarget("server", "root", 22, false), "", "", null)
         .Steps.Select(s => s.Id).ToList();
 }

@@ -34,7 +34,7 @@ internal sealed class CloudPage : IStepView {
             // The id must start with the prefix, or the slice throws. An id naming no known
             // provider gets the plain server tile and the Another VPS action.
             var provider = CloudProviders.FromRaw(c.Id["first-run-cloud-".Length..]);
-            FrameworkElement glyph = provider is { } pv ? SetupParts.CloudTile(pv) : SetupParts.ServerCardTile();
+            FrameworkElement glyph = provider is { } pv ? SetupParts.CloudTile(pv, 34) : SetupParts.ServerCardTile();
             glyph.HorizontalAlignment = HorizontalAlignment.Left;
             var lift = Look.Words(c.Words, 15, 20, (Brush?)null, semibold: true);
             var line = Look.Words(c.Line ?? "", 15, 20, Look.Muted);

@@ -41,7 +41,7 @@ internal sealed class TokenPage : IStepView
         TokenView shown = TokenView.Of(state);
         if (mark != shown.Mark)
         {
-            column.Mark = shown.Provider is { } logo ? SetupParts.CloudTile(logo) : SetupParts.QuietMark();
+            column.Mark = shown.Provider is { } logo ? SetupParts.CloudTile(logo, 48) : SetupParts.QuietMark();
             mark = shown.Mark;
         }
         bool buildPage = shown.Mode == TokenMode.Build;

@@ -69,7 +69,7 @@ internal sealed class MemberMode
         this.leave = leave;
 
         // The sidebar can go to a place, start a new code, or leave to Everything.
-        Sidebar = new MemberSidebar(context, Go, () => Go(new MemberPlace.Code()), () => leave(true));
+        Sidebar = new MemberSidebar(context, Go, () => Go(new MemberPlace.Code("")), () => leave(true));
         frame.Back += Back;
 
         content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -294,7 +294,7 @@ internal sealed class MemberMode
             : snapshot.Links.FirstOrDefault(view => view.Member) is { } member ? new MemberPlace.Waiting(member.Id)
             : snapshot.Links.FirstOrDefault(view => view.Link.Phase != SharedLinkPhase.Pending) is { } waiting
                 ? new MemberPlace.Company(waiting.Id)
-                : new MemberPlace.Code();
+                : new MemberPlace.Code("");
 
     /// <summary>Inside a link: its first agent's chat if it has one, its company page otherwise.</summary>
     private static MemberPlace Inside(Guid id, SharedLinksSnapshot snapshot) =>
