@@ -81,8 +81,8 @@ public sealed class AgentRowView : INotifyPropertyChanged
     public static Brush ToneBrush(StateTone tone) =>
         new SolidColorBrush(tone switch
         {
-            StateTone.Green => Color.FromArgb(255, 48, 209, 88),
-            StateTone.Orange => Color.FromArgb(255, 255, 159, 10),
+            StateTone.Online => Color.FromArgb(255, 48, 209, 88),
+            StateTone.Warning => Color.FromArgb(255, 255, 159, 10),
             _ => Color.FromArgb(255, 153, 153, 153),
         });
 

@@ -123,12 +123,12 @@ public sealed partial class MainWindow : Window
         {
             Rect = new global::Windows.Foundation.Rect(0, 0, e.NewSize.Width, e.NewSize.Height),
         };
-        NeedsIcon.Content = needsMark = Mark(NeedsButton, DalbeToIconId.Inbox, paneIcon: true);
-        TasksIcon.Content = tasksMark = Mark(TasksButton, DalbeToIconId.Kanban, paneIcon: true);
-        SettingsIcon.Content = settingsMark = Mark(SettingsButton, DalbeToIconId.Gear, paneIcon: true);
-        BackButton.Content = Mark(BackButton, DalbeToIconId.ChevronLeft, paneIcon: false);
-        ForwardButton.Content = Mark(ForwardButton, DalbeToIconId.ChevronLeft, paneIcon: false, mirrored: true);
-        SearchButton.Content = Mark(SearchButton, DalbeToIconId.Magnifier, paneIcon: false);
+        NeedsIcon.Content = needsMark = Mark(NeedsButton, DalbeToIconId.Needs, paneIcon: true);
+        TasksIcon.Content = tasksMark = Mark(TasksButton, DalbeToIconId.Tasks, paneIcon: true);
+        SettingsIcon.Content = settingsMark = Mark(SettingsButton, DalbeToIconId.Settings, paneIcon: true);
+        BackButton.Content = Mark(BackButton, DalbeToIconId.Back, paneIcon: false);
+        ForwardButton.Content = Mark(ForwardButton, DalbeToIconId.Back, paneIcon: false, mirrored: true);
+        SearchButton.Content = Mark(SearchButton, DalbeToIconId.Search, paneIcon: false);
         AgentRows.ItemsSource = rows;
 
         ExtendsContentIntoTitleBar = true;
@@ -536,8 +536,8 @@ public sealed partial class MainWindow : Window
         }
         // The first run is left once a hub exists, unless its store is still on the Intent page.
         // With no first-run store, it is always left.
-        if (history.Current.Kind == PageKind.FirstRun && !next.HasNoHub
-            && ((source as StoreSource)?.FirstRun() is not { } store || store.State is not { Page: not SetupPage.Intent }))
+        if (history.Current.Kind == PageKind.Welcome && !next.HasNoHub
+            && ((source as StoreSource)?.FirstRun() is not { } store || store.State is not { Page: not SetupPage.Welcome }))
             history.Start(Screens.FirstPage(next));
         // Add this PC moves on only in the change where enrollment and a fleet first both hold,
         // not on every later state.
@@ -721,7 +721,7 @@ public sealed partial class MainWindow : Window
         source.ObservePage(next.Kind);
         // A pending need belongs only to the Needs page; going elsewhere drops it.
         if (next.Kind != PageKind.Needs) needToOpen = null;
-        if (phase == Phase.Searching || next.Kind == PageKind.FirstRun)
+        if (phase == Phase.Searching || next.Kind == PageKind.Welcome)
         {
             source.OpenChat(null);
             source.OpenTask(null);
@@ -767,7 +767,7 @@ public sealed partial class MainWindow : Window
             {
                 PageKind.Chat => (IPageView)new ChatPage(next.Agent!, services),
                 PageKind.Needs => new NeedsPage(services, openOnFrame),
-                PageKind.Board => new BoardPage(Go, OpenNeed, source),
+                PageKind.Tasks => new BoardPage(Go, OpenNeed, source),
                 PageKind.Task => new TaskPage(next.Task!.Value, services),
                 PageKind.Settings => new SettingsPage(source, Go, () => history.Start(Page.AddThisPc)),
                 PageKind.AddThisPc => new AddThisPcPage(source, OpenMembers),
@@ -785,7 +785,7 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetName(PageHost, next.Kind switch
         {
             PageKind.Needs => "Needs you",
-            PageKind.Board => "Tasks",
+            PageKind.Tasks => "Tasks",
             PageKind.Settings => "Settings",
             PageKind.AddThisPc => "Add this PC",
             PageKind.Task => Screens.Task(state, next.Task!.Value, DateTimeOffset.UtcNow, ScreenContext.Local)?.Title ?? "Tasks",
@@ -890,7 +890,7 @@ public sealed partial class MainWindow : Window
     }
 
     private static bool Searching(StoreState state) => state.HasWelcome && state.HasNoHub &&
-        state.Search is HubSearch.Initial or HubSearch.NotFound;
+        state.Search is HubSearch.None or HubSearch.NoHub;
 
     /// <summary>
     /// The first-run page, built once and kept, with its store's hand-over followed.
@@ -928,7 +928,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void HandedOver()
     {
-        if (history.Current.Kind == PageKind.FirstRun
+        if (history.Current.Kind == PageKind.Welcome
             && (source as StoreSource)?.FirstRun()?.State is { HandedOver: true, HandedTo: { } team })
         {
             Choose();
@@ -994,7 +994,7 @@ public sealed partial class MainWindow : Window
     }
 
     private bool WaitingPage(StoreState s) => s.ReadsTheHub &&
-        history.Current.Kind is PageKind.Needs or PageKind.Board or PageKind.Task or PageKind.Chat;
+        history.Current.Kind is PageKind.Needs or PageKind.Tasks or PageKind.Task or PageKind.Chat;
 
     /// <summary>
     /// This counts only while a fleet or waiting screen shows, and is true when the waiting rule

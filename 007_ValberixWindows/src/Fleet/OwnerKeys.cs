@@ -462,7 +462,7 @@ internal sealed partial class OwnerKeys : IOwnerKeyStore
             OwnerKeyState.Held        => new(OwnerKeyFound.Held, look.Key),
             OwnerKeyState.None        => new(OwnerKeyFound.None),
             OwnerKeyState.Gone        => new(OwnerKeyFound.Gone, Code: look.Code, Why: look.Why),
-            _                         => new(OwnerKeyFound.NotDone, Code: look.Code, Why: look.Why),
+            _                         => new(OwnerKeyFound.NotNow, Code: look.Code, Why: look.Why),
         };
     }
 }

@@ -165,7 +165,7 @@ internal sealed class RootRounds
 
     /// <returns>whether this PC is the owner's computer of a hub with its key in hand</returns>
     internal static bool MayHold(StoreState now)
-        => now.Role == HubRole.Owners && now.Hub is not null && now.Key == KeyState.Held;
+        => now.Role == HubRole.Owner && now.Hub is not null && now.Key == KeyState.Held;
 
     private void LetGo(string line)
     {
@@ -211,7 +211,7 @@ internal sealed class RootRounds
         var hub = state.Hub;
         var fleet = state.Fleet?.Db;
 
-        return state.Role == HubRole.Owners && hub is not null && fleet is not null && state.IsFresh(now)
+        return state.Role == HubRole.Owner && hub is not null && fleet is not null && state.IsFresh(now)
             ? new RoundPlace(hub, fleet)
             : null;
     }
@@ -275,7 +275,7 @@ internal sealed class RootRounds
             }
 
             // A hub change starts the counts over: every round of the new hub is due at once.
-            if (now.Role == HubRole.Owners && now.Hub is { } changed && changed != hub)
+            if (now.Role == HubRole.Owner && now.Hub is { } changed && changed != hub)
             {
                 hub = changed;
                 started.Clear();
@@ -313,7 +313,7 @@ internal sealed class RootRounds
     /// last one, while the last vault round found a vault and none of its kind is still going.</summary>
     private void Wake(StoreState now)
     {
-        if (now.Role != HubRole.Owners || now.Hub is not { } at || at != hub || now.Fleet is not { } fleet)
+        if (now.Role != HubRole.Owner || now.Hub is not { } at || at != hub || now.Fleet is not { } fleet)
         {
             return;
         }
@@ -340,7 +340,7 @@ internal sealed class RootRounds
 
     // A reading moved away from a place when the account is no longer the owner's, or reads another hub or another generation.
     private static bool Moved(StoreState now, Uri at, string generation)
-        => now.Role != HubRole.Owners || now.Hub != at || (now.Fleet?.Db ?? "") != generation;
+        => now.Role != HubRole.Owner || now.Hub != at || (now.Fleet?.Db ?? "") != generation;
 
     /// <summary>Starts every round that is due in the place <paramref name="now"/> points at, in <see cref="Order"/>, and
     /// registers each with its place and its stop. A round of a kind still running, or still overdue, does not start again.
@@ -402,7 +402,7 @@ internal sealed class RootRounds
     /// round's interval.</summary>
     private void StartRead(StoreState now)
     {
-        if (reading is not null || now.Role != HubRole.Owners || now.Hub is not { } at || at != hub || now.Refreshing)
+        if (reading is not null || now.Role != HubRole.Owner || now.Hub is not { } at || at != hub || now.Refreshing)
         {
             return;
         }

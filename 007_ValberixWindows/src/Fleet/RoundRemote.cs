@@ -34,7 +34,7 @@ internal sealed class RoundRemote : IRemote
                 break;
         }
         return Task.FromResult(
-            new RemoteResult(null, "", "", RemoteFailure.Cancelled));
+            new RemoteResult(null, "", "", RemoteFailure.Canceled));
     }
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;

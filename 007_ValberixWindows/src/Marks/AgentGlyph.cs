@@ -204,7 +204,7 @@ public sealed class AgentGlyph : Grid
     private void Run(Visual visual, GlyphMove move, long mine)
     {
         var c = visual.Compositor;
-        var size = move.Property == GlyphProperty.Size;
+        var size = move.Property == GlyphProperty.Scale;
         var property = size ? "Scale" : "RotationAngleInDegrees";
         // Rotation values in a move are radians and Rotation wants degrees; Size values pass
         // through. For example, π becomes 180.

@@ -43,10 +43,10 @@ internal static class Routes
         Steps =
         {
             [SetupPage.Welcome] = host => new WelcomePage(host),
-            [SetupPage.Reports] = host => new ReportsPage(host),
+            [SetupPage.ErrorReports] = host => new ReportsPage(host),
             [SetupPage.Name] = host => new NamePage(host),
-            [SetupPage.Provider] = host => new ProviderPage(host),
-            [SetupPage.FleetServers] = host => new FleetServersPage(host),
+            [SetupPage.AiProvider] = host => new ProviderPage(host),
+            [SetupPage.Servers] = host => new FleetServersPage(host),
             [SetupPage.Network] = host => new NetworkPage(host),
         },
     });
@@ -60,7 +60,7 @@ internal static class Routes
             [SetupPage.Cloud] = host => new CloudPage(host),
             [SetupPage.Token] = host => new TokenPage(host),
             [SetupPage.Vps] = host => new VpsPage(host),
-            [SetupPage.Install] = host => new InstallPage(host),
+            [SetupPage.Installing] = host => new InstallPage(host),
         },
     });
 

@@ -248,8 +248,8 @@ internal sealed class SettingsPage : IPageView
         keyWords.Text = model.KeyWords;
         keyWords.Foreground = model.KeyTone switch
         {
-            StateTone.Green => Look.Brush(Form.Green),
-            StateTone.Orange => Look.Orange,
+            StateTone.Online => Look.Brush(Form.Green),
+            StateTone.Warning => Look.Orange,
             _ => Look.Muted,
         };
         bool shows = model.Address is not null;

@@ -122,7 +122,7 @@ internal sealed class AgentPanelView : Grid {
         cell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         cell.Children.Add(Look.Words(row.Label, 14, 20));
         // Any level not named here falls back to white at 70% opacity.
-        var fill = row.Level switch { UsageLevel.Exhausted => Look.Rgb(255, 69, 58), UsageLevel.Warn => Look.OrangeColor, UsageLevel.Dim => Look.MutedColor, _ => Look.White(0.7) };
+        var fill = row.Level switch { UsageLevel.Full => Look.Rgb(255, 69, 58), UsageLevel.High => Look.OrangeColor, UsageLevel.Old => Look.MutedColor, _ => Look.White(0.7) };
         var track = new Grid { Height = 4, CornerRadius = new CornerRadius(2), Background = Look.Brush(Look.White(0.10)) };
         // Star widths split the track by percent. For example, 30 gives 30* and 70*, so the fill
         // covers 30%. Clamping keeps both widths non-negative: 130 becomes 100* and 0*, and -5

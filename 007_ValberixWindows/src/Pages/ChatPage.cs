@@ -348,7 +348,7 @@ internal sealed class ChatPage : Grid, IPageView, IThreadContext, IAnswers
                 case ChatRowKind.Stamp:
                     Add(row.Key, RowKind.Stamp, row);
                     break;
-                case ChatRowKind.Own:
+                case ChatRowKind.Message:
                     // the owner's own files, resolved to tiles
                     Add(row.Key, RowKind.Own, new OwnRow(row,
                         ValueList.Of(row.Files.Select(f => reads.Mark(Screens.Tile(s, f, at))))));

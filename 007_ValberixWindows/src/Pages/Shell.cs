@@ -256,9 +256,9 @@ internal sealed class PendingBarView : Grid
         // An action not listed here does nothing.
         switch (action)
         {
-            case WriteAction.Retry: services.Source.RetryAsync(request); break;
+            case WriteAction.TryAgain: services.Source.RetryAsync(request); break;
             case WriteAction.Discard: services.Source.DiscardRefused(request); break;
-            case WriteAction.Refresh: services.Source.RefreshAsync(); break;
+            case WriteAction.RefreshReceipt: services.Source.RefreshAsync(); break;
         }
     }
 }

@@ -80,7 +80,7 @@ internal static class TaskThreadRows
                     above = RowKind.Line;
                     line = false;
                     break;
-                case ThreadRowKind.Cut:
+                case ThreadRowKind.Truncated:
                     yield return (row.Key, RowKind.Line, under, new ThreadLine(row.Text ?? "", LineLook.Cut));
                     above = RowKind.Line;
                     line = false;

@@ -337,7 +337,7 @@ internal sealed class PlanRowView : RowView
             // Any state other than Doing or Done draws the empty circle.
             var circle = Icons.Of(step.State switch
             {
-                PlanState.Doing => Icons.Hint,
+                PlanState.Running => Icons.Hint,
                 PlanState.Done => Icons.CheckCircle20,
                 _ => Icons.Circle,
             }, brush, 16);

@@ -52,7 +52,7 @@ internal sealed class KeyCardPart
         12, 16, Look.Orange);
     private readonly Grid place = new();
 
-    public KeyCardPart(KeyFormAt at = KeyFormAt.Box)
+    public KeyCardPart(KeyFormAt at = KeyFormAt.Card)
     {
         this.at = at;
         form = new KeyFormView(at);
@@ -157,7 +157,7 @@ internal sealed class KeyCardPart
             form.Show(h, forms.Drafts, hb, db, expanded,
                 label: n => s.Names.Label(n),
                 look: n => s.Agent(n) is not null ? MarkLook.Of(s.MarkOf(n),
-                    AgentState.Red, working: false) : null);
+                    AgentState.Attention, working: false) : null);
         }
         // The card's body collapses as the card's model decides.
         bool collapsed = Collapsed(at == KeyFormAt.Step ? false : expanded);

@@ -113,7 +113,7 @@ internal sealed class KeyFormView : StackPanel
     {
         this.place = place;
         Spacing = 14;
-        var alone = place == KeyFormAt.Page;
+        var alone = place == KeyFormAt.Sheet;
         HorizontalAlignment = alone ? HorizontalAlignment.Center : HorizontalAlignment.Stretch;
         if (place == KeyFormAt.Card)
         {
@@ -394,7 +394,7 @@ internal sealed class KeyFormView : StackPanel
         var before = shown;
         shown = look;
 
-        var filling = look.Phase == SecretFormPhase.Filling;
+        var filling = look.Phase == SecretFormPhase.Form;
 
         // Existing secrets are only offered while the form is being filled in and the vault holds
         // at least one.
@@ -623,7 +623,7 @@ internal sealed class KeyFormView : StackPanel
                         () => { h.State.WithSeed = false; h.Form.SetKind(SecretKind.ApiKey); }));
                 return kind;
 
-            case KeyRowValue.SeedAdd:
+            case KeyRowValue.AddSeed:
                 var add = Buttons.Plain("Add 2FA code");
                 AutomationProperties.SetAutomationId(add, row.Id);
                 // Only the view's state changes; the form's values are untouched until a code is
@@ -653,7 +653,7 @@ internal sealed class KeyFormView : StackPanel
         field.Entered += () =>
         {
             // Enter does nothing unless the form can save and is still being filled in.
-            if (h.Form.CanSave && h.Form.Phase == SecretFormPhase.Filling)
+            if (h.Form.CanSave && h.Form.Phase == SecretFormPhase.Form)
                 h.Form.SaveAsync();
         };
         // The note's tooltip is set once, from the note as it was when the field was made.
@@ -973,7 +973,7 @@ internal sealed class KeyFormView : StackPanel
     // fit side by side, the others move to a second row instead of being pushed off.
     private void DrawActions(KeyFormLook look, KeyFormShelf.Hold h)
     {
-        var alone = place == KeyFormAt.Page;
+        var alone = place == KeyFormAt.Sheet;
         var key = string.Join("|", look.Buttons.Select(b => $"{b.Is}/{b.Words}"));
         if (key != shownButtons)
         {
@@ -1054,7 +1054,7 @@ internal sealed class KeyFormView : StackPanel
     {
         // On the page, with no Clarify button, or before the row has a width, the other buttons
         // stay on the first row.
-        if (place == KeyFormAt.Page || !buttons.TryGetValue(KeyButton.Clarify, out var clarify) || actions.ActualWidth <= 0)
+        if (place == KeyFormAt.Sheet || !buttons.TryGetValue(KeyButton.Clarify, out var clarify) || actions.ActualWidth <= 0)
         {
             Grid.SetRow(trailing, 0);
             return;
@@ -1103,7 +1103,7 @@ internal sealed class KeyFormView : StackPanel
         KeyButton.Decline => "secret-decline",
         KeyButton.Cancel => "secret-cancel",
         KeyButton.Save => "secret-save",
-        KeyButton.RetryFailedSteps => "secret-retry",
+        KeyButton.TryAgain => "secret-retry",
         _ => "secret-done-saving",
     };
 
@@ -1128,7 +1128,7 @@ internal sealed class KeyFormView : StackPanel
             case KeyButton.Save:
                 current.Form.SaveAsync();
                 break;
-            case KeyButton.RetryFailedSteps:
+            case KeyButton.TryAgain:
                 current.Form.TryAgainAsync();
                 break;
             case KeyButton.Done:

@@ -126,7 +126,7 @@ internal static class SecretSheet
         view.Show(hold, forms.Drafts, u, db, true,
             label: n => s.Names.Label(n),
             look: n => s.Agent(n) is not null
-                ? MarkLook.Of(s.MarkOf(n), AgentState.Red, working: false) : null);
+                ? MarkLook.Of(s.MarkOf(n), AgentState.Attention, working: false) : null);
         // Recorded before showing, so any later open is refused.
         open = p;
         p.IsOpen = true;

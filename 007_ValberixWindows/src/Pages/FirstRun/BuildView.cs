@@ -55,7 +55,7 @@ internal sealed class BuildView {
         var failure = choiceOpen ? (s.ManagersRefusal ?? s.ManagersCloud?.Failure) : null;
         // Hetzner's own allowance refusal — the account's ceiling, not a limit of ours — is the one it is true to.
         var limited = choiceOpen && s.ManagersFull.Contains(CloudProvider.Hetzner)
-            && failure == new CloudException(CloudFailure.ServerLimitReached, CloudProvider.Hetzner).Message;
+            && failure == new CloudException(CloudFailure.Full, CloudProvider.Hetzner).Message;
         IReadOnlyList<FleetSelect.Choice> ways = choiceOpen && s.ManagersCloud is { } c
             ? FleetSelect.Of(c, host.Holds, host.Store.ChooseManagersOffer, host.Store.ManagersAt)
             : [];

@@ -30,7 +30,7 @@ internal sealed class CloudPage : IStepView {
         var n = 0;
         foreach (var c in screen.Controls) {
             // Non-choice controls are skipped and take no cell.
-            if (c.Kind != SetupControlKind.Choice) continue;
+            if (c.Kind != SetupControlKind.Card) continue;
             // The id must start with the prefix, or the slice throws. An id naming no known
             // provider gets the plain server tile and the Another VPS action.
             var provider = CloudProviders.FromRaw(c.Id["first-run-cloud-".Length..]);

@@ -160,7 +160,7 @@ internal sealed class FirstRunHost : Grid {
         // The 56 of top padding keeps the room's content clear of the progress bar when one shows.
         room.Padding = new Thickness(0, screen.Progress is null ? 0 : 56, 0, 0);
         view?.Show(s, screen);
-        Poll(s.Page == SetupPage.Pc);
+        Poll(s.Page == SetupPage.Network);
     }
 
     private void Poll(bool on) {

@@ -147,8 +147,8 @@ internal sealed class FleetServersPage : IStepView
         column.Show(screen.Title, screen.Waits, screen.Detail, host.ReduceMotion());
 
         // Two radios, then the status lines, in order.
-        var options = screen.Controls.Where(c => c.Kind == SetupControlKind.Radio).ToList();
-        var facts = screen.Controls.Where(c => c.Kind == SetupControlKind.Status).Select(c => c.Words).ToList();
+        var options = screen.Controls.Where(c => c.Kind == SetupControlKind.Card).ToList();
+        var facts = screen.Controls.Where(c => c.Kind == SetupControlKind.Muted).Select(c => c.Words).ToList();
         // This expects at least two radio controls and throws otherwise.
         slider.Show(options[0].Words, options[1].Words, facts, state.ServersStep);
 

@@ -134,7 +134,7 @@ internal sealed class InstallPage : IStepView
         switch (view)
         {
             case InstallMode.ManagersToken:
-                var steps = screen.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.List);
+                var steps = screen.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.Steps);
                 if (steps?.Lines != null)
                 {
                     column.Controls.Children.Add(SetupParts.Steps(steps.Lines,

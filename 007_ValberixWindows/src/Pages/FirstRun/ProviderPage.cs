@@ -45,7 +45,7 @@ internal sealed class ProviderPage : IStepView
         cards.Children.Clear();
         cards.RowDefinitions.Clear();
         var row = 0;
-        foreach (var control in screen.Controls.Where(c => c.Kind == SetupControlKind.Action))
+        foreach (var control in screen.Controls.Where(c => c.Kind == SetupControlKind.Card))
         {
             // Action ids must start with "first-run-ai-": "first-run-ai-x" gives "x". A shorter id
             // throws.

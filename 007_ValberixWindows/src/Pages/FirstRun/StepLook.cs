@@ -86,7 +86,7 @@ internal static class StepLook
 
     // The agent's own mark, drawn for its name in the ready state.
     public static AgentGlyph AgentMark(string name, double side) => Look.Glyph(
-        MarkLook.Of(GlyphLook.Team([name])[name], AgentState.Ready, false),
+        MarkLook.Of(GlyphLook.Team([name])[name], AgentState.Online, false),
         side);
 
     // Parses path data into a Geometry, the way XAML would.

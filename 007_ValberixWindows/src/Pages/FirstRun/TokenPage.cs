@@ -91,7 +91,7 @@ internal sealed class TokenPage : IStepView
             case TokenMode.Token or TokenMode.ManagersToken:
             {
                 SetupControl? steps = screen.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.Steps);
-                SetupControl? input = screen.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.Token);
+                SetupControl? input = screen.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.Paste);
                 if (steps?.Lines is { } lines)
                     column.Controls.Children.Add(SetupParts.Steps(lines, 380, steps.Id));
                 if (input is not null)
@@ -181,7 +181,7 @@ internal sealed class TokenPage : IStepView
             return;
         }
         var rows = new System.Collections.Generic.List<SetupParts.Row>();
-        foreach (SetupControl server in screen.Controls.Where(c => c.Kind == SetupControlKind.Option && c.Id != "cloud-choice-new"))
+        foreach (SetupControl server in screen.Controls.Where(c => c.Kind == SetupControlKind.Card && c.Id != "cloud-choice-new"))
             rows.Add(new SetupParts.Row(Radio(false), server.Words, server.Line, MinHeight: 56, Id: server.Id));
         // The new server row goes last and is the only one marked on. The dimming below relies on
         // this order.

@@ -95,17 +95,17 @@ internal sealed class VpsPage : IStepView
         {
             // Consecutive Check rows share one card, and any other kind closes the open card
             // first.
-            if (c.Kind != SetupControlKind.Check) Flush();
+            if (c.Kind != SetupControlKind.Row) Flush();
             switch (c.Kind)
             {
-                case SetupControlKind.IpField:
+                case SetupControlKind.Field:
                     if (c.Id == "first-run-vps-address") column.Controls.Children.Add(address);
                     break;
-                case SetupControlKind.SecretField:
+                case SetupControlKind.Secret:
                     if (c.Id == "first-run-vps-password") column.Controls.Children.Add(password);
                     else if (c.Id == "first-run-vps-passphrase") column.Controls.Children.Add(passphrase);
                     break;
-                case SetupControlKind.Check:
+                case SetupControlKind.Row:
                     // The key row carries a button to pick the key file.
                     if (c.Id == "first-run-vps-key")
                     {
@@ -115,16 +115,16 @@ internal sealed class VpsPage : IStepView
                     }
                     else rows.Add(new(SetupParts.ShieldGlyph, c.Words, c.Line, null, null, true, Look.Text, 44, c.Id));
                     break;
-                case SetupControlKind.Status:
+                case SetupControlKind.Muted:
                     column.Controls.Children.Add(SetupParts.Quiet(c.Words, c.Id));
                     break;
-                case SetupControlKind.Ready:
+                case SetupControlKind.Checked:
                     column.Controls.Children.Add(SetupParts.Checked(c.Words, c.Id));
                     break;
-                case SetupControlKind.Message:
+                case SetupControlKind.Warning:
                     column.Controls.Children.Add(StepControls.Warning(c.Words));
                     break;
-                case SetupControlKind.Primary:
+                case SetupControlKind.Button:
                     var b = StepControls.Primary(c.Words, c.Id); var id = c.Id;
                     b.Click += (_, _) => Press(id);
                     column.Controls.Children.Add(b);

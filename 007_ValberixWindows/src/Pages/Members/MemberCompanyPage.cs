@@ -133,7 +133,7 @@ internal sealed class MemberCompanyPage : IMemberPage
         {
             // Rules go between rows, never before the first one.
             if (card.Children.Count > 0) card.Children.Add(Form.Rule());
-            card.Children.Add(Form.Row(Lead(Tile(new DalbeToGlyph(DalbeToIconId.User, 18)), person.Name, person.Role), null));
+            card.Children.Add(Form.Row(Lead(Tile(new DalbeToGlyph(DalbeToIconId.People, 18)), person.Name, person.Role), null));
         }
 
         if (branch.Agents.Count > 0)
@@ -363,7 +363,7 @@ internal sealed class MemberCompanyPage : IMemberPage
     /// <summary>The remove mark on a row's trailing edge.</summary>
     private Button Bin(string name, string place)
     {
-        var glyph = new DalbeToGlyph(DalbeToIconId.Trash, 18);
+        var glyph = new DalbeToGlyph(DalbeToIconId.Delete, 18);
         var button = new Button
         {
             Width = 32,

@@ -65,7 +65,7 @@ internal static class MemberLook
     /// </summary>
     public static IReadOnlyDictionary<string, MarkLook> Marks(IEnumerable<SharedAgentName> agents)
         => GlyphLook.Team(agents.Select(agent => agent.Name))
-            .ToDictionary(pair => pair.Key, pair => MarkLook.Of(pair.Value, AgentState.Running, false), StringComparer.Ordinal);
+            .ToDictionary(pair => pair.Key, pair => MarkLook.Of(pair.Value, AgentState.Working, false), StringComparer.Ordinal);
 
     /// <summary>A rounded box with three dots in it, the mark for a code.</summary>
     public static FrameworkElement CodeBadge(double side, Brush brush)

@@ -254,17 +254,17 @@ internal sealed class MemberMode
                 {
                     // Approval takes priority over holding, so an approved link held by the member
                     // goes straight inside.
-                    if (joined.Link.Phase == SharedLinkPhase.Approved) return Inside(answered, snapshot);
+                    if (joined.Link.Phase == SharedLinkPhase.Active) return Inside(answered, snapshot);
                     if (joined.Member) return new MemberPlace.Waiting(answered);
                     // A joined link that is neither approved, held nor pending leaves the code
                     // page where it is.
-                    return joined.Link.Phase == SharedLinkPhase.Pending ? new MemberPlace.Offer(answered) : null;
+                    return joined.Link.Phase == SharedLinkPhase.Waiting ? new MemberPlace.Offer(answered) : null;
                 }
                 return null;
             case MemberPlace.Offer offer:
                 // A pending offer stays while it is still open to answer, and becomes a wait once the member holds it;
                 // anything else goes back to the code it came from.
-                if (snapshot.Links.FirstOrDefault(view => view.Id == offer.Link) is { Link.Phase: SharedLinkPhase.Pending } pending)
+                if (snapshot.Links.FirstOrDefault(view => view.Id == offer.Link) is { Link.Phase: SharedLinkPhase.Waiting } pending)
                     return pending.Member ? new MemberPlace.Waiting(offer.Link) : null;
                 // Following may be null here, giving an empty code page.
                 return new MemberPlace.Code(following);
@@ -274,7 +274,7 @@ internal sealed class MemberMode
                 var waited = snapshot.Links.FirstOrDefault(view => view.Id == waiting.Link);
                 // Approval moves to the reach screen even when the member no longer holds the
                 // link.
-                if (waited?.Link.Phase == SharedLinkPhase.Approved) return new MemberPlace.Reach(waiting.Link);
+                if (waited?.Link.Phase == SharedLinkPhase.Active) return new MemberPlace.Reach(waiting.Link);
                 if (waited is { Member: true }) return null;
                 // A code from an ended check replaces the one being followed.
                 if (context.Members.TakeEndedCheck() is { } ended) following = ended;
@@ -288,11 +288,11 @@ internal sealed class MemberMode
     /// <summary>Where the mode sits with nothing addressed — inside an approved or left link if there is one, then a link the
     /// member holds, then any link past pending, and joining when there is nothing at all.</summary>
     private static MemberPlace Home(SharedLinksSnapshot snapshot) =>
-        new SharedLinkPhase[] { SharedLinkPhase.Approved, SharedLinkPhase.Left }.Select(phase => snapshot.Links.FirstOrDefault(view => view.Link.Phase == phase))
+        new SharedLinkPhase[] { SharedLinkPhase.Active, SharedLinkPhase.Left }.Select(phase => snapshot.Links.FirstOrDefault(view => view.Link.Phase == phase))
                .FirstOrDefault(view => view is not null) is { } entered
             ? Inside(entered.Id, snapshot)
             : snapshot.Links.FirstOrDefault(view => view.Member) is { } member ? new MemberPlace.Waiting(member.Id)
-            : snapshot.Links.FirstOrDefault(view => view.Link.Phase != SharedLinkPhase.Pending) is { } waiting
+            : snapshot.Links.FirstOrDefault(view => view.Link.Phase != SharedLinkPhase.Waiting) is { } waiting
                 ? new MemberPlace.Company(waiting.Id)
                 : new MemberPlace.Code("");
 
@@ -305,10 +305,10 @@ internal sealed class MemberMode
     {
         MemberPlace.Offer offer => snapshot.Links.All(view => view.Id != offer.Link),
         MemberPlace.Waiting waiting => snapshot.Links.All(view => view.Id != waiting.Link),
-        MemberPlace.Reach reach => snapshot.Links.FirstOrDefault(view => view.Id == reach.Link)?.Link.Phase != SharedLinkPhase.Approved,
+        MemberPlace.Reach reach => snapshot.Links.FirstOrDefault(view => view.Id == reach.Link)?.Link.Phase != SharedLinkPhase.Active,
         MemberPlace.Chat chat => snapshot.Links.FirstOrDefault(view => view.Id == chat.Link) is not { } left || left.Link.Agents.All(one => one.Agent != chat.Agent),
         MemberPlace.Company token => snapshot.Links.All(view => view.Id != token.Link),
-        MemberPlace.AddDevice device => snapshot.Links.All(view => view.Id != device.Link || view.Link.Phase != SharedLinkPhase.Approved),
+        MemberPlace.AddDevice device => snapshot.Links.All(view => view.Id != device.Link || view.Link.Phase != SharedLinkPhase.Active),
         _ => false
     };
 

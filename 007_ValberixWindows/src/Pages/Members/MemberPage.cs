@@ -133,7 +133,7 @@ internal sealed class MemberCodePage : IMemberPage
             if (e.Key != VirtualKey.Enter) return;
             // Enter is always consumed, but only a whole code starts a lookup.
             e.Handled = true;
-            if (SharedLinkTyped.Code(field.Box.Text) is { Kind: TypedCodeKind.Whole, Value: { } value })
+            if (SharedLinkTyped.Code(field.Box.Text) is { Kind: TypedCodeKind.Code, Value: { } value })
                 Go(value);
         };
 
@@ -177,7 +177,7 @@ internal sealed class MemberCodePage : IMemberPage
     private void Take(string text)
     {
         TypedCode typed = SharedLinkTyped.Code(text);
-        if (typed.Kind == TypedCodeKind.Whole)
+        if (typed.Kind == TypedCodeKind.Code)
         {
             Place(SharedLinkTyped.ShownCode(typed.Value!));
             Go(typed.Value!);
@@ -194,7 +194,7 @@ internal sealed class MemberCodePage : IMemberPage
         // and is a single line; anything longer leaves the box as it was.
         if (trimmed.Length <= "XXXX-XXXX".Length && !trimmed.Contains('\n') && !trimmed.Contains('\r'))
             Place(trimmed);
-        Say(typed.Kind == TypedCodeKind.Wrong ? context.Members.Words.TypingFault : null);
+        Say(typed.Kind == TypedCodeKind.Fault ? context.Members.Words.TypingFault : null);
     }
 
     private void Typed()
@@ -203,7 +203,7 @@ internal sealed class MemberCodePage : IMemberPage
         // wrote keeps that echo from being parsed a second time.
         if (field.Box.Text == placed) return;
         TypedCode typed = SharedLinkTyped.Code(field.Box.Text);
-        if (typed.Kind == TypedCodeKind.Whole)
+        if (typed.Kind == TypedCodeKind.Code)
         {
             Place(SharedLinkTyped.ShownCode(typed.Value!));
             Go(typed.Value!);
@@ -213,7 +213,7 @@ internal sealed class MemberCodePage : IMemberPage
         code = null;
         looking.Visibility = Visibility.Collapsed;
         looking.Shimmer = false;
-        if (typed.Kind == TypedCodeKind.Wrong) { Say(context.Members.Words.TypingFault); return; }
+        if (typed.Kind == TypedCodeKind.Fault) { Say(context.Members.Words.TypingFault); return; }
 
         string letters = new(field.Box.Text.Where(char.IsAsciiLetter).Select(char.ToUpperInvariant).ToArray());
         // Non-letters are dropped, letters are uppercased, and a hyphen goes after the fourth:

@@ -292,7 +292,7 @@ internal sealed class ManagerSetupPage : Grid {
                     bar.Show(Part(control), Reduced);
                     column.Controls.Children.Add(bar);
                     break;
-                case SetupControlKind.Status:
+                case SetupControlKind.Muted:
                     column.Controls.Children.Add(SetupParts.Steps(control.Lines ?? [], 380, control.Id, OpenSignIn));
                     break;
                 case SetupControlKind.Paste:
