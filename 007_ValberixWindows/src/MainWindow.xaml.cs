@@ -541,8 +541,8 @@ public sealed partial class MainWindow : Window
             history.Start(Screens.FirstPage(next));
         // Add this PC moves on only in the change where enrollment and a fleet first both hold,
         // not on every later state.
-        if (history.Current.Kind == PageKind.AddThisPc && next.Key == KeyState.Enrolled && next.Fleet is not null
-            && (before.Key != KeyState.Enrolled || before.Fleet is null))
+        if (history.Current.Kind == PageKind.AddThisPc && next.Key == KeyState.InHand && next.Fleet is not null
+            && (before.Key != KeyState.InHand || before.Fleet is null))
         {
             Choose();
             history.Start(Screens.FirstPage(next));

@@ -253,7 +253,7 @@ internal sealed class StoreKeyForms(OwnerStore store, ISecretBox? box) : IKeyFor
             if (held.TryGetValue(fleet, out var reused)) return reused;
             try
             {
-                if (keys?.Key(fleet) is { State: KeyState.Ready, Key: { } found })
+                if (keys?.Key(fleet) is { State: OwnerKeyState.Held, Key: { } found })
                 {
                     held[fleet] = found;
                     return found;

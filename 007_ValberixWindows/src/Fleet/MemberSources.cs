@@ -12,7 +12,7 @@ internal static class MemberSources
 
     /// <summary>Whether this PC is an owner, holds a key, or belongs to a fleet.</summary>
     public static bool IsEnrolledOwner(StoreState s) =>
-        s.Role == HubRole.Owner || s.Key != KeyState.NotEnrolled || s.Fleet is not null;
+        s.Role == HubRole.Owner || s.Key != KeyState.None || s.Fleet is not null;
 
     /// <summary>The place a page opens at when it is given a member store: none.</summary>
     public static MemberPlace? Opening(IMemberSource members) => null;

@@ -165,7 +165,7 @@ internal sealed class RootRounds
 
     /// <returns>whether this PC is the owner's computer of a hub with its key in hand</returns>
     internal static bool MayHold(StoreState now)
-        => now.Role == HubRole.Owner && now.Hub is not null && now.Key == KeyState.Held;
+        => now.Role == HubRole.Owner && now.Hub is not null && now.Key == KeyState.InHand;
 
     private void LetGo(string line)
     {

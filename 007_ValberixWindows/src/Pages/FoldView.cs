@@ -16,5 +16,5 @@ namespace Valberix.Windows.Pages
     internal enum FoldMark { Steps, Read, Search, Edit, Execute, Fetch, Other, Hand, Thought, Child, Plan }
 
     /// <summary>How a line row looks.</summary>
-    internal enum LineLook { Error, ActivityError, Offline, Cut, Waiting }
+    internal enum LineLook { Error, ActivityError, Offline, Cut, Waiting, Narrow }
 }

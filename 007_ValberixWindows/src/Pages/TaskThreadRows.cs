@@ -245,11 +245,12 @@ internal sealed class LineRowView : RowView
     protected override void DrawRow(ThreadItem item)
     {
         var (text, look) = (ThreadLine)item.Model;
-        // These tests depend on the order of LineLook. Every look at or before Note is orange, and
-        // every look at or before Failed gets the error mark. Reordering the enum changes both.
+        // These tests depend on the order of LineLook. Every look at or before Offline is orange,
+        // and every look at or before ActivityError gets the error mark. Reordering the enum
+        // changes both.
         var body = look is LineLook.Narrow or LineLook.Waiting;
-        var note = look <= LineLook.Note;
-        var failed = look <= LineLook.Failed;
+        var note = look <= LineLook.Offline;
+        var failed = look <= LineLook.ActivityError;
         words.Text = text;
         words.FontSize = body ? 14 : 12;
         words.LineHeight = body ? 20 : 16;

@@ -21,7 +21,7 @@ internal static class BuildRows
     {
         // A cloud build shows the hub plan, marked active only while the cloud step is running.
         if (s.CloudBuilds)
-            return FleetBuildRow.Building(s.Cloud?.Stage == CloudStep.Stage.Running, HubPlan);
+            return FleetBuildRow.Building(s.Cloud?.Stage == CloudStep.Stage.Making, HubPlan);
         if (s.Install.Checklist is not null) return FleetBuildRow.Ready;
         // Phases gets the elapsed seconds and gives null before any phase is known, which shows
         // the Starting row.
@@ -47,8 +47,8 @@ internal static class BuildRows
         // Outside a cloud step, the row waits for the hub only once a managers server is set.
         return s.ManagersCloud?.Stage switch
         {
-            CloudStep.Stage.Ask => FleetBuildRow.Building(false, JoinPlan),
-            CloudStep.Stage.Running => FleetBuildRow.Building(true, JoinPlan),
+            CloudStep.Stage.Choosing => FleetBuildRow.Building(false, JoinPlan),
+            CloudStep.Stage.Making => FleetBuildRow.Building(true, JoinPlan),
             _ => s.ManagersServer is not null ? FleetBuildRow.WaitsForHub(JoinPlan) : null,
         };
     }
@@ -56,7 +56,7 @@ internal static class BuildRows
     public static bool Waits(SetupState s, bool managersChoiceOpen)
     {
         var cloud = s.ManagersCloud?.Stage;
-        var creating = cloud is CloudStep.Stage.Ask or CloudStep.Stage.Running;
+        var creating = cloud is CloudStep.Stage.Choosing or CloudStep.Stage.Making;
         // True while any install runs or a managers cloud server is being created, and always
         // while the managers choice is closed.
         return s.Install.Running || s.ManagerInstall.Running || creating || !managersChoiceOpen;

@@ -180,15 +180,15 @@ internal sealed class FleetServersPage : IStepView
             var image = part switch
             {
                 Part.Hub => (FrameworkElement)ProductMark.Hub(36),
-                Part.Agent => StepLook.AgentMark(agentName, 36),
+                Part.Manager => StepLook.AgentMark(agentName, 36),
                 _ => StepMarks.NextRing(36),
             };
             image.HorizontalAlignment = HorizontalAlignment.Center;
             // Open slots are labelled "Agent" in muted text. The agent part shows the chosen name.
             var name = Look.Words(part == Part.Hub ? "Hub"
-                : part == Part.Agent ? shown
+                : part == Part.Manager ? shown
                 : "Agent",
-                13, 18, part == Part.Open ? Look.Muted : Look.Text, true);
+                13, 18, part == Part.Next ? Look.Muted : Look.Text, true);
             name.HorizontalAlignment = HorizontalAlignment.Center;
             // The fixed width keeps every part the same size, whatever its label length.
             line.Children.Add(new StackPanel { Width = 64, Spacing = 7, Children = { image, name } });

@@ -130,7 +130,7 @@ internal sealed class ServerBoxes : StackPanel
             FrameworkElement mark = part switch
             {
                 ServersSketch.Part.Hub => ProductMark.Hub(36),
-                ServersSketch.Part.Agent => StepLook.AgentMark(agentName, 36),
+                ServersSketch.Part.Manager => StepLook.AgentMark(agentName, 36),
                 _ => StepMarks.NextRing(36),
             };
             mark.HorizontalAlignment = HorizontalAlignment.Center;
@@ -140,10 +140,10 @@ internal sealed class ServerBoxes : StackPanel
             string where = part switch
             {
                 ServersSketch.Part.Hub => "Hub",
-                ServersSketch.Part.Agent => shown,
+                ServersSketch.Part.Manager => shown,
                 _ => "Agent",
             };
-            var name = Look.Words(where, 13, 18, part == ServersSketch.Part.Rest ? Look.Muted : Look.Text, true, false);
+            var name = Look.Words(where, 13, 18, part == ServersSketch.Part.Next ? Look.Muted : Look.Text, true, false);
             name.HorizontalAlignment = HorizontalAlignment.Center;
             stack.Children.Add(new StackPanel { Width = 64, Spacing = 7, Children = { mark, name } });
         }

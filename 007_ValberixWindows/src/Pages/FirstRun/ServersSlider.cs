@@ -53,7 +53,7 @@ internal sealed class ServersSlider : UserControl
     readonly Border ring;
     readonly Frames slide;
     IReadOnlyList<string> words = [];
-    ServersStep step = ServersStep.Moderate;
+    ServersStep step = ServersStep.Two;
     double knobAt = double.NaN;
     double slideFrom;
     double slideTo;

@@ -10,15 +10,15 @@ internal readonly record struct TokenView(TokenMode Mode, CloudProvider? Provide
     {
         // A cloud build on a shaped state shows the error card without a provider, ahead of any
         // token check.
-        if (s.CloudBuilds && s.Shaped) return new TokenView(TokenMode.ProvisionError, null);
+        if (s.CloudBuilds && s.Shaped) return new TokenView(TokenMode.Build, null);
         // The managers token wins over TokenOf, and Hetzner is the fallback, so every later card
         // has a provider.
         var provider = s.ManagersToken ?? s.TokenOf ?? CloudProvider.Hetzner;
         if (s.ManagersToken is not null) return new TokenView(TokenMode.ManagersToken, provider);
-        var fleet = s.Cloud?.Stage == CloudStep.Stage.Ask;
+        var fleet = s.Cloud?.Stage == CloudStep.Stage.Choosing;
         if (fleet && s.ShowsFleet) return new TokenView(TokenMode.Fleet, provider);
         // The Ask stage without a fleet to show falls back to the error card.
-        return new TokenView(fleet ? TokenMode.ProvisionError : TokenMode.Unset, provider);
+        return new TokenView(fleet ? TokenMode.Build : TokenMode.Token, provider);
     }
 
     public StepMark Mark => Provider is { } p ? StepMark.Of(p) : StepMark.Quiet;

@@ -50,7 +50,7 @@ internal sealed class VpsPage : IStepView
         this.state = state;
         screen = shown;
         var v = state.Vps;
-        var locked = v.Phase == VpsPhase.Working;
+        var locked = v.Phase == VpsPhase.Checking;
         // This is nullable so the first Show always sets the mark.
         if (lockMark != locked)
         {

@@ -10,7 +10,7 @@ namespace Valberix.Windows.Pages.FirstRun;
 internal static class WelcomePlan
 {
     /// <summary>What the mark of an agent does once it has been sent.</summary>
-    public enum Move { Breathe, Rock, QuarterTurn, SixthTurn }
+    public enum Move { Breathe, Rock, QuarterTurn, SixthTurn, Holds }
 
     public readonly record struct Pose(double Scale, double Opacity, double Angle);
 

@@ -5,6 +5,8 @@ internal static class MemberWords
 {
     public const string JoinWithACode = "Join with a code";
     public const string FromYourCompany = "From your company";
+    /// <summary>The company's name where the link names none.</summary>
+    public const string COMPANY_WORD = "your company";
     public const string AskForACode = "Ask the person who runs Valberix at your company for a code.";
     public const string CodePlaceholder = "XXXX-XXXX";
     public const string Paste = "Paste";
