@@ -315,12 +315,12 @@ internal sealed class AnswerParts {
                 var clicked = shown.Click(choice, false);
                 switch (clicked.Kind)
                 {
-                    case OptionClickKind.Words:
+                    case OptionClickKind.Press:
                         if (SecondClick()) break;
                         if (shown.OfQuestions) answers.PressQuestion(need, shown.Question, clicked.Index);
                         else answers.Press(need, clicked.Index);
                         break;
-                    case OptionClickKind.SendOn:
+                    case OptionClickKind.Reply:
                         // The words load into the answer box and nothing is sent.
                         if (clicked.Words is { } sendOn && !SecondClick() &&
                             answers.Reply(need, sendOn) is { } typed)
@@ -333,7 +333,7 @@ internal sealed class AnswerParts {
                             }
                         }
                         break;
-                    case OptionClickKind.Toggled:
+                    case OptionClickKind.Tick:
                         // Remove fails when the index was not ticked, so this one line flips it
                         // either way.
                         if (!ticked.Remove(clicked.Index)) ticked.Add(clicked.Index);

@@ -57,7 +57,7 @@ internal static class TaskThreadRows
                         line = false;
                     }
                     break;
-                case ThreadRowKind.Words or ThreadRowKind.FinalMessage when row.Words is { } words:
+                case ThreadRowKind.Message when row.Words is { } words:
                     yield return (row.Key, RowKind.Reply, under, words);
                     above = RowKind.Reply;
                     line = false;
@@ -120,11 +120,11 @@ internal static class TaskThreadRows
         {
             // The gap is read before before is updated, so it reflects the previous row.
             var gap = ChildGap(before, beforeOpen);
-            // This must agree with the switch below. A Words row with null Words falls to the
+            // This must agree with the switch below. A Message row with null Words falls to the
             // default arm and is laid out as a step.
-            var next = row.Kind is ActivityRowKind.Words && row.Words is not null
+            var next = row.Kind is ActivityRowKind.Message && row.Words is not null
                 ? RowKind.Reply
-                : row.Kind is ActivityRowKind.Error or ActivityRowKind.Unstructured
+                : row.Kind is ActivityRowKind.Error or ActivityRowKind.Truncated
                     ? RowKind.Line
                     : RowKind.Step;
             before = next;
@@ -133,13 +133,13 @@ internal static class TaskThreadRows
             beforeOpen = open.Contains(row.Key);
             switch (row.Kind)
             {
-                case ActivityRowKind.Words when row.Words is not null:
+                case ActivityRowKind.Message when row.Words is not null:
                     yield return (row.Key, RowKind.Reply, gap, row.Words);
                     break;
                 case ActivityRowKind.Error:
                     yield return (row.Key, RowKind.Line, gap, new ThreadLine(row.Text ?? "", LineLook.Error));
                     break;
-                case ActivityRowKind.Unstructured:
+                case ActivityRowKind.Truncated:
                     yield return (row.Key, RowKind.Line, gap, new ThreadLine(row.Text ?? "", LineLook.Cut));
                     break;
                 // Each child step stands alone, marked both first and last.
