@@ -427,7 +427,7 @@ internal sealed class AnswerParts {
         // 0.25) = 0.25 × 255 = 63.75, rounded to 64.
         static byte Mix(double i, double l, double by) =>
             (byte)Math.Round(Math.Clamp(i * (1 - by) + l * by, 0, 1) * 255);
-        var tint = Look.Tint(mark).Tab;
+        var tint = Look.Tint(mark).Colour;
         var inkOf = mark?.Light ?? new Rgb(1, 1, 1);
         var behind = step ? Look.Canvas : Look.Surface;
         var plate = Color.FromArgb(255, Mix(behind.R / 255d, tint.R / 255d, 0.25),

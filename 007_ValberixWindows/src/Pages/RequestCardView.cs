@@ -1,5 +1,6 @@
 using Valberix.Core;
 using Valberix.Owner;
+using Valberix.Owner.Vault;
 using Valberix.Remote;
 using Valberix.Windows.Marks;
 using Microsoft.UI;

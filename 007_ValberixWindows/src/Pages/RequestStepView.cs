@@ -315,10 +315,10 @@ internal sealed class RequestStepView : StackPanel
       proposalBox.Visibility = asWrote ? Visibility.Visible : Visibility.Collapsed;
       if (asWrote) proposalBox.Content = RequestCardView.BuildProposalBox(body.Proposal!);
       // The typed and picked answers show only for unfinished steps answered in words.
-      bool sayFirst = !next.Ended && next.Answers == AnswerWords;
+      bool sayFirst = !next.Ended && next.Answers == RequestAnswers.Options;
       parts.Options.Visibility = parts.Box.Visibility = sayFirst ? Visibility.Visible : Visibility.Collapsed;
       if (sayFirst) parts.Show(next.Id, next.Options, next.Answer, sendable);
-      if (next.Answers == GiveAKey)
+      if (next.Answers == RequestAnswers.KeyForm)
       {
          keyForm.Find(next.Id);
          keyForm.Show(next.Id, keyForm.ShowsForm(!next.Ended), expanded: false, headShows: false);

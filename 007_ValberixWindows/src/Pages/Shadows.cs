@@ -36,7 +36,7 @@ static class Shadows {
         layer.Children.InsertAtTop(shapes);
         ElementCompositionPreview.SetElementChildVisual(host, layer);
         void fit() {
-            var to = target.ActualWidth, height = target.ActualHeight;
+            double to = target.ActualWidth, height = target.ActualHeight;
             // This is where the target sits relative to the host. The layer moves there, so the
             // host need not share the target's position.
             var gap = target.TransformToVisual(host).TransformPoint(new global::Windows.Foundation.Point(0, 0));

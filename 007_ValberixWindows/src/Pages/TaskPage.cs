@@ -515,7 +515,7 @@ internal sealed class TaskPage : Grid, IPageView, IThreadContext, IAnswers
         {
             // Succeeded and failed children get their own icons. Every other state shows the hint
             // icon.
-            FrameworkElement icon = row.State is ChildState.Succeeded
+            FrameworkElement icon = row.State is ChildState.Done
                 ? Icons.Of(Icons.CheckCircle20, Look.Muted, 16)
                 : row.State is ChildState.Failed ? Icons.Of(Icons.ErrorCircle, Look.Orange, 16) : Icons.Of(Icons.Hint, Look.Muted, 16);
             icon.VerticalAlignment = VerticalAlignment.Top;

@@ -147,7 +147,7 @@ internal sealed class ThreadList
 			if (e.IsIntermediate) return;
 			if (Trace) App.Note(FormattableString.Invariant($"thread {Environment.TickCount64 % 100000:D5} rested under {Under:F0} jumping {scroll.Jumping} taken {scroll.Taken}"));
 			var rest = scroll.Rest();
-			if (rest.Reached) End.Rested(Rows, rest.ByTouch);
+			if (rest.Measure) End.Rested(Rows, rest.Retry);
 			Changed();
 		};
 		// Within the request floor's slack the height changes with no scroll to

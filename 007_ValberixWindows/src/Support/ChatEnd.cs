@@ -22,13 +22,13 @@ internal sealed class ChatEnd
     public void Taken() => FollowsLatest = false;
 
     /// <summary>
-    /// The scroll came to rest <paramref name="rows"/> above the last row: at the end it follows
-    /// again. A touch comes to rest less exactly, so it counts twice as near.
+    /// The scroll came to rest <paramref name="rows"/> above the last row: at the end, or at the
+    /// end of a jump there, it follows again.
     /// </summary>
-    public void Rested(double rows, bool byTouch)
+    public void Rested(double rows, bool jumped)
     {
         this.rows = rows;
-        if (rows <= (byTouch ? 2 * Near : Near)) FollowsLatest = true;
+        if (jumped || rows <= Near) FollowsLatest = true;
     }
 
     /// <summary>After a layout: a reader who has the scroll and is away from the end no longer follows.</summary>

@@ -44,7 +44,7 @@ internal sealed class MemberOfferPage : IMemberPage
         // Only the id is kept. Show finds the current offer by it in each new snapshot.
         link = offer.Id;
         var stranger = offer.Link;
-        var device = stranger.Kind is SharedLinkPurpose.TrustDevice;
+        var device = stranger.Kind is SharedLinkPurpose.Device;
 
         column.Children.Add(logo);
         DrawLogo(offer);
