@@ -325,6 +325,17 @@ public sealed partial class StoreSource : IFleetSource, IAsyncDisposable, IKeyFo
 
     private void DisposeKeyForms() => Dropping(() => { keyForms?.Dispose(); });
 
+    // The first run, the manager setups (renamed ones too) and the SSH remote they share end with
+    // the source; each step is kept from stopping the ones behind it.
+    private void DisposeSetups()
+    {
+        Dropping(() => firstRun?.Dispose());
+        Dropping(() => managerSetup?.Dispose());
+        foreach (var renamed in renamedSetups) Dropping(renamed.Dispose);
+        renamedSetups.Clear();
+        if (sshRemote is { } remote) _ = EndRemoteAsync(remote);
+    }
+
     // One step going during leaving, kept from stopping the ones behind it.
     private static void Dropping(Action step)
     {
