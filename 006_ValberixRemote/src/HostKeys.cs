@@ -118,7 +118,7 @@ public sealed class HostKeys
             // First use is remembered only when asked for and only when the port is the host's
             // own. A key seen through a port given for another host stays Unknown and is never
             // written.
-            if (rule != HostKeyRule.TrustAndRemember || !target.PortIsOwners)
+            if (rule != HostKeyRule.TakeNew || !target.PortIsOwners)
             {
                 return HostKeyVerdict.Unknown;
             }

@@ -22,5 +22,5 @@ public interface IRemote : IAsyncDisposable
     /// <returns>
     /// The outcome of the call.
     /// </returns>
-    Task<RemoteResult> RunAsync(RemoteCall call, Action<string> line, CancellationToken cancel);
+    Task<RemoteResult> RunAsync(RemoteCall call, Action<string>? line = null, CancellationToken cancel = default);
 }

@@ -13,7 +13,7 @@ public static class OwnerKeyFile
     /// Opens the key with the given passphrase, keeps only the check's result
     /// and disposes of the opened key straight away.
     /// </summary>
-    public static OwnerKeyCheck Check(byte[] file, char[] passphrase)
+    public static OwnerKeyCheck Check(byte[] file, char[]? passphrase)
     {
         var check = SshRemote.OpenOwnerKey(file, passphrase, out var key);
         // The key can be null, so it is disposed conditionally; only the check's result leaves
