@@ -524,5 +524,6 @@ public sealed partial class OwnerStore : IAsyncDisposable
         }
     }
 
+    /// <summary>A claim waiting its turn, with what it finished as or why it failed.</summary>
     private readonly partial record struct Queued(long Claim, Task<string?> Done, string? Failure);
 }

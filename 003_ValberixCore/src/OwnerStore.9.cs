@@ -6,8 +6,6 @@ namespace Valberix.Core;
 
 public sealed partial class OwnerStore : IAsyncDisposable
 {
-    /// <summary>A claim waiting its turn, with what it finished as or why it failed.</summary>
-    private readonly partial record struct Queued(long Claim, Task<string> Done, string Failure);
 
     /// <summary>Where the front stands against the loop.</summary>
     internal abstract record FrontPhase

@@ -1,4 +1,3 @@
-using Valberix.Runtime;
 
 namespace Valberix.Core;
 
