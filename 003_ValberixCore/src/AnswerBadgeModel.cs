@@ -19,6 +19,8 @@ public sealed record AnswerBadgeModel
     public string Words             { get; init; } = "";
     public bool FilesAlone          { get; init; }
     public string UndoWords         => "Undo";
+    /// <summary>No badge: nothing is drawn.</summary>
+    public static readonly AnswerBadgeModel? None = null;
     /// <summary>
     /// A Later answer reads as "Title, Words" and others add "answered:", so Title "Rent" with
     /// Words "Yes" gives "Rent, answered: Yes".

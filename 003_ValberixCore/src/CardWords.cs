@@ -60,7 +60,7 @@ public static class CardValues
     /// select values from their runs, every other block has none.</summary>
     public static ValueList<ValueList<CardValue>> OfBlocks(IReadOnlyList<MessageBlock> blocks) =>
         ValueList.Of(blocks.Select(b => b.Kind is MessageBlock.Kinds.Paragraph or MessageBlock.Kinds.Heading
-                    or MessageBlock.Kinds.ListItem or MessageBlock.Kinds.TableCell
+                    or MessageBlock.Kinds.Item or MessageBlock.Kinds.Table
                 ? Of(b.Runs)
                 : ValueList<CardValue>.Empty));
 }

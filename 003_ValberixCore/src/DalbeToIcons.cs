@@ -77,8 +77,8 @@ public static partial class DalbeToIcons
         DalbeToLayer layer, DalbeToTone tone, bool lit = false, bool contrast = false)
     {
         var palette = Palette;
-        var rest = contrast
-            ? (Brighter(palette.Rest.Top, ContrastBoost), Brighter(palette.Rest.Bottom, ContrastBoost))
+        (Rgb Top, Rgb Bottom) rest = contrast
+            ? (Brighter(palette.Rest.Violet, ContrastBoost), Brighter(palette.Rest.Indigo, ContrastBoost))
             : palette.Rest;
         // A lit layer takes its tone's pair unchanged. Contrast brightens only the rest pair, and
         // both ends by the same points.
@@ -112,7 +112,7 @@ public static partial class DalbeToIcons
     public static bool TakesContour(DalbeToLayer layer) => layer is DalbeToLayer.Body or DalbeToLayer.BodyDim;
 
     /// <summary>The contour colour: the rest gradient's top, brightened.</summary>
-    public static Rgb Contour => Brighter(Palette.Rest.Top);
+    public static Rgb Contour => Brighter(Palette.Rest.Violet);
 
     /// <summary>
     /// A colour carried up by a number of points of its own HSL lightness, and no more.

@@ -221,6 +221,9 @@ public sealed record MarkLook
     /// </summary>
     public static readonly Rgb AbsentDeep = Rgb.Grey(0.42);
 
+    /// <summary>The mark of an agent that is gone: no name's look, in the absent greys, still.</summary>
+    public static readonly MarkLook Departed = Of(new GlyphLook(""), AgentState.Archived, false);
+
     /// <summary>The look this mark is drawn from.</summary>
     public GlyphLook Look { get; init; } = default!;
 

@@ -19,6 +19,8 @@ public sealed record NeedProposal(
     NeedProposalSent? Sent = null)
 {
     public const string Feature = "need_proposal";
+    /// <summary>No proposal: a need without one carries none, and its box is not drawn.</summary>
+    public static readonly NeedProposal? None = null;
     /// <summary>
     /// Computed from Kind and kept out of JSON. The match is case-sensitive; any other Kind is
     /// neither draft nor change.

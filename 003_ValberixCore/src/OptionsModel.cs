@@ -6,7 +6,7 @@ namespace Valberix.Core;
 public sealed record OptionsModel
 {
     /// <summary>The stock quick replies.</summary>
-    public static readonly ValueList<string> QuickReplies = ["Done", "Skip", "Tell me more"];
+    public static readonly ValueList<string> QuickReplies = ValueList.Of(["Done", "Skip", "Tell me more"]);
 
     public OptionsKind Kind { get; init; }
 

@@ -20,7 +20,7 @@ public static partial class Screens
     {
         if (s.HasNoHub)
         {
-            return s.HasWelcome && s.Search is HubSearch.Checking or HubSearch.Nothing ? Page.Welcome : Page.AddThisPc;
+            return s.HasWelcome && s.Search is HubSearch.Looking or HubSearch.NoHub ? Page.Welcome : Page.AddThisPc;
         }
         if (s.WaitsForItsFirstKey)
         {
@@ -105,7 +105,7 @@ public static partial class Screens
                 NeedsYou = needsYou,
                 Time = timed is { } t ? TimeWords.RowTime(t, hubNow, context) : null,
                 Mark = MarkLook.Of(s.MarkOf(agent.Name), status.MarkState,
-                    moving: !reduceMotion && !status.Old),
+                    moves: !reduceMotion && !status.Old),
                 Status = status,
                 ShowsDot = status.HasDot(reduceMotion),
                 Unread = s.HasNewReply(agent.Name),
@@ -121,8 +121,8 @@ public static partial class Screens
             NeedsCount = raw,
             NeedsHover = NeedsWords.Count(raw),
             NeedsSelected = page.Kind == PageKind.Needs,
-            TasksSelected = page.Kind is PageKind.TaskBoard or PageKind.TaskPage,
-            SettingsSelected = page.Kind is PageKind.Settings or PageKind.KeyUnlock,
+            TasksSelected = page.Kind is PageKind.Tasks or PageKind.Task,
+            SettingsSelected = page.Kind is PageKind.Settings or PageKind.AddThisPc,
             ShowsSearch = fleet is not null && !s.HasNoHub,
             Reading = s.ReadsTheHub,
             Agents = ValueList.Of(rows),
@@ -222,12 +222,12 @@ public static partial class Screens
             Label = s.Names.Label(agent),
             Role = s.Names.Role(agent),
             PillMark = MarkLook.Of(s.MarkOf(agent), moving ? AgentState.Working : status.MarkState,
-                moving: !reduceMotion),
+                moves: !reduceMotion),
             PillWords = "Chat with " + s.Names.Label(agent),
             Rows = ValueList.Of(rows),
             Waiting = waitLine,
             WaitingMark = MarkLook.Of(s.MarkOf(agent), AgentState.Working,
-                moving: !reduceMotion && moving),
+                moves: !reduceMotion && moving),
             Earlier = earlier ? "Earlier messages" : null,
             EmptyWords = "No messages with " + s.Names.Label(agent) + " yet",
             Loading = empty && !s.HasRead(agent) && s.ReadCanCome,
@@ -409,7 +409,7 @@ public static partial class Screens
             Options = Options(s, need, now, ended, asked, qat),
             Answer = AnswerBox(s, need),
             AsksForSecret = need.AsksForSecret,
-            Answers = need.AsksForSecret ? RequestAnswers.Secret : RequestAnswers.Plain,
+            Answers = need.AsksForSecret ? RequestAnswers.KeyForm : RequestAnswers.Options,
             SavedKey = need.AsksForSecret && !need.IsOpen && need.Secret?.Saved is not null,
             AnswerFiles = ValueList.Of(items.LastOrDefault(i => i.AnswerTo == need.Id)?.Attachments ?? []),
             Body = questions
@@ -481,7 +481,7 @@ public static partial class Screens
     /// The task the badge on a request opens.
     static long? MarkOpens(OwnerNeed need, AnswerMark? mark) =>
         mark is { Symbol: AnswerSymbol.Working, Agent.Length: > 0 }
-            || mark?.Symbol is AnswerSymbol.Doing or AnswerSymbol.Done ? need.Task : null;
+            || mark?.Symbol is AnswerSymbol.Paused or AnswerSymbol.Check ? need.Task : null;
 
     /// The one row that offers the stop control: its task is the one this reply went to,
     /// it is still running, and no hold is on it.
@@ -524,20 +524,20 @@ public static partial class Screens
                     ? question.Options.ToList().IndexOf(word) : null,
                 RecommendedMark = MarkLook.Of(s.MarkOf(need.By), AgentState.Online),
             };
-            pressed.WaitingPress = at == 0 && s.WaitingPresses.TryGetValue(need.Id, out var waited)
-                ? waited : null;
+            pressed = pressed with { WaitingPress = at == 0 && s.WaitingPresses.TryGetValue(need.Id, out var waited)
+                ? waited : null };
             return pressed;
         }
         var choices = need.Choices;
         // With no choices the quick replies are offered; with choices that combine, ticks;
         // otherwise single presses.
-        var kind = choices.Count == 0 ? OptionsKind.Replies : need.Combines ? OptionsKind.Ticks : OptionsKind.Press;
+        var kind = choices.Count == 0 ? OptionsKind.QuickReplies : need.Combines ? OptionsKind.Ticks : OptionsKind.Press;
         // Choices with no action are marked absent. The gives and proposal flags below hold only
         // when the first choice is not absent.
-        var absent = kind != OptionsKind.Replies
-            ? ValueList.Of(Enumerable.Range(0, choices.Count).Where(need.NoAction))
+        var absent = kind != OptionsKind.QuickReplies
+            ? ValueList.Of(Enumerable.Range(0, choices.Count).Where(i => need.NoAction(i)))
             : ValueList<int>.Empty;
-        IReadOnlyList<string> replies = kind != OptionsKind.Replies ? choices : OptionsModel.QuickReplies;
+        IReadOnlyList<string> replies = kind != OptionsKind.QuickReplies ? choices : OptionsModel.QuickReplies;
         var recommended = NeedRecommended.Of(s, need, absent, OptionsModel.QuickReplies);
         if (recommended?.Words is { } rWords)
         {
@@ -762,11 +762,11 @@ public static partial class Screens
                 int percent = Percent(w);
                 // Stale state overrides the level. Otherwise 100 or more is full, 80 or more is
                 // high, and anything lower is normal.
-                UsageLevel level = !s.ShowsCurrent(now) ? UsageLevel.Stale : Percent(w) switch
+                UsageLevel level = !s.ShowsCurrent(now) ? UsageLevel.Old : Percent(w) switch
                 {
                     >= 100 => UsageLevel.Full,
                     >= 80 => UsageLevel.High,
-                    _ => UsageLevel.Normal,
+                    _ => UsageLevel.Low,
                 };
                 // A reset time shows only while it is still ahead of hub time.
                 string? resets = w.ResetsAt is { } r && r > hubNow
@@ -786,7 +786,7 @@ public static partial class Screens
         {
             Listed = entry is not null,
             NotListedWords = entry is null ? "This hub does not list " + s.Names.Label(agent) + "." : null,
-            Mark = MarkLook.Of(s.MarkOf(agent), status.MarkState, moving: !reduceMotion),
+            Mark = MarkLook.Of(s.MarkOf(agent), status.MarkState, moves: !reduceMotion),
             ShowsDot = status.HasDot(reduceMotion),
             Label = s.Names.Label(agent),
             Role = s.Names.Role(agent),
@@ -887,7 +887,7 @@ public static partial class Screens
         // Answered needs are added only when the visible window does not already list them.
         var answered = (fleet?.AnsweredNeeds ?? []).Where(a => needs.All(n => n.Id != a.Id));
         var listed = needs.Concat(answered).ToList();
-        var lane = new NeedsLane(listed, hubNow, context, sent, ended: null, setAside);
+        var lane = new NeedsLane(listed, hubNow, context, sent, held: null, setAside);
         var open = window?.Order ?? lane.Open.Select(n => n.Id).ToList();
         long? fixedOn = NeedsLane.AtHand(chosen, order ?? open, open);
         var screenTasks = s.ScreenDB?.TasksForNeeds(s);
@@ -1016,7 +1016,7 @@ public static partial class Screens
             Options = Options(s, need, now, ended, asked, qat),
             Answer = AnswerBox(s, need),
             AsksForSecret = need.AsksForSecret,
-            Answers = need.AsksForSecret ? RequestAnswers.Secret : RequestAnswers.Plain,
+            Answers = need.AsksForSecret ? RequestAnswers.KeyForm : RequestAnswers.Options,
             AnswerFiles = ValueList.Of(s.Items(need.By).LastOrDefault(i => i.AnswerTo == need.Id)?.Attachments ?? []),
             Body = questions ? new RequestBody { Short = true } : BodyOf(need, step: true, names: s.Names),
             Talk = questions ? ValueList<TalkLine>.Empty : Talk(s, need),
@@ -1218,7 +1218,7 @@ public static partial class Screens
         return new TaskCardRow
         {
             Key = "task-" + task.Id, Id = task.Id, Title = task.Title, OwnerLine = wait?.Words,
-            OwnerLineNeed = wait?.Kind == OwnerWait.Kinds.Needs ? wait.Need : null,
+            OwnerLineNeed = wait?.Kind == OwnerWait.Kinds.Request ? wait.Need : null,
             Agent = task.Owner, AgentLabel = s.Names.Label(task.Owner),
             Mark = MarkLook.Of(s.MarkOf(task.Owner), s.StatusOf(task.Owner, now).MarkState),
             Why = why, Hover = task.Title + "\n" + (wait?.Words ?? (sub is not null ? why : null) ?? state),
@@ -1371,7 +1371,7 @@ public static partial class Screens
             Status = last is not null ? StepWords.Running(rows.Count)
                 : failed == 0 ? "" : StepWords.Failed(failed),
             Orange = failed > 0,
-            Symbol = last is not null ? StepWords.Symbol(last.Event.Kind) : StepSymbol.Check,
+            Symbol = last is not null ? StepWords.Symbol(last.Event.Kind) : StepSymbol.Steps,
             Rows = ValueList.Of(rows.Select(shown => Row(shown, task, stopped, activity, now, context ?? ScreenContext.Local))),
         };
     }
@@ -1415,7 +1415,7 @@ public static partial class Screens
             ? ActivityTimeline.Children(activity.Rows, toolKey)
             : (IReadOnlyList<ActivityRow>)Array.Empty<ActivityRow>();
         return new StepRowModel(key,
-            row.Subagent is not null ? StepSymbol.Agent : StepWords.Symbol(evt.Kind),
+            row.Subagent is not null ? StepSymbol.Subagent : StepWords.Symbol(evt.Kind),
             row.Subagent?.Name ?? StepWords.ToolTitle(evt.Title),
             ended ? "Result unknown" : StepWords.ToolStatus(row.Status),
             row.Status == "failed")
@@ -1789,7 +1789,7 @@ public static partial class Screens
     public static ConnectionLine? Line(StoreState s, DateTimeOffset now, Page page)
     {
         var line = Line(s, now);
-        if (line is not { ActionIsSettings: true } || page.Kind is not (PageKind.Settings or PageKind.KeyUnlock))
+        if (line is not { ActionIsSettings: true } || page.Kind is not (PageKind.Settings or PageKind.AddThisPc))
         {
             return line;
         }

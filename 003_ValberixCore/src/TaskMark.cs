@@ -78,6 +78,9 @@ public static class TaskConditions
     public static bool Stalled(MobileTaskHead task) =>
         task.StalledSince.HasValue || task.NudgeLevel.GetValueOrDefault() > 0L;
 
+    /// <summary>The hub has lost the task's runner since MissingSince and waits for it to come back.</summary>
+    public static bool Reconnecting(MobileTaskHead task) => task.MissingSince.HasValue;
+
     public static TaskCondition Of(string state, TaskHold hold, bool limited, bool stalled, bool reconnecting)
     {
         if (hold is not null && hold.State != "released")

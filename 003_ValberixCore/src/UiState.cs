@@ -6,7 +6,7 @@ public enum ActivityRowKind { Tool, Thought, Message, Plan, Error, Truncated }
 /// <summary>
 /// Unknown comes first, so default(AgentState) is Unknown.
 /// </summary>
-public enum AgentState { Unknown, Setup, Offline, Limited, Working, Online, Attention }
+public enum AgentState { Unknown, Setup, Offline, Limited, Working, Online, Attention, Archived }
 public enum AiMark { Claude, Codex, Grok, OpenCode }
 public enum AnswerSymbol { Check, Working, Failed, Attention, Paused }
 public enum CardAnswerKind { Option, Ticks, Reply, Words, Questions, Later }
