@@ -68,5 +68,5 @@ public sealed record HubWireCheckMcpServerBody
     [JsonPropertyName("db")]         public required string Db        { get; init; }
     [JsonPropertyName("name")]       public required string Name      { get; init; }
     [JsonPropertyName("request_id")] public required string RequestId { get; init; }
-    [JsonPropertyName("server")]     [JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)] public HubWireCheckMcpServerBodyServerFields? Server { get; init; }
+    [JsonPropertyName("server")]     [JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)] public HubWireSaveMcpServerBodyServerFields? Server { get; init; }
 }

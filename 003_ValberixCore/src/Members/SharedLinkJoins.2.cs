@@ -174,7 +174,7 @@ public sealed class SharedLinkJoins
             if (!Load() || !codes!.TryGetValue(lookup, out var one))
                 return null;
             // A look held longer than FindWaitMost shows as NotNow. A linked code with no link id
-            // still shows Looking, and an ended code without a line shows Waiting.
+            // still shows Finding, and an ended code without a line shows Ended.
             return one.Step switch
             {
                 SharedLinkJoinStep.Finding => one.HeldLong
@@ -183,13 +183,13 @@ public sealed class SharedLinkJoins
                         null,
                         SharedLinkCodeLine.NotNow
                     )
-                    : new SharedLinkCodeState(SharedLinkCodeStage.Looking, null, null),
+                    : new SharedLinkCodeState(SharedLinkCodeStage.Finding, null, null),
                 SharedLinkJoinStep.Linked => one.Link is { } link
                     ? new SharedLinkCodeState(SharedLinkCodeStage.Link, link, null)
-                    : new SharedLinkCodeState(SharedLinkCodeStage.Looking, null, null),
+                    : new SharedLinkCodeState(SharedLinkCodeStage.Finding, null, null),
                 _ => one.Line is { } line
                     ? new SharedLinkCodeState(SharedLinkCodeStage.Line, null, line)
-                    : new SharedLinkCodeState(SharedLinkCodeStage.Waiting, null, null),
+                    : new SharedLinkCodeState(SharedLinkCodeStage.Ended, null, null),
             };
         }
     }
@@ -413,7 +413,7 @@ public sealed class SharedLinkJoins
                             break;
                         }
                         var held = reads.GetValueOrDefault(target);
-                        if (held.Kind == SharedLinkHeldKind.Gone)
+                        if (held.Kind == SharedLinkHeldKind.Missing)
                         {
                             // a kept offer is adopted again; without one the code ends
                             if (one.Offer is not null)

@@ -188,8 +188,6 @@ internal sealed class SharedLinkJoinTry
         $"cause: {Cause?.ToString() ?? "none"}, gone: {Gone})";
 }
 
-public enum SharedLinkCodeStage { Taken, Gone }
-
 public static class SharedLinkJoinValues
 {
     /// <summary>

@@ -193,7 +193,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
             Load();
             return engines.TryGetValue(id, out var link)
                 ? new(SharedLinkHeldKind.Link, link.Link.Clone())
-                : new(unread.ContainsKey(id) ? SharedLinkHeldKind.Unread : SharedLinkHeldKind.Nothing, null);
+                : new(unread.ContainsKey(id) ? SharedLinkHeldKind.Unread : SharedLinkHeldKind.Missing, null);
         }
     }
 
@@ -268,7 +268,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
     public string? DeviceRemove(Guid id, string reference)
         => Change(() => Engine(id)?.DeviceRemove(reference, clock()), true);
 
-    string? ISharedLinkJoinHost.AskWaiting(Guid id, IReadOnlyList<(string Key, SharedLinkJson Value)> fields, DateTimeOffset now)
+    string? ISharedLinkJoinHost.AskWaiting(Guid id, IReadOnlyList<(string Name, SharedLinkJson Value)> fields, DateTimeOffset now)
         => Change(() => Engine(id)?.AskWaiting("accept", fields, now), true);
 
     SharedLinkCheck? ISharedLinkJoinHost.Confirm(Guid id, string typed, DateTimeOffset now)
