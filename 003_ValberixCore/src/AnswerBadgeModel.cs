@@ -19,6 +19,17 @@ public sealed record AnswerBadgeModel
     public string Words             { get; init; } = "";
     public bool FilesAlone          { get; init; }
     public string UndoWords         => "Undo";
+    public AnswerBadgeModel() { }
+
+    /// <summary>A badge of a presentation alone: its check, its clock, and whether it waits on
+    /// an answer that is coming, with no need behind it yet.</summary>
+    public AnswerBadgeModel(bool check, bool clock, bool coming)
+    {
+        Check = check;
+        Clock = clock;
+        Words = coming ? "Sending…" : "";
+    }
+
     /// <summary>No badge: nothing is drawn.</summary>
     public static readonly AnswerBadgeModel? None = null;
     /// <summary>

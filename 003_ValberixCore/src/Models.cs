@@ -45,3 +45,10 @@ public sealed record NeedsModel
         AnswerMarkPresentation.NoAnswer.Day,
         AnswerMarkPresentation.NoAnswer.IsComing);
 }
+
+/// <summary>How an answer mark is presented before there is an answer: no check, no clock, and
+/// nothing coming.</summary>
+public static class AnswerMarkPresentation
+{
+    public static readonly (bool Check, bool Day, bool IsComing) NoAnswer = (false, false, false);
+}

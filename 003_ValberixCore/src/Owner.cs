@@ -166,3 +166,14 @@ public sealed record GlyphMask(int Width, int Height, byte[] Opacity)
         return new GlyphMask(outW, outH, scaled);
     }
 }
+
+/// <summary>How the owner's lines in a need's talk and a task's guidance are framed: the one
+/// <see cref="OwnerHand.Of"/> rule, read with the snapshot's features.</summary>
+public static class OwnerHandLooks
+{
+    public static HandLook Look(NeedMessage message, MobileSnapshot? fleet) =>
+        OwnerHand.Of(fleet?.UiFeatures, message.Hand, message.Runtime);
+
+    public static HandLook Look(TaskSteer steer, MobileSnapshot? fleet) =>
+        OwnerHand.Of(fleet?.UiFeatures, steer.Hand, steer.Runtime);
+}

@@ -150,6 +150,22 @@ public sealed record OwnerNeed(
     public bool NoAction(long choice) => OnlyOnTheMac(choice) || SignedYes(choice);
 
     /// <summary>
+    /// Whether a tick may go with others: a choice the card draws that needs an action of the owner.
+    /// </summary>
+    public bool CanCombine(int choice) => choice >= 0 && choice < Choices.Count && !NoAction(choice);
+
+    /// <summary>
+    /// Whether the card itself shows a message's text: its why, its details or one of the questions
+    /// it was asked with, compared trimmed.
+    /// </summary>
+    public bool Offers(string text)
+    {
+        var said = text.Trim();
+        return said.Length > 0 && (Why.Trim() == said || Details?.Trim() == said
+            || (AskedQuestions ?? Array.Empty<NeedAskedQuestion>()).Any(q => q.Text.Trim() == said));
+    }
+
+    /// <summary>
     /// Whether the card takes a file: not on its own conversation and not a secret card.
     /// </summary>
     [JsonIgnore]

@@ -9,6 +9,9 @@ namespace Valberix.Core;
 /// </summary>
 public sealed record RequestStep
 {
+    /// <summary>No step at hand: the needs page shows none.</summary>
+    public static readonly RequestStep? Orient = null;
+
     public long Id                  { get; init; }
     public MarkLook Mark            { get; init; }
     public string From              { get; init; } = "";

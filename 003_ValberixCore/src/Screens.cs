@@ -345,6 +345,42 @@ public static partial class Screens
         return TimeWords.DateAndTime(time, context);
     }
 
+    /// One message row: the owner's own or the agent's reply, with its time slot. The send still
+    /// on its way reads "Sending…" in the slot; one the hub did not confirm reads its state, with
+    /// the action the pending bar offers for it.
+    static ChatRow ItemRow(StoreState s, MobileChatItem item, PendingRequest? waiting, DateTimeOffset now,
+        ScreenContext context)
+    {
+        bool own = !item.IsFromAgent;
+        var sent = waiting is not null && item.Key == waiting.RequestIdText ? waiting : null;
+        bool sending = item.OnItsWay || sent is not null && s.IsSendingIn(sent.Scope);
+        bool unconfirmed = !sending && sent is not null && s.Delivered?.RequestId != sent.RequestId;
+        string? slot = sending ? "Sending…" : unconfirmed ? sent!.Refusal ?? "Not sent" : null;
+        return new ChatRow
+        {
+            Key = "item-" + item.Id,
+            Kind = own ? ChatRowKind.Message : ChatRowKind.Reply,
+            Text = item.Text,
+            Blocks = ValueList.Of(MessageBlock.Parse(item.Text)),
+            Time = item.Ts,
+            TimeWords = slot ?? MessageTime(item.Ts, Unix(now), context),
+            SlotIsWarning = unconfirmed,
+            SlotAction = !unconfirmed ? WriteAction.None
+                : sent!.Refusal is not null ? WriteAction.Discard : s.CanRetry(now) ? WriteAction.TryAgain : WriteAction.None,
+            SlotHoldsBack = sending,
+            TimeHover = TimeWords.DateAndTime(item.Ts, context),
+            AgeWords = slot ?? MessageAge(item.Ts, now, context),
+            // Ages read in minutes, hours and days for a week; after that they are a date.
+            AgeMoves = slot is null && Unix(now) - item.Ts < 604800,
+            AgeHover = TimeWords.DateAndTime(item.Ts, context),
+            Correction = own && item.Replaces is not null,
+            Read = own && item.ReadAt is not null,
+            Pushed = item.IsPushed,
+            Files = ValueList.Of(item.Attachments),
+            Hand = own ? OwnerHand.Of(s.Fleet?.UiFeatures, item.Hand, item.Runtime) : HandLook.His,
+        };
+    }
+
     static ChatRow RequestRow(StoreState s, OwnerNeed need, IReadOnlyList<MobileChatItem> items, DateTimeOffset now,
         ScreenContext context, bool spoken) => new()
         { Key = "request-" + need.Id, Kind = ChatRowKind.Request, Time = need.Raised,
@@ -1260,6 +1296,107 @@ public static partial class Screens
             ? until is null ? s.Names.Label(owner) + " is at its usage limit."
                 : s.Names.Label(owner) + " is at its usage limit until " + until + "."
             : until is null ? null : "Usage limit until " + until;
+    }
+
+    /// One task's page, from the page the store read for it: the opening ask, the thread, the
+    /// controls and guidance while it runs, its result once delivered, and its facts. Null until
+    /// the page is read.
+    public static TaskPageModel? Task(StoreState s, long id, DateTimeOffset now, ScreenContext? context)
+    {
+        if (!s.TaskPages.TryGetValue(id, out var page))
+        {
+            return null;
+        }
+        context ??= ScreenContext.Local;
+        var fleet = s.Fleet;
+        var task = page.Task;
+        var activity = page.Activity;
+        // A stopped hold marks its attempt, so steps from that attempt can read "Result unknown".
+        var stopped = page.Holds.FirstOrDefault(h => h.State == "stopped")?.Attempt;
+        var hold = page.Holds.FirstOrDefault(h => h.State != "released");
+        var limit = fleet is null ? null : TaskLimit.Of(fleet, task);
+        bool stalled = task.StalledSince.HasValue || task.NudgeLevel > 0;
+        bool reconnecting = task.MissingSince.HasValue;
+        var condition = TaskConditions.Of(task.State, hold, limit is not null, stalled, reconnecting);
+        string word = TaskWords.State(task.State, task.Accepted, task.Requester, s.Names, task.WaitingOn,
+            stalled, reconnecting, hold, limit is not null);
+        bool over = task.IsTerminal;
+        bool live = s.ShowsCurrent(now);
+        var thread = Thread(page, task, stopped, now, context, fleet).ToList();
+        var plan = activity?.Plan.Select(PlanStep.Of).ToList() ?? [];
+        var model = activity?.Models.LastOrDefault(m => m.Attempt == task.Attempt)?.Model;
+        // The controls and the guidance box are offered only while the task runs, each by its
+        // own hub feature.
+        ControlsModel? controls = over || !s.Offers("task_controls") ? null : new ControlsModel
+        {
+            StateWord = word,
+            Alert = condition is TaskCondition.StopNotConfirmed or TaskCondition.Stalled or TaskCondition.Limited,
+            Held = hold is not null,
+            ShowsPause = hold is null,
+            ShowsStop = hold is null || hold.Kind == "pause",
+            ShowsResume = hold is not null && hold.State != "requested",
+            ResumeAction = hold?.ResumeMode == "check" ? TaskControl.ResumeCheck : TaskControl.Resume,
+            Enabled = s.CanWrite(OutboxScope.Task(id), now),
+        };
+        GuidanceModel? guidance = over || !s.Offers("task_steering") ? null : new GuidanceModel
+        {
+            Placeholder = "Guide " + s.Names.Label(task.Owner),
+            SendHover = "Send this guidance to " + s.Names.Label(task.Owner),
+        };
+        // The result shows once the work is delivered; its outputs once the one who asked
+        // accepted it.
+        ResultModel? result = task.Delivered is null && task.Outcome is null ? null : new ResultModel
+        {
+            What = task.What ?? task.Title,
+            Check = CheckStatus(task, s.Names),
+            Output = task.Outcome ?? StepWords.NoOutput,
+            How = task.How ?? "",
+            Note = task.CheckNote,
+            CheckedAt = task.CheckedAt is { } checkedAt ? TimeWords.DateAndTime(checkedAt, context) : null,
+            Outputs = task.Accepted == 1 ? Outputs(s, id, now) : null,
+        };
+        var children = activity?.Children ?? ValueList<TaskChild>.Empty;
+        var changed = activity?.ChangedFiles ?? ValueList<FileChange>.Empty;
+        return new TaskPageModel
+        {
+            Id = id,
+            Title = task.Title,
+            Asks = task.Details,
+            StalledReason = stalled && !over ? task.StalledReason ?? "Stalled" : null,
+            LimitWords = limit is not null && !over ? TaskLimitWords(s, fleet, task.Owner, limit, now, context) : null,
+            Notes = ValueList.Of(page.Notes.Select(note => new NoteRow("note-" + note.Id, note.Text,
+                ValueList.Of(MessageBlock.Parse(note.Text)), MessageTime(note.Ts, Unix(now), context)))),
+            Thread = ValueList.Of(thread),
+            ThreadTopRows = activity?.TopRows.Count ?? 0,
+            // Nothing read and the read failed gives the unavailable words; a read that stands
+            // while the hub is away is said to be the last one.
+            ActivityError = page.ActivityError ?? (activity is null && !live ? StepWords.Unavailable : null),
+            OfflineWords = activity is not null && !live ? StepWords.Offline : null,
+            LivePlan = plan.Count > 0 ? ValueList.Of(plan) : null,
+            MissingWords = plan.Count == 0 && !over && task.MissingSince is { } missing
+                ? "No live plan: its runner is missing since " + TimeWords.DateAndTime(missing, context) : null,
+            WaitingLabel = !over && task.WaitingOn is { Length: > 0 } ? "Waiting for" : null,
+            WaitingValue = !over && task.WaitingOn is { Length: > 0 } on ? s.Names.Label(on) : null,
+            WaitingAgent = !over && task.WaitingOn is { Length: > 0 } who && s.Agent(who) is not null ? who : null,
+            Result = result,
+            Who = model is null ? s.Names.Label(task.Owner) : s.Names.Label(task.Owner) + " · " + model,
+            Controls = controls,
+            Guidance = guidance,
+            Facts = ValueList.Of(Facts(s, task, word, context, activity)),
+            ParentTask = ParentTask(s, page),
+            Subtasks = Subtasks(s, page),
+            ChildAgents = children.Count == 0 ? null : new ChildAgentsModel(ValueList.Of(children.Select(c =>
+                new ChildAgentRow(c.Key, c.Name, c.Status switch
+                {
+                    "completed" => ChildState.Done,
+                    "failed" => ChildState.Failed,
+                    _ => ChildState.Working,
+                }, c.Name + " · " + StepWords.ToolStatus(c.Status ?? "")))), null),
+            ChangedFiles = changed.Count == 0 ? null : new ChangedFilesModel(ValueList.Of(changed.Select(f =>
+                new ChangedFileRow(f.Path, StepWords.Action(f.Action),
+                    f.Added is { } added ? StepWords.Added(added) : null,
+                    f.Removed is { } removed ? StepWords.Removed(removed) : null)))),
+        };
     }
 
     static ParentTaskModel? ParentTask(StoreState s, TaskPageState page)

@@ -73,10 +73,10 @@ namespace Valberix.Core
         public string WaitingAgent { get; init; } = "";
         /// The Agent's final answer, shown as the finished work rather than as
         /// another line of chatter.
-        public ResultModel Result { get; init; } = new("", false);
+        public ResultModel Result { get; init; } = new();
         /// The agent and model doing this task.
         public string Who { get; init; } = "";
-        public ControlsModel Controls { get; init; } = new(0, 0, "");
+        public ControlsModel Controls { get; init; } = new();
         public GuidanceModel Guidance { get; init; } = new();
         /// The work, one row per fact.
         public ValueList<Fact> Facts { get; init; } = ValueList<Fact>.Empty;
