@@ -25,6 +25,13 @@ public sealed class ActivityTimeline
     private readonly HashSet<long> keptScripts = [];
     private readonly List<ModelUse> models = [];
     private IReadOnlyList<PlanEntry> plan = [];
+    private readonly List<TaskEvent> events = [];
+
+    /// <summary>The cursor the timeline was read up to, the newest event the hub has given it.</summary>
+    public long Cursor { get; internal set; }
+
+    /// <summary>Every event appended, in the order it came.</summary>
+    internal IReadOnlyList<TaskEvent> Events => events;
 
     public IReadOnlyList<ActivityRow> Rows => rows;
 
@@ -63,6 +70,7 @@ public sealed class ActivityTimeline
         {
             return;
         }
+        this.events.AddRange(batch);
         // Snapshots the scripts ShownRow reports as open before this batch is applied; this set
         // only grows.
         keptScripts.UnionWith(ShownRow.OpenScriptsWithRows(rows));

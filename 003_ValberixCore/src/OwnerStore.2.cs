@@ -487,7 +487,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         if (epoch != Volatile.Read(ref pageEpoch) || State.Hub != requested || State.Fleet?.Db != database) return;
         lock (stateGate) taskCursor[id] = Math.Max(page.Cursor, taskCursor.GetValueOrDefault(id));
         // The merge applies only if this task is still the open one.
-        Update(x => x.OpenTask == id ? StateReducers.MergeTask(x, page) : x);
+        if (State.OpenTask == id) MergeTaskPage(id, page);
     }
 
     void ReadChangedChats(Uri requested, string database)

@@ -14,6 +14,8 @@ public enum ChatBrand { WhatsApp, Telegram }
 public enum ChatPending { None, Waiting, SpokenSince, TurnOver }
 public enum ChatRowKind { Stamp, Message, Reply, Request }
 public enum ChildState { Working, Done, Failed }
+/// <summary>How a guidance goes to its task: as a new line, as a correction of the last one, or as an edit of it in place.</summary>
+public enum GuidanceMode { New, Corrects, Edits }
 public enum HubRole { Device, Owner }
 
 /// <summary>
@@ -122,6 +124,8 @@ public interface ITailscaleStatus
 }
 
 public enum KeptRows { Kept, Unknown, Masked }
+/// <summary>What the store tells of its outbox repairs: a send it stopped.</summary>
+public enum RepairNotice { Stopped }
 public enum KeyState { None, Locked, InHand, Failed }
 public enum OptionClickKind { Nothing, Press, Tick, Reply, Open }
 public enum OptionsKind { QuickReplies, Ticks, Press }
