@@ -684,6 +684,9 @@ public static class KeyInText
         return first;
     }
 
+    /// <summary>Whether the text holds a secret.</summary>
+    public static bool Contains(string text) => First(text) is not null;
+
     /// <summary>Every secret in the text, in order of start.</summary>
     public static IReadOnlyList<(int Start, int Length)> All(string text)
     {

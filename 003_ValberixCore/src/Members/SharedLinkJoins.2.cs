@@ -318,8 +318,8 @@ public sealed class SharedLinkJoins
             record.Cause = cause;
             // The press is lifted so the tick stops resending the acceptance.
             record.Unpress();
-            // Only a connection cause gives up the kept code.
-            if (cause == SharedLinkCause.Connection)
+            // Only a wrong check gives up the kept code.
+            if (cause == SharedLinkCause.Wrong)
                 record.CodeKept = false;
             return true;
         });
@@ -1264,7 +1264,7 @@ public sealed class SharedLinkJoins
                 writer.WriteEndArray();
                 writer.WriteEndObject();
             },
-            secret: true
+            wipe: true
         );
 
     private static SharedLinkJoinCode? Decode(byte[] bytes)

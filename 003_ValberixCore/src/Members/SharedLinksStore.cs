@@ -437,11 +437,21 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
         catch (Exception failure) when (failure is SharedLinksMailboxFailure or OperationCanceledException) { }
     }
 
+    /// <summary>Puts one of a link's writes in its mailbox. A held mailbox holds every call for the
+    /// seconds it names; any other failure is left to the link, which sends again on its own steps.</summary>
+    private async Task PutAsync(Guid link, SharedLinkPut put, CancellationToken cancel)
+    {
+        try { await mailbox.PutAsync(put.Box, put.Data, cancel); }
+        catch (SharedLinksMailboxFailure failure) when (failure.Kind is MailboxFailureKind.Held)
+        { lock (gate) hold = Later(hold, clock() + TimeSpan.FromSeconds(failure.Seconds)); }
+        catch (Exception failure) when (failure is SharedLinksMailboxFailure or OperationCanceledException) { }
+    }
+
     /// <summary>Asks the team for what is on its glass — one name at a time, as links do
     /// (M1624-T06 §7.3).</summary>
     private async Task FindAsync(string lookup, CancellationToken cancel)
     {
-        SharedLinkFound? answer;
+        SharedLinkFound answer;
         try { answer = new(await mailbox.FindAsync(lookup, cancel), null); }
         catch (SharedLinksMailboxFailure failure) { answer = new(null, failure); }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { Joins.FindStopped(lookup); return; }
@@ -586,7 +596,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
         Change(() =>
         {
         if (!calls.Remove(call, out var made)) return;
-        if (failure.Kind is MailboxFailureKind.Away)
+        if (failure.Kind is MailboxFailureKind.Closed)
         {
             boxes.AllClosed(made.Boxes, now);
             if (!made.Codes) failedSinceGood = true;
@@ -681,7 +691,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
             return built;
         }
         // A closed link's keys do not come back (§6.2) — without them there is nothing it can open.
-        if (link.Phase is not (SharedLinkPhase.Left or SharedLinkPhase.Removed or SharedLinkPhase.Online or SharedLinkPhase.Waiting))
+        if (link.Phase is not (SharedLinkPhase.Left or SharedLinkPhase.Refused or SharedLinkPhase.Again or SharedLinkPhase.Ended or SharedLinkPhase.Failed or SharedLinkPhase.Waiting))
             link.Phase = link.Phase is SharedLinkPhase.Leaving ? SharedLinkPhase.Left : SharedLinkPhase.Waiting;
         return SharedLinkEngine.Kept(link, new([], [], [], null, 0, false), newId);
     }
