@@ -9,7 +9,7 @@ public enum ActivityRowKind { Tool, Thought, Message, Plan, Error, Truncated }
 public enum AgentState { Unknown, Setup, Offline, Limited, Working, Online, Attention, Archived }
 public enum AiMark { Claude, Codex, Grok, OpenCode }
 public enum AnswerSymbol { Check, Working, Failed, Attention, Paused }
-public enum CardAnswerKind { Option, Ticks, Reply, Words, Questions, Later, None, Skip }
+public enum CardAnswerKind { Option, Ticks, Reply, Words, Questions, Later }
 public enum ChatBrand { WhatsApp, Telegram }
 public enum ChatPending { None, Waiting, SpokenSince, TurnOver }
 public enum ChatRowKind { Stamp, Message, Reply, Request }
