@@ -1029,6 +1029,20 @@ public sealed class HubClient : IDisposable
         return page;
     }
 
+    /// <summary>One page of a task's thread from an anchor: the events after the cursor the anchor
+    /// names (none names the start), the cursor reached, and the anchor of the page after it while
+    /// the hub holds more.</summary>
+    public async Task<ThreadEvents> ThreadEventsAsync(
+        Uri hub, string key, string database, long task, string? anchor, int limit, CancellationToken cancel = default)
+    {
+        long after = 0;
+        if (anchor is not null && !long.TryParse(anchor, NumberStyles.None, CultureInfo.InvariantCulture, out after))
+            throw new ArgumentException("an anchor is the cursor of a page", nameof(anchor));
+        var page = await TaskEventsAsync(hub, key, database, task, after, limit, cancel);
+        return new ThreadEvents(page.Events, page.Next,
+            page.More ? page.Next.ToString(CultureInfo.InvariantCulture) : null);
+    }
+
     private readonly record struct Answer(int Status, byte[] Body, string? ETag);
 
     /// <summary>A transfer's two budgets: the whole ceiling and the idle time.</summary>
