@@ -9,6 +9,9 @@ public sealed record MemberLinkView(SharedLink Link, bool Silent, string? Number
     SharedLinkDevices Devices, SharedLinkConnect? Connect, bool HasLogo, bool HasLogo128)
 {
     public Guid Id => Link.Id;
+
+    /// <summary>Whether the person has accepted the link's offer and waits for the team to approve it.</summary>
+    public bool Member => Link.Phase == SharedLinkPhase.Waiting && Link.Step == SharedLinkStep.Accepted;
 }
 
 /// <summary>An app being connected through a link: the app, the request that asked and its answer once it came.</summary>
