@@ -39,11 +39,13 @@ public sealed record ArtifactList(string Db, long Task, IReadOnlyList<ArtifactFi
 // a person can act on, matching the rest of the app's rule that errors are never bare.
 public sealed class OutputException(OutputException.Problem kind, string message) : Exception(message)
 {
+    public OutputException(Problem kind) : this(kind, Words(kind)) { }
+
     public Problem Kind { get; } = kind;
 
     public enum Problem
     {
-        Identity, Metadata, Size, Mime, Checksum, Utf8, Image, Stale, RefusedText, Refused,
+        Identity, Metadata, Size, Mime, Checksum, Utf8, Image, Stale, RefusedText, Refused, Absent,
     }
 
     public static string Words(Problem problem) => problem switch
@@ -57,6 +59,7 @@ public sealed class OutputException(OutputException.Problem kind, string message
         Problem.Image => "The image cannot be displayed safely. Supported images are PNG or JPEG, up to 40 million pixels.",
         Problem.Stale => "The checked output list changed. Reload checked outputs.",
         Problem.RefusedText => "The hub blocked text that contains a registered login. Nothing was displayed or saved.",
+        Problem.Absent => "The output is no longer on the hub. Reload checked outputs.",
         _ => "Unexpected HTTP response.",
     };
 

@@ -175,5 +175,12 @@ public sealed class OutboxException : Exception
         QueueFull,
     }
 
+    public OutboxException(Problem kind) : base(kind switch
+    {
+        Problem.PendingRequest => "A request is already pending.",
+        Problem.InvalidRecord => "The saved request is not valid.",
+        _ => "The outbox is full.",
+    }) => Kind = kind;
+
     public Problem Kind { get; }
 }

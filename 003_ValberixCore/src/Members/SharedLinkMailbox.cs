@@ -54,6 +54,15 @@ public sealed record MailboxAnswer(int Status, string? RetryAfter, byte[] Body);
 
 public sealed partial class SharedLinksMailboxFailure : Exception
 {
+    public SharedLinksMailboxFailure(MailboxFailureKind kind, int seconds, int status, string? word)
+        : base($"Mailbox {kind} ({status}){(word is null ? "" : ": " + word)}")
+    {
+        Kind = kind;
+        Seconds = seconds;
+        Status = status;
+        Word = word;
+    }
+
     public MailboxFailureKind Kind { get; }
 
     /// <summary>
