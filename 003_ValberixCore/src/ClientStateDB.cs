@@ -347,7 +347,7 @@ CREATE TABLE IF NOT EXISTS extra(kind TEXT NOT NULL,key TEXT NOT NULL,body TEXT 
     }
 
     // The database id and the mask header; a null mask counts as absent.
-    internal static (string database, string mask) SnapshotHead(ReadOnlySpan<byte> snapshot)
+    internal static (string Db, string Login) SnapshotHead(ReadOnlySpan<byte> snapshot)
     {
         Utf8JsonReader reader = new(snapshot);
         if (!reader.Read() || reader.TokenType != JsonTokenType.StartObject)

@@ -110,6 +110,9 @@ public sealed record ChatPageState
     public required string Agent { get; init; }
     public ValueList<MobileChatItem> Items { get; init; } = ValueList<MobileChatItem>.Empty;
     public bool Whole { get; init; }
+
+    /// <summary>Whether the items are the window read from the state database.</summary>
+    public bool Historic { get; init; }
 }
 
 /** <summary>The outputs screen's state, stamped with the task it was opened for.</summary> */

@@ -171,7 +171,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             if (ready)
             {
                 var composer = "need:" + need.ToString();
-                await Answer(need, words, still => still.AnswerDrafts.GetValueOrDefault(need, "").Trim() == words && !still.FilesWait(composer), null, null);
+                await AnswerNeedAsync(need, words, still => still.AnswerDrafts.GetValueOrDefault(need, "").Trim() == words && !still.FilesWait(composer), null, null);
                 return;
             }
             try

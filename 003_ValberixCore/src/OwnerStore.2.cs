@@ -19,15 +19,15 @@ public sealed partial class OwnerStore : IAsyncDisposable
     readonly Dictionary<string, double> chatCursor = new();
     readonly Dictionary<long, long> taskCursor = new();
     readonly Dictionary<long, (ActivityTimeline Timeline, long Cursor)> timelines = new();
-    readonly Dictionary<long, (long Text, CancellationTokenSource Wait)> answerWaits = new();
+    readonly Dictionary<long, (long Number, CancellationTokenSource Source)> answerWaits = new();
     readonly Dictionary<OutboxScope, SortedSet<long>> waitingWrites = new();
     readonly Dictionary<long, OutboxScope> turns = new();
     readonly Dictionary<OutboxScope, long> claims = new();
     readonly List<(OutboxScope Scope, Guid Id)> readyLine = new();
-    readonly Dictionary<Guid, (OutboxScope Scope, TaskCompletionSource<string> Reply)> requestWaiters = new();
+    readonly Dictionary<Guid, (OutboxScope Scope, TaskCompletionSource<string?> Sent)> requestWaiters = new();
     readonly object eventsGate = new();
     OutputsRead outputsRead = new(0, null);
-    readonly Dictionary<long, (CancellationTokenSource Cancel, Task Reading)> pressWaits = new();
+    readonly Dictionary<long, (CancellationTokenSource Source, Task Done)> pressWaits = new();
     readonly Dictionary<Guid, int> talkSends = new();
     readonly Dictionary<long, string> replyWaits = new();
     readonly Dictionary<Guid, CancellationTokenSource> uploadSends = new();
@@ -168,7 +168,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         if (tailscale is null || !State.HasNoHub || disposed) return null;
         // Looking is set only from Idle, so an earlier NoNetwork or NoHub result stays shown
         // during repeat searches.
-        Update(x => x.Search == HubSearch.Idle ? x with { Search = HubSearch.Looking } : x);
+        Update(x => x.Search == HubSearch.None ? x with { Search = HubSearch.Looking } : x);
         string? status = null;
         try { status = await tailscale.ReadAsync(cancel); }
         catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException) { status = null; }
@@ -362,15 +362,15 @@ public sealed partial class OwnerStore : IAsyncDisposable
         {
             // Sendable answer drafts are dropped below. If any answer draft stays, the remaining
             // drafts are saved.
-            hadAnswerDrafts = current.Items
-                .Any(item => item is DraftPayload draft && draft.Kind == DraftKind.Answer && !IsSendableDraft(draft));
+            hadAnswerDrafts = current.AnswerDrafts
+                .Any(draft => !IsSendableDraft(current, draft));
             return current with
             {
                 Questions = ValueList<QuestionCard>.Empty,
                 Brief = null,
                 Chats = RuntimeValues.Context<string, ChatPageState>.Empty,
-                Items = current.Items.Where(item =>
-                    item is not DraftPayload draft || draft.Kind != DraftKind.Answer || !IsSendableDraft(draft)).ToValues(),
+                AnswerDrafts = current.AnswerDrafts.Where(draft =>
+                    !IsSendableDraft(current, draft)).ToImmutableDictionary(),
                 OpenTask = null,
                 OnTaskPage = false,
                 PhaseSteps = ValueList<PhaseStep>.Empty,
@@ -379,7 +379,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 BeforeTasks = ValueList<long>.Empty,
                 AfterTasks = ValueList<long>.Empty,
                 Assistant = ValueList<AssistantMessage>.Empty,
-                Outputs = ValueList<OutputEntry>.Empty,
+                Outputs = null,
                 AssistantHasMore = false,
                 OutputsHasMore = false,
                 AssistantCursor = null,
@@ -394,7 +394,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 Files = ValueList<FileMarker>.Empty,
                 FilesAgent = null,
                 FilesHasMore = false,
-                Search = HubSearch.Idle,
+                Search = HubSearch.None,
                 Reachable = 0,
                 Unreachable = ValueList<string>.Empty,
                 TalkWaitsReply = false,
@@ -497,7 +497,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         lock (stateGate) readAt = new(chatsReadAt);
         // An agent counts when its last message is from the manager and is newer than its recorded
         // read time, or when it has never been read.
-        var changed = (s.Fleet?.Agents ?? []).Where(a => a.Last?.From == StoreState.Manager)
+        var changed = (s.Fleet?.Agents ?? []).Where(a => a.Last?.Side == StoreState.Manager)
             .Select(a => (a.Name, a.Last?.Ts ?? double.NaN))
             .Where(x => readAt.TryGetValue(x.Item1, out var at) ? !(at >= x.Item2) : !double.IsNaN(x.Item2))
             .ToList();
@@ -512,7 +512,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             replaced = chatsRead?.Cancel;
             var loop = new CancellationTokenSource();
             cancel = loop.Token;
-            chatsRead = (Task.Run(() => ReadChatsAsync(changed, requested, database, cancel)), loop);
+            chatsRead = (Task.Run(() => ReadChangedChatsAsync(changed, requested, database, cancel)), loop);
         }
         End(replaced);
     }

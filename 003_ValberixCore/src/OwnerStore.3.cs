@@ -470,7 +470,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 }
                 WatchStep step = live.Answered(
                     answer.Token, clock.Uptime - started, Random.Shared.NextDouble());
-                if (step.Kind == WatchStep.Kinds.Woke) Woke();
+                if (step.Kind == WatchStep.Kinds.Wake) Woke();
                 else if (step.Kind == WatchStep.Kinds.Pause)
                     await clock.Delay(TimeSpan.FromSeconds(step.Pause), cancel);
             }

@@ -93,7 +93,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     public async Task<string?> SendMessageAsync(string agent, string? text = null)
     {
         var composer = "agent:" + agent;
-        Func<StoreState, string?> words = s => text ?? ImmutableDictionary.GetValueOrDefault(s.ChatDrafts, composer, "");
+        Func<StoreState, string?> words = s => text ?? ImmutableDictionary.GetValueOrDefault(s.Drafts, agent, "");
         if (words(State) is null) return null;
         // A non-null result stops the send; "" means the staged files changed or were removed
         // meanwhile.
@@ -118,7 +118,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     {
         var answer = text ?? ImmutableDictionary.GetValueOrDefault(State.AnswerDrafts, need, "");
         return State.HoldsKey(KeyHold.Answer(need), answer)
-            ? NoWrite : Answer(need, answer, null, State.PressedOn(need), null);
+            ? NoWrite : AnswerNeedAsync(need, answer, null, State.PressedOn(need), null);
     }
 
     private async Task<string?> FreshFilesAsync(string composer)
@@ -193,7 +193,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         }
         if (State.WaitsUnsent(need))
         {
-            Update(x => With(x, n => n with { Pressed = n.Pressed.Add(choice), PressedOn = n.PressedOn.Remove(choice) }));
+            Update(x => x with { WaitingPresses = x.WaitingPresses.SetItem(need, choice) });
             return Task.CompletedTask;
         }
         Update(x => x.PressBrowseDropped ? x.WithMessage(Settings.ChoiceNotDelivered) : x with { Failure = Settings.PressRefused });
@@ -253,7 +253,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             first = !replyWaits.ContainsKey(need);
             replyWaits[need] = words;
         }
-        return first ? ReplyAsync(need, State.Hub, State.Fleet?.Db) : Task.CompletedTask;
+        return first ? AnswerWhenWritableAsync(need, State.Hub, State.Fleet?.Db) : Task.CompletedTask;
     }
 
     private Task<string?> SendChoiceAsync(long need, int choice)
@@ -265,7 +265,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         {
             // With cards, only a press that ends the cards and has no earlier presses is sent.
             return CardQuestions.Ends(cards, choice) && State.PressedOn(need).Count == 0
-                ? WriteAsync(CardQuestions.Lines(cards, new z<int>(choice), null), need, n.By, choice, null, null, null, null, null, null, null, null, null)
+                ? WriteAsync(CardQuestions.Lines(cards, new[] { choice }, null), need, n.By, choice, null, null, null, null, null, null, null, null, null)
                 : NoWrite;
         }
         return WriteAsync(n.Choices[choice], need, n.By, choice, null, null, null, null, null, null, null, null, null);
@@ -275,7 +275,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     {
         var item = State.Fleet?.Needs.FirstOrDefault(n => n.Id == need);
         if (item is not { Combines: true } || choices.Count == 0 || choices.Any(choice => choice < 0 || choice >= item.Choices.Count)
-            || choices.Any(item.NoAction)) return NoWrite;
+            || choices.Any(c => item.NoAction(c))) return NoWrite;
         // Text follows ascending choice order ({2, 0} gives choice 0 then choice 2), while the id
         // list keeps caller order.
         var text = string.Join("; ", choices.Order().Select(choice => item.Choices[choice]));
@@ -289,7 +289,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     {
         var composer = "task:" + task;
         var read = State;
-        string Words(StoreState s) => (text ?? ImmutableDictionary.GetValueOrDefault(s.TaskDrafts, composer, "")).Trim();
+        string Words(StoreState s) => (text ?? ImmutableDictionary.GetValueOrDefault(s.GuidanceDrafts, task, "")).Trim();
         // A cached task page's attempt wins over the fleet list; an attempt of zero or less sends
         // nothing.
         var attempt = read.TaskPages.TryGetValue(task, out var cached) ? cached.Task.Attempt

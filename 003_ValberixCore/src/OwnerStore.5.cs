@@ -189,7 +189,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             command: command,
             attachments: files,
             steps: steps,
-            past: past);
+            stepsWithWords: past);
         return request;
     }
 

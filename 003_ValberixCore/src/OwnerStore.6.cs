@@ -171,7 +171,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 if (answerWaits.TryGetValue(held.Need, out var wait) && wait.Number == held.Number)
                 {
                     answerWaits.Remove(held.Need);
-                    cancel.Add(wait.Cancel);
+                    cancel.Add(wait.Source);
                 }
         }
         foreach (var wait in cancel) Stop(wait);
@@ -433,7 +433,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         // Any read failure except running out of memory counts as no private network.
         try { json = await tailscale.ReadAsync(CancellationToken.None); } catch (Exception error) when (error is not OutOfMemoryException) { return PeerReading.NoNetwork; }
         // A device is a peer only when its address equals the hub's host text exactly.
-        return json != null && Runs(json) ? Tailnet.Devices(json).Any(d => d.Address == address.Host) ? PeerReading.Peer : PeerReading.NotPeer : PeerReading.NoNetwork;
+        return json != null && Runs(json) ? Tailnet.Devices(json).Any(d => d.Address == address.Host) ? PeerReading.Peer : PeerReading.Other : PeerReading.NoNetwork;
     }
 
     public Task<string?> ConnectAsync(string address) => ConnectAsync(address, HubSearch.None);

@@ -364,7 +364,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             Hub = address,
             Role = role,
             HasWelcome = settings.Welcome,
-            Key = role == HubRole.Owner ? settings.Box is null ? KeyState.Unlocked : KeyState.Locked : settings.Keys.Has ? KeyState.Locked : KeyState.Unlocked,
+            Key = role == HubRole.Owner ? settings.Box is null ? KeyState.InHand : KeyState.Locked : settings.Keys.Has ? KeyState.Locked : KeyState.InHand,
         };
         // Composers with no staged files are dropped.
         if (Read("staged.json", CoreJson.Default.KeptStaged) is { } perComposer)

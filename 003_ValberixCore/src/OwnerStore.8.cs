@@ -444,7 +444,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         }
         // The page changes only if the fleet still matches the cursor read under the lock and the
         // chat is loaded.
-        Update(x => x.Fleet == cursor && x.Chats.TryGetValue(agent, out var page) &&
+        Update(x => x.Fleet?.Db == cursor.Database && x.Chats.TryGetValue(agent, out var page) &&
                 (!page.Items.SequenceEqual(items) || !page.Historic)
             ? x with { Chats = x.Chats.SetItem(agent, page with { Items = items, Historic = true }) }
             : x);

@@ -29,7 +29,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     int watches;
     CancellationTokenSource? heldWake;
     CancellationTokenSource? ageWatch;
-    (Task Task, CancellationTokenSource Stop)? chatsRead;
+    (Task Loop, CancellationTokenSource Cancel)? chatsRead;
     const int FramesHeld = 64;
     const double WholeEvery = 600;
     readonly CancellationToken ending;
@@ -44,7 +44,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     string? windowAgent;
     int pageEpoch;
     const string StateStreamFeature = "ui_state_stream";
-    (string Hidden, string Displaced)? readingMask;
+    (string Db, string Login)? readingMask;
 
     public OwnerStore(StoreSettings settings) : this(settings, new HubClient(settings.Client)) { }
 
@@ -378,14 +378,14 @@ public sealed partial class OwnerStore : IAsyncDisposable
         {
             CardAnswerKind.Option => PressAsync(need, answer.Choice),
             CardAnswerKind.Ticks =>
-                WritableAsync(need, hub, database, () => TickAsync(need, answer.Ticks)),
+                WriteWhenWritableAsync(need, null, hub, database, () => TickAsync(need, answer.Ticks)),
             CardAnswerKind.Reply =>
                 ReplyGoes(need, answer.Words),
             CardAnswerKind.Questions =>
-                WritableAsync(need, hub, database, () => SendQuestionsAsync(need, answer.Pressed)),
+                WriteWhenWritableAsync(need, null, hub, database, () => SendQuestionsAsync(need, answer.Pressed)),
             CardAnswerKind.Later =>
-                WritableAsync(need, hub, database, () => LaterAsync(need, answer.Until, answer.Words)),
-            _ => WritableAsync(need, hub, database, () => Answer(need, answer.Words, null, answer.Pressed, scrub), scrub)
+                WriteWhenWritableAsync(need, null, hub, database, () => LaterAsync(need, answer.Until, answer.Words)),
+            _ => WriteWhenWritableAsync(need, scrub, hub, database, () => AnswerNeedAsync(need, answer.Words, null, answer.Pressed, scrub))
         };
 
     private async Task<string?> LaterAsync(long need, double until, string words)

@@ -28,7 +28,7 @@ public sealed partial record StoreState
 
     public bool ReadsTheHub => Fleet is null && ReadCanCome && Hub is not null;
 
-    public bool WaitsForItsFirstKey => Hub is not null && Role == HubRole.Workspace && Key == KeyState.NoKey && Fleet is null;
+    public bool WaitsForItsFirstKey => Hub is not null && Role == HubRole.Device && Key == KeyState.None && Fleet is null;
 
     public bool RefusedForNoKey => AuthProblem is "device_not_enrolled" or "device_key_required";
 
