@@ -249,11 +249,11 @@ CREATE TABLE IF NOT EXISTS extra(kind TEXT NOT NULL,key TEXT NOT NULL,body TEXT 
                 (string database, string masks) fresh = SnapshotHead(snapshot);
                 if (previousDatabase == fresh.database)
                 {
-                    // Same database: a missing or null mask gives RowsUnknown, a different mask
-                    // gives MasksChanged. A different database gives Unknown only for a reset and
+                    // Same database: a missing or null mask gives Unknown, a different mask
+                    // gives Masked. A different database gives Unknown only for a reset and
                     // otherwise stays Kept, though its rows are still dropped below.
-                    result = fresh.masks == null ? KeptRows.RowsUnknown
-                        : fresh.masks != previousMask ? KeptRows.MasksChanged : KeptRows.Kept;
+                    result = fresh.masks == null ? KeptRows.Unknown
+                        : fresh.masks != previousMask ? KeptRows.Masked : KeptRows.Kept;
                 }
                 else if (reset)
                 {

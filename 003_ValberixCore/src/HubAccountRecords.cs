@@ -73,4 +73,16 @@ public sealed record StoreSettings
 
     /// <summary>What is told of a remembered host the answer check had to leave out.</summary>
     public Action<string>? LeftOut { get; init; }
+
+    /// <summary>How often a press waiting for its need looks again whether the need takes writes.</summary>
+    public TimeSpan IdentityWait { get; init; } = TimeSpan.FromMilliseconds(250);
+
+    /// <summary>How long a waiting press keeps looking before it is given up.</summary>
+    public PressTiming AttemptTiming { get; init; } = new();
+}
+
+/// <summary>How long a press waits to be settled: as long as a read stays current.</summary>
+public sealed record PressTiming
+{
+    public TimeSpan SettlementRecheck { get; init; } = StoreState.CurrentFor;
 }

@@ -722,19 +722,20 @@ public sealed partial class OwnerStore : IAsyncDisposable
         {
             // The file passes PrepareFileAsync before any copy is written, so a rejected file
             // never reaches the spool or the composer.
-            var file = await client.PrepareFileAsync(name, bytes, mime, cancellationToken: default);
+            var file = await PrepareAttachmentAsync(name, bytes, State.Offers("text_files"), State.Offers(MessageAttachment.ZipFilesFeature));
             Directory.CreateDirectory(FileFolder);
-            string path = StagedPath(file.Id);
+            var id = Guid.NewGuid();
+            string path = StagedPath(id);
             using (var output = new FileStream(path, FileMode.Create, FileAccess.Write))
-                await output.WriteAsync(bytes);
-            var staged = new StagedFile(file.Id, path,
-                name is "" or "pasted-image.png" ? null : name);
+                await output.WriteAsync(file.Item3);
+            var staged = new StagedFile { RequestId = id, Name = file.Item1, Mime = mime ?? file.Item2,
+                Size = file.Item3.LongLength, AppZip = file.Item4 };
             Update(x => x with { Staged = WithFile(x.Staged, composer, staged) });
             KeepStaged();
             // The empty string means success; any other result is the error message.
             return string.Empty;
         }
-        catch (Exception e) when (e is HubException or IOException or UnauthorizedAccessException)
+        catch (Exception e) when (e is HubException or IOException or UnauthorizedAccessException or AttachmentException)
             { return e.Message; }
     }
 
@@ -749,7 +750,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             if (before.Fleet is null || before.Hub is not { } hub ||
                 !before.Staged.TryGetValue(composer, out ValueList<StagedFile> files) ||
                 files.FirstOrDefault(f => f.RequestId == file) is not { } one) return OpenOrIgnored(before);
-            byte[] bytes = await File.ReadAllBytesAsync(one.Path);
+            byte[] bytes = await File.ReadAllBytesAsync(StagedPath(one.RequestId));
 
             CancellationToken cancellation;
             CancellationTokenSource owned;
@@ -772,8 +773,9 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 cancellation = owned.Token;
             }
             UploadedFile result;
-            try { result = await client.UploadFileAsync(
-                hub, key, one.Name ?? "file", bytes, null, one.RequestId, cancellation); }
+            try { result = new UploadedFile(true, await client.UploadAsync(hub, key, before.Fleet.Db, bytes,
+                one.Name ?? "file", one.Mime, one.RequestId, ClientLabel, before.Offers("text_files"), cancellation), null); }
+            catch (AttachmentException e) { result = new UploadedFile(false, null, e.Message); }
             finally
             {
                 // Removes the upload entry only if it still belongs to this send's source.
@@ -781,6 +783,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                             ReferenceEquals(owner, owned)
                     ? x.WithoutUpload(file) : x);
             }
+            Update(x => FinishUpload(x, composer, file, result.File, result.Failure, null, hub, before.Fleet.Db));
             string outcome = State.ResolveUpload(composer, file, result);
             KeepDrafts();
             KeepStaged();

@@ -247,54 +247,30 @@ public sealed partial class OwnerStore : IAsyncDisposable
         {
             if (request.Hub != x.Hub || request.Database != x.Fleet?.Db) { here = false; return x; }
             var kept = RemoveFromOutbox(x, request.RequestId);
-            if (request.Answer is { } answer)
-            {
-                if (answer.Id is { } album)
-                    return kept with { DraftedAlbums = kept.DraftedAlbums.SetItem(album, request.Scope.DeviceId),
-                        AnswerNotice = new ValueList<HubNotice>(kept.AnswerNotice).With(new HubNotice(album, MobileNotice.From(answer)), MobileViewState.NoticeCap).ToArray() };
-                return kept with { Drafted = kept.Drafted.SetItem((long)answer.Need, request.Scope.DeviceId),
-                    AnswerNotice = new ValueList<HubNotice>(kept.AnswerNotice).With(new HubNotice(answer.Need, MobileNotice.From(answer)), MobileViewState.NoticeCap).ToArray() };
-            }
-            if (request.Create != null)
-            {
-                long temp;
-                do
-                {
-                    // The placeholder id is negative and differs from every current item id.
-                    temp = Random.Shared.NextInt64(long.MinValue, 0);
-                } while (ItemsOf(x).Any(i => i.Id == temp));
+            // What the hub took stays marked until a reading shows it: an answered need stays
+            // hidden, a clarify's talk and a later's time show at once, a chat message shows as
+            // delivered, and the files that went leave their composer.
+            var composer = request.NeedId is { } answered ? "need:" + answered
+                : request.Command is null ? "agent:" + (request.Recipient ?? "manager") : null;
+            if (composer is not null) kept = kept with { Staged = Unstage(kept.Staged, composer, request) };
+            if (request.NeedId is { } need) return kept with { AnswersTaken = kept.AnswersTaken.SetItem(need, request) };
+            if (request.Command is { Kind: "need_clarify" } clarify)
                 return kept with
                 {
-                    Drafts = request.Create.Discard ? kept.Drafts.Remove(request.Create.DraftKey!) : kept.Drafts,
-                    Quotes = request.Create.Discard ? kept.Quotes.Remove(request.Create.DraftKey!) : kept.Quotes,
-                    CreateSeeds = kept.CreateSeeds.With(request.Create.DraftKey!, new PendingSeed(temp, request.Create.Draft)),
-                    CreateSubmitted = kept.CreateSubmitted.Add(request.RequestIdText),
-                    CreateSubmitError = null
+                    TalkTaken = talk is { Count: > 0 } ? kept.TalkTaken.SetItem(clarify.Target, ValueList.Of(talk)) : kept.TalkTaken,
+                    ClarifyGiven = kept.ClarifyGiven.SetItem(clarify.Target, kept.ClarifyGiven.GetValueOrDefault(clarify.Target) + 1),
                 };
-            }
-            var transient = ItemsOf(x).FirstOrDefault(i => i.Id == request.Guidance!.Need);
-            var replaced = ItemsOf(kept).FirstOrDefault(i => i.Kind == "message" && (transient?.Key != null ? i.Key == transient.Key : i.Id == request.Guidance.Need));
-            var seeds = kept.GuidanceSeeds;
-            if (replaced != null)
+            if (request.Command is { Kind: "need_later" } later)
+                return kept with { LaterTaken = kept.LaterTaken.SetItem(later.Target, later.Until) };
+            if (request.Command is not null) return kept;
+            return kept with
             {
-                var next = PendingSeed.For(seeds.GetValueOrDefault(replaced.Id), Convert.ToInt64(replaced.Id));
-                seeds = seeds.SetItem(replaced.Id, request.Guidance.Mode == GuidanceMode.Corrects ? next with { Submitted = next.Submitted.Add(request.RequestIdText) } : next);
-                // The need's seed keeps the edited text. Only Edits records the request, and
-                // UntilVersion is set to LastEventId only when the edited event came from the
-                // owner.
-                if (request.Guidance.Mode is GuidanceMode.Corrects or GuidanceMode.Edits && editedInPlace != null && x.Fleet is { } fleet)
-                    seeds = seeds.SetItem(request.Guidance.Need, PendingSeed.For(seeds.GetValueOrDefault(request.Guidance.Need), transient?.Id ?? Convert.ToInt64(transient?.Key))
-                        with { Draft = editedInPlace, Request = request.Guidance.Mode == GuidanceMode.Edits ? request.RequestIdText : null,
-                            UntilVersion = request.Guidance.Mode == GuidanceMode.Edits && fleet.Events.FirstOrDefault(e => e.Id == transient!.Id)?.FromOwner == true ? fleet.LastEventId : null });
-            }
-            else if (request.Guidance.Mode == GuidanceMode.Corrects)
-            {
-                // The placeholder sits one below the lowest negative temporary. For example, temps
-                // -3 and -1 give -4, and no negatives give -1.
-                var nextTemp = seeds.Values.Select(s => s.Temporary).Where(x => x < 0).DefaultIfEmpty(0).Min();
-                seeds = seeds.SetItem(request.Guidance.Need, new PendingSeed(nextTemp - 1, Array.Empty<MobileChatItem>(), request.RequestIdText));
-            }
-            return kept with { Drafts = kept.Drafts.Remove($"guidance:{request.Guidance.Need}"), Quotes = kept.Quotes.Remove($"guidance:{request.Guidance.Need}"), GuidanceSeeds = seeds };
+                Delivered = request,
+                Chats = editedInPlace is not null && request.ReplacesRequestId is { } replaced
+                    && kept.Chats.TryGetValue(request.Recipient ?? "manager", out var chat)
+                    ? kept.Chats.SetItem(chat.Agent, chat with { Items = ValueList.Of(Edit(chat.Items, replaced, editedInPlace)) })
+                    : kept.Chats,
+            };
         });
         // A read that finds the hub changed leaves the waiter pending. Any other call settles it
         // with null, even when the state was left unchanged.

@@ -217,7 +217,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
 
     private (KeptRows Kept, bool Fresh) SaveStateSnapshot(Uri hub, SnapshotReading reading)
     {
-        KeptRows beforeReset = reading.ResetsCursor ? KeptRows.Hidden : KeptRows.Kept;
+        KeptRows beforeReset = reading.ResetsCursor ? KeptRows.Unknown : KeptRows.Kept;
         lock (stateGate)
         {
             lastWholeRead = clock.Uptime;

@@ -205,8 +205,8 @@ public sealed record StoreChange
                 _ = chats.Add(agent.Name);
         }
 
-        var connection = !string.Equals(before.Hub, after.Hub, StringComparison.Ordinal) ||
-            !string.Equals(before.Key, after.Key, StringComparison.Ordinal) ||
+        var connection = before.Hub != after.Hub ||
+            before.Key != after.Key ||
             !Equals(before.Device, after.Device) ||
             before.LastRead != after.LastRead ||
             before.ReadHeld != after.ReadHeld ||

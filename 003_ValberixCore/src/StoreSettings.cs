@@ -50,6 +50,9 @@ public sealed record StagedFile
     /// <summary>Where the downloaded file sits, set once it has been saved.</summary>
     public string? Place { get; init; }
 
+    /// <summary>When the file is due to be sent again; cleared when its upload starts over.</summary>
+    public double? RetryBy { get; init; }
+
     /// <summary>
     /// Id is null until the file is uploaded, and IsOnHub is true exactly when File is set.
     /// </summary>
