@@ -246,6 +246,12 @@ public sealed partial class OwnerStore : IAsyncDisposable
         Update(x =>
         {
             if (request.Hub != x.Hub || request.Database != x.Fleet?.Db) { here = false; return x; }
+            // The sent request leaves the outbox file too, so a restart never sends it again.
+            try { outbox.Clear(new HashSet<Guid> { request.RequestId }); }
+            catch (Exception error) when (error is IOException or OutboxException or UnauthorizedAccessException)
+            {
+                return x with { StorageError = "Cannot remove the sent request from this PC. Sending is blocked.", StorageErrorDetail = error.Message };
+            }
             var kept = RemoveFromOutbox(x, request.RequestId);
             // What the hub took stays marked until a reading shows it: an answered need stays
             // hidden, a clarify's talk and a later's time show at once, a chat message shows as
