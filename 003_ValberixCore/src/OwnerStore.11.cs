@@ -211,10 +211,9 @@ public sealed partial class OwnerStore : IAsyncDisposable
         if (!x.HeldAnswers.TryGetValue(held.Need, out HeldAnswer? current) || current.Number != held.Number) return x;
         x = x with { HeldAnswers = x.HeldAnswers.Remove(held.Need) };
         CardAnswerKind kind = held.Answer.Kind;
-        // None, Skip and Later answers are never kept for undoing, and nothing is kept once
-        // disposed.
+        // Later answers are never kept for undoing, and nothing is kept once disposed.
         bool undoable = !disposed &&
-            !(kind is CardAnswerKind.None or CardAnswerKind.Skip or CardAnswerKind.Later);
+            !(kind is CardAnswerKind.Later);
         // Keep the answer only while it still applies to the same workstation, database and open
         // need, and no other answer is pending or taken.
         bool keep = undoable && x.Hub == held.Hub &&

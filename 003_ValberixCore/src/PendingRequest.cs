@@ -221,12 +221,12 @@ public sealed record PendingRequest
             hold.Task != command.Target || hold.Id <= 0)
             return false;
 
-        // Release and Cancel count only once the hold is released. Other actions need a matching
+        // Resume and ResumeCheck count only once the hold is released. Other actions need a matching
         // or "stop" hold kind, or an explicit false ChangedFlag (null does not count), and a
         // pending or stopped state.
         return command.Action switch
         {
-            TaskControl.Release or TaskControl.Cancel =>
+            TaskControl.Resume or TaskControl.ResumeCheck =>
                 hold.State == "released",
             _ => (hold.Kind == command.ActionName || hold.Kind == "stop"
                     || receipt.ChangedFlag == false)
