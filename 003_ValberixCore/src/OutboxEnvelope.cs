@@ -22,16 +22,16 @@ internal sealed record PendingRequestRecord
         string Database,
         long? NeedId,
         long? Choice,
-        IReadOnlyList<long> Choices,
-        string Recipient,
-        string Command,
+        IReadOnlyList<long>? Choices,
+        string? Recipient,
+        string? Command,
         long CommandTarget,
         long CommandAttempt,
-        string CommandAction,
-        string ReplacesRequestId,
+        string? CommandAction,
+        string? ReplacesRequestId,
         IReadOnlyList<long> Attachments,
-        string Statement,
-        string Signature,
+        string? Statement,
+        string? Signature,
         string Text,
         double CreatedAt,
         string Client,
@@ -71,16 +71,16 @@ internal sealed record PendingRequestRecord
     public string Database { get; init; }
     public long? NeedId { get; init; }
     public long? Choice { get; init; }
-    public IReadOnlyList<long> Choices { get; init; }
-    public string Recipient { get; init; }
-    public string Command { get; init; }
+    public IReadOnlyList<long>? Choices { get; init; }
+    public string? Recipient { get; init; }
+    public string? Command { get; init; }
     public long CommandTarget { get; init; }
     public long CommandAttempt { get; init; }
-    public string CommandAction { get; init; }
-    public string ReplacesRequestId { get; init; }
+    public string? CommandAction { get; init; }
+    public string? ReplacesRequestId { get; init; }
     public IReadOnlyList<long> Attachments { get; init; }
-    public string Statement { get; init; }
-    public string Signature { get; init; }
+    public string? Statement { get; init; }
+    public string? Signature { get; init; }
     public string Text { get; init; }
     public double CreatedAt { get; init; }
     public string Client { get; init; }
@@ -101,16 +101,16 @@ internal sealed record PendingRequestRecord
         out string Database,
         out long? NeedId,
         out long? Choice,
-        out IReadOnlyList<long> Choices,
-        out string Recipient,
-        out string Command,
+        out IReadOnlyList<long>? Choices,
+        out string? Recipient,
+        out string? Command,
         out long CommandTarget,
         out long CommandAttempt,
-        out string CommandAction,
-        out string ReplacesRequestId,
+        out string? CommandAction,
+        out string? ReplacesRequestId,
         out IReadOnlyList<long> Attachments,
-        out string Statement,
-        out string Signature,
+        out string? Statement,
+        out string? Signature,
         out string Text,
         out double CreatedAt,
         out string Client,
