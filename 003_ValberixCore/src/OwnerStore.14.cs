@@ -420,6 +420,22 @@ public sealed partial class OwnerStore : IAsyncDisposable
     }
 
     /// <summary>
+    /// Forgets a hub this PC owned when its setup starts again: the store leaves it, and the search
+    /// passes over it from now on. A hub whose server was deleted is not passed over, since a new
+    /// server may come up at its address.
+    /// </summary>
+    public void ForgetOwnedHub(Uri hub, bool hubServerDeleted)
+    {
+        if (State.Hub is { } current && LeftName(current) == LeftName(hub))
+        {
+            Remove("hub.json");
+            Use(null, HubRole.Device);
+        }
+        if (hubServerDeleted) ForgetLeftHub(hub);
+        else NoteLeftHub(hub);
+    }
+
+    /// <summary>
     /// Forgets this PC's device key, on disk and in hand. Null once it is gone, else the reason.
     /// </summary>
     public string? ForgetKey()
