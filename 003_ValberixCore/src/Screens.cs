@@ -20,7 +20,7 @@ public static partial class Screens
     {
         if (s.HasNoHub)
         {
-            return s.HasWelcome && s.Search is HubSearch.Checking or HubSearch.Nothing ? Page.Welcome : Page.AddThisPc;
+            return s.HasWelcome && s.Search is HubSearch.Looking or HubSearch.NoHub ? Page.Welcome : Page.AddThisPc;
         }
         if (s.WaitsForItsFirstKey)
         {
@@ -105,7 +105,7 @@ public static partial class Screens
                 NeedsYou = needsYou,
                 Time = timed is { } t ? TimeWords.RowTime(t, hubNow, context) : null,
                 Mark = MarkLook.Of(s.MarkOf(agent.Name), status.MarkState,
-                    moving: !reduceMotion && !status.Old),
+                    moves: !reduceMotion && !status.Old),
                 Status = status,
                 ShowsDot = status.HasDot(reduceMotion),
                 Unread = s.HasNewReply(agent.Name),
@@ -121,8 +121,8 @@ public static partial class Screens
             NeedsCount = raw,
             NeedsHover = NeedsWords.Count(raw),
             NeedsSelected = page.Kind == PageKind.Needs,
-            TasksSelected = page.Kind is PageKind.TaskBoard or PageKind.TaskPage,
-            SettingsSelected = page.Kind is PageKind.Settings or PageKind.KeyUnlock,
+            TasksSelected = page.Kind is PageKind.Tasks or PageKind.Task,
+            SettingsSelected = page.Kind is PageKind.Settings or PageKind.AddThisPc,
             ShowsSearch = fleet is not null && !s.HasNoHub,
             Reading = s.ReadsTheHub,
             Agents = ValueList.Of(rows),
@@ -222,12 +222,12 @@ public static partial class Screens
             Label = s.Names.Label(agent),
             Role = s.Names.Role(agent),
             PillMark = MarkLook.Of(s.MarkOf(agent), moving ? AgentState.Working : status.MarkState,
-                moving: !reduceMotion),
+                moves: !reduceMotion),
             PillWords = "Chat with " + s.Names.Label(agent),
             Rows = ValueList.Of(rows),
             Waiting = waitLine,
             WaitingMark = MarkLook.Of(s.MarkOf(agent), AgentState.Working,
-                moving: !reduceMotion && moving),
+                moves: !reduceMotion && moving),
             Earlier = earlier ? "Earlier messages" : null,
             EmptyWords = "No messages with " + s.Names.Label(agent) + " yet",
             Loading = empty && !s.HasRead(agent) && s.ReadCanCome,
@@ -345,6 +345,42 @@ public static partial class Screens
         return TimeWords.DateAndTime(time, context);
     }
 
+    /// One message row: the owner's own or the agent's reply, with its time slot. The send still
+    /// on its way reads "Sending…" in the slot; one the hub did not confirm reads its state, with
+    /// the action the pending bar offers for it.
+    static ChatRow ItemRow(StoreState s, MobileChatItem item, PendingRequest? waiting, DateTimeOffset now,
+        ScreenContext context)
+    {
+        bool own = !item.IsFromAgent;
+        var sent = waiting is not null && item.Key == waiting.RequestIdText ? waiting : null;
+        bool sending = item.OnItsWay || sent is not null && s.IsSendingIn(sent.Scope);
+        bool unconfirmed = !sending && sent is not null && s.Delivered?.RequestId != sent.RequestId;
+        string? slot = sending ? "Sending…" : unconfirmed ? sent!.Refusal ?? "Not sent" : null;
+        return new ChatRow
+        {
+            Key = "item-" + item.Id,
+            Kind = own ? ChatRowKind.Message : ChatRowKind.Reply,
+            Text = item.Text,
+            Blocks = ValueList.Of(MessageBlock.Parse(item.Text)),
+            Time = item.Ts,
+            TimeWords = slot ?? MessageTime(item.Ts, Unix(now), context),
+            SlotIsWarning = unconfirmed,
+            SlotAction = !unconfirmed ? WriteAction.None
+                : sent!.Refusal is not null ? WriteAction.Discard : s.CanRetry(now) ? WriteAction.TryAgain : WriteAction.None,
+            SlotHoldsBack = sending,
+            TimeHover = TimeWords.DateAndTime(item.Ts, context),
+            AgeWords = slot ?? MessageAge(item.Ts, now, context),
+            // Ages read in minutes, hours and days for a week; after that they are a date.
+            AgeMoves = slot is null && Unix(now) - item.Ts < 604800,
+            AgeHover = TimeWords.DateAndTime(item.Ts, context),
+            Correction = own && item.Replaces is not null,
+            Read = own && item.ReadAt is not null,
+            Pushed = item.IsPushed,
+            Files = ValueList.Of(item.Attachments),
+            Hand = own ? OwnerHand.Of(s.Fleet?.UiFeatures, item.Hand, item.Runtime) : HandLook.His,
+        };
+    }
+
     static ChatRow RequestRow(StoreState s, OwnerNeed need, IReadOnlyList<MobileChatItem> items, DateTimeOffset now,
         ScreenContext context, bool spoken) => new()
         { Key = "request-" + need.Id, Kind = ChatRowKind.Request, Time = need.Raised,
@@ -409,7 +445,7 @@ public static partial class Screens
             Options = Options(s, need, now, ended, asked, qat),
             Answer = AnswerBox(s, need),
             AsksForSecret = need.AsksForSecret,
-            Answers = need.AsksForSecret ? RequestAnswers.Secret : RequestAnswers.Plain,
+            Answers = need.AsksForSecret ? RequestAnswers.KeyForm : RequestAnswers.Options,
             SavedKey = need.AsksForSecret && !need.IsOpen && need.Secret?.Saved is not null,
             AnswerFiles = ValueList.Of(items.LastOrDefault(i => i.AnswerTo == need.Id)?.Attachments ?? []),
             Body = questions
@@ -481,7 +517,7 @@ public static partial class Screens
     /// The task the badge on a request opens.
     static long? MarkOpens(OwnerNeed need, AnswerMark? mark) =>
         mark is { Symbol: AnswerSymbol.Working, Agent.Length: > 0 }
-            || mark?.Symbol is AnswerSymbol.Doing or AnswerSymbol.Done ? need.Task : null;
+            || mark?.Symbol is AnswerSymbol.Paused or AnswerSymbol.Check ? need.Task : null;
 
     /// The one row that offers the stop control: its task is the one this reply went to,
     /// it is still running, and no hold is on it.
@@ -524,20 +560,20 @@ public static partial class Screens
                     ? question.Options.ToList().IndexOf(word) : null,
                 RecommendedMark = MarkLook.Of(s.MarkOf(need.By), AgentState.Online),
             };
-            pressed.WaitingPress = at == 0 && s.WaitingPresses.TryGetValue(need.Id, out var waited)
-                ? waited : null;
+            pressed = pressed with { WaitingPress = at == 0 && s.WaitingPresses.TryGetValue(need.Id, out var waited)
+                ? waited : null };
             return pressed;
         }
         var choices = need.Choices;
         // With no choices the quick replies are offered; with choices that combine, ticks;
         // otherwise single presses.
-        var kind = choices.Count == 0 ? OptionsKind.Replies : need.Combines ? OptionsKind.Ticks : OptionsKind.Press;
+        var kind = choices.Count == 0 ? OptionsKind.QuickReplies : need.Combines ? OptionsKind.Ticks : OptionsKind.Press;
         // Choices with no action are marked absent. The gives and proposal flags below hold only
         // when the first choice is not absent.
-        var absent = kind != OptionsKind.Replies
-            ? ValueList.Of(Enumerable.Range(0, choices.Count).Where(need.NoAction))
+        var absent = kind != OptionsKind.QuickReplies
+            ? ValueList.Of(Enumerable.Range(0, choices.Count).Where(i => need.NoAction(i)))
             : ValueList<int>.Empty;
-        IReadOnlyList<string> replies = kind != OptionsKind.Replies ? choices : OptionsModel.QuickReplies;
+        IReadOnlyList<string> replies = kind != OptionsKind.QuickReplies ? choices : OptionsModel.QuickReplies;
         var recommended = NeedRecommended.Of(s, need, absent, OptionsModel.QuickReplies);
         if (recommended?.Words is { } rWords)
         {
@@ -762,11 +798,11 @@ public static partial class Screens
                 int percent = Percent(w);
                 // Stale state overrides the level. Otherwise 100 or more is full, 80 or more is
                 // high, and anything lower is normal.
-                UsageLevel level = !s.ShowsCurrent(now) ? UsageLevel.Stale : Percent(w) switch
+                UsageLevel level = !s.ShowsCurrent(now) ? UsageLevel.Old : Percent(w) switch
                 {
                     >= 100 => UsageLevel.Full,
                     >= 80 => UsageLevel.High,
-                    _ => UsageLevel.Normal,
+                    _ => UsageLevel.Low,
                 };
                 // A reset time shows only while it is still ahead of hub time.
                 string? resets = w.ResetsAt is { } r && r > hubNow
@@ -786,7 +822,7 @@ public static partial class Screens
         {
             Listed = entry is not null,
             NotListedWords = entry is null ? "This hub does not list " + s.Names.Label(agent) + "." : null,
-            Mark = MarkLook.Of(s.MarkOf(agent), status.MarkState, moving: !reduceMotion),
+            Mark = MarkLook.Of(s.MarkOf(agent), status.MarkState, moves: !reduceMotion),
             ShowsDot = status.HasDot(reduceMotion),
             Label = s.Names.Label(agent),
             Role = s.Names.Role(agent),
@@ -887,7 +923,7 @@ public static partial class Screens
         // Answered needs are added only when the visible window does not already list them.
         var answered = (fleet?.AnsweredNeeds ?? []).Where(a => needs.All(n => n.Id != a.Id));
         var listed = needs.Concat(answered).ToList();
-        var lane = new NeedsLane(listed, hubNow, context, sent, ended: null, setAside);
+        var lane = new NeedsLane(listed, hubNow, context, sent, held: null, setAside);
         var open = window?.Order ?? lane.Open.Select(n => n.Id).ToList();
         long? fixedOn = NeedsLane.AtHand(chosen, order ?? open, open);
         var screenTasks = s.ScreenDB?.TasksForNeeds(s);
@@ -1016,7 +1052,7 @@ public static partial class Screens
             Options = Options(s, need, now, ended, asked, qat),
             Answer = AnswerBox(s, need),
             AsksForSecret = need.AsksForSecret,
-            Answers = need.AsksForSecret ? RequestAnswers.Secret : RequestAnswers.Plain,
+            Answers = need.AsksForSecret ? RequestAnswers.KeyForm : RequestAnswers.Options,
             AnswerFiles = ValueList.Of(s.Items(need.By).LastOrDefault(i => i.AnswerTo == need.Id)?.Attachments ?? []),
             Body = questions ? new RequestBody { Short = true } : BodyOf(need, step: true, names: s.Names),
             Talk = questions ? ValueList<TalkLine>.Empty : Talk(s, need),
@@ -1218,7 +1254,7 @@ public static partial class Screens
         return new TaskCardRow
         {
             Key = "task-" + task.Id, Id = task.Id, Title = task.Title, OwnerLine = wait?.Words,
-            OwnerLineNeed = wait?.Kind == OwnerWait.Kinds.Needs ? wait.Need : null,
+            OwnerLineNeed = wait?.Kind == OwnerWait.Kinds.Request ? wait.Need : null,
             Agent = task.Owner, AgentLabel = s.Names.Label(task.Owner),
             Mark = MarkLook.Of(s.MarkOf(task.Owner), s.StatusOf(task.Owner, now).MarkState),
             Why = why, Hover = task.Title + "\n" + (wait?.Words ?? (sub is not null ? why : null) ?? state),
@@ -1260,6 +1296,107 @@ public static partial class Screens
             ? until is null ? s.Names.Label(owner) + " is at its usage limit."
                 : s.Names.Label(owner) + " is at its usage limit until " + until + "."
             : until is null ? null : "Usage limit until " + until;
+    }
+
+    /// One task's page, from the page the store read for it: the opening ask, the thread, the
+    /// controls and guidance while it runs, its result once delivered, and its facts. Null until
+    /// the page is read.
+    public static TaskPageModel? Task(StoreState s, long id, DateTimeOffset now, ScreenContext? context)
+    {
+        if (!s.TaskPages.TryGetValue(id, out var page))
+        {
+            return null;
+        }
+        context ??= ScreenContext.Local;
+        var fleet = s.Fleet;
+        var task = page.Task;
+        var activity = page.Activity;
+        // A stopped hold marks its attempt, so steps from that attempt can read "Result unknown".
+        var stopped = page.Holds.FirstOrDefault(h => h.State == "stopped")?.Attempt;
+        var hold = page.Holds.FirstOrDefault(h => h.State != "released");
+        var limit = fleet is null ? null : TaskLimit.Of(fleet, task);
+        bool stalled = task.StalledSince.HasValue || task.NudgeLevel > 0;
+        bool reconnecting = task.MissingSince.HasValue;
+        var condition = TaskConditions.Of(task.State, hold, limit is not null, stalled, reconnecting);
+        string word = TaskWords.State(task.State, task.Accepted, task.Requester, s.Names, task.WaitingOn,
+            stalled, reconnecting, hold, limit is not null);
+        bool over = task.IsTerminal;
+        bool live = s.ShowsCurrent(now);
+        var thread = Thread(page, task, stopped, now, context, fleet).ToList();
+        var plan = activity?.Plan.Select(PlanStep.Of).ToList() ?? [];
+        var model = activity?.Models.LastOrDefault(m => m.Attempt == task.Attempt)?.Model;
+        // The controls and the guidance box are offered only while the task runs, each by its
+        // own hub feature.
+        ControlsModel? controls = over || !s.Offers("task_controls") ? null : new ControlsModel
+        {
+            StateWord = word,
+            Alert = condition is TaskCondition.StopNotConfirmed or TaskCondition.Stalled or TaskCondition.Limited,
+            Held = hold is not null,
+            ShowsPause = hold is null,
+            ShowsStop = hold is null || hold.Kind == "pause",
+            ShowsResume = hold is not null && hold.State != "requested",
+            ResumeAction = hold?.ResumeMode == "check" ? TaskControl.ResumeCheck : TaskControl.Resume,
+            Enabled = s.CanWrite(OutboxScope.Task(id), now),
+        };
+        GuidanceModel? guidance = over || !s.Offers("task_steering") ? null : new GuidanceModel
+        {
+            Placeholder = "Guide " + s.Names.Label(task.Owner),
+            SendHover = "Send this guidance to " + s.Names.Label(task.Owner),
+        };
+        // The result shows once the work is delivered; its outputs once the one who asked
+        // accepted it.
+        ResultModel? result = task.Delivered is null && task.Outcome is null ? null : new ResultModel
+        {
+            What = task.What ?? task.Title,
+            Check = CheckStatus(task, s.Names),
+            Output = task.Outcome ?? StepWords.NoOutput,
+            How = task.How ?? "",
+            Note = task.CheckNote,
+            CheckedAt = task.CheckedAt is { } checkedAt ? TimeWords.DateAndTime(checkedAt, context) : null,
+            Outputs = task.Accepted == 1 ? Outputs(s, id, now) : null,
+        };
+        var children = activity?.Children ?? ValueList<TaskChild>.Empty;
+        var changed = activity?.ChangedFiles ?? ValueList<FileChange>.Empty;
+        return new TaskPageModel
+        {
+            Id = id,
+            Title = task.Title,
+            Asks = task.Details,
+            StalledReason = stalled && !over ? task.StalledReason ?? "Stalled" : null,
+            LimitWords = limit is not null && !over ? TaskLimitWords(s, fleet, task.Owner, limit, now, context) : null,
+            Notes = ValueList.Of(page.Notes.Select(note => new NoteRow("note-" + note.Id, note.Text,
+                ValueList.Of(MessageBlock.Parse(note.Text)), MessageTime(note.Ts, Unix(now), context)))),
+            Thread = ValueList.Of(thread),
+            ThreadTopRows = activity?.TopRows.Count ?? 0,
+            // Nothing read and the read failed gives the unavailable words; a read that stands
+            // while the hub is away is said to be the last one.
+            ActivityError = page.ActivityError ?? (activity is null && !live ? StepWords.Unavailable : null),
+            OfflineWords = activity is not null && !live ? StepWords.Offline : null,
+            LivePlan = plan.Count > 0 ? ValueList.Of(plan) : null,
+            MissingWords = plan.Count == 0 && !over && task.MissingSince is { } missing
+                ? "No live plan: its runner is missing since " + TimeWords.DateAndTime(missing, context) : null,
+            WaitingLabel = !over && task.WaitingOn is { Length: > 0 } ? "Waiting for" : null,
+            WaitingValue = !over && task.WaitingOn is { Length: > 0 } on ? s.Names.Label(on) : null,
+            WaitingAgent = !over && task.WaitingOn is { Length: > 0 } who && s.Agent(who) is not null ? who : null,
+            Result = result,
+            Who = model is null ? s.Names.Label(task.Owner) : s.Names.Label(task.Owner) + " · " + model,
+            Controls = controls,
+            Guidance = guidance,
+            Facts = ValueList.Of(Facts(s, task, word, context, activity)),
+            ParentTask = ParentTask(s, page),
+            Subtasks = Subtasks(s, page),
+            ChildAgents = children.Count == 0 ? null : new ChildAgentsModel(ValueList.Of(children.Select(c =>
+                new ChildAgentRow(c.Key, c.Name, c.Status switch
+                {
+                    "completed" => ChildState.Done,
+                    "failed" => ChildState.Failed,
+                    _ => ChildState.Working,
+                }, c.Name + " · " + StepWords.ToolStatus(c.Status ?? "")))), null),
+            ChangedFiles = changed.Count == 0 ? null : new ChangedFilesModel(ValueList.Of(changed.Select(f =>
+                new ChangedFileRow(f.Path, StepWords.Action(f.Action),
+                    f.Added is { } added ? StepWords.Added(added) : null,
+                    f.Removed is { } removed ? StepWords.Removed(removed) : null)))),
+        };
     }
 
     static ParentTaskModel? ParentTask(StoreState s, TaskPageState page)
@@ -1371,7 +1508,7 @@ public static partial class Screens
             Status = last is not null ? StepWords.Running(rows.Count)
                 : failed == 0 ? "" : StepWords.Failed(failed),
             Orange = failed > 0,
-            Symbol = last is not null ? StepWords.Symbol(last.Event.Kind) : StepSymbol.Check,
+            Symbol = last is not null ? StepWords.Symbol(last.Event.Kind) : StepSymbol.Steps,
             Rows = ValueList.Of(rows.Select(shown => Row(shown, task, stopped, activity, now, context ?? ScreenContext.Local))),
         };
     }
@@ -1415,7 +1552,7 @@ public static partial class Screens
             ? ActivityTimeline.Children(activity.Rows, toolKey)
             : (IReadOnlyList<ActivityRow>)Array.Empty<ActivityRow>();
         return new StepRowModel(key,
-            row.Subagent is not null ? StepSymbol.Agent : StepWords.Symbol(evt.Kind),
+            row.Subagent is not null ? StepSymbol.Subagent : StepWords.Symbol(evt.Kind),
             row.Subagent?.Name ?? StepWords.ToolTitle(evt.Title),
             ended ? "Result unknown" : StepWords.ToolStatus(row.Status),
             row.Status == "failed")
@@ -1789,7 +1926,7 @@ public static partial class Screens
     public static ConnectionLine? Line(StoreState s, DateTimeOffset now, Page page)
     {
         var line = Line(s, now);
-        if (line is not { ActionIsSettings: true } || page.Kind is not (PageKind.Settings or PageKind.KeyUnlock))
+        if (line is not { ActionIsSettings: true } || page.Kind is not (PageKind.Settings or PageKind.AddThisPc))
         {
             return line;
         }
