@@ -6,10 +6,3 @@ public sealed record MobileNotice(string Words, DateTimeOffset Sent)
 {
     public static MobileNotice From(PendingRequest answer) => new(answer.Text, answer.CreatedAt);
 }
-
-/// <summary>The bounds of what the store keeps for its views.</summary>
-public static class MobileViewState
-{
-    /// <summary>At most this many answer notices are kept; the oldest go first.</summary>
-    public const int NoticeCap = 20;
-}

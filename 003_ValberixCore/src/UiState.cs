@@ -14,8 +14,6 @@ public enum ChatBrand { WhatsApp, Telegram }
 public enum ChatPending { None, Waiting, SpokenSince, TurnOver }
 public enum ChatRowKind { Stamp, Message, Reply, Request }
 public enum ChildState { Working, Done, Failed }
-/// <summary>How a guidance goes to its task: as a new line, as a correction of the last one, or as an edit of it in place.</summary>
-public enum GuidanceMode { New, Corrects, Edits }
 public enum HubRole { Device, Owner }
 
 /// <summary>
