@@ -720,7 +720,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     {
         try
         {
-            // The file passes PrepareFileAsync before any copy is written, so a rejected file
+            // The file passes PrepareAttachmentAsync before any copy is written, so a rejected file
             // never reaches the spool or the composer.
             var file = await PrepareAttachmentAsync(name, bytes, State.Offers("text_files"), State.Offers(MessageAttachment.ZipFilesFeature));
             Directory.CreateDirectory(FileFolder);
@@ -728,7 +728,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             string path = StagedPath(id);
             using (var output = new FileStream(path, FileMode.Create, FileAccess.Write))
                 await output.WriteAsync(file.Item3);
-            var staged = new StagedFile { RequestId = id, Name = file.Item1, Mime = mime ?? file.Item2,
+            var staged = new StagedFile { RequestId = id, Name = file.Item1, Mime = file.Item2,
                 Size = file.Item3.LongLength, AppZip = file.Item4 };
             Update(x => x with { Staged = WithFile(x.Staged, composer, staged) });
             KeepStaged();
@@ -780,7 +780,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             {
                 // Removes the upload entry only if it still belongs to this send's source.
                 Update(x => uploadSends.TryGetValue(file, out CancellationTokenSource? owner) &&
-                            ReferenceEquals(owner, owned)
+                            ReferenceEquals(owner, owned) && uploadSends.Remove(file)
                     ? x.WithoutUpload(file) : x);
             }
             Update(x => FinishUpload(x, composer, file, result.File, result.Failure, null, hub, before.Fleet.Db));
