@@ -82,6 +82,14 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 await ReadOnceAsync();
                 return;
             }
+            // Another generation of the hub's database: the snapshot is read again without naming
+            // the database it was read from, as a first read is.
+            if (e.IsGenerationChanged && before.LastRead is not null)
+            {
+                Update(x => x.Hub == requested ? x with { LastRead = null, Refreshing = false } : x);
+                await ReadOnceAsync();
+                return;
+            }
             Update(x => x.Hub != requested ? x : x with
             {
                 ReadError = e,
@@ -90,7 +98,6 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 ReadHeld = false,
                 Refreshing = false,
             });
-            if (e.IsGenerationChanged) ForgetGeneration(false);
             WatchTheAge();
             AgeChanged();
             return;
