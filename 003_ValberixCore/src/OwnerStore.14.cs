@@ -121,7 +121,6 @@ public sealed partial class OwnerStore : IAsyncDisposable
         AgeChanged();
         Follow();
         DropOtherConnections(requested, database);
-        ResumeOutbox();
         ReplayTakenTalk();
         try
         {
@@ -132,25 +131,6 @@ public sealed partial class OwnerStore : IAsyncDisposable
         ReadChangedChats(requested, database);
         await ReadEndedAsync(requested, database);
         await SayComputerIfDueAsync(requested, database);
-    }
-
-    /// <summary>
-    /// Lanes loaded from the outbox file, or left after a failed send, wait in the ready line for
-    /// their turn once the hub reads current again; their heads go once each.
-    /// </summary>
-    private void ResumeOutbox()
-    {
-        lock (gate)
-        {
-            if (disposed || state.StorageError is not null || state.KeyIsHeldBack) return;
-            foreach (var scope in state.OutboxOrder)
-            {
-                if (claims.ContainsKey(scope) || state.PendingIn(scope) is not { Refusal: null } head
-                    || !Current(state, head) || readyLine.Any(r => r.Scope == scope)) continue;
-                readyLine.Add((scope, head.RequestId));
-            }
-        }
-        SendNextReady();
     }
 
     /// <summary>
@@ -326,7 +306,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     /// Sends one outbox head (§4.13) with its own request id, so the hub takes it once however often it
     /// goes. A confirmed send leaves the outbox. A refusal of the request itself keeps it, refused,
     /// until the owner discards it; registered login text scrubs it and the drafts; anything else
-    /// leaves it waiting for the next pass.
+    /// leaves it saved until the owner sends it again.
     /// </summary>
     private async Task<(bool Ok, string? Refused)> TransmitHeadAsync(PendingRequest request, string key)
     {

@@ -82,17 +82,22 @@ public sealed class OutboxTests
             await first.DisposeAsync();
             Assert.Equal(queued.RequestId, Assert.Single(new Outbox(Path.Combine(folder, "outbox.json")).LoadAll()).RequestId);
 
-            // A new store over the same folder sends it with its own request id once the hub takes it.
+            // A new store over the same folder holds it; sent again, it goes with its own request id.
             hub.Takes = true;
             var again = new OwnerStore(settings);
             Assert.Equal(queued.RequestId, Assert.Single(again.State.OutboxRequests).RequestId);
             await again.RefreshAsync();
+            await again.RetryAsync(queued.RequestId);
             await Until(() => !again.State.OutboxRequests.Any());
+            await again.RetryAsync(queued.RequestId);
             await again.RefreshAsync();
-            await Task.Delay(200);
             await again.DisposeAsync();
 
-            lock (hub.Taken) Assert.Equal(queued.RequestIdText, Assert.Single(hub.Taken, id => !id.StartsWith("refused ")));
+            lock (hub.Taken)
+            {
+                Assert.Equal("refused " + queued.RequestIdText, Assert.Single(hub.Taken, id => id.StartsWith("refused ")));
+                Assert.Equal(queued.RequestIdText, Assert.Single(hub.Taken, id => !id.StartsWith("refused ")));
+            }
             Assert.Empty(new Outbox(Path.Combine(folder, "outbox.json")).LoadAll());
         }
         finally { Directory.Delete(folder, true); }
