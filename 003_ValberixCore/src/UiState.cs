@@ -6,7 +6,7 @@ public enum ActivityRowKind { Tool, Thought, Message, Plan, Error, Truncated }
 /// <summary>
 /// Unknown comes first, so default(AgentState) is Unknown.
 /// </summary>
-public enum AgentState { Unknown, Setup, Offline, Limited, Working, Online, Attention }
+public enum AgentState { Unknown, Setup, Offline, Limited, Working, Online, Attention, Archived }
 public enum AiMark { Claude, Codex, Grok, OpenCode }
 public enum AnswerSymbol { Check, Working, Failed, Attention, Paused }
 public enum CardAnswerKind { Option, Ticks, Reply, Words, Questions, Later }
@@ -122,6 +122,8 @@ public interface ITailscaleStatus
 }
 
 public enum KeptRows { Kept, Unknown, Masked }
+/// <summary>What the store tells of its outbox repairs: a send it stopped.</summary>
+public enum RepairNotice { Stopped }
 public enum KeyState { None, Locked, InHand, Failed }
 public enum OptionClickKind { Nothing, Press, Tick, Reply, Open }
 public enum OptionsKind { QuickReplies, Ticks, Press }
