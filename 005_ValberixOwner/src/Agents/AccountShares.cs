@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Valberix.Core;
-using Valberix.Core.Quota;
 
 namespace Valberix.Owner.Agents;
 

@@ -1,4 +1,3 @@
-using Valberix.Core.Runs;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

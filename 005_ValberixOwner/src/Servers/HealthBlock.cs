@@ -1,4 +1,3 @@
-using Valberix.Core.Health;
 
 namespace Valberix.Owner.Servers;
 

@@ -44,12 +44,6 @@ public enum RouteAvailabilityKind
     Account,
 }
 
-public enum ServerCardMode
-{
-    Wide,
-    Compact,
-}
-
 public enum ServerMark
 {
     Update,

@@ -1,5 +1,3 @@
-using Valberix.Core.Health;
-using Valberix.Core.Speech;
 
 namespace Valberix.Owner.Servers;
 

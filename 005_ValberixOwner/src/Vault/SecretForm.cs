@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Valberix.Core;
 using Valberix.Owner.Reads;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Hpke;
 
 namespace Valberix.Owner.Vault;
 

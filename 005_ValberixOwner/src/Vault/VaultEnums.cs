@@ -27,13 +27,6 @@ public enum KeyRowValue
     AddSeed,
 }
 
-public enum KeySaveLook
-{
-    Goes,
-    Saved,
-    Failed,
-}
-
 /// <summary>
 /// Replace is first, so an unset ReplacePlan reads as the replacing plan.
 /// </summary>
@@ -62,16 +55,4 @@ public enum SecretFormPhase
     Form,
     NoVault,
     Saved,
-}
-
-public enum SecretGrant
-{
-    Use,
-    Read,
-}
-
-public enum SecretKind
-{
-    Login,
-    ApiKey,
 }
