@@ -256,7 +256,7 @@ public sealed class AgentsClient
             {
                 return new SettingSaveOutcome(SettingSaveOutcomeKind.GenerationChanged, null);
             }
-            catch (HubException problem) when (problem.Kind == HubErrorKind.Http && problem.Status == 409)
+            catch (HubException problem) when (problem.Kind == HubErrorKind.Refusal && problem.Status == 409)
             {
                 // The hub's own conflict: heard, the read and the rebuild
                 // above answer it. Never a refusal.
@@ -743,7 +743,7 @@ public sealed class AgentsClient
         {
             return await send(baseSha256, cancel).ConfigureAwait(false);
         }
-        catch (HubException conflict) when (conflict.Kind == HubErrorKind.Http && conflict.Status == 409 && conflict.Code == "team_changed")
+        catch (HubException conflict) when (conflict.Kind == HubErrorKind.Refusal && conflict.Status == 409 && conflict.Code == "team_changed")
         {
             // A failure of this re-read leaves the catch block and reaches the caller in place of
             // the conflict.

@@ -420,14 +420,14 @@ public static partial class ModelProviderCatalog
 
     /// <summary>Whether the daemon refused a model server because it is open.</summary>
     public static bool IsOpenServer(this HubException exception)
-        => exception.Kind == HubErrorKind.Contract && exception.Code == "open";
+        => exception.Kind == HubErrorKind.Refusal && exception.Code == "open";
 
     /// <summary>What the daemon refused about an account, or null where it did not.</summary>
     public static ModelAccountRefusal? AccountRefusal(this HubException exception)
     {
         // Any contract error that carries a code becomes a refusal. The code itself is not checked
         // here.
-        if (exception is { Kind: HubErrorKind.Contract, Code: { } code })
+        if (exception is { Kind: HubErrorKind.Refusal, Code: { } code })
         {
             return new ModelAccountRefusal(code, null);
         }
@@ -438,7 +438,7 @@ public static partial class ModelProviderCatalog
     /// <summary>What the daemon refused about an account, in the person's own words, or null where it did not.</summary>
     public static string? AccountRefusalWords(this HubException exception)
     {
-        if (exception.Kind != HubErrorKind.Contract)
+        if (exception.Kind != HubErrorKind.Refusal)
         {
             return null;
         }

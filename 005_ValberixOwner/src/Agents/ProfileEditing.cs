@@ -375,8 +375,8 @@ public sealed record ProfileSaveOutcome(
     public static ProfileSaveOutcome FromException(HubException error) => error switch
     {
         { IsGenerationChanged: true } => GenerationChanged(),
-        { Kind: HubErrorKind.Request, Status: 409 } => ChangedMeanwhile(error.HubWords ?? error.Message),
-        { Kind: HubErrorKind.Request } => Refused(error.HubWords ?? error.Message),
+        { Kind: HubErrorKind.Refusal, Status: 409 } => ChangedMeanwhile(error.HubWords ?? error.Message),
+        { Kind: HubErrorKind.Refusal } => Refused(error.HubWords ?? error.Message),
         _ => Waiting(error.Message)
     };
 }

@@ -29,7 +29,7 @@ public sealed record ProfileInput
 	/// and "other" any number of times.
 	/// </summary>
 	[JsonIgnore]
-	public bool IsValid => this.Sections != null && this.Sections.Count is >= 1 and <= 16 && this.Sections.All(s => s != null) && ProfileGuide.Required.All(key => this.Sections.Count(s => s.Key == key) == 1) && ProfileGuide.Optional.All(key => this.Sections.Count(s => s.Key == key) <= 1) && this.Sections.All(s => (ProfileGuide.Required.Contains(s.Key) || ProfileGuide.Optional.Contains(s.Key) || s.Key == "other") && s.Title.Length > 0 && s.Title.RuneCount() <= 80 && !s.Title.Contains('*') && !s.Title.Contains('\n') && !s.Title.Contains('\r') && !string.IsNullOrWhiteSpace(s.Text) && s.Text.RuneCount() <= 8000) && this.WireSize <= WireLimit;
+	public bool IsValid => this.Sections != null && this.Sections.Count is >= 1 and <= 16 && this.Sections.All(s => s != null) && ProfileGuide.Required.All(key => this.Sections.Count(s => s.Key == key) == 1) && ProfileGuide.Optional.All(key => this.Sections.Count(s => s.Key == key) <= 1) && this.Sections.All(s => (ProfileGuide.Required.Contains(s.Key) || ProfileGuide.Optional.Contains(s.Key) || s.Key == "other") && s.Title.Length > 0 && TextRunes.RuneCount(s.Title) <= 80 && !s.Title.Contains('*') && !s.Title.Contains('\n') && !s.Title.Contains('\r') && !string.IsNullOrWhiteSpace(s.Text) && TextRunes.RuneCount(s.Text) <= 8000) && this.WireSize <= WireLimit;
 
 	public string Payload()
 	{

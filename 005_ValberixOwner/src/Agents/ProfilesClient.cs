@@ -160,7 +160,7 @@ public sealed partial class ProfilesClient
                 return ProfileSaveOutcome.GenerationChanged();
             }
             catch (HubException error)
-                when (error.Kind == HubErrorKind.Rejected && error.Status == 409)
+                when (error.Kind == HubErrorKind.Refusal && error.Status == 409)
             {
                 lastWords = error.HubWords ?? error.Message;
                 // The rebase reads whatever generation the store holds now. None read yet is
@@ -178,7 +178,7 @@ public sealed partial class ProfilesClient
                     return ProfileSaveOutcome.GenerationChanged();
                 }
                 catch (HubException error2)
-                    when (error2.Kind is HubErrorKind.TransportFailure or HubErrorKind.TransitionGate)
+                    when (error2.Kind is HubErrorKind.NoAnswer or HubErrorKind.TransitionGate)
                 {
                     return ProfileSaveOutcome.Waiting(error2.Message);
                 }

@@ -67,7 +67,7 @@ public static class SellerModels
                     }
 
                     return native;
-                case ModelProvider.VeniceAI or ModelProvider.AI302:
+                case ModelProvider.OpenCodeGo or ModelProvider.OpenRouter:
                     var data = JsonSerializer.Deserialize(utf8Json, SellerModelsJson.Default.SellerDataList);
                     if (data?.Data is null) return null;
                     var names = new HashSet<string>(StringComparer.Ordinal);

@@ -75,6 +75,11 @@ public sealed partial record TeamSettingsReceipt(
     private bool DistinctFields =>
         Changed.Select(c => c.Field).Distinct(StringComparer.Ordinal).Count() == Changed.Count;
 
+    /// <summary>What every settings receipt must hold: ok, this agent, a hash and revision of their
+    /// shapes, and no field family twice.</summary>
+    private bool HasCommonSettingsFields(string agent) =>
+        Ok && Agent == agent && AgentPatterns.IsSha(Sha256) && AgentPatterns.IsRevision(Revision) && DistinctFields;
+
     /// <summary>True when the receipt proves exactly this request's settings, including a no-op.</summary>
     /// <remarks>A settings request that changes nothing is idempotent and must still produce a
     /// verifiable receipt; every changed field must carry the requested value.</remarks>

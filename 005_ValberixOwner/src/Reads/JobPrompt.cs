@@ -7,7 +7,7 @@ using System.Text.Unicode;
 public sealed record JobPrompt(string Kind, string Purpose, string? Url = null, string? Code = null, string? Command = null)
 {
     /// <summary>A browser-door prompt's sign-in URL, proven safe, with its journey pinned to the origin the door's own <see cref="Purpose"/> answers for. Today the only door's only trusted origin is <c>auth.openai.com</c> (the codex login).</summary>
-    public Uri? SignInUrl => Kind == "open_url" && Purpose == "codex_login" && Url is { } u ? SignInLinks.Of(u, new("auth.openai.com")) : null;
+    public Uri? SignInUrl => Kind == "open_url" && Purpose == "codex_login" && Url is { } u ? SignInLinks.Of(u, ["auth.openai.com"]) : null;
 
     /// <summary>A terminal prompt's ready terminal line, proven safe (non-empty, ≤ 1,000 UTF-8 bytes, no control character) under its own purpose.</summary>
     public string? TerminalCommand => Kind == "terminal" && Purpose == "claude_login" && Command is { Length: > 0 } c && Encoding.UTF8.GetByteCount(c) <= 1000

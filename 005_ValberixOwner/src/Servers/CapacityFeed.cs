@@ -30,7 +30,7 @@ public sealed class CapacityFeed
         // The hub's own wording is shown only for a conflict without auth details. Other hub
         // errors show Message, and any other exception gets the generic text.
         Error = hub is not null
-                    ? hub.Kind == HubErrorKind.Conflict && hub.Auth is null && !string.IsNullOrEmpty( hub.HubWords )
+                    ? hub.Kind == HubErrorKind.Refusal && hub.Status == 409 && hub.Auth is null && !string.IsNullOrEmpty( hub.HubWords )
                           ? hub.HubWords
                           : hub.Message
                     : "Capacity could not be read.";

@@ -308,7 +308,7 @@ public sealed record FleetTrouble
                 findings.Add(new Trouble("machines/" + name, $"{same.Count} {first.Many}",
                     string.Join(", ", same.Select(i => i.Machine)) + ". " + (first.ManySays ?? first.Says),
                     TroubleKind.Machine, first.ManyFix ?? first.Fix,
-                    OwnerOnly: first.OwnerOnly));
+                    ownerOnly: first.OwnerOnly));
             else
                 findings.AddRange(same.Select(i => new Trouble(i.Machine + "/" + name, i.One,
                     i.Says, TroubleKind.Machine, i.Fix, null, i.Machine, i.Server, i.Agents, i.OwnerOnly)));

@@ -162,7 +162,7 @@ public sealed class KeyFormLook
                     ? grant.Grant switch
                     {
                         null => KeyCardWords.TookBack(who),
-                        SecretGrant.Manage => KeyCardWords.CanUse(who),
+                        SecretGrant.Use => KeyCardWords.CanUse(who),
                         SecretGrant.Read => KeyCardWords.ReadsInSessions(who),
                         _ => KeyCardWords.TookBack(who)
                     }
@@ -195,8 +195,8 @@ public sealed class KeyFormLook
         List<KeyFormButton> buttons;
         bool clarifies;
         string trimmedClarify;
-        // Clarifying is only offered while the form is Idle or Working.
-        inProgress = form.Phase is SecretFormPhase.Idle or SecretFormPhase.Working;
+        // Clarifying is only offered while the form is being filled in.
+        inProgress = form.Phase == SecretFormPhase.Form;
         buttons = [];
         clarifies = form.Clarifies && inProgress;
         if (clarifies && !state.Clarifying)
@@ -224,9 +224,9 @@ public sealed class KeyFormLook
             buttons.Add(request
                 ? new KeyFormButton(KeyButton.Decline, "Decline", !form.Busy && form.Writes, false,
                     KeyCardWords.TellNo(asker))
-                : new KeyFormButton(KeyButton.Cancel, form.Phase == SecretFormPhase.Idle ? "Cancel" : "Close",
+                : new KeyFormButton(KeyButton.Cancel, form.Phase == SecretFormPhase.Form ? "Cancel" : "Close",
                     !form.Busy, false, null));
-            if (form.Phase == SecretFormPhase.Idle)
+            if (form.Phase == SecretFormPhase.Form)
             {
                 buttons.Add(new KeyFormButton(KeyButton.Save, SaveWords(form, label), form.CanSave, true,
                     null));
@@ -247,8 +247,8 @@ public sealed class KeyFormLook
             InCard = inCard,
             ColumnTitles = inCard ? rows.Select(r => r.Title).ToList() : [],
             WidestWords = inCard && asksName && fixedName ? preset.Env : "",
-            Fits = form.Phase == SecretFormPhase.Idle && preset.Replace is null ? state.Fits : [],
-            ShowsAccess = form.Phase == SecretFormPhase.Idle && holders.Count > 0 && !wide &&
+            Fits = form.Phase == SecretFormPhase.Form && preset.Replace is null ? state.Fits : [],
+            ShowsAccess = form.Phase == SecretFormPhase.Form && holders.Count > 0 && !wide &&
                 preset.Replace is null,
             AccessLines = KeyAccessLine.Of(form.Access, holders, login.Kind == SecretKind.Login),
             Managing = state.Managing,
@@ -261,7 +261,7 @@ public sealed class KeyFormLook
             Wait = form.Phase == SecretFormPhase.NoVault
                 ? null
                 : form.Busy ? state.SendingWords ? "Sending…" : "Saving…" :
-                form.Phase == SecretFormPhase.Idle && form.Central is null ? "Reading Valberix Vault…" : null,
+                form.Phase == SecretFormPhase.Form && form.Central is null ? "Reading Valberix Vault…" : null,
             Headings = place == KeyFormAt.Sheet,
             Footer = request ? null : login.Problem is null
                 ? KeyCardWords.ShowsAs(login.Title)

@@ -55,7 +55,7 @@ public sealed partial class SecretForm
         access = new(preset.Give, StringComparer.Ordinal);
         proposed = preset.Give.Keys.ToHashSet(StringComparer.Ordinal);
         note = SecretRequest.OneLine(preset.Note, 200);
-        Phase = calls.Features.Contains("central_vault") ? SecretFormPhase.Checking : SecretFormPhase.NoVault;
+        Phase = calls.Features.Contains("central_vault") ? SecretFormPhase.Form : SecretFormPhase.NoVault;
     }
 
     public SecretPreset Preset { get; }
@@ -69,6 +69,9 @@ public sealed partial class SecretForm
     public IReadOnlyDictionary<string, SecretGrant> Access => access;
     public bool ShowsLevels => levelsOf is not null;
     public bool NoteOpened { get; private set; }
+
+    /// <summary>Whether the form answers an agent's need rather than a secret added by hand.</summary>
+    public bool IsRequest => Preset.Need is not null;
 
     public bool ShowsNote => IsRequest && Preset.Note.Length > 0 && calls.Features.Contains("secret_notes");
 
@@ -140,7 +143,7 @@ public sealed partial class SecretForm
             note = new StringInfo(words).LengthInTextElements == new StringInfo(note).LengthInTextElements + 1
                 && SecretRequest.NoteLength(note) <= 200
                 ? note
-                : SecretRequest.Cut(words, 200, keepLine: true);
+                : SecretRequest.Cut(words, 200, note: true);
         }
         else { note = words; }
         // Only this warning clears itself, and only once the note no longer looks like a key.
@@ -182,7 +185,7 @@ public sealed partial class SecretForm
         if (Phase == SecretFormPhase.Saved || Busy || turn != readTurn) { return; }
 
         Central = recipient;
-        Phase = recipient is not null ? SecretFormPhase.Checking : SecretFormPhase.NoVault;
+        Phase = recipient is not null ? SecretFormPhase.Form : SecretFormPhase.NoVault;
         Notify();
     }
 
@@ -325,7 +328,7 @@ public sealed partial class SecretForm
                     replacing is { } replaced ? replaced.Entry.Env : variable,
                     replacing is null ? VaultRoutes.AddressFor(login, calls.Features) : null, value);
             }
-            catch (HubException e) when (e.Kind == HubErrorKind.Api && e.Status == 503)
+            catch (HubException e) when (e.Kind == HubErrorKind.Refusal && e.Status == 503)
             { Central = null; Phase = SecretFormPhase.NoVault; return; }
             catch (Exception e) when (IsCallFailure(e))
             {
@@ -364,7 +367,7 @@ public sealed partial class SecretForm
         Begin(Step.Checking);
         try
         {
-            var kind = entry.IsApiKey ? SecretKind.ApiKey : SecretKind.RemoteLogin;
+            var kind = entry.IsApiKey ? SecretKind.ApiKey : SecretKind.Login;
             IReadOnlyList<SaveGrant> grants;
             // Answering with the entry whose levels are on show: take its grants fresh from the
             // hub where possible, else the entry kept at ShowLevels, else the one passed in.
@@ -392,7 +395,7 @@ public sealed partial class SecretForm
                     : SecretReplaceAccess.Own(access, calls.Holders, touched, raised, Preset.Give, proposed);
                 // A remote login is only ever given as Use, whatever level the row holds.
                 grants = [.. calls.Holders.Where(rows.ContainsKey)
-                    .Select(a => new SaveGrant(a, kind == SecretKind.RemoteLogin ? SecretGrant.Use : rows[a])), .. DoorGrant()];
+                    .Select(a => new SaveGrant(a, kind == SecretKind.Login ? SecretGrant.Use : rows[a])), .. DoorGrant()];
             }
             var withNote = ShowsNote && (Asked?.NoteGoes(entry) ?? false);
             if (withNote && HoldsKey(NoteWords))
@@ -438,7 +441,7 @@ public sealed partial class SecretForm
         }
         catch (Exception e) when (IsCallFailure(e))
         {
-            if (e is HubException { Kind: HubErrorKind.Api, Status: 409 }) { declineId = Guid.NewGuid(); }
+            if (e is HubException { Kind: HubErrorKind.Refusal, Status: 409 }) { declineId = Guid.NewGuid(); }
             Message = VaultWords.NotDeclined(Why(e));
         }
         finally { End(); }
@@ -464,7 +467,7 @@ public sealed partial class SecretForm
         }
         catch (Exception e) when (IsCallFailure(e))
         {
-            if (e is HubException { Kind: HubErrorKind.Api, Status: 409 }) { clarifyId = Guid.NewGuid(); }
+            if (e is HubException { Kind: HubErrorKind.Refusal, Status: 409 }) { clarifyId = Guid.NewGuid(); }
             Message = VaultWords.NotClarified(Why(e));
             return false;
         }
@@ -535,7 +538,7 @@ public sealed partial class SecretForm
                     await VaultRoutes.AnswerAsync(calls, need, progress.Login, own ? progress.Note : null, progress.AnswerIds[need]);
                     progress.AnsweredNeeds.Add(need);
                 }
-                catch (HubException e) when (e.Kind == HubErrorKind.Api && e.Status == 409 && e.Code == "request_answered")
+                catch (HubException e) when (e.Kind == HubErrorKind.Refusal && e.Status == 409 && e.Code == "request_answered")
                 {
                     // request_answered counts as answered, so the retry loop does not stall on it.
                     // Only the form's own request gets a note about it.
@@ -627,7 +630,7 @@ public sealed partial class SecretForm
         // Rows follow the order of calls.Holders; an agent not among the holders gets nothing,
         // except the door grant.
         var agents = calls.Holders.Where(access.ContainsKey)
-            .Select(a => new SaveGrant(a, login.Kind == SecretKind.RemoteLogin ? SecretGrant.Use : access[a])).ToList();
+            .Select(a => new SaveGrant(a, login.Kind == SecretKind.Login ? SecretGrant.Use : access[a])).ToList();
         agents.AddRange(DoorGrant());
         return agents;
     }
@@ -669,7 +672,7 @@ public sealed partial class SecretForm
         Env = Preset.Env,
         Url = Preset.Url,
         // A key carries no account.
-        Username = Preset.Kind == SecretKind.RemoteLogin ? Preset.Account : "",
+        Username = Preset.Kind == SecretKind.Login ? Preset.Account : "",
     };
 
     private void Clear()
@@ -713,7 +716,7 @@ public sealed partial class SecretForm
         or IOException or UnauthorizedAccessException;
 
     private static string Why(Exception error) => error is SignStop s ? s.Message
-        : error is HubException { Kind: HubErrorKind.Api, HubWords: { Length: > 0 } } api ? HubException.Sentence(api.HubWords)
+        : error is HubException { Kind: HubErrorKind.Refusal, HubWords: { Length: > 0 } } api ? HubException.Sentence(api.HubWords)
         : error is HubException ? error.Message
         : "The hub did not answer.";
 

@@ -75,6 +75,34 @@ public sealed record CatalogEntry(
         }
     }
 
+    /// <summary>The catalog of a team answer: one entry per login reference under "logins", or null
+    /// when the answer has no catalog. An entry that is no object, has no title, or holds a field of
+    /// the wrong kind is a format error.</summary>
+    public static Dictionary<string, CatalogEntry> Read(JsonElement answer)
+    {
+        if (Lossy.Field(answer, "logins") is not { ValueKind: JsonValueKind.Object } logins) return null;
+        var catalog = new Dictionary<string, CatalogEntry>(StringComparer.Ordinal);
+        foreach (var login in logins.EnumerateObject())
+        {
+            if (!VaultIds.IsReference(login.Name)) continue;
+            var value = login.Value;
+            if (value.ValueKind != JsonValueKind.Object) throw new FormatException("an entry is not an object");
+            var title = Text(value, "title") ?? throw new FormatException("an entry has no title");
+            Dictionary<string, string> grants = null;
+            if (Lossy.Field(value, "grants") is { } given)
+            {
+                if (given.ValueKind != JsonValueKind.Object) throw new FormatException("an entry's grants are not an object");
+                grants = new(StringComparer.Ordinal);
+                foreach (var grant in given.EnumerateObject())
+                    grants[grant.Name] = grant.Value.ValueKind == JsonValueKind.String ? grant.Value.GetString()
+                        : throw new FormatException("an entry's grant is not a text");
+            }
+            catalog[login.Name] = new CatalogEntry(title, Text(value, "kind"), Text(value, "env"), grants,
+                Text(value, "note"), Lossy.True(value, "store"));
+        }
+        return catalog;
+    }
+
     /// <summary>A metadata field's text, or null when it is absent; any other
     /// value is a format error.</summary>
     private static string Text(JsonElement value, string name)

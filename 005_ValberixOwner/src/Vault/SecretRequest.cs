@@ -27,6 +27,30 @@ public sealed record SecretRequest(
         return Read(raw);
     }
 
+    /// <summary>The need's secret object, trusting nothing: a kind other than "login" is an API key;
+    /// the variable, site, saved login, note, account and replaced login are kept only in their
+    /// shapes; a give map with a value that is no text gives nothing, and a word other than use or
+    /// read is dropped alone.</summary>
+    private static SecretRequest? Read(System.Text.Json.JsonElement raw)
+    {
+        var kind = Lossy.Text(raw, "kind") == "login" ? SecretKind.Login : SecretKind.ApiKey;
+        var env = Lossy.Text(raw, "env") is { } e && System.Text.RegularExpressions.Regex.IsMatch(e, @"\A[A-Z][A-Z0-9_]{0,59}\z") ? e : null;
+        var site = Lossy.Text(raw, "site") is { } s && WebAddress.Parse(s) is { Scheme: "https" or "http", HasUser: false, AsciiHost.Length: > 0 } ? s : null;
+        Dictionary<string, SecretGrant>? give = null;
+        if (Lossy.Field(raw, "give") is { ValueKind: System.Text.Json.JsonValueKind.Object } g
+            && g.EnumerateObject().All(p => p.Value.ValueKind == System.Text.Json.JsonValueKind.String))
+        {
+            give = new(StringComparer.Ordinal);
+            foreach (var p in g.EnumerateObject())
+                if (SecretGrants.Of(p.Value.GetString()!) is { } grant) give[p.Name] = grant;
+        }
+        var saved = Lossy.Text(raw, "saved") is { } v && VaultIds.IsReference(v) ? v : null;
+        var note = Lossy.Text(raw, "note") is { } n ? Line(n, NoteMost) : null;
+        var account = Lossy.Text(raw, "account") is { } a ? Line(a, AccountMost) : null;
+        var replaces = Lossy.Text(raw, "replaces") is { } r && VaultIds.IsReference(r) ? r : null;
+        return new SecretRequest(kind, env, site, give, saved, note, account, replaces, Lossy.True(raw, "gives_no_form"));
+    }
+
     private static string? Line(string text, int most)
     {
         string trimmed = FoundationText.TrimBlanks(text);
@@ -259,6 +283,10 @@ public sealed class SecretProgress
     public bool InVault => SealedCopy is null;
 
     public string? SealedProblem { get; internal set; }
+
+    /// <summary>Whether this save replaced a stored value: a replace is always sent signed, and
+    /// nothing else is.</summary>
+    public bool Replaces => Signed is not null;
 
     /// <summary>The signed name and value, if any.</summary>
     internal (string Name, string Value)? Signed { get; }

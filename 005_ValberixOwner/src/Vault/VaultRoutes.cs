@@ -52,7 +52,7 @@ public static class VaultRoutes
         // Only a 404 status means the hub has no vault page. Every other hub error propagates, and
         // a null body becomes the hub_changed refusal.
         try { answer = await GetAsync(calls, "ui/vault", null, ReadLimit, cancel).ConfigureAwait(false); }
-        catch (HubException error) when (error.Kind == HubErrorKind.Status && error.Status == 404)
+        catch (HubException error) when (error.Kind == HubErrorKind.Refusal && error.Status == 404)
         {
             return null; // the hub has no such page at all
         }
@@ -321,7 +321,7 @@ public static class VaultRoutes
         {
             throw new ArgumentException("the note is too long or not one line", nameof(note));
         }
-        return NeedAsync(calls, need, new AnswerBody(Login: reference, Note: note), requestId, cancel);
+        return NeedAsync(calls, need, new AnswerBody(Login: reference, Decline: null, Note: note, Clarify: null), requestId, cancel);
     }
 
     /// <summary>Say no instead of giving a login: the empty word is the
@@ -340,7 +340,7 @@ public static class VaultRoutes
         {
             throw new ArgumentException("no words, or too many", nameof(words));
         }
-        return NeedAsync(calls, need, new AnswerBody(Words: words), requestId, cancel);
+        return NeedAsync(calls, need, new AnswerBody(Login: null, Decline: null, Note: null, Clarify: words), requestId, cancel);
     }
 
     // --- shared rules ---
