@@ -33,6 +33,19 @@ public sealed class CentralVaultPinsFile(string path) : ICentralVaultPins
         }
     }
 
+    /// <summary>Forgets every pin kept for the hub, whatever its fleet.</summary>
+    public void Forget(Uri hub)
+    {
+        lock (Gate)
+        {
+            var pins = Read();
+            var gone = pins.Keys.Where(k => k.StartsWith(hub.AbsoluteUri + "|", StringComparison.Ordinal)).ToList();
+            if (gone.Count == 0) return;
+            foreach (var name in gone) pins.Remove(name);
+            KeptFile.Write(path, JsonSerializer.SerializeToUtf8Bytes(pins, VaultJson.Default.DictionaryStringString));
+        }
+    }
+
     private static string Name(Uri hub, string fleet) => hub.AbsoluteUri + "|" + fleet;
 
     private Dictionary<string, string> Read()

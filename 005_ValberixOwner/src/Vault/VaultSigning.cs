@@ -101,6 +101,21 @@ public sealed class VaultSigning
         await VaultRoutes.SignedGrantAsync(calls, statement, key.Sign(statement), Guid.NewGuid(), cancel).ConfigureAwait(false);
     }
 
+    /// <summary>Signs the pool statements the hub's default still waits for, at most
+    /// <see cref="PoolBatch"/> in one round, and only while the central vault names the key this PC
+    /// pinned for the fleet. Gives how many were sent.</summary>
+    public async Task<int> PoolsAsync(IReadOnlyList<VaultPoolDue> due, CancellationToken cancel = default) {
+        if (!Offered || !calls.Features.Contains(PoolDefaultFeature) || due.Count == 0) return 0;
+        var reading = await VaultRoutes.ReadingAsync(calls, cancel).ConfigureAwait(false);
+        if (reading?.FleetId is not { } fleet || reading.Trusted(centralPin?.Invoke(fleet)) is null) return 0;
+        var sent = 0;
+        foreach (var pool in due.Take(PoolBatch)) {
+            await PoolAsync(pool.In, pool.Login, cancel).ConfigureAwait(false);
+            sent++;
+        }
+        return sent;
+    }
+
     /// <summary>Signs the replacement of one sealed record with this copy, and returns the statement
     /// with its signature.</summary>
     public async Task<(string Sign, string Signing)> ReplaceAsync(string reference, string sealedCopy,
