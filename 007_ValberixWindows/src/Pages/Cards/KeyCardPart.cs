@@ -142,7 +142,7 @@ internal sealed class KeyCardPart
         bool fresh = look == KeySaveLook.Saved && hold?.Card.Settled == false;
         // The first argument turns false once the answer has been sent. With no hold, the look is
         // null, so the mark still shows.
-        mark.Show(look != KeySaveLook.Sent, fresh);
+        mark.Show(look != KeySaveLook.Goes, fresh);
 
         bool take = forms != null && SecretForm.IsOffered(s.Fleet?.UiFeatures ?? []);
         // What takes the place of the box when the hub takes no answer in
@@ -155,8 +155,8 @@ internal sealed class KeyCardPart
         if (shows && hold is { } h && forms != null && s.Hub is { } hb && s.Fleet?.Db is { } db)
         {
             form.Show(h, forms.Drafts, hb, db, expanded,
-                label: n => s.Names.Label(n),
-                look: n => s.Agent(n) is not null ? MarkLook.Of(s.MarkOf(n),
+                names: n => s.Names.Label(n),
+                faces: n => s.Agent(n) is not null ? MarkLook.Of(s.MarkOf(n),
                     AgentState.Attention, working: false) : null);
         }
         // The card's body collapses as the card's model decides.
@@ -164,7 +164,7 @@ internal sealed class KeyCardPart
         // In a walk-through the save mark shows under the folded body.
         bool stepping = at == KeyFormAt.Step && collapsed;
         stepMark.Visibility = stepping ? Visibility.Visible : Visibility.Collapsed;
-        if (stepping) { stepMark.Show(look != KeySaveLook.Sent, fresh); }
+        if (stepping) { stepMark.Show(look != KeySaveLook.Goes, fresh); }
 
         // Folded, the box takes no room, does not show, takes no input and is
         // hidden from automation.
@@ -182,7 +182,7 @@ internal sealed class KeyCardPart
     {
         // A look the card does not take changes nothing and raises no event.
         if (hold is not { } h || !h.Card.Take(look)) { return; }
-        if (look == KeySaveLook.Sent) { Goes?.Invoke(); }
+        if (look == KeySaveLook.Goes) { Goes?.Invoke(); }
         if (look == KeySaveLook.Saved)
         {
             (FrameworkElementAutomationPeer.FromElement(head)

@@ -788,7 +788,7 @@ internal sealed class KeyFormView : StackPanel
 
         // A lock for Uses it; an eye for Reads it.
         var mark = new FontIcon
-            { Glyph = line.Level == SecretGrant.Reads ? "\uE890" : "\uE72E", FontSize = 12, Foreground = Look.Muted };
+            { Glyph = line.Level == SecretGrant.Read ? "\uE890" : "\uE72E", FontSize = 12, Foreground = Look.Muted };
         // The glyph slot is 22 wide with 12 after it, so the words start 34 in. This matches the
         // 34 margin of "No agent" and the 34 column in front of each agent's name.
         var lockGlyph = new Grid { Width = 22, Margin = new Thickness(0, 0, 12, 0), Children = { mark } };
@@ -878,21 +878,21 @@ internal sealed class KeyFormView : StackPanel
         // For a login, any grant shows as Uses, and Reads is only offered when the secret is not a
         // login.
         var current = look.Access.TryGetValue(agent, out var granted)
-            ? (look.Login ? SecretGrant.Uses : granted)
+            ? (look.Login ? SecretGrant.Use : granted)
             : (SecretGrant?)null;
         var choices = new List<FleetSelect.Choice>
         {
             new("No access", null, current is null, () => h.Form.SetAccess(agent, null)),
         };
-        choices.Add(new FleetSelect.Choice("Uses it", KeyCardWords.UsesNeverSees(name), current == SecretGrant.Uses,
-            () => h.Form.SetAccess(agent, SecretGrant.Uses)));
+        choices.Add(new FleetSelect.Choice("Uses it", KeyCardWords.UsesNeverSees(name), current == SecretGrant.Use,
+            () => h.Form.SetAccess(agent, SecretGrant.Use)));
         if (!look.Login)
-            choices.Add(new FleetSelect.Choice("Reads it", KeyCardWords.ReadsCanCopy(name), current == SecretGrant.Reads,
-                () => h.Form.SetAccess(agent, SecretGrant.Reads)));
+            choices.Add(new FleetSelect.Choice("Reads it", KeyCardWords.ReadsCanCopy(name), current == SecretGrant.Read,
+                () => h.Form.SetAccess(agent, SecretGrant.Read)));
 
         // Each agent's picker has an automation id of its own.
         var give = new FleetSelect("secret-give-" + agent);
-        give.Show(KeyCardWords.AccessOf(name), current is null ? "No access" : current == SecretGrant.Uses ? "Uses it" : "Reads it", choices.ToArray());
+        give.Show(KeyCardWords.AccessOf(name), current is null ? "No access" : current == SecretGrant.Use ? "Uses it" : "Reads it", choices.ToArray());
         give.IsEnabled = !h.Form.Busy;
         give.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(give, 2);

@@ -124,8 +124,8 @@ internal static class SecretSheet
             Shut();
         };
         view.Show(hold, forms.Drafts, u, db, true,
-            label: n => s.Names.Label(n),
-            look: n => s.Agent(n) is not null
+            names: n => s.Names.Label(n),
+            faces: n => s.Agent(n) is not null
                 ? MarkLook.Of(s.MarkOf(n), AgentState.Attention, working: false) : null);
         // Recorded before showing, so any later open is refused.
         open = p;

@@ -238,7 +238,7 @@ internal sealed class MemberChatPage : IMemberPage
         bandWords.Text = context.Members.Words.CompanyDoesNotAnswer(company);
         band.Visibility = view.Silent ? Visibility.Visible : Visibility.Collapsed;
 
-        var open = conversation.Phase == SharedLinkPhase.Open;
+        var open = conversation.Phase == SharedLinkPhase.Active;
         composer.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
         ended.Visibility = open ? Visibility.Collapsed : Visibility.Visible;
         // A closed link also hides any earlier refusal, since the box it referred to is gone.
@@ -306,7 +306,7 @@ internal sealed class MemberChatPage : IMemberPage
                     messages.Children.Add(line);
                 }
             }
-            messages.Children.Add(message.Who == SharedWho.Member ? Bubble(message.Text, 1) : AgentWords(message.Text, name));
+            messages.Children.Add(message.Who == SharedWho.You ? Bubble(message.Text, 1) : AgentWords(message.Text, name));
             drawn.Add(message.N);
         }
         return true;
@@ -320,7 +320,7 @@ internal sealed class MemberChatPage : IMemberPage
         // A send we knew we could not have delivered comes back into the box
         // rather than vanishing — you had typed it, and losing that is worse
         // than being asked once more.
-        foreach (var one in outbox.Where(one => one.State == SharedOutgoingState.Ended).ToList())
+        foreach (var one in outbox.Where(one => one.State == SharedOutgoingState.Newer).ToList())
         {
             // Trailing newlines are dropped before joining. "hi\n\n" plus a returned "later"
             // becomes "hi\nlater". A blank box takes the returned text alone.
@@ -343,11 +343,11 @@ internal sealed class MemberChatPage : IMemberPage
 
         // Ours, so they sit at our margin — and under the same ceiling the saved
         // bubbles have, so a pending ask is not wider than the answer it drew.
-        foreach (var one in outbox.Where(one => one.State != SharedOutgoingState.Ended))
+        foreach (var one in outbox.Where(one => one.State != SharedOutgoingState.Newer))
         {
             // Pending sends are drawn faded at 0.55 to set them apart from delivered ones.
             tail.Children.Add(Bubble(one.Text, opacity: 0.55));
-            if (one.State == SharedOutgoingState.Undelivered)
+            if (one.State == SharedOutgoingState.Refused)
             {
                 // "we'll try later" is always true and tells you nothing. The code is
                 // what can actually be acted on — what to allow, when to try again.

@@ -138,7 +138,7 @@ internal sealed class MemberMode
     public string Title => Place switch
     {
         MemberPlace.Code or MemberPlace.Offer => "Join with a code",
-        MemberPlace.Waiting w => Link(w.Link)?.Link.Phase == SharedLinkPhase.Revising ? context.Members.Words.CheckTitle : context.Members.Words.WaitTitle,
+        MemberPlace.Waiting w => Link(w.Link)?.Link.Phase == SharedLinkPhase.Checking ? context.Members.Words.CheckTitle : context.Members.Words.WaitTitle,
         MemberPlace.Reach => "Where do you want to reach your agents?",
         MemberPlace.AddDevice => "Add device",
         MemberPlace.Chat c => Link(c.Link)?.Link.Agents.FirstOrDefault(one => one.Agent == c.Agent)?.Words.Line ?? "",
@@ -248,7 +248,7 @@ internal sealed class MemberMode
                     {
                         // Only a code the server has answered with a link moves on; any other
                         // stage stays on the code page.
-                        Stage: SharedLinkCodeStage.Waiting, Link: { } answered
+                        Stage: SharedLinkCodeStage.Link, Link: { } answered
                     }
                     && snapshot.Links.FirstOrDefault(view => view.Id == answered) is { } joined)
                 {
@@ -370,7 +370,7 @@ internal sealed class MemberMode
             ? new MemberOfferPage(context, link)
             : null,
         // A link under revision is waited on through its check page.
-        MemberPlace.Waiting waiting when phase == SharedLinkPhase.Revising && snapshot.Links.FirstOrDefault(view => view.Id == waiting.Link) is { } revising
+        MemberPlace.Waiting waiting when phase == SharedLinkPhase.Checking && snapshot.Links.FirstOrDefault(view => view.Id == waiting.Link) is { } revising
             => new MemberCheckPage(context, revising),
         MemberPlace.Waiting waiting => new MemberWaitPage(context, waiting.Link),
         MemberPlace.Reach reach => new MemberReachPage(context, reach.Link, () => Replace(Inside(reach.Link, context.Members.Snapshot), context.Members.Snapshot)),

@@ -67,7 +67,7 @@ internal sealed class MemberCheckPage : IMemberPage
         MemberLinkView? view = snapshot.Links.FirstOrDefault(view => view.Id == link);
         // Only a snapshot showing this link with no checks left and the Checked phase ends the
         // page; a missing link changes nothing.
-        if (view is { ChecksLeft: 0, Link.Phase: SharedLinkPhase.Checked }) End();
+        if (view is { ChecksLeft: 0, Link.Phase: SharedLinkPhase.Checking }) End();
     }
 
     private readonly TextBlock wrong = FirstRun.StepControls.Warning("");
@@ -89,7 +89,7 @@ internal sealed class MemberCheckPage : IMemberPage
                 // wrong line stays shown.
                 digits.Box.Text = "";
                 break;
-            case SharedLinkCheckKind.Ended:
+            case SharedLinkCheckKind.Third:
                 End();
                 break;
         }
@@ -163,14 +163,14 @@ internal sealed class MemberCodePage : IMemberPage
         if (detached) return;
         SharedLinkCodeState? state = code == null ? null : context.Members.CodeState(code);
 
-        bool working = state?.Stage is SharedLinkCodeStage.Asking or SharedLinkCodeStage.Opening;
+        bool working = state?.Stage is SharedLinkCodeStage.Finding;
         looking.Visibility = working ? Visibility.Visible : Visibility.Collapsed;
         looking.Shimmer = working && !context.ReduceMotion();
 
         // Other stages leave the line as it is, so a typing fault stays shown.
-        if (state is { Stage: SharedLinkCodeStage.Stopped, Line: { } stopped })
+        if (state is { Stage: SharedLinkCodeStage.Line, Line: { } stopped })
             Say(context.Members.Words.Line(stopped));
-        else if (working || state is { Stage: SharedLinkCodeStage.Done })
+        else if (working || state is { Stage: SharedLinkCodeStage.Link })
             Say(null);
     }
 
@@ -227,7 +227,7 @@ internal sealed class MemberCodePage : IMemberPage
         // A second Enter, paste or edit that yields the same code while its lookup is still asking
         // or opening does not start it again.
         if (detached || (whole == code &&
-            context.Members.CodeState(whole)?.Stage is SharedLinkCodeStage.Asking or SharedLinkCodeStage.Opening)) return;
+            context.Members.CodeState(whole)?.Stage is SharedLinkCodeStage.Finding)) return;
         code = whole;
         // The code is kept even when StartCode refuses, so Show goes on reporting its state;
         // started is only called once a lookup has begun.

@@ -1,3 +1,5 @@
+using Valberix.Core.Members;
+
 namespace Valberix.Windows.Pages.Members;
 
 /// <summary>Every word that appears on a join screen or in the person's fleet.</summary>
