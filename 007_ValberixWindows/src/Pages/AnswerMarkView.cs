@@ -240,10 +240,10 @@ internal sealed class AnswerMarkView : Grid
             if (icon is not null) Children.Remove(icon);
             icon = mark.Symbol switch
             {
-                AnswerSymbol.HintContinue => Icons.Of(Icons.Hint, Look.Green, 12),
+                AnswerSymbol.Working => Icons.Of(Icons.Hint, Look.Green, 12),
                 AnswerSymbol.Failed => Icons.Of(Icons.Dismiss16, FailedTint, 12),
-                AnswerSymbol.SearchingNeedle => Icons.Of(SearchCard.IconOf(mark.Row ?? TaskSymbol.SearchingThing), Look.Orange, 12),
-                AnswerSymbol.SearchingFound => Icons.Of(SearchCard.IconOf(mark.Row ?? TaskSymbol.Found), Look.Muted, 12),
+                AnswerSymbol.Attention => Icons.Of(SearchCard.IconOf(mark.Row ?? TaskSymbol.Alert), Look.Orange, 12),
+                AnswerSymbol.Paused => Icons.Of(SearchCard.IconOf(mark.Row ?? TaskSymbol.Paused), Look.Muted, 12),
                 _ => Icons.Of(Icons.Check, Look.Muted, 12),
             };
             // Index 0 keeps the shape behind tagOwner.
@@ -399,7 +399,7 @@ internal sealed class AnswerMarkView : Grid
     /// </summary>
     private void Turn()
     {
-        if (turning || shown is not ({ } symbol, _) || symbol is not AnswerSymbol.HintContinue)
+        if (turning || shown is not ({ } symbol, _) || symbol is not AnswerSymbol.Working)
             return;
         if (!moves || icon is null || !IsLoaded || !Settings.AnimationsEnabled)
             return;

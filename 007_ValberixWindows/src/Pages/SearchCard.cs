@@ -230,10 +230,10 @@ internal sealed class SearchCard : Grid
     internal static Icon IconOf(TaskSymbol symbol) => symbol switch
     {
         TaskSymbol.Paused => Icons.PauseCircle,
-        TaskSymbol.Moved or TaskSymbol.Acted => Icons.Check,
+        TaskSymbol.Checked => Icons.Check,
         TaskSymbol.Ended => Icons.Dismiss16,
-        TaskSymbol.Blocked or TaskSymbol.Internet or TaskSymbol.Interrupted or TaskSymbol.Licence or TaskSymbol.Failed => Icons.Warning,
-        TaskSymbol.Retry => Icons.Refresh,
+        TaskSymbol.Alert or TaskSymbol.Limit or TaskSymbol.SignIn or TaskSymbol.Failed => Icons.Warning,
+        TaskSymbol.Reconnecting => Icons.Refresh,
         _ => Icons.Hint
     };
 
@@ -242,9 +242,9 @@ internal sealed class SearchCard : Grid
         // The orange group is the same set of symbols that gets the Warning icon in IconOf.
         SolidColorBrush colour = task.Mark.Symbol switch
         {
-            TaskSymbol.Passed => Look.Brush(Look.Rgb(48, 209, 88)),
+            TaskSymbol.Checked => Look.Brush(Look.Rgb(48, 209, 88)),
             TaskSymbol.Ended => Look.Brush(Look.Rgb(255, 69, 58)),
-            TaskSymbol.Blocked or TaskSymbol.Internet or TaskSymbol.Interrupted or TaskSymbol.Licence or TaskSymbol.Failed => Look.Orange,
+            TaskSymbol.Alert or TaskSymbol.Limit or TaskSymbol.SignIn or TaskSymbol.Failed => Look.Orange,
             _ => Look.Muted
         };
         FrameworkElement state = Icons.Of(IconOf(task.Mark.Symbol), colour, 16);

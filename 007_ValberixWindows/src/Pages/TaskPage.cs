@@ -320,7 +320,7 @@ internal sealed class TaskPage : Grid, IPageView, IThreadContext, IAnswers
             shownTopRows = model.ThreadTopRows;
             // Keeps the newest visibleRows rows. With 200 rows and 80 visible, it skips the first
             // 120.
-            var shownRows = model.Thread.Count <= visibleRows ? model.Thread : [.. model.Thread.Skip(model.Thread.Count - visibleRows)];
+            var shownRows = model.Thread.Count <= visibleRows ? model.Thread : ValueList.Of(model.Thread.Skip(model.Thread.Count - visibleRows));
             // The earlier-activity row takes the gap owed to an error or offline line, so the rows
             // after it fall back to their own gaps.
             if (model.Thread.Count > visibleRows) { Add("earlier-activity", RowKind.EarlierActivity, new EarlierActivity(model.EarlierWords), lineGap ?? 21); lineGap = null; }

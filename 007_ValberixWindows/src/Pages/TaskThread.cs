@@ -171,7 +171,7 @@ internal static class TaskThreadRows
         StepSymbol.Execute => FoldMark.Execute,
         StepSymbol.Fetch => FoldMark.Fetch,
         StepSymbol.Thought => FoldMark.Thought,
-        StepSymbol.Child => FoldMark.Child,
+        StepSymbol.Subagent => FoldMark.Child,
         StepSymbol.Plan => FoldMark.Plan,
         StepSymbol.Steps => FoldMark.Steps,
         _ => FoldMark.Other,

@@ -157,7 +157,7 @@ internal sealed class KeyCardPart
             form.Show(h, forms.Drafts, hb, db, expanded,
                 names: n => s.Names.Label(n),
                 faces: n => s.Agent(n) is not null ? MarkLook.Of(s.MarkOf(n),
-                    AgentState.Attention, working: false) : null);
+                    AgentState.Attention, moves: false) : null);
         }
         // The card's body collapses as the card's model decides.
         bool collapsed = Collapsed(at == KeyFormAt.Step ? false : expanded);

@@ -126,7 +126,7 @@ internal static class SecretSheet
         view.Show(hold, forms.Drafts, u, db, true,
             names: n => s.Names.Label(n),
             faces: n => s.Agent(n) is not null
-                ? MarkLook.Of(s.MarkOf(n), AgentState.Attention, working: false) : null);
+                ? MarkLook.Of(s.MarkOf(n), AgentState.Attention, moves: false) : null);
         // Recorded before showing, so any later open is refused.
         open = p;
         p.IsOpen = true;

@@ -355,7 +355,7 @@ internal sealed class MemberChatPage : IMemberPage
                 why.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 why.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 // NotSent may give null; it is shown as empty text.
-                var reason = Look.Words(context.Members.Words.NotSent(one.Code ?? "", name) ?? "", 12, 16, Look.Orange, variant: true);
+                var reason = Look.Words(context.Members.Words.NotSent(one.Code ?? "", name) ?? "", 12, 16, Look.Orange);
                 reason.TextAlignment = TextAlignment.Right;
                 why.Children.Add(reason);
                 var remove = StepControls.Link("Remove", "member-remove-message");

@@ -59,7 +59,7 @@ internal static class MemberWords
     /// invites you".
     /// </summary>
     public static string Invites(string from, string? company, string? person, SharedLinkPurpose? kind)
-        => kind is SharedLinkPurpose.TrustDevice
+        => kind is SharedLinkPurpose.Device
             ? person is null ? AddThisPc : $"Add this PC to {person}'s devices"
             : company is null ? $"{from} invites you" : $"{from} invites you to {company}";
 
