@@ -2,7 +2,7 @@ namespace Valberix.Core;
 
 public enum ActivityColumn { InProgress, Waiting, Done }
 public enum ActivityPeriod { Today, Week, Month, All }
-public enum ActivityRowKind { Tool, Thought, Message, Plan, Error, Truncated }
+public enum ActivityRowKind { Tool, Thought, Message, Plan, Error, Truncated, Guidance }
 /// <summary>
 /// Unknown comes first, so default(AgentState) is Unknown.
 /// </summary>
@@ -14,7 +14,7 @@ public enum ChatBrand { WhatsApp, Telegram }
 public enum ChatPending { None, Waiting, SpokenSince, TurnOver }
 public enum ChatRowKind { Stamp, Message, Reply, Request }
 public enum ChildState { Working, Done, Failed }
-public enum HubRole { Device, Owner }
+public enum HubRole { Device, Owner, Standalone }
 
 /// <summary>
 /// None is first and so is the default value.

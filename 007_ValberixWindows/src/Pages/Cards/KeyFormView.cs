@@ -604,7 +604,7 @@ internal sealed class KeyFormView : StackPanel
     {
         switch (row.Value)
         {
-            case KeyRowValue.Url:
+            case KeyRowValue.Code:
                 var url = Look.Words(row.Words, 14, 20, null, false, true);
                 url.FontFamily = new FontFamily("Cascadia Mono, Consolas");
                 url.TextWrapping = TextWrapping.Wrap;
@@ -642,8 +642,8 @@ internal sealed class KeyFormView : StackPanel
         if (fields.TryGetValue(row.Id, out var shared))
             return shared;
 
-        var field = new KeyField(row.Placeholder, row.Id, row.Value == KeyRowValue.Seed,
-            row.Value == KeyRowValue.Environment,
+        var field = new KeyField(row.Placeholder, row.Id, row.Value == KeyRowValue.Secret,
+            row.Value == KeyRowValue.CodeText,
             step ? 34 : 32, step ? 15 : 14);
         if (step) field.Width = 380;
         field.Set(ValueOf(row.Id, h.Form));

@@ -67,7 +67,7 @@ internal sealed class WelcomePage : IStepView {
         }
         // The manager must be marks[0]: Draw poses marks[0] as the manager and agent i as marks[i
         // + 1].
-        var manager = new WelcomeMark(GlyphKind.Sigma, 3, 100, manager: true, turns: false);
+        var manager = new WelcomeMark(GlyphKind.Sparkle, 3, 100, manager: true, turns: false);
         Place(manager, WelcomePlan.ManagerAt);
         marks.Add(manager);
         team.Children.Add(manager);

@@ -17,9 +17,9 @@ internal static class WelcomePlan
     public sealed record Agent(double Dx, GlyphKind Kind, int Tone, Move Move);
 
     public static readonly IReadOnlyList<Agent> Agents = [
-        new(-360, GlyphKind.Sun, 4, Move.Breathe), new(-216, GlyphKind.Moon, 1, Move.QuarterTurn),
-        new(-72, GlyphKind.Tree, 5, Move.Breathe), new(72, GlyphKind.Wave, 7, Move.Rock),
-        new(216, GlyphKind.ShieldCheck, 0, Move.QuarterTurn), new(360, GlyphKind.Target, 8, Move.SixthTurn)
+        new(-360, GlyphKind.Burst, 4, Move.Breathe), new(-216, GlyphKind.Moon, 1, Move.QuarterTurn),
+        new(-72, GlyphKind.Clover, 5, Move.Breathe), new(72, GlyphKind.Drop, 7, Move.Rock),
+        new(216, GlyphKind.Hexagon, 0, Move.QuarterTurn), new(360, GlyphKind.Circle, 8, Move.SixthTurn)
     ];
 
     /// <summary>Nine tones, each a lighter colour for away and a deeper one for home.</summary>
