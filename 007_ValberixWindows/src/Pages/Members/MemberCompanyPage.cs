@@ -118,7 +118,7 @@ internal sealed class MemberCompanyPage : IMemberPage
         // Each draw rebuilds the whole form from scratch.
         form.Children.Clear();
 
-        foreach (Fleet.MemberBranch branch in MemberFleet.Branches(view.Link, context.Members.InChat))
+        foreach (Fleet.MemberBranch branch in MemberFleet.Branches(view.Link))
             DrawBranch(branch);
         DrawApps(view);
         DrawDevices(other);
