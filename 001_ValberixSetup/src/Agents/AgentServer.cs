@@ -37,7 +37,7 @@ public sealed record AgentServerView
     /// <summary>
     /// Done still counts as building, so Runs stays true after the cloud step finishes.
     /// </summary>
-    public bool Builds => this.Cloud.Stage is CloudStep.Stage.Building or CloudStep.Stage.Done;
+    public bool Builds => this.Cloud.Stage is CloudStep.Stage.Making or CloudStep.Stage.Joining;
     public bool Runs => Builds || this.Install.Running || HandsOver || AsksHub;
 
     /// <summary>

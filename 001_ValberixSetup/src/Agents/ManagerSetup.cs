@@ -1,10 +1,7 @@
 using System.Text.Json;
 using Valberix.Core;
-using Valberix.Remote.Desktop;
 using Valberix.Owner.Reads;
-using Valberix.Setup.Accounts;
 using Valberix.Setup.FirstRun;
-using Valberix.Setup.Host;
 using Valberix.Setup.Install;
 
 namespace Valberix.Setup.Agents;

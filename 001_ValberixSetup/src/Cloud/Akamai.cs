@@ -271,6 +271,16 @@ internal sealed class Akamai : CloudServers
     }
 
     /// <summary>
+    /// Whether a Linode type carries the make: not a GPU type, at least Need(use) of memory (megabytes), at least
+    /// 20 GB of disk (given in megabytes) and a monthly price above zero.
+    /// </summary>
+    private static bool Fits(JsonObject type, CloudServerUse use) =>
+        Json.String(Json.At(type, "class")) is { } kind && kind != "gpu"
+        && Json.Int(Json.At(type, "memory")) is { } memory && memory >= Need(use)
+        && Json.Int(Json.At(type, "disk")) is { } disk && disk >= 20 * 1024
+        && Json.Double(Json.At(Json.At(type, "price"), "monthly")) is > 0;
+
+    /// <summary>
     /// The monthly price <paramref name="type"/> charges in <paramref name="region"/>,
     /// falling back to the type's base price when the region price list has none for
     /// the region.

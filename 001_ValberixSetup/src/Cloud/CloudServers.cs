@@ -272,7 +272,7 @@ public abstract partial class CloudServers : ICloud
     {
         // When an offer was chosen, an empty result means it is gone, rather than that nothing
         // fits.
-        return new CloudException(chosen is not null ? CloudFailure.NotTakenAnyMore : CloudFailure.NoRoom,
+        return new CloudException(chosen is not null ? CloudFailure.Taken : CloudFailure.NoRoom,
                                   Provider);
     }
 

@@ -4,6 +4,7 @@ public enum CloudFailure
 {
     NotAToken, NoToken, TokenNotAccepted, ReadOnlyToken, RateLimited, Unreachable, Refused, Unsure, TakenBack, Unread,
     UnreadTakenBack, NotUnderstood, NoRoom, Full, Taken, NotReady, NotAServerName, NotAPublicKey, NotAnAuthKey, LeftBehind,
+    NotThere, NotAllowed,
 }
 
 public enum CloudProvider { Hetzner, DigitalOcean, Vultr, Akamai }

@@ -205,7 +205,7 @@ public sealed class CloudStep
             try
             {
                 ICloud cloud = deps.Cloud(provider);
-                var offers = await cloud.OffersAsync(use, run.Token).ConfigureAwait(false);
+                var offers = await cloud.OffersAsync(use, cancel: run.Token).ConfigureAwait(false);
                 if (!run.IsCancellationRequested) Set(v =>
                 {
                     // The kind the user picked earlier is kept if the new offers still have it;

@@ -39,12 +39,6 @@ public interface IKeptRecord<out T>
     T CutOff();
 }
 
-public interface ISetupChoices
-{
-    string Get(string name);
-    void Set(string name, string value);
-}
-
 public enum ManagerSetupStep { Manager, Provider, Servers, SignIn }
 
 public static class SetupChoiceNames

@@ -78,7 +78,7 @@ public sealed class KeptRecords<T> where T : class, IKeptRecord<T> {
         lock (gate) {
 
         var all = Loaded();
-        counts = !all.TryGetValue(@record.Id, out var previous) || !System.Equals(previous, @record);
+        counts = !all.TryGetValue(@record.Id, out var previous) || !object.Equals(previous, @record);
         // An unchanged record still goes on while saves are pending, so they get retried. With
         // nothing pending, it returns without raising the event.
         if (!counts && unsaved.Count == 0) {

@@ -178,7 +178,7 @@ public sealed record SetupState
         // building placeholder, which waits while the providers are asked - and which
         // one this is rests on the cloud step's stage rather than on the page paired
         // with either of them.
-        SetupPage.Token => Cloud?.Stage is CloudStep.Stage.Tested or CloudStep.Stage.Building
+        SetupPage.Token => Cloud?.Stage is CloudStep.Stage.Choosing or CloudStep.Stage.Making
             ? "building"
             : "token",
         SetupPage.Vps => "vps",
@@ -192,7 +192,7 @@ public sealed record SetupState
             : null;
 
     /// <summary>Whether the cloud step has tested its token or is building.</summary>
-    public bool CloudBuilds => Cloud?.Stage is CloudStep.Stage.Tested or CloudStep.Stage.Building;
+    public bool CloudBuilds => Cloud?.Stage is CloudStep.Stage.Choosing or CloudStep.Stage.Making;
 
     /// <summary>
     /// Whether the fleet's machines are listed - in the flow that builds it rather than

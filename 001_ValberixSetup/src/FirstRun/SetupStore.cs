@@ -333,7 +333,7 @@ public sealed partial class SetupStore : IDisposable
         if (s.Page != SetupPage.Token || s.TokenOf is not { } provider) return;
         // Opens only on an empty step, so a listing that is already open or loading is not
         // restarted.
-        if (hubCloud.Now.Stage == CloudStep.Stage.Empty && hubCloud.Holds(provider))
+        if (hubCloud.Now.Stage == CloudStep.Stage.Token && hubCloud.Holds(provider))
             hubCloud.OpenAsync(provider, CloudServerUse.Hub, true);
     }
 
@@ -360,7 +360,7 @@ public sealed partial class SetupStore : IDisposable
         // A null ManagersProvider means the same provider as the hub.
         CloudProvider provider = s.ManagersProvider ?? hubs;
         CloudStep.View managers = managersCloud.Now;
-        if (managers.Stage == CloudStep.Stage.Empty)
+        if (managers.Stage == CloudStep.Stage.Token)
         {
             // The Busy check keeps a second listing from opening while one is already on its way.
             if (!managersCloud.Busy && managersCloud.Holds(provider))
@@ -410,7 +410,7 @@ public sealed partial class SetupStore : IDisposable
     public void ManagersAt(CloudProvider provider)
     {
         // Acts only once the hub's provider is known and the second server is not past choosing.
-        if (hubCloud.Now.Provider is not { } hubs || managersCloud.Now.Stage is not (CloudStep.Stage.Empty or CloudStep.Stage.Choosing)) return;
+        if (hubCloud.Now.Provider is not { } hubs || managersCloud.Now.Stage is not (CloudStep.Stage.Token or CloudStep.Stage.Choosing)) return;
         // A provider equal to the hub's is stored as null, meaning the same as the hub.
         Set(s => s with { ManagersProvider = provider == hubs ? null : provider });
         managersCloud.Cancel();
@@ -523,7 +523,7 @@ public sealed partial class SetupStore : IDisposable
         {
             SetupState s = State;
             CloudStep.View managers = managersCloud.Now;
-            bool building = managers.Stage is CloudStep.Stage.Making or CloudStep.Stage.Read;
+            bool building = managers.Stage is CloudStep.Stage.Making or CloudStep.Stage.Joining;
             bool full = s.ManagersToken is null && managers.Provider is { } shown && s.ManagersFull.Contains(shown);
             return building || ManagersChoiceOpen && !full;
         }

@@ -570,7 +570,7 @@ public static class StartAgain
 
         public static string Says(Exception error, CloudProvider? provider = null) => error switch
         {
-            CloudException { Failure: CloudFailure.Unauthorized or CloudFailure.Forbidden } cloud =>
+            CloudException { Failure: CloudFailure.TokenNotAccepted or CloudFailure.ReadOnlyToken } cloud =>
                 CloudProviders.Name(cloud.Provider) + " refused the token.",
             CloudException cloud => cloud.Message,
             FleetKeyException key => key.Message,

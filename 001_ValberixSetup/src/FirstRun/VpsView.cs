@@ -1,5 +1,5 @@
 using Valberix.Setup.Install;
-using Valberix.Setup.Install.ServerCheck;
+using static Valberix.Setup.Install.ServerCheck;
 
 namespace Valberix.Setup.FirstRun;
 

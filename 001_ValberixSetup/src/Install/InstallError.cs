@@ -1,4 +1,3 @@
-using Valberix.Setup.Remote;
 using Valberix.Remote;
 
 namespace Valberix.Setup.Install;

@@ -193,6 +193,12 @@ public sealed record JoinedDevice(string Name, IReadOnlyList<string> Addresses,
 /// </summary>
 public sealed class FleetKeyException : Exception
 {
+    public FleetKeyException(FleetKeyFailure failure, string? says = null) : base(Words(failure, says))
+    {
+        Failure = failure;
+        Says = says;
+    }
+
     public FleetKeyFailure Failure { get; }
 
     /// <summary>The words the tailnet gave, or null when it gave none.</summary>

@@ -52,6 +52,38 @@ public static class FleetPolicy
         return NeedsOf(members);
     }
 
+    /// <summary>The policy text with what it <paramref name="needs"/> written in, its comments and layout kept: the tag
+    /// owner line into <c>tagOwners</c> and the missing grants onto the end of <c>grants</c>, each made where absent.
+    /// Null when the text is missing, does not parse, names either member twice or holds one of another shape.</summary>
+    public static string? Writing(Needs needs, string? text)
+    {
+        if (text is null) return null;
+        var bytes = Encoding.UTF8.GetBytes(text);
+        if (Parsed(bytes) is null || Scan(bytes) is not { } found
+            || found.Twice.Contains("tagowners") || found.Twice.Contains("grants")) return null;
+        var inserts = new List<(int At, string Text)>();
+        var members = new List<string>();
+        if (needs.Tag)
+        {
+            if (!found.Members.TryGetValue("tagowners", out var owners)) members.Add("\"tagOwners\": {" + TagLine + "}");
+            else if (owners.Opener == '{') inserts.Add((owners.ValueStart, "\n\t\t" + TagLine + ","));
+            else return null;
+        }
+        if (needs.Grants.Count > 0)
+        {
+            var lines = string.Join(",", needs.Grants.Select(g => "\n\t\t" + g.Text));
+            if (!found.Members.TryGetValue("grants", out var grants)) members.Add("\"grants\": [" + lines + "\n\t]");
+            else if (grants.Opener == '[') inserts.Add((grants.ValueStart, lines + ","));
+            else return null;
+        }
+        if (members.Count > 0) inserts.Add((found.Root, "\n\t" + string.Join(",\n\t", members) + ","));
+        var output = new List<byte>(bytes);
+        // From the end backwards, so each place found in the original text still stands where it was.
+        foreach (var (at, words) in inserts.OrderByDescending(i => i.At)) output.InsertRange(at, Encoding.UTF8.GetBytes(words));
+        var written = output.ToArray();
+        return Parsed(written) is null ? null : Encoding.UTF8.GetString(written);
+    }
+
     /// <summary>What a policy's top level lacks: the tag owner entry, and each of <see cref="Grants"/>
     /// that no existing grant covers, unless the policy already allows everything.</summary>
     internal static Needs NeedsOf(Dictionary<string, JsonNode?> policy)

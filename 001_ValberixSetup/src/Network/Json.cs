@@ -58,7 +58,7 @@ internal static class Json
     public static JsonObject? Object(JsonNode? node) => node as JsonObject;
     public static JsonArray? Array(JsonNode? node) => node as JsonArray;
 
-    public static JsonNode? At(JsonNode? node, string name) =>
+    public static JsonNode? At(this JsonNode? node, string name) =>
         node is JsonObject o && o.TryGetPropertyValue(name, out var v) ? v : null;
 
     /// <summary>
@@ -72,10 +72,10 @@ internal static class Json
 
     // A value of the wrong type reads as missing, the same as a null or an
     // absent member.
-    public static string? String(JsonNode? node) =>
+    public static string? String(this JsonNode? node) =>
         node is JsonValue v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string?>() : null;
 
-    public static bool? Bool(JsonNode? node) => node is JsonValue v ? v.GetValueKind() switch
+    public static bool? Bool(this JsonNode? node) => node is JsonValue v ? v.GetValueKind() switch
     {
         JsonValueKind.True => true,
         JsonValueKind.False => false,
@@ -83,7 +83,7 @@ internal static class Json
     } : null;
 
     // Integral, in range, and a number.
-    public static int? Int(JsonNode? node)
+    public static int? Int(this JsonNode? node)
     {
         var d = Decimal(node);
         // 3.0 gives 3, 3.5 gives null, and 3e9 gives null because it is out of range.
@@ -92,7 +92,7 @@ internal static class Json
             : null;
     }
 
-    public static long? Long(JsonNode? node)
+    public static long? Long(this JsonNode? node)
     {
         var d = Decimal(node);
         return d is { } v && v == Math.Truncate(v) && v >= long.MinValue && v <= long.MaxValue
@@ -100,7 +100,7 @@ internal static class Json
             : null;
     }
 
-    public static double? Double(JsonNode? node) =>
+    public static double? Double(this JsonNode? node) =>
         node is JsonValue { } v && v.GetValueKind() == JsonValueKind.Number &&
         v.TryGetValue<double>(out var d) ? d : null;
 
@@ -139,7 +139,7 @@ internal static class Json
         return result;
     }
 
-    public static List<string>? AllStrings(JsonNode? node)
+    public static List<string>? AllStrings(this JsonNode? node)
     {
         if (node is not JsonArray a)
             return null;

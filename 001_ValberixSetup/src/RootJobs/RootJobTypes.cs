@@ -34,5 +34,3 @@ public enum ProofFailure { NoPath, NoValue, Refused, NoAnswer, NotKept }
 public enum SweepReading { Unread, Holds, Faulty }
 
 public enum SweepStep { Nothing, Settle, Seen, Wait, Run }
-
-public enum TrustRead { Root, Agents }

@@ -1,5 +1,4 @@
 using Valberix.Core;
-using Valberix.Owner.Fleet;
 using Valberix.Remote;
 using Valberix.Setup.Install;
 

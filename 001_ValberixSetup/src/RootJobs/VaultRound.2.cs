@@ -3,7 +3,6 @@ using Valberix.Core;
 using Valberix.Owner.Reads;
 using Valberix.Owner.Vault;
 using Valberix.Remote;
-using Valberix.Remote.Scripts;
 using Valberix.Setup.Install;
 
 namespace Valberix.Setup.RootJobs;

@@ -107,7 +107,7 @@ namespace Valberix.Setup.Servers
         // ── the spin (UI), forwarded ──
 
         /// <summary>Forwarded from <see cref="FirstRunView.Builds"/>.</summary>
-        public bool Builds => Cloud.Stage is CloudStep.Stage.Building or CloudStep.Stage.Joining;
+        public bool Builds => Cloud.Stage is CloudStep.Stage.Making or CloudStep.Stage.Joining;
 
         /// <summary>Forwarded from <see cref="FirstRunView.Runs"/> (UI): the provider build or the UI's own install.</summary>
         public bool Runs => Builds || Install.Running || HandsOver || AsksHub;

@@ -1,0 +1,29 @@
+using System.Text.Json.Serialization;
+
+namespace Valberix.Setup.Servers;
+
+public sealed partial class ServerChecksStore
+{
+    /// <summary>
+    /// Runs a read or a write of the file up to <see cref="Tries"/> times, <see cref="RetryWait"/> apart, while it fails
+    /// for a passing reason (the file held open by another program); the last failure is thrown.
+    /// </summary>
+    private static T Retried<T>(Func<T> work)
+    {
+        for (int tried = 1; ; tried++)
+        {
+            try
+            {
+                return work();
+            }
+            catch (IOException ex) when (tried < Tries && ex is not (FileNotFoundException or DirectoryNotFoundException or PathTooLongException))
+            {
+                Thread.Sleep(RetryWait);
+            }
+        }
+    }
+}
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(Dictionary<string, KeptChecklist>))]
+internal sealed partial class ServerChecksJson : JsonSerializerContext;
