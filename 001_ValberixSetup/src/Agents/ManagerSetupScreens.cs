@@ -203,7 +203,7 @@ public static class ManagerSetupScreens
 		// it reads the same under any locale.
 		if (steps is not null)
 			cs.Add(new SetupControl(
-				SetupControlKind.BarSteps, "", "agent-setup-bar",
+				SetupControlKind.Bar, "", "agent-setup-bar",
 				v.BarPart?.ToString(System.Globalization.CultureInfo.InvariantCulture),
 				false, steps));
 		return cs;

@@ -8,5 +8,5 @@ public sealed record SetupControl(SetupControlKind Kind, string Words, string Id
 /// Detail, Warning and Progress may be null on screens that have none.
 /// </summary>
 public sealed record SetupScreen(string Name, string Title, bool Waits, string? Detail,
-    IReadOnlyList<SetupControl> Controls, string? Warning, bool Back,
-    SetupProgress? Progress);
+    IReadOnlyList<SetupControl> Controls, string? Warning = null, bool Back = false,
+    SetupProgress? Progress = null);

@@ -382,7 +382,7 @@ public static class SetupScreens
         SetupPage.Token => Token(s, culture),
         SetupPage.Vps => Vps(s),
         SetupPage.Installing => Installing(s, runs, showsBuild),
-        _ => new SetupScreen("done", CheckingFleet, true, null, [], null, AdminChrome: true),
+        _ => new SetupScreen("done", CheckingFleet, true, null, [], null, Back: true),
     };
 
     /// <summary>
@@ -408,13 +408,13 @@ public static class SetupScreens
         ReportsDetail,
         [
             new(SetupControlKind.Card, SendReports, "first-run-reports-send",
-                Checked: s.SendsReports == true),
+                Marked: s.SendsReports == true),
             new(SetupControlKind.Card, DontSend, "first-run-reports-none",
-                Checked: s.SendsReports == false),
+                Marked: s.SendsReports == false),
             new(SetupControlKind.Muted, ReportsLater, "first-run-reports-later", Privacy),
         ],
         null,
-        AdminChrome: true,
+        Back: true,
         Progress: s.Progress);
 
     /// <summary>
@@ -443,7 +443,7 @@ public static class SetupScreens
         }
 
         return new SetupScreen("name", NameTitle, false, FirstRunNameDetail, controls, null,
-            AdminChrome: true, Progress: s.Progress);
+            Back: true, Progress: s.Progress);
     }
 
     /// <summary>
@@ -468,7 +468,7 @@ public static class SetupScreens
                 AiCardLine(p),
                 s.AiProvider == p)).ToList(),
             null,
-            AdminChrome: true,
+            Back: true,
             Progress: s.Progress);
     }
 
@@ -487,13 +487,13 @@ public static class SetupScreens
                 SetupControlKind.Card,
                 ServersSketch.Words(step),
                 "first-run-servers-" + ServersSteps.Raw(step),
-                Checked: step == s.ServersStep)),
+                Marked: step == s.ServersStep)),
             new(SetupControlKind.Muted, ServersSteps.Fact(s.ServersStep), "first-run-servers-fact",
                 ServersSteps.Risk(s.ServersStep)),
             new(SetupControlKind.Button, Continue, "first-run-servers-continue"),
         ],
         null,
-        AdminChrome: true,
+        Back: true,
         Progress: s.Progress);
 
     /// <summary>
@@ -528,7 +528,7 @@ public static class SetupScreens
             NetworkDetail,
             controls,
             s.Network.Failure,
-            AdminChrome: true,
+            Back: true,
             Progress: s.Progress);
     }
 
@@ -546,7 +546,7 @@ public static class SetupScreens
                 SetupControlKind.Steps,
                 string.Empty,
                 "first-run-key-steps",
-                Options: KeySteps));
+                Lines: KeySteps));
             controls.Add(new SetupControl(
                 SetupControlKind.Paste,
                 PasteHere,
@@ -567,7 +567,7 @@ public static class SetupScreens
             null,
             controls,
             s.Key.Failure,
-            AdminChrome: true,
+            Back: true,
             Progress: s.Progress);
     }
 
@@ -626,14 +626,14 @@ public static class SetupScreens
                         SetupControlKind.Steps,
                         string.Empty,
                         "first-run-managers-token-steps",
-                        Options: TokenSteps(managersProvider)),
+                        Lines: TokenSteps(managersProvider)),
                     new SetupControl(
                         SetupControlKind.Paste,
                         PasteHere,
                         "first-run-managers-token"),
                 ],
                 s.ManagersCloud?.Failure,
-                AdminChrome: true,
+                Back: true,
                 Progress: s.Progress);
         }
 
@@ -650,7 +650,7 @@ public static class SetupScreens
                     : MakingAt(provider),
                 [],
                 null,
-                AdminChrome: false);
+                Back: false);
         }
 
         // One combined choice, once. Choosing or making either server lands
@@ -716,7 +716,7 @@ public static class SetupScreens
                     SetupControlKind.Card,
                     made.Row(culture),
                     "cloud-choice-new",
-                    Checked: cloud.Chosen is null));
+                    Marked: cloud.Chosen is null));
 
                 // Each existing server is checked when Chosen equals its Id, and its id carries
                 // that Id so the press can name it.
@@ -727,7 +727,7 @@ public static class SetupScreens
                         existing.Name,
                         "cloud-choice-" + existing.Id,
                         existing.Summary,
-                        Checked: cloud.Chosen == existing.Id));
+                        Marked: cloud.Chosen == existing.Id));
                 }
 
                 // The button wording follows the same choice as the checked card.
@@ -752,7 +752,7 @@ public static class SetupScreens
                 SetupControlKind.Steps,
                 string.Empty,
                 "first-run-cloud-token-steps",
-                Options: TokenSteps(provider)));
+                Lines: TokenSteps(provider)));
             controls.Add(new SetupControl(
                 SetupControlKind.Paste,
                 PasteHere,
@@ -775,7 +775,7 @@ public static class SetupScreens
         // Both the combined and the single choice use the token id; only the controls and title
         // tell them apart.
         return new SetupScreen("token", combined, keepsBuilding, null, controls, failure,
-            AdminChrome: true, Progress: s.Progress);
+            Back: true, Progress: s.Progress);
     }
 
     /// <summary>
@@ -795,17 +795,17 @@ public static class SetupScreens
                     "vps", VpsTitle, false, null,
                     new[] { new SetupControl(SetupControlKind.Field, Address, "first-run-vps-address") },
                     null,
-                    AdminChrome: true,
+                    Back: true,
                     Progress: s.Progress),
 
             VpsPhase.Checking =>
                 new SetupScreen("vps", Checking(vps.Host), true, null, [], null,
-                    AdminChrome: true, Progress: s.Progress),
+                    Back: true, Progress: s.Progress),
 
             VpsPhase.Waiting =>
                 new SetupScreen("vps", WaitingFor(vps.Host), true, null,
                     [new SetupControl(SetupControlKind.Muted, vps.Why ?? "", "first-run-vps-wait")], null,
-                    AdminChrome: true,
+                    Back: true,
                     Progress: s.Progress),
 
             VpsPhase.Password =>
@@ -816,7 +816,7 @@ public static class SetupScreens
                         .. vps.TakesKey ? KeyControls(vps) : [],
                     ],
                     null,
-                    AdminChrome: true,
+                    Back: true,
                     Progress: s.Progress),
 
             VpsPhase.Ready =>
@@ -827,19 +827,19 @@ public static class SetupScreens
                         new SetupControl(SetupControlKind.Muted, vps.Changes ?? "", "first-run-vps-changes"),
                     ],
                     null,
-                    AdminChrome: true,
+                    Back: true,
                     Progress: s.Progress),
 
             // A stopped connect that takes a key shows the key controls again.
             VpsPhase.Stopped when vps.TakesKey
                 => new SetupScreen("vps", vps.Host, false, null, KeyControls(vps), vps.Why,
-                    AdminChrome: true, Progress: s.Progress),
+                    Back: true, Progress: s.Progress),
 
             _ => new SetupScreen(
                 "vps", vps.Host, false, null,
                 [new SetupControl(SetupControlKind.Button, TryAgain, "first-run-vps-again")],
                 vps.Why,
-                AdminChrome: true,
+                Back: true,
                 Progress: s.Progress),
         };
     }
@@ -905,14 +905,14 @@ public static class SetupScreens
                         SetupControlKind.Steps,
                         string.Empty,
                         "first-run-managers-token-steps",
-                        Options: TokenSteps(missingToken)),
+                        Lines: TokenSteps(missingToken)),
                     new SetupControl(
                         SetupControlKind.Paste,
                         PasteHere,
                         "first-run-managers-token"),
                 ],
                 s.ManagersCloud?.Failure,
-                AdminChrome: !runs);
+                Back: !runs);
         }
 
         // While the build is shown, the install state is not read at all.
@@ -920,7 +920,7 @@ public static class SetupScreens
         {
             return new SetupScreen(
                 "installing", BuildingTitle, true,
-                null, [], null, AdminChrome: !runs);
+                null, [], null, Back: !runs);
         }
 
         // Both hold only once the run has stopped. A running install is never treated as failed or
@@ -943,7 +943,7 @@ public static class SetupScreens
                     SetupControlKind.Steps,
                     string.Empty,
                     "install-network-key-steps",
-                    Options: KeySteps),
+                    Lines: KeySteps),
                 new(
                     SetupControlKind.Paste,
                     PasteHere,
@@ -965,7 +965,7 @@ public static class SetupScreens
 
             return new SetupScreen("installing", HubDidNotInstall, s.Key.Busy, null, keyControls,
                 ins.NetworkFailure ?? s.Key.Failure,
-                AdminChrome: !runs);
+                Back: !runs);
         }
 
         // Once the hub is installed and answers, the page can be opened.
@@ -1004,7 +1004,7 @@ public static class SetupScreens
                 SetupControlKind.Link,
                 signIn.Server is { } server ? ApproveServer(server) : ApproveInTailscale,
                 "install-network-sign-in",
-                Options: [OpenLink]));
+                Lines: [OpenLink]));
         }
         else if (pageBoots)
         {
@@ -1029,6 +1029,6 @@ public static class SetupScreens
             null,
             installControls,
             ins.Failure,
-            AdminChrome: !runs);
+            Back: !runs);
     }
 }
