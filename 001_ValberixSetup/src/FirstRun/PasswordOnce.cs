@@ -92,7 +92,7 @@ public static class PasswordOnce
             RemoteResult result = await remote.RunAsync(call, cancel: cancel).ConfigureAwait(false);
 
             // Cancelling surfaces as an exception rather than a Refused outcome.
-            if (result.Failure == RemoteFailure.Cancelled)
+            if (result.Failure == RemoteFailure.Canceled)
             {
                 throw new OperationCanceledException(cancel);
             }
@@ -166,7 +166,7 @@ public static class PasswordOnce
         };
         RemoteResult result = await remote.RunAsync(call, cancel: cancel).ConfigureAwait(false);
 
-        if (result.Failure == RemoteFailure.Cancelled)
+        if (result.Failure == RemoteFailure.Canceled)
         {
             throw new OperationCanceledException(cancel);
         }
@@ -177,9 +177,9 @@ public static class PasswordOnce
 
     // A refused password and a refused key are told apart; anything else is the ordinary failure.
     internal static string Refusal(RemoteFailure failure, RemoteLogin login, InstallTarget target)
-        => failure is RemoteFailure.PermissionDenied && login is RemoteLogin.PasswordOnce
+        => failure is RemoteFailure.LoginRefused && login is RemoteLogin.PasswordOnce
             ? ServerCheck.PasswordRefused(target.Host, target.User)
-            : failure is RemoteFailure.PermissionDenied && login is RemoteLogin.KeyOnce
+            : failure is RemoteFailure.LoginRefused && login is RemoteLogin.KeyOnce
                 ? KeyNotTaken(target.Host, target.User)
                 : ServerCheck.Failed(target.Host, target.Port, target.User, failure, login);
 

@@ -627,10 +627,10 @@ public sealed partial class SetupStore : IDisposable
             }
             // Any readable result other than Loaded means the key needs a passphrase before it can
             // sign.
-            SetVps(run, s => s with { Vps = s.Vps with { KeyName = name, KeyAsksPassphrase = check != OwnerKeyCheck.Loaded,
+            SetVps(run, s => s with { Vps = s.Vps with { KeyName = name, KeyAsksPassphrase = check != OwnerKeyCheck.Usable,
                 KeyWarning = null } });
             // An unencrypted key signs with no passphrase to offer.
-            if (check == OwnerKeyCheck.Loaded) await AddWithKeyAsync(run, target, sudo: null).ConfigureAwait(false);
+            if (check == OwnerKeyCheck.Usable) await AddWithKeyAsync(run, target, sudo: null).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { CryptographicOperations.ZeroMemory(file); if (vpsWork.Owns(run)) ClearKey(); }
         catch { CryptographicOperations.ZeroMemory(file); Failed(run, target); }
@@ -657,7 +657,7 @@ public sealed partial class SetupStore : IDisposable
         try
         {
             OwnerKeyCheck check = await Task.Run(() => OwnerKeyFile.Check(key, passphrase), cancel).ConfigureAwait(false);
-            if (check != OwnerKeyCheck.Loaded)
+            if (check != OwnerKeyCheck.Usable)
             {
                 bool notAKey = check == OwnerKeyCheck.NotAKey;
                 // A file that turns out not to be a key is dropped. A wrong passphrase keeps the

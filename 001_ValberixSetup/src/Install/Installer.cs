@@ -350,8 +350,8 @@ public sealed class Installer
             // It retries only on connection failures, with a pause between tries, up to
             // VerifyTries runs in all. Otherwise ThrowFailure throws, because Failure is set at
             // this point.
-            if (left > 0 && answer.Failure is RemoteFailure.Refused or RemoteFailure.Unreachable
-                    or RemoteFailure.UnknownHost or RemoteFailure.ConnectTimedOut)
+            if (left > 0 && answer.Failure is RemoteFailure.Refused or RemoteFailure.NoAnswer
+                    or RemoteFailure.NotFound or RemoteFailure.TimedOut)
                 await clock.DelayAsync(verifyPause, cancel);
             else
                 ThrowFailure(step.Title, answer, lines);
@@ -596,7 +596,7 @@ public sealed class Installer
         try
         {
             var call = new RemoteCall(Reached.Remote, command, input, new RemoteLogin.AppKey(),
-                HostKeyRule.Strict, RemoteCall.ConnectTimeout)
+                HostKeyRule.Known, RemoteCall.ConnectTimeout)
             {
                 Limit = TimeSpan.FromSeconds(limit)
             };
@@ -609,7 +609,7 @@ public sealed class Installer
                 arrived.Add(line);
             }, cancel);
             // A cancelled call surfaces as OperationCanceledException, not as a step error.
-            if (answer.Failure == RemoteFailure.Cancelled)
+            if (answer.Failure == RemoteFailure.Canceled)
                 throw new OperationCanceledException(cancel);
             // When nothing was streamed, the whole output and errors are split into lines instead.
             if (arrived.Count == 0 && (answer.Output.Length > 0 || answer.Errors.Length > 0))

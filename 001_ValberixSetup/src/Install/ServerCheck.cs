@@ -143,7 +143,7 @@ public static class ServerCheck
             InstallPlan.Command("/bin/sh -s", target, Runs.Login),
             System.Text.Encoding.UTF8.GetBytes(Script),
             login,
-            HostKeyRule.Learn,
+            HostKeyRule.TakeNew,
             RemoteCall.ConnectTimeout)
         { Limit = Limit };
 
@@ -160,7 +160,7 @@ public static class ServerCheck
             return new(new Verdict.Stop(Unreached(target.Host)), null);
         }
 
-        if (answer.Failure == RemoteFailure.Cancelled)
+        if (answer.Failure == RemoteFailure.Canceled)
         {
             // A cancelled call comes back as a failure value. Throwing here makes it end the same
             // way as a cancellation raised by the call.
@@ -169,7 +169,7 @@ public static class ServerCheck
 
         // The server refused the app's key: if it names a password among its ways in, the flow
         // asks for one; otherwise the server takes keys only.
-        if (answer.Failure == RemoteFailure.Refused && login is RemoteLogin.AppKey)
+        if (answer.Failure == RemoteFailure.LoginRefused && login is RemoteLogin.AppKey)
         {
             return new(TakesPassword(answer.LoginWays)
                     ? new Verdict.NeedsPassword(PasswordNeed.Ssh)
@@ -476,8 +476,8 @@ public static class ServerCheck
 
         return failure switch
         {
-            RemoteFailure.Lost => $"This PC could not find {server}. Check its address.",
-            RemoteFailure.ConnectionRefused => $"{server} refused SSH on port {on}. Check that SSH runs on that port and lets this PC in.",
+            RemoteFailure.NotFound => $"This PC could not find {server}. Check its address.",
+            RemoteFailure.Refused => $"{server} refused SSH on port {on}. Check that SSH runs on that port and lets this PC in.",
             RemoteFailure.Closed => $"{server} closed the SSH connection before any login. Check that it lets this PC in.",
             RemoteFailure.NoAnswer when ClaimCode.IsPrivateAddress(server) => Dropped(server, on, policy),
             RemoteFailure.NoAnswer => $"{server} did not answer SSH on port {on}. Check that the server is on and that its firewall lets SSH in.",
@@ -505,9 +505,9 @@ public static class ServerCheck
         {
             RemoteFailure.HostKeyChanged => HostKeyChanged(server, firstRun),
             RemoteFailure.HostKeyUnknown => HostKeyUnknown(server, firstRun),
-            RemoteFailure.Refused when login is RemoteLogin.PasswordOnce => PasswordRefused(server, user),
-            RemoteFailure.Refused => KeyRefused(server),
-            RemoteFailure.Denied => KeysOnly(server),
+            RemoteFailure.LoginRefused when login is RemoteLogin.PasswordOnce => PasswordRefused(server, user),
+            RemoteFailure.LoginRefused => KeyRefused(server),
+            RemoteFailure.LoginNotOffered => KeysOnly(server),
             _ => Unreached(server, port, failure, policy),
         };
 

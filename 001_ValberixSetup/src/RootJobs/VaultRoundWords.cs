@@ -73,9 +73,9 @@ internal static class VaultRoundWords
         // names the vault as unreadable, with what saying what was being read.
         switch (failure)
         {
-            case RemoteFailure.KeyChanged:
+            case RemoteFailure.HostKeyChanged:
                 return Install.ServerCheck.HostKeyChanged(machine, false);
-            case RemoteFailure.KeyUnknown:
+            case RemoteFailure.HostKeyUnknown:
                 return Install.ServerCheck.HostKeyUnknown(machine, false);
             default:
                 return VaultPins.CannotRead(what, machine);

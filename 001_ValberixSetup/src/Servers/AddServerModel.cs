@@ -773,7 +773,7 @@ public sealed partial class AddServerModel : IDisposable
             // A null passphrase makes the check report whether the key needs one. Parsing runs off
             // the caller's thread.
             var check = await Task.Run(() => OwnerKeyFile.Check(file, null), cancel).ConfigureAwait(false);
-            if (check == OwnerKeyCheck.BadFormat)
+            if (check == OwnerKeyCheck.NotAKey)
             { CryptographicOperations.ZeroMemory(file); SetVps(run, change => change with
                 { Vps = change.Vps with { KeyName = null, KeyAsksPassphrase = false, KeyWarning = "This app cannot read that file as an SSH private key." } }); return; }
             lock (gate)
@@ -786,8 +786,8 @@ public sealed partial class AddServerModel : IDisposable
                 ownerKey = file;
             }
             SetVps(run, change => change with { Vps = change.Vps with
-                { KeyName = name, KeyAsksPassphrase = check != OwnerKeyCheck.Ready, KeyWarning = null } });
-            if (check == OwnerKeyCheck.Ready) await AddWithKeyAsync(run, target, null).ConfigureAwait(false);
+                { KeyName = name, KeyAsksPassphrase = check != OwnerKeyCheck.Usable, KeyWarning = null } });
+            if (check == OwnerKeyCheck.Usable) await AddWithKeyAsync(run, target, null).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { CryptographicOperations.ZeroMemory(file); if (vpsWork.Owns(run)) ClearKey(); }
         catch (Exception) { CryptographicOperations.ZeroMemory(file); VpsFailed(run, target); }
@@ -809,9 +809,9 @@ public sealed partial class AddServerModel : IDisposable
         try
         {
             var check = await Task.Run(() => OwnerKeyFile.Check(key, passphrase), cancel).ConfigureAwait(false);
-            if (check != OwnerKeyCheck.Ready)
+            if (check != OwnerKeyCheck.Usable)
             {
-                var notAKey = check == OwnerKeyCheck.BadFormat;
+                var notAKey = check == OwnerKeyCheck.NotAKey;
                 if (notAKey) ClearKey();
                 SetVps(run, change => change with { Vps = change.Vps with { KeyWarning = notAKey
                     ? "This app cannot read that file as an SSH private key."

@@ -114,7 +114,7 @@ public sealed record ReachResolution(
         // This bypasses Build, so the rule stays strict even for Linux. The empty user makes the
         // target answer IsValid from its own check, and no port is asked for.
         return new ReachResolution(new InstallTarget(serverAddress ?? "", "", 22, false),
-            ReachSource.None, HostKeyRule.Strict, linux,
+            ReachSource.None, HostKeyRule.Known, linux,
             false, false, fleetHasNoConnection ? ServerOps.NothingOnRecord(machine) : null);
     }
 

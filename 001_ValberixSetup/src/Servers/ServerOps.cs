@@ -66,7 +66,7 @@ public static class ServerOps
         ArgumentNullException.ThrowIfNull(target);
         // Both conditions are needed: a Mac target, or a Linux one whose port is not its Remote's,
         // stays strict.
-        return linux && target.Remote.PortIsOwners ? HostKeyRule.Forgiving : HostKeyRule.Strict;
+        return linux && target.Remote.PortIsOwners ? HostKeyRule.TakeNew : HostKeyRule.Known;
     }
 
     /// <summary>Whether the target asks for its own port: its Remote does not own the port and the

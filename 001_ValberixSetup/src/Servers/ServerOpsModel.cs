@@ -635,10 +635,10 @@ public sealed class ServerOpsModel {
                     if (guarded.LastFailure is RemoteFailure.HostKeyChanged or RemoteFailure.HostKeyUnknown) {
                         loginNeeded = LoginPromptKind.None;
                         ProblemLocked(FormatHostKeyFailure(target, guarded.LastFailure.Value));
-                    } else if (guarded.LastFailure == RemoteFailure.PublicKeyOnly) {
+                    } else if (guarded.LastFailure == RemoteFailure.LoginNotOffered) {
                         loginNeeded = LoginPromptKind.KeysOnly;
                         ProblemLocked(ServerCheck.KeysOnly(target.Host));
-                    } else if (guarded.LastFailure == RemoteFailure.KeyRefused) {
+                    } else if (guarded.LastFailure == RemoteFailure.LoginRefused) {
                         // A refused key falls back to the prompt shown before, or to the kind of
                         // sign-in just tried.
                         loginNeeded = fallbackLogin;
@@ -674,13 +674,13 @@ public sealed class ServerOpsModel {
         if (failure is RemoteFailure.HostKeyChanged or RemoteFailure.HostKeyUnknown) {
             return (FormatHostKeyFailure(target, failure.Value), LoginPromptKind.None);
         }
-        if (failure == RemoteFailure.KeyRefused) {
+        if (failure == RemoteFailure.LoginRefused) {
             // A refused key asks for a password or a key when the server offers password login,
             // and for keys only otherwise.
             LoginPromptKind asked = ServerCheck.TakesPassword(loginWays) ? LoginPromptKind.PasswordOrKey : LoginPromptKind.KeysOnly;
             return (asked == LoginPromptKind.KeysOnly ? ServerCheck.KeysOnly(target.Host) : ServerCheck.KeyRefused(target.Host), asked);
         }
-        if (failure == RemoteFailure.PublicKeyOnly) return (ServerCheck.KeysOnly(target.Host), LoginPromptKind.KeysOnly);
+        if (failure == RemoteFailure.LoginNotOffered) return (ServerCheck.KeysOnly(target.Host), LoginPromptKind.KeysOnly);
         if (failure == RemoteFailure.TimedOut) return (InstallError.TimedOut("Check the server").Description, LoginPromptKind.None);
         if (failure is { } typed) return (ServerCheck.Failed(target.Host, target.Port, target.User, typed, new RemoteLogin.AppKey(), false, policy), LoginPromptKind.None);
         // Sudo is blamed only when the target becomes root. && binds before ||, so either a step
