@@ -57,6 +57,9 @@ public enum HubErrorKind
     Refusal,
     NoPhoneRoutes,
     NoAnswer,
+    TransitionGate,
+    NotAnAgent,
+    Unavailable,
 }
 
 /// <summary>

@@ -505,7 +505,7 @@ public sealed partial class AddAgentModel : IDisposable
             catch (OperationCanceledException) when (IsDisposed) { return false; }
             catch (HubException refusedByHub) when (refusedByHub.IsGenerationChanged)
             { SetGenerationChanged(); return false; }
-            catch (HubException refusedByHub) when (refusedByHub.Kind == HubErrorKind.Refused)
+            catch (HubException refusedByHub) when (refusedByHub.Kind == HubErrorKind.Refusal)
             {
                 lock (gate)
                 {

@@ -557,7 +557,7 @@ public sealed partial class AgentSetupModel
             await OwnerReads.AddAgentAsync(calls!, server, team.Sha256, Agent, provider, role, null,
                 cancel: cancel).ConfigureAwait(false);
         }
-        catch (HubException rejected) when (rejected.Kind == HubErrorKind.Refused)
+        catch (HubException rejected) when (rejected.Kind == HubErrorKind.Refusal)
         {
             // Checked before the general clause; the hub's own words are preferred over the
             // exception message.
@@ -720,7 +720,7 @@ public sealed partial class AgentSetupModel
         {
             await OwnerReads.CheckAsync(calls!, Agent, cancel: cancel).ConfigureAwait(false);
         }
-        catch (HubException kept) when (kept.Kind == HubErrorKind.Refused)
+        catch (HubException kept) when (kept.Kind == HubErrorKind.Refusal)
         {
             // The refusal is the setup's to show, the way every other write's is.
             Refusal = kept.HubWords ?? kept.Message;
@@ -786,7 +786,7 @@ public sealed partial class AgentSetupModel
                 // clauses below.
                 continue;
             }
-            catch (HubException kept) when (kept.Kind == HubErrorKind.Refused)
+            catch (HubException kept) when (kept.Kind == HubErrorKind.Refusal)
             {
                 Refusal = kept.HubWords ?? kept.Message;
                 return;

@@ -35,18 +35,18 @@ public static class HubWords
         // The port shows only when it is not the scheme's default. An https hub on 8443 gives
         // host:8443; on 443 it gives the host alone.
         string at = " at " + (hub.IsDefaultPort ? hub.Host : hub.Host + ":" + hub.Port);
-        // Arm order matters. The 403 and 404 arms must come before the general Status arm, or
+        // Arm order matters. The 403 and 404 arms must come before the general Refusal arm, or
         // every status would read as a refused read. A JsonException counts as unreadable, and any
         // other exception reads as no answer.
         return error switch
         {
             // The exact words the hub client uses, answered by this app's own
             // page rather than quoted from a screen that is not this one
-            HubException h when h.Kind == HubErrorKind.Address => NotAnAddress,
-            HubException h when h.Kind == HubErrorKind.Unreadable => NotReadable,
-            HubException h when h.Kind == HubErrorKind.Status && h.Status == 403 => NotServed(at),
-            HubException h when h.Kind == HubErrorKind.Status && h.Status == 404 => NotAHub(at),
-            HubException h when h.Kind == HubErrorKind.Status => RefusedRead,
+            HubException h when h.Kind == HubErrorKind.InvalidAddress => NotAnAddress,
+            HubException h when h.Kind == HubErrorKind.InvalidResponse => NotReadable,
+            HubException h when h.Kind == HubErrorKind.Refusal && h.Status == 403 => NotServed(at),
+            HubException h when h.Kind == HubErrorKind.Refusal && h.Status == 404 => NotAHub(at),
+            HubException h when h.Kind == HubErrorKind.Refusal => RefusedRead,
             JsonException => NotReadable,
             _ => DidNotAnswer
         };

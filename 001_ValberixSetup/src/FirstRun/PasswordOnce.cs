@@ -64,9 +64,9 @@ public static class PasswordOnce
     public static Task<Outcome> RunAsync(IRemote remote, InstallTarget target, ServerCheck.PasswordNeed need,
         char[] password, string publicLine, CancellationToken cancel = default)
     {
-        // Any need other than None logs in with the app key. With None, the login gets its own
+        // Any need other than Ssh logs in with the app key. With Ssh, the login gets its own
         // copy, because the array passed on may be cleared in AddAsync.
-        RemoteLogin login = need != ServerCheck.PasswordNeed.None
+        RemoteLogin login = need != ServerCheck.PasswordNeed.Ssh
             ? new RemoteLogin.AppKey()
             : new RemoteLogin.PasswordOnce((char[])password.Clone());
 
@@ -85,7 +85,7 @@ public static class PasswordOnce
         {
             // This is the password plus a newline for sudo -S, or null when there is none.
             input = Line(sudoPassword);
-            var call = new RemoteCall(target.Remote, Program(publicLine), input, login)
+            var call = new RemoteCall(target.Remote, Program(publicLine), input, login, HostKeyRule.Known, RemoteCall.ConnectTimeout)
             {
                 Limit = KeyLimit
             };
@@ -160,7 +160,7 @@ public static class PasswordOnce
     {
         // This runs with no input and the app key only, exactly as later logins will.
         var call = new RemoteCall(target.Remote, InstallPlan.Command(WorksProgram, target, Runs.Login),
-            null, new RemoteLogin.AppKey())
+            null, new RemoteLogin.AppKey(), HostKeyRule.Known, RemoteCall.ConnectTimeout)
         {
             Limit = WorksLimit
         };
@@ -181,7 +181,7 @@ public static class PasswordOnce
             ? ServerCheck.PasswordRefused(target.Host, target.User)
             : failure is RemoteFailure.LoginRefused && login is RemoteLogin.KeyOnce
                 ? KeyNotTaken(target.Host, target.User)
-                : ServerCheck.Failed(target.Host, target.Port, target.User, failure, login);
+                : ServerCheck.Failed(target.Host, target.Port, target.User, failure, login, firstRun: false);
 
     public static string SudoRefused(string server)
         => "sudo on " + server + " did not take that password.";
@@ -202,7 +202,7 @@ public static class PasswordOnce
     public static Task<Outcome> KeyAsync(IRemote remote, InstallTarget target, RemoteLogin.KeyOnce key,
         char[]? sudoPassword, string publicLine, CancellationToken cancel = default)
         => AddAsync(remote, target,
-            (sudoPassword is null ? ServerCheck.PasswordNeed.None : ServerCheck.PasswordNeed.Sudo),
+            (sudoPassword is null ? ServerCheck.PasswordNeed.Ssh : ServerCheck.PasswordNeed.Sudo),
             key, sudoPassword, publicLine, cancel);
 
     private static byte[]? Line(char[]? password)

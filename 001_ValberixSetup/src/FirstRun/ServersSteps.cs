@@ -13,7 +13,7 @@ public static class ServersSteps
     public static readonly IReadOnlyList<ServersStep> All = [ServersStep.One, ServersStep.Two, ServersStep.Each];
 
     /// <summary>The choice offered first for the given use of the fleet.</summary>
-    public static ServersStep Opens(FleetUse use) => use == FleetUse.Alone ? ServersStep.Two : ServersStep.Each;
+    public static ServersStep Opens(FleetUse use) => use == FleetUse.Personal ? ServersStep.Two : ServersStep.Each;
 
     /// <summary>The choice as stored text.</summary>
     public static string Raw(this ServersStep step) =>

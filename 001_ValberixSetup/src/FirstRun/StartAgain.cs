@@ -39,7 +39,7 @@ public static class StartAgain
             // Each provider and server id pair is taken once. A later record for the same server
             // is skipped.
             if (!seen.Add(CloudProviders.Raw(provider) + "|" + id)) continue;
-            var use = build.Use == "hub" ? CloudServerUse.Hub : CloudServerUse.Manager;
+            var use = build.Use == "hub" ? CloudServerUse.Hub : CloudServerUse.Agent;
             // No listing for this provider means its servers can't be checked, so the server stays
             // in the plan.
             if (!listed.TryGetValue(provider, out var existing))

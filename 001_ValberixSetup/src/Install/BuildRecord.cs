@@ -109,7 +109,7 @@ public sealed record BuildRecord : IKeptRecord<BuildRecord>
     /// Unchanged unless the build is still running at its first stage.</summary>
     public BuildRecord Made(string id, DateTimeOffset at, string? type = null, decimal? monthlyPrice = null,
         string? currency = null) =>
-        Outcome != BuildOutcome.Running || Stage != BuildStage.Running ? this :
+        Outcome != BuildOutcome.Running || Stage != BuildStage.Making ? this :
         this with
         {
             ServerId = id,
@@ -123,7 +123,7 @@ public sealed record BuildRecord : IKeptRecord<BuildRecord>
 
     /// <summary>The provider call ended, leaving <paramref name="left"/> behind.</summary>
     public BuildRecord CallEnded(AtProvider left) =>
-        Outcome != BuildOutcome.Running || Stage != BuildStage.Running
+        Outcome != BuildOutcome.Running || Stage != BuildStage.Making
             ? this
             : this with { AtProvider = left };
 
@@ -145,12 +145,12 @@ public sealed record BuildRecord : IKeptRecord<BuildRecord>
         bool onNetwork = false) =>
         Outcome != BuildOutcome.Running
             ? this
-            : this with { Outcome = cancelled ? BuildOutcome.Cancelled : BuildOutcome.Failed, OnNetwork = onNetwork, Ended = at };
+            : this with { Outcome = cancelled ? BuildOutcome.Cancelled : BuildOutcome.Stopped, OnNetwork = onNetwork, Ended = at };
 
     /// <summary>Ended without joining, with something still left at the provider.</summary>
     [JsonIgnore]
     public bool IsUnjoined =>
-        Outcome is BuildOutcome.Failed or BuildOutcome.Cancelled or BuildOutcome.Interrupted
+        Outcome is BuildOutcome.Stopped or BuildOutcome.Cancelled or BuildOutcome.Interrupted
         && AtProvider != AtProvider.Nothing;
 
     /// <summary>A machine was made.</summary>

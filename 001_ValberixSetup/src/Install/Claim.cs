@@ -63,7 +63,7 @@ public static class Claim
             await http.SnapshotAsync(hub, key, cancel: cancel);
             return HubRead.Serves;
         }
-        catch (HubException e) when (e.Kind == HubErrorKind.Rejected && e.Status == 403)
+        catch (HubException e) when (e.Kind == HubErrorKind.Refusal && e.Status == 403)
         {
             return HubRead.Refuses;
         }

@@ -50,4 +50,4 @@ public enum RecordStepState { Running, Done, Failed }
 /// </summary>
 public enum Runs { Login, Root, RootWithPassword }
 
-public enum ServersStep { One, Two, Each }
+public enum ServersStep { One, Two, Each, Fresh }

@@ -53,7 +53,7 @@ public sealed record InstallRetry(InstallRetry.Wait Waits, bool FreshCode = fals
                   or InstallCause.Packages
                   or InstallCause.AgentProgram
                         => new InstallRetry(new Wait.Nothing()),
-                    InstallCause.CodeNotFetched when job == InstallJob.Create
+                    InstallCause.CodeNotFetched when job == InstallJob.Hub
                         => new InstallRetry(new Wait.Nothing()),
                     _ => null,
                 };

@@ -76,7 +76,7 @@ public static class InstallStops
 		InstallError { Kind: InstallErrorKind.CheckStopped } => InstallStop.CheckStopped,
 		InstallError { Kind: InstallErrorKind.NeedsPassword, Need: ServerCheck.PasswordNeed.Sudo } => InstallStop.NeedsSudoPassword,
 		InstallError { Kind: InstallErrorKind.NeedsPassword } => InstallStop.NeedsSshPassword,
-		HubException { Kind: HubErrorKind.Unreachable } => InstallStop.HubUnreached,
+		HubException { Kind: HubErrorKind.NoAnswer } => InstallStop.HubUnreached,
 		HubException => InstallStop.HubRefused,
 		HttpRequestException => InstallStop.HubUnreached,
 		_ => InstallStop.Other,

@@ -425,7 +425,7 @@ public sealed partial class AddServerModel : IDisposable
                 missing = true;
             }
             catch (OperationCanceledException) when (cancel.IsCancellationRequested) { return new HubCheck.NoHub(); }
-            catch (HubException error) when (error.Kind == HubErrorKind.Mutation && error.Status == (int)HttpStatusCode.Conflict)
+            catch (HubException error) when (error.Kind == HubErrorKind.Refusal && error.Status == (int)HttpStatusCode.Conflict)
             { missing = true; }
             catch (Exception error) when (error is HubException or InvalidOperationException or JsonException or OperationCanceledException)
             { return new HubCheck.Silent(HubWords.Of(error, settings.Hub)); }
@@ -1194,7 +1194,7 @@ public sealed partial class AddServerModel : IDisposable
             await OwnerReads.ServersAsync(settings.Calls, ends).ConfigureAwait(false);
             return true;
         }
-        catch (HubException error) { return error.Kind != HubErrorKind.Unreachable; }
+        catch (HubException error) { return error.Kind != HubErrorKind.NoAnswer; }
         catch (Exception error) when (error is InvalidOperationException or JsonException) { return false; }
     }
 

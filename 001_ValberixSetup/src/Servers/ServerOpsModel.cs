@@ -266,9 +266,9 @@ public sealed class ServerOpsModel {
                 // Asking means the owner entered it. Otherwise the known source is used, and with
                 // none a valid target counts as entered.
                 ReachSource used = asksForTheMachine ? ReachSource.OwnerEntered
-                    : source != ReachSource.Unknown ? source
+                    : source != ReachSource.None ? source
                     : target.IsValid ? ReachSource.OwnerEntered
-                    : ReachSource.Unknown;
+                    : ReachSource.None;
                 return ReachResolution.Build(Machine, target, used, linux, KeepsLocked(target), fleetHasNoConnection);
             }
         }
@@ -468,7 +468,7 @@ public sealed class ServerOpsModel {
             LoginPromptKind priorLogin = LoginNeeded;
             // The password goes to sudo only when the last prompt asked for a sudo password;
             // otherwise it is the login password.
-            ServerCheck.PasswordNeed need = priorLogin == LoginPromptKind.SudoPassword ? ServerCheck.PasswordNeed.Sudo : ServerCheck.PasswordNeed.Login;
+            ServerCheck.PasswordNeed need = priorLogin == LoginPromptKind.SudoPassword ? ServerCheck.PasswordNeed.Sudo : ServerCheck.PasswordNeed.Ssh;
             if (!TryBegin(ServerOp.Checking.Instance, out RunSnapshot snapshot)) return false;
             run = snapshot.Run;
             Notify();
@@ -576,7 +576,7 @@ public sealed class ServerOpsModel {
                         // compare typed ports against.
                         if (started.Target.Remote.PortIsOwners) recordPort = null;
                         if (started.MayKeep) source = ReachSource.Kept;
-                        else if (source == ReachSource.Unknown) source = ReachSource.OwnerEntered;
+                        else if (source == ReachSource.None) source = ReachSource.OwnerEntered;
                     }
                 }
                 // Saving and remembering happen outside the gate. MayKeep was decided when the run
