@@ -345,7 +345,7 @@ public sealed partial class VaultRound : IVaultRound
                     string recipient = ready.Recipient;
 
                     // The key is pinned first, then the hub is read until it names it.
-                    string? waits = pins.Pin(recipient, round.Hub, fleet, record: !own);
+                    string? waits = pins.Pin(recipient, round.Hub, fleet, !own);
                     if (waits is not null) throw new Stop(waits);
 
                     // The hub is read until its vault names the recipient and, when updating,
@@ -483,9 +483,9 @@ public sealed partial class VaultRound : IVaultRound
             // The machine's answer is read and its key signed on the same connection.
             var result = await VaultPins.TrustAsync(
                 new PinAsk(name, reported, target, entry.Kind, kept is not null),
-                fleet, round.Context.TailscaleStatus, clock: null, key,
-                now: (long)round.Now(),
-                answers: (to, script, limit) => RootCall.AnswerAsync(round.Remote, to, script, limit,
+                fleet, round.Context.TailscaleStatus, clockProblem: null, key,
+                at: (long)round.Now(),
+                run: (to, script, limit) => RootCall.AnswerAsync(round.Remote, to, script, limit,
                     Runs.Root, round.Cancel)).ConfigureAwait(false);
             // Any result other than Signed is read as a Stop. A different kind would throw, and
             // the catch counts that as a failed try.
