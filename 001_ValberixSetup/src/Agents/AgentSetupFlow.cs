@@ -217,7 +217,7 @@ public static partial class AgentSetupFlow
         }
 
         // The login's own reason comes before the line's generic wording.
-        if (provider is null && machine is not null && SignIn.Line(machine) is { Warn: true } asks)
+        if (provider is null && machine is not null && SignIn.Line(machine, working: false) is { Warn: true } asks)
         {
             return machine.Login?.Reason ?? asks.Says;
         }

@@ -334,7 +334,7 @@ public sealed partial class AgentSetupModel
             // ask survives, and only on the three setup pages.
             opened = false;
             sentFrom = null;
-            if (now.Kind is not (AgentSetupPage.WhereToWork or AgentSetupPage.WhichAgent
+            if (now.Kind is not (AgentSetupPage.Servers or AgentSetupPage.Provider
                    or AgentSetupPage.SignIn))
                 askedSignIn = false;
         }
@@ -918,7 +918,7 @@ public sealed partial class AgentSetupModel
         /// inner calls cannot carry one.
         /// </summary>
         public Task<OwnerAnswer<T>> GetAsync<T>(string route, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> type,
-            IReadOnlyList<(string Name, string Value)>? query,
+            IReadOnlyList<(string Key, string Value)>? query,
             int limit, CancellationToken cancel) where T : class =>
             query is { Count: > 0 }
                 ? throw new NotSupportedException("OwnerReads.ICalls does not carry query parameters.")

@@ -193,20 +193,22 @@ public sealed partial class VaultRound : IVaultRound
         var look = fleet is null ? new OwnerKeyLook(OwnerKeyFound.None, null, 0, "") : round.Look(fleet);
         // The dictionaries are copied, so the plan works on a snapshot that later steps in this
         // round cannot change under it.
-        return new VaultFacts(
-            KeyHeld: look.Found is OwnerKeyFound.Held or OwnerKeyFound.NotNow,
-            KeyOtherPc: look.Found == OwnerKeyFound.OtherPc,
-            Pin: fleet is null ? null : pins.Recipient(round.Hub, fleet),
-            HubOnRecord: hubOnRecord,
-            OtherOwner: otherOwner,
-            ConfirmedRecovery: confirmedRecovery,
-            ConfirmedPins: new Dictionary<string, string>(confirmedPins, StringComparer.Ordinal),
-            SignedAt: new Dictionary<string, double>(signedAt, StringComparer.Ordinal),
-            Install: install,
-            Recovery: recovery,
-            Servers: new Dictionary<string, VaultTries>(servers, StringComparer.Ordinal),
-            Update: update,
-            Now: round.Now());
+        return new VaultFacts
+        {
+            KeyHeld = look.Found is OwnerKeyFound.Held or OwnerKeyFound.NotNow,
+            KeyOtherPc = look.Found == OwnerKeyFound.OtherPc,
+            Pin = fleet is null ? null : pins.Recipient(round.Hub, fleet),
+            HubOnRecord = hubOnRecord,
+            OtherOwner = otherOwner,
+            ConfirmedRecovery = confirmedRecovery,
+            ConfirmedPins = new Dictionary<string, string>(confirmedPins, StringComparer.Ordinal),
+            SignedAt = new Dictionary<string, double>(signedAt, StringComparer.Ordinal),
+            Install = install,
+            Recovery = recovery,
+            Servers = new Dictionary<string, VaultTries>(servers, StringComparer.Ordinal),
+            Update = update,
+            Now = round.Now(),
+        };
     }
 
     // ---------- what the vault needs ----------
