@@ -71,7 +71,7 @@ public sealed partial class AgentSignIn
     public ManagerSetup Of(StoreState state, string agent, DateTimeOffset now)
     {
         // Only a connected hub with a fleet view can show a setup.
-        if (state.Role is not HubRole.Connected ||
+        if (state.Role is not HubRole.Owner ||
             state.Hub is not { } hub || state.Fleet is not { } view)
         {
             return null;

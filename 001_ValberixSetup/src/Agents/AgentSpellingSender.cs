@@ -21,7 +21,7 @@ public sealed class AgentSpellingSender(OwnerReads.ICalls calls, ISetupChoices c
     /// <summary>Sends every note the hub just said its current fleet lacks, newest name still here.</summary>
     public async Task NoteAsync(StoreState state, DateTimeOffset now, CancellationToken cancel = default)
     {
-        if (state is not { Role: HubRole.Hub, Hub: { } hub, Fleet: { } fleet } || !state.IsFresh(now))
+        if (state is not { Role: HubRole.Owner, Hub: { } hub, Fleet: { } fleet } || !state.IsFresh(now))
         {
             return;
         }
