@@ -408,7 +408,7 @@ public sealed class ManagerSetup : IDisposable
       // feature.
       return reading.Agent is not { } mine ||
         ((reading.Machines is not null || !reading.Features.Contains("machines"))
-          && AgentSetupFlow.AddingEnds(mine, reading.Features, adding: false));
+          && AgentSetupFlow.AddingEnds(mine, reading.Features, placing: false));
     }
     // A first setup ends once its agent runs. With no agent in the reading, it goes on.
     return reading.Agent is { } a && AgentSetupFlow.Runs(a);
@@ -506,7 +506,7 @@ public sealed class ManagerSetup : IDisposable
           var result = await ManagerRename.PressAsync(Mark.Agent, wanted,
             async () =>
             {
-              var team = (await settings.Calls.TeamAsync(cancel).ConfigureAwait(false)).Value;
+              var team = (await OwnerReads.TeamAsync(settings.Calls, cancel).ConfigureAwait(false)).Value;
               return team is not null && OfThisGeneration()
                 ? new ManagerRename.Team(team.Lines.Select(l => l.Agent).ToArray(), team.Manager?.Agent, team.Sha256)
                 : null;
@@ -516,7 +516,7 @@ public sealed class ManagerSetup : IDisposable
               // The rename is noted before the call, so it stays noted even when the call throws
               // or comes back empty.
               ManagerSetupMark.NoteRename(Mark.Hub, Mark.Db, Mark.Agent);
-              return (await settings.Calls.RenameAsync(Mark.Agent, sha256, wanted, null, cancel).ConfigureAwait(false)).Value is not null && OfThisGeneration();
+              return (await OwnerReads.RenameAsync(settings.Calls, Mark.Agent, sha256, wanted, null, cancel).ConfigureAwait(false)).Value is not null && OfThisGeneration();
             }, cancel).ConfigureAwait(false);
 
           switch (result)
@@ -703,7 +703,7 @@ public sealed class ManagerSetup : IDisposable
     try
     {
       // Only these three failures become "no list"; any other exception reaches the caller.
-      got = (await settings.Calls.ServersAsync(cancel).ConfigureAwait(false)).Value;
+      got = (await OwnerReads.ServersAsync(settings.Calls, cancel).ConfigureAwait(false)).Value;
     }
     catch (Exception ex) when (ex is HubException or InvalidOperationException or JsonException)
     {

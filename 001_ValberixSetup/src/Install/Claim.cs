@@ -60,7 +60,7 @@ public static class Claim
     {
         try
         {
-            await http.SnapshotAsync(hub, key, cancel: cancel);
+            await http.SnapshotAsync(hub, key, null, null, cancel: cancel);
             return HubRead.Serves;
         }
         catch (HubException e) when (e.Kind == HubErrorKind.Refusal && e.Status == 403)

@@ -697,8 +697,8 @@ public sealed class ServerOpsModel {
         // the port; that text is what PortStepIsDue looks for.
         if (ServerOps.AsksForItsPort(target)) return ServerOps.TypeItsPort(target.Host);
         return failure == RemoteFailure.HostKeyChanged
-            ? ServerCheck.HostKeyChanged(target.Host, linux: false)
-            : ServerCheck.HostKeyUnknown(target.Host, linux: false);
+            ? ServerCheck.HostKeyChanged(target.Host, firstRun: false)
+            : ServerCheck.HostKeyUnknown(target.Host, firstRun: false);
     }
 
     bool TryBegin(ServerOp operation, out RunSnapshot snapshot) {
