@@ -385,10 +385,10 @@ public sealed partial class AddAgentModel : IDisposable
                 if (mine)
                 {
                     otherKey = null;
-                    choice = new AddAgentChoice.Account(ModelProvider.Custom);
+                    choice = new AddAgentChoice.Account(ModelProvider.Own);
                     error = null;
                 }
-                else OpenKeyLocked(ModelProvider.Custom);
+                else OpenKeyLocked(ModelProvider.Own);
                 accepted = true;
             }
         }
@@ -859,7 +859,7 @@ public sealed partial class AddAgentModel : IDisposable
         var sameProvider = otherKey is not null && otherKey.Provider == provider;
         if (!sameProvider || otherKey!.SecretReference is null)
             otherKey = new(provider, ModelProviderCatalog.Variable(provider, KeyLocked(), TakenVariablesLocked()), null, null);
-        if (!sameProvider && provider != ModelProvider.Custom) modelName = "";
+        if (!sameProvider && provider != ModelProvider.Own) modelName = "";
         otherPages.Add(OtherModelsPage.Key(provider));
         otherLine = null;
         modelCheck = null;

@@ -40,7 +40,7 @@ public sealed class AddAgentSettings
 
             // Only custom accounts grant their secret directly; every other provider goes through
             // ModelKeyGrant, whose result is returned as is.
-            if (account.Provider != ModelProvider.Custom)
+            if (account.Provider != ModelProvider.Own)
             {
                 return await ModelKeyGrant.GiveAsync(vaultCalls, signing, account, agent, agentLabel, cancel)
                     .ConfigureAwait(false);

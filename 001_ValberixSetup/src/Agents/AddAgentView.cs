@@ -15,7 +15,7 @@ public sealed record AddAgentView
     public string NameProblem { get; init; } = "";
     public string Problem { get; init; } = "";
 
-    public AddAgentChoice Choice { get; init; } = AddAgentChoice.Role;
+    public AddAgentChoice? Choice { get; init; }
 
     /// <summary>
     /// A fresh form starts on the codex runtime with the worker role.
@@ -44,10 +44,10 @@ public sealed record AddAgentView
 
     public ServerList Servers { get; init; }
 
-    public TeamReading Team { get; init; } = TeamReading.Absent;
+    public TeamReading? Team { get; init; }
     public ServerAgentReceipt? Receipt { get; init; }
     public ServerJob? Job { get; init; }
-    public AddAgentJobProgress JobProgress { get; init; } = new(null!);
+    public AddAgentJobProgress? JobProgress { get; init; }
     public bool Running { get; init; }
     public bool Busy { get; init; }
     public bool CheckingModel { get; init; }
