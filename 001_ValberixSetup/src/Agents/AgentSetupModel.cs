@@ -334,7 +334,7 @@ public sealed partial class AgentSetupModel
             // ask survives, and only on the three setup pages.
             opened = false;
             sentFrom = null;
-            if (now.Kind is not (AgentSetupPage.WhereToWork or AgentSetupPage.WhichAgent
+            if (now.Kind is not (AgentSetupPage.Servers or AgentSetupPage.Provider
                    or AgentSetupPage.SignIn))
                 askedSignIn = false;
         }
@@ -557,7 +557,7 @@ public sealed partial class AgentSetupModel
             await OwnerReads.AddAgentAsync(calls!, server, team.Sha256, Agent, provider, role, null,
                 cancel: cancel).ConfigureAwait(false);
         }
-        catch (HubException rejected) when (rejected.Kind == HubErrorKind.Refused)
+        catch (HubException rejected) when (rejected.Kind == HubErrorKind.Refusal)
         {
             // Checked before the general clause; the hub's own words are preferred over the
             // exception message.
@@ -720,7 +720,7 @@ public sealed partial class AgentSetupModel
         {
             await OwnerReads.CheckAsync(calls!, Agent, cancel: cancel).ConfigureAwait(false);
         }
-        catch (HubException kept) when (kept.Kind == HubErrorKind.Refused)
+        catch (HubException kept) when (kept.Kind == HubErrorKind.Refusal)
         {
             // The refusal is the setup's to show, the way every other write's is.
             Refusal = kept.HubWords ?? kept.Message;
@@ -786,7 +786,7 @@ public sealed partial class AgentSetupModel
                 // clauses below.
                 continue;
             }
-            catch (HubException kept) when (kept.Kind == HubErrorKind.Refused)
+            catch (HubException kept) when (kept.Kind == HubErrorKind.Refusal)
             {
                 Refusal = kept.HubWords ?? kept.Message;
                 return;
@@ -918,7 +918,7 @@ public sealed partial class AgentSetupModel
         /// inner calls cannot carry one.
         /// </summary>
         public Task<OwnerAnswer<T>> GetAsync<T>(string route, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> type,
-            IReadOnlyList<(string Name, string Value)>? query,
+            IReadOnlyList<(string Key, string Value)>? query,
             int limit, CancellationToken cancel) where T : class =>
             query is { Count: > 0 }
                 ? throw new NotSupportedException("OwnerReads.ICalls does not carry query parameters.")

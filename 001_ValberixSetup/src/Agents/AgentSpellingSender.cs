@@ -21,7 +21,7 @@ public sealed class AgentSpellingSender(OwnerReads.ICalls calls, ISetupChoices c
     /// <summary>Sends every note the hub just said its current fleet lacks, newest name still here.</summary>
     public async Task NoteAsync(StoreState state, DateTimeOffset now, CancellationToken cancel = default)
     {
-        if (state is not { Role: HubRole.Hub, Hub: { } hub, Fleet: { } fleet } || !state.IsFresh(now))
+        if (state is not { Role: HubRole.Owner, Hub: { } hub, Fleet: { } fleet } || !state.IsFresh(now))
         {
             return;
         }
@@ -128,7 +128,7 @@ public sealed class AgentSpellingSender(OwnerReads.ICalls calls, ISetupChoices c
                 var receipt = (await OwnerReads.RespellAsync(calls, note.Agent, team.Sha256, note.Spelling, null, cancel).ConfigureAwait(false)).Value;
                 return receipt is null ? Sent.Unanswered : Sent.Taken;
             }
-            catch (HubException ex) when (ex.Kind == HubErrorKind.Conflict)
+            catch (HubException ex) when (ex.Kind == HubErrorKind.Refusal)
             {
                 if (ex is { Status: 409, Code: "team_changed" })
                 {

@@ -60,10 +60,10 @@ public static class Claim
     {
         try
         {
-            await http.SnapshotAsync(hub, key, cancel: cancel);
+            await http.SnapshotAsync(hub, key, null, null, cancel: cancel);
             return HubRead.Serves;
         }
-        catch (HubException e) when (e.Kind == HubErrorKind.Rejected && e.Status == 403)
+        catch (HubException e) when (e.Kind == HubErrorKind.Refusal && e.Status == 403)
         {
             return HubRead.Refuses;
         }

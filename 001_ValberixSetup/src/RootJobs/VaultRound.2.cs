@@ -3,7 +3,6 @@ using Valberix.Core;
 using Valberix.Owner.Reads;
 using Valberix.Owner.Vault;
 using Valberix.Remote;
-using Valberix.Remote.Scripts;
 using Valberix.Setup.Install;
 
 namespace Valberix.Setup.RootJobs;
@@ -194,20 +193,22 @@ public sealed partial class VaultRound : IVaultRound
         var look = fleet is null ? new OwnerKeyLook(OwnerKeyFound.None, null, 0, "") : round.Look(fleet);
         // The dictionaries are copied, so the plan works on a snapshot that later steps in this
         // round cannot change under it.
-        return new VaultFacts(
-            KeyHeld: look.Found is OwnerKeyFound.Held or OwnerKeyFound.NotNow,
-            KeyOtherPc: look.Found == OwnerKeyFound.OtherPc,
-            Pin: fleet is null ? null : pins.Recipient(round.Hub, fleet),
-            HubOnRecord: hubOnRecord,
-            OtherOwner: otherOwner,
-            ConfirmedRecovery: confirmedRecovery,
-            ConfirmedPins: new Dictionary<string, string>(confirmedPins, StringComparer.Ordinal),
-            SignedAt: new Dictionary<string, double>(signedAt, StringComparer.Ordinal),
-            Install: install,
-            Recovery: recovery,
-            Servers: new Dictionary<string, VaultTries>(servers, StringComparer.Ordinal),
-            Update: update,
-            Now: round.Now());
+        return new VaultFacts
+        {
+            KeyHeld = look.Found is OwnerKeyFound.Held or OwnerKeyFound.NotNow,
+            KeyOtherPc = look.Found == OwnerKeyFound.OtherPc,
+            Pin = fleet is null ? null : pins.Recipient(round.Hub, fleet),
+            HubOnRecord = hubOnRecord,
+            OtherOwner = otherOwner,
+            ConfirmedRecovery = confirmedRecovery,
+            ConfirmedPins = new Dictionary<string, string>(confirmedPins, StringComparer.Ordinal),
+            SignedAt = new Dictionary<string, double>(signedAt, StringComparer.Ordinal),
+            Install = install,
+            Recovery = recovery,
+            Servers = new Dictionary<string, VaultTries>(servers, StringComparer.Ordinal),
+            Update = update,
+            Now = round.Now(),
+        };
     }
 
     // ---------- what the vault needs ----------
@@ -346,7 +347,7 @@ public sealed partial class VaultRound : IVaultRound
                     string recipient = ready.Recipient;
 
                     // The key is pinned first, then the hub is read until it names it.
-                    string? waits = pins.Pin(recipient, round.Hub, fleet, record: !own);
+                    string? waits = pins.Pin(recipient, round.Hub, fleet, !own);
                     if (waits is not null) throw new Stop(waits);
 
                     // The hub is read until its vault names the recipient and, when updating,
@@ -484,9 +485,9 @@ public sealed partial class VaultRound : IVaultRound
             // The machine's answer is read and its key signed on the same connection.
             var result = await VaultPins.TrustAsync(
                 new PinAsk(name, reported, target, entry.Kind, kept is not null),
-                fleet, round.Context.TailscaleStatus, clock: null, key,
-                now: (long)round.Now(),
-                answers: (to, script, limit) => RootCall.AnswerAsync(round.Remote, to, script, limit,
+                fleet, round.Context.TailscaleStatus, clockProblem: null, key,
+                at: (long)round.Now(),
+                run: (to, script, limit) => RootCall.AnswerAsync(round.Remote, to, script, limit,
                     Runs.Root, round.Cancel)).ConfigureAwait(false);
             // Any result other than Signed is read as a Stop. A different kind would throw, and
             // the catch counts that as a failed try.

@@ -266,9 +266,9 @@ public sealed class ServerOpsModel {
                 // Asking means the owner entered it. Otherwise the known source is used, and with
                 // none a valid target counts as entered.
                 ReachSource used = asksForTheMachine ? ReachSource.OwnerEntered
-                    : source != ReachSource.Unknown ? source
+                    : source != ReachSource.None ? source
                     : target.IsValid ? ReachSource.OwnerEntered
-                    : ReachSource.Unknown;
+                    : ReachSource.None;
                 return ReachResolution.Build(Machine, target, used, linux, KeepsLocked(target), fleetHasNoConnection);
             }
         }
@@ -468,7 +468,7 @@ public sealed class ServerOpsModel {
             LoginPromptKind priorLogin = LoginNeeded;
             // The password goes to sudo only when the last prompt asked for a sudo password;
             // otherwise it is the login password.
-            ServerCheck.PasswordNeed need = priorLogin == LoginPromptKind.SudoPassword ? ServerCheck.PasswordNeed.Sudo : ServerCheck.PasswordNeed.Login;
+            ServerCheck.PasswordNeed need = priorLogin == LoginPromptKind.SudoPassword ? ServerCheck.PasswordNeed.Sudo : ServerCheck.PasswordNeed.Ssh;
             if (!TryBegin(ServerOp.Checking.Instance, out RunSnapshot snapshot)) return false;
             run = snapshot.Run;
             Notify();
@@ -576,7 +576,7 @@ public sealed class ServerOpsModel {
                         // compare typed ports against.
                         if (started.Target.Remote.PortIsOwners) recordPort = null;
                         if (started.MayKeep) source = ReachSource.Kept;
-                        else if (source == ReachSource.Unknown) source = ReachSource.OwnerEntered;
+                        else if (source == ReachSource.None) source = ReachSource.OwnerEntered;
                     }
                 }
                 // Saving and remembering happen outside the gate. MayKeep was decided when the run
@@ -635,10 +635,10 @@ public sealed class ServerOpsModel {
                     if (guarded.LastFailure is RemoteFailure.HostKeyChanged or RemoteFailure.HostKeyUnknown) {
                         loginNeeded = LoginPromptKind.None;
                         ProblemLocked(FormatHostKeyFailure(target, guarded.LastFailure.Value));
-                    } else if (guarded.LastFailure == RemoteFailure.PublicKeyOnly) {
+                    } else if (guarded.LastFailure == RemoteFailure.LoginNotOffered) {
                         loginNeeded = LoginPromptKind.KeysOnly;
                         ProblemLocked(ServerCheck.KeysOnly(target.Host));
-                    } else if (guarded.LastFailure == RemoteFailure.KeyRefused) {
+                    } else if (guarded.LastFailure == RemoteFailure.LoginRefused) {
                         // A refused key falls back to the prompt shown before, or to the kind of
                         // sign-in just tried.
                         loginNeeded = fallbackLogin;
@@ -674,13 +674,13 @@ public sealed class ServerOpsModel {
         if (failure is RemoteFailure.HostKeyChanged or RemoteFailure.HostKeyUnknown) {
             return (FormatHostKeyFailure(target, failure.Value), LoginPromptKind.None);
         }
-        if (failure == RemoteFailure.KeyRefused) {
+        if (failure == RemoteFailure.LoginRefused) {
             // A refused key asks for a password or a key when the server offers password login,
             // and for keys only otherwise.
             LoginPromptKind asked = ServerCheck.TakesPassword(loginWays) ? LoginPromptKind.PasswordOrKey : LoginPromptKind.KeysOnly;
             return (asked == LoginPromptKind.KeysOnly ? ServerCheck.KeysOnly(target.Host) : ServerCheck.KeyRefused(target.Host), asked);
         }
-        if (failure == RemoteFailure.PublicKeyOnly) return (ServerCheck.KeysOnly(target.Host), LoginPromptKind.KeysOnly);
+        if (failure == RemoteFailure.LoginNotOffered) return (ServerCheck.KeysOnly(target.Host), LoginPromptKind.KeysOnly);
         if (failure == RemoteFailure.TimedOut) return (InstallError.TimedOut("Check the server").Description, LoginPromptKind.None);
         if (failure is { } typed) return (ServerCheck.Failed(target.Host, target.Port, target.User, typed, new RemoteLogin.AppKey(), false, policy), LoginPromptKind.None);
         // Sudo is blamed only when the target becomes root. && binds before ||, so either a step
@@ -697,8 +697,8 @@ public sealed class ServerOpsModel {
         // the port; that text is what PortStepIsDue looks for.
         if (ServerOps.AsksForItsPort(target)) return ServerOps.TypeItsPort(target.Host);
         return failure == RemoteFailure.HostKeyChanged
-            ? ServerCheck.HostKeyChanged(target.Host, linux: false)
-            : ServerCheck.HostKeyUnknown(target.Host, linux: false);
+            ? ServerCheck.HostKeyChanged(target.Host, firstRun: false)
+            : ServerCheck.HostKeyUnknown(target.Host, firstRun: false);
     }
 
     bool TryBegin(ServerOp operation, out RunSnapshot snapshot) {
