@@ -27,7 +27,7 @@ public interface IVaultRound
 /// <summary>
 /// Held comes first, so default(OwnerKeyFound) reads as held.
 /// </summary>
-public enum OwnerKeyFound { Held, None, NotNow, OtherPc }
+public enum OwnerKeyFound { Held, None, NotNow, OtherPc, Gone }
 
 public enum ProofFailure { NoPath, NoValue, Refused, NoAnswer, NotKept }
 

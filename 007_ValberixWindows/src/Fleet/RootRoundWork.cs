@@ -147,7 +147,7 @@ internal sealed class RootRoundWork : IRootRoundWork
                             // remote program starts.
                             cancel.ThrowIfCancellationRequested();
                             return RootCall.RunAsync(remote, target, program, limit,
-                                Runs.Automatic, default);
+                                Runs.Root, default);
                         }, settings.Now(), cancel).ConfigureAwait(false);
                     return null;
                 }
@@ -172,7 +172,7 @@ internal sealed class RootRoundWork : IRootRoundWork
                         {
                             cancel.ThrowIfCancellationRequested();
                             return RootCall.RunAsync(remote, target, program, limit,
-                                Runs.Automatic, default);
+                                Runs.Root, default);
                         }, settings.Now, cancel).ConfigureAwait(false)) settings.Log(word + line);
                     return null;
                 }
