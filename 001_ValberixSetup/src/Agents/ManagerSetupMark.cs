@@ -357,4 +357,60 @@ public sealed class ManagerPlacing(OwnerReads.ICalls calls, ISetupChoices choice
     private readonly object gate = new();
     private bool reading;
     private string? placedOf;
+
+    /// <summary>
+    /// When the agent the mark holds is gone from the fleet, reads the team and moves the mark
+    /// to the agent the hub now names manager, so the first-setup page follows the conversion.
+    /// One read per hub, database, marked agent and roster; none while another is in flight.
+    /// </summary>
+    public async Task NoteAsync(StoreState state, DateTimeOffset now, CancellationToken cancel = default)
+    {
+        if (state is not { Role: HubRole.Owner, Hub: { } hub, Fleet: { } fleet } || !state.IsFresh(now)
+            || ManagerSetupMark.Read(choices) is not { } mark || !mark.IsOf(hub, fleet.Db)
+            || fleet.Agents.Any(a => a.Name == mark.Agent))
+        {
+            return;
+        }
+
+        // A changed roster is a new question; the same one is not asked twice.
+        string of = string.Join('|', hub.GetLeftPart(UriPartial.Authority), fleet.Db, mark.Agent,
+            string.Join(',', fleet.Agents.Select(a => a.Name)));
+        lock (gate)
+        {
+            if (reading || placedOf == of)
+            {
+                return;
+            }
+
+            reading = true;
+        }
+
+        try
+        {
+            var team = (await OwnerReads.TeamAsync(calls, cancel).ConfigureAwait(false)).Value;
+            if (team is not null && team.Db == fleet.Db)
+            {
+                if (team.Manager is { } manager)
+                {
+                    ManagerSetupMark.FollowManager(choices, hub, fleet, manager.Agent);
+                }
+
+                lock (gate)
+                {
+                    placedOf = of;
+                }
+            }
+        }
+        catch (Exception ex) when (ex is HubException or InvalidOperationException or System.Text.Json.JsonException or OperationCanceledException)
+        {
+            // Nothing is kept: the next change of the store asks again.
+        }
+        finally
+        {
+            lock (gate)
+            {
+                reading = false;
+            }
+        }
+    }
 }

@@ -317,6 +317,45 @@ public sealed partial class SetupStore : IDisposable
     public void NetworkStopped(string words) =>
         Set(s => s with { Network = s.Network with { Failure = words } });
 
+    // Makes the network's fleet client from the pasted key; on the Key page a key that is ready
+    // goes on to what it was asked for, on the install page it offers Install again.
+    public async Task SendKeyAsync(string key)
+    {
+        string trimmed = key.Trim();
+        if (trimmed.Length == 0 || State.Key.Busy) return;
+        bool took = false;
+        int at;
+        lock (gate) at = epoch;
+        // While one key is in use, no second is taken.
+        Set(s =>
+        {
+            if (s.Key.Busy) return s;
+            took = true;
+            return s with { Key = new KeyView(true, null, null, null) };
+        });
+        if (!took) return;
+        KeyView done;
+        try
+        {
+            FleetKeySetup setup = await settings.Tailscale.MakeFleetClientAsync(trimmed).ConfigureAwait(false);
+            // The policy place is kept only when a key was made; Policy() reads it back.
+            if (setup is { KeyMade: true, Place: { } place }) settings.Choices.Set("tailscalePolicyPlace", place.Kept);
+            // The key is ready only when no policy lines are left for the owner to add.
+            done = new KeyView(false, null, setup.LinesToAdd, setup.Asks, setup.KeyMade && setup.LinesToAdd is null);
+        }
+        catch (OperationCanceledException) { done = KeyView.Start; }
+        catch (Exception error) { done = new KeyView(false, error.Message, null, null); }
+        // A Start again or a Dispose since the key was sent drops its result.
+        lock (gate) if (disposed || epoch != at) return;
+        Set(s => s with
+        {
+            Key = done,
+            HoldsFleetKey = settings.Tailscale.IsHeld,
+            FleetKeyEnded = s.FleetKeyEnded && !done.Made
+        });
+        if (done.Made && State.Page == SetupPage.Key) Onwards();
+    }
+
     public void ChooseProvider(CloudProvider provider) => Choose(SetupPage.Token, provider);
 
     // Put other servers back on offer: cancel the open reading and ask again.
