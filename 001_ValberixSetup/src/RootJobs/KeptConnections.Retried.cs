@@ -8,20 +8,7 @@ public sealed partial class KeptConnections
     /// Runs a read or a write of the file up to <see cref="Tries"/> times, <see cref="RetryWait"/> apart, while it fails
     /// for a passing reason (the file held open by another program); the last failure is thrown.
     /// </summary>
-    private static T Retried<T>(Func<T> work)
-    {
-        for (int tried = 1; ; tried++)
-        {
-            try
-            {
-                return work();
-            }
-            catch (IOException ex) when (tried < Tries && ex is not (FileNotFoundException or DirectoryNotFoundException or PathTooLongException))
-            {
-                Thread.Sleep(RetryWait);
-            }
-        }
-    }
+    private static T Retried<T>(Func<T> work) => RecordFiles.Retried(work, Tries, RetryWait);
 }
 
 /// <summary>One kept SSH connection: the host, user and port that reached a server, and the host the port was given for.</summary>

@@ -339,6 +339,25 @@ public sealed partial class KeptConnections
 /// </summary>
 internal static class RecordFiles
 {
+    /// <summary>
+    /// Runs a read or a write of a file up to <paramref name="tries"/> times, <paramref name="wait"/> apart, while it fails
+    /// for a passing reason (the file held open by another program); the last failure is thrown.
+    /// </summary>
+    public static T Retried<T>(Func<T> work, int tries, TimeSpan wait)
+    {
+        for (int tried = 1; ; tried++)
+        {
+            try
+            {
+                return work();
+            }
+            catch (IOException ex) when (tried < tries && ex is not (FileNotFoundException or DirectoryNotFoundException or PathTooLongException))
+            {
+                Thread.Sleep(wait);
+            }
+        }
+    }
+
     /// <summary>Writes the bytes over the file at the path, through a temporary file in the same folder.</summary>
     public static void Write(string path, byte[] bytes)
     {
