@@ -81,23 +81,10 @@ internal static class Bech32
         if (bits > 0) words.Add((acc << (5 - bits)) & 31);
         var values = prefix.Select(c => c >> 5).Append(0).Concat(prefix.Select(c => c & 31)).Concat(words)
             .Concat(Enumerable.Repeat(0, 6)).ToList();
-        uint mod = Polymod(values) ^ 1;
+        uint mod = AgeRecipient.Polymod(values) ^ 1;
         var text = new StringBuilder(prefix).Append('1');
         foreach (var w in words) text.Append(Alphabet[w]);
         for (int i = 0; i < 6; i++) text.Append(Alphabet[(int)((mod >> (5 * (5 - i))) & 31)]);
         return text.ToString();
-    }
-
-    private static uint Polymod(IEnumerable<int> values)
-    {
-        uint[] generator = [0x3b6a57b2, 0x26508e6d, 0x1ea119fa, 0x3d4233dd, 0x2a1462b3];
-        uint chk = 1;
-        foreach (var value in values)
-        {
-            var top = chk >> 25;
-            chk = ((chk & 0x1ffffff) << 5) ^ (uint)value;
-            for (var i = 0; i < 5; i++) if (((top >> i) & 1) == 1) chk ^= generator[i];
-        }
-        return chk;
     }
 }

@@ -235,7 +235,7 @@ internal static class AgeRecipient
 		return bits < 5 && acc == 0 && n == 32;
 	}
 
-	private static uint Polymod(IEnumerable<int> values)
+	internal static uint Polymod(IEnumerable<int> values)
 	{
 		uint[] generator = [0x3b6a57b2, 0x26508e6d, 0x1ea119fa, 0x3d4233dd, 0x2a1462b3];
 		uint chk = 1;
