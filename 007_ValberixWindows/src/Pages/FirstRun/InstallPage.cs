@@ -248,7 +248,7 @@ internal sealed class InstallPage : IStepView
             panel.Children.Add(SetupParts.Card(new[]
             {
                 new SetupParts.Row(SetupParts.WarningGlyph, row.Words, row.Line, screen.Warning,
-                    Id: row.Id, TitleSize: 14, Tall: true, DetailSize: 12),
+                    Id: row.Id, TitleSize: 14, Tall: true),
             }, 460));
         }
 
