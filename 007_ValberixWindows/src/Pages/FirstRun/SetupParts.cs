@@ -272,9 +272,7 @@ internal static class SetupParts
     public static Border CloudTile(CloudProvider provider, double side)
     {
         var key = CloudProviders.Raw(provider);
-        // A provider's logo that fills the whole tile would sit without a margin; the others sit
-        // inside one. The code named Dropbox here, which is no CloudProvider, so every logo sits
-        // inside a margin.
+        // No provider's logo fills the whole tile: every logo sits inside a margin.
         var filled = false;
         var mark = new Border
         {
