@@ -17,8 +17,8 @@ internal readonly record struct TokenView(TokenMode Mode, CloudProvider? Provide
         if (s.ManagersToken is not null) return new TokenView(TokenMode.ManagersToken, provider);
         var fleet = s.Cloud?.Stage == CloudStep.Stage.Choosing;
         if (fleet && s.ShowsFleet) return new TokenView(TokenMode.Fleet, provider);
-        // The Ask stage without a fleet to show falls back to the error card.
-        return new TokenView(fleet ? TokenMode.Build : TokenMode.Token, provider);
+        // The Choosing stage without a fleet to show lists the servers to choose from.
+        return new TokenView(fleet ? TokenMode.List : TokenMode.Token, provider);
     }
 
     public StepMark Mark => Provider is { } p ? StepMark.Of(p) : StepMark.Quiet;
