@@ -236,7 +236,7 @@ internal sealed class ManagerSetupPage : Grid {
             this.drawn = shape;
             Draw(view, shown);
         } else if (bar != null) {
-            if (shown.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.Steps) is { } live) {
+            if (shown.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.Bar) is { } live) {
                 bar.Show(Part(live), Reduced);
             }
         }
@@ -287,12 +287,12 @@ internal sealed class ManagerSetupPage : Grid {
         }
         foreach (var control in screen.Controls.Where(c => c.Kind != SetupControlKind.Card)) {
             switch (control.Kind) {
-                case SetupControlKind.Steps:
+                case SetupControlKind.Bar:
                     bar = new StepsBar(control.Lines ?? []);
                     bar.Show(Part(control), Reduced);
                     column.Controls.Children.Add(bar);
                     break;
-                case SetupControlKind.Muted:
+                case SetupControlKind.Steps:
                     column.Controls.Children.Add(SetupParts.Steps(control.Lines ?? [], 380, control.Id, OpenSignIn));
                     break;
                 case SetupControlKind.Paste:
