@@ -51,14 +51,8 @@ public sealed record OwnerAccessKeeping(string PublicLine)
     public static OwnerAccessKeeping Kept(ISecretBox box, string fleet, Func<int, byte[]>? random)
     {
         var seed = RecoveryKeeping.KeptBytes(box, BoxName(fleet), random);
-        var raw = new Ed25519PrivateKeyParameters(seed).GeneratePublicKey().GetEncoded();
-        var type = Encoding.ASCII.GetBytes("ssh-ed25519");
-        // The ssh-wire blob: the type and the key, each after its big-endian length.
-        var blob = new byte[4 + type.Length + 4 + raw.Length];
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(blob, (uint)type.Length);
-        type.CopyTo(blob, 4);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(blob.AsSpan(4 + type.Length), (uint)raw.Length);
-        raw.CopyTo(blob, 8 + type.Length);
+        // The ssh-wire blob of an Ed25519 key from its 32 bytes, as the app's own SSH key makes it.
+        var blob = Valberix.Remote.AppSshKey.PublicBlob(seed);
         return new OwnerAccessKeeping("ssh-ed25519 " + Convert.ToBase64String(blob) + " " + Comment);
     }
 }
