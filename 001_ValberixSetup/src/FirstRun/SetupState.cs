@@ -178,7 +178,7 @@ public sealed record SetupState
         // building placeholder, which waits while the providers are asked - and which
         // one this is rests on the cloud step's stage rather than on the page paired
         // with either of them.
-        SetupPage.Token => Cloud?.Stage is CloudStep.Stage.Choosing or CloudStep.Stage.Making
+        SetupPage.Token => Cloud?.Stage is CloudStep.Stage.Making or CloudStep.Stage.Joining
             ? "building"
             : "token",
         SetupPage.Vps => "vps",
@@ -191,8 +191,8 @@ public sealed record SetupState
             ? new SetupProgress(FirstRunSteps.Names, index)
             : null;
 
-    /// <summary>Whether the cloud step has tested its token or is building.</summary>
-    public bool CloudBuilds => Cloud?.Stage is CloudStep.Stage.Choosing or CloudStep.Stage.Making;
+    /// <summary>Whether the cloud step is building: making its server or waiting for it to join.</summary>
+    public bool CloudBuilds => Cloud?.Stage is CloudStep.Stage.Making or CloudStep.Stage.Joining;
 
     /// <summary>
     /// Whether the fleet's machines are listed - in the flow that builds it rather than
