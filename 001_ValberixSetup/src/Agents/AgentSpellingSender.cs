@@ -128,7 +128,7 @@ public sealed class AgentSpellingSender(OwnerReads.ICalls calls, ISetupChoices c
                 var receipt = (await OwnerReads.RespellAsync(calls, note.Agent, team.Sha256, note.Spelling, null, cancel).ConfigureAwait(false)).Value;
                 return receipt is null ? Sent.Unanswered : Sent.Taken;
             }
-            catch (HubException ex) when (ex.Kind == HubErrorKind.Refusal)
+            catch (HubException ex) when (ex.Kind == HubErrorKind.Refusal && ex.Status == 409)
             {
                 if (ex is { Status: 409, Code: "team_changed" })
                 {
