@@ -193,7 +193,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         }
         if (State.WaitsUnsent(need))
         {
-            Update(x => x with { WaitingPresses = x.WaitingPresses.SetItem(need, choice) });
+            HoldPress(need, choice);
             return Task.CompletedTask;
         }
         Update(x => x.PressBrowseDropped ? x.WithMessage(Settings.ChoiceNotDelivered) : x with { Failure = Settings.PressRefused });
