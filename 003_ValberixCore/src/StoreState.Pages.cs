@@ -120,21 +120,3 @@ public sealed record UploadedFile(bool Uploaded, MessageAttachment? File, string
 
 /// <summary>One page of a task's thread events, read backwards from an anchor.</summary>
 public sealed record ThreadEvents(IReadOnlyList<TaskEvent> Events, long Cursor, string? Previous);
-
-/// <summary>A task's thread events read page by page over the hub's task events route.</summary>
-public static class ThreadEventsReading
-{
-    /// <summary>
-    /// One page of at most <paramref name="limit"/> events after the anchor, an event id; no anchor
-    /// (or one that is not an id) reads from the start. The page's anchor to go on from is null when
-    /// the hub holds no more.
-    /// </summary>
-    public static async Task<ThreadEvents> ThreadEventsAsync(this HubClient client, Uri hub, string key, string database,
-        long task, string? anchor, int limit, CancellationToken cancel = default)
-    {
-        long after = long.TryParse(anchor, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var at) ? at : 0;
-        var page = await client.TaskEventsAsync(hub, key, database, task, after, limit, cancel);
-        return new ThreadEvents(page.Events, page.Next,
-            page.More ? page.Next.ToString(System.Globalization.CultureInfo.InvariantCulture) : null);
-    }
-}
