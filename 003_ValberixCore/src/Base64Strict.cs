@@ -8,14 +8,9 @@ public static class Base64Strict
 {
     public static bool TryDecode(string? text, out byte[] bytes)
     {
-        bytes = [];
-        if (string.IsNullOrEmpty(text) || text.Length % 4 != 0) return false;
-        var buffer = new byte[text.Length / 4 * 3];
-        if (!Convert.TryFromBase64String(text, buffer, out int written)) return false;
-        var decoded = buffer[..written];
-        // Re-encoding gives back the same text only for the canonical spelling without white space.
-        if (Convert.ToBase64String(decoded) != text) return false;
-        bytes = decoded;
-        return true;
+        // The member links' reader holds the same rule: one accepted spelling, with its padding.
+        var decoded = string.IsNullOrEmpty(text) ? null : Members.SharedLinkWire.Unbase64(text);
+        bytes = decoded ?? [];
+        return decoded is not null;
     }
 }
