@@ -246,34 +246,6 @@ public sealed record MobileTaskHead(
     double Clock
 );
 
-/// <summary>One device's durable inbox page - the same work the WebSocket carries.</summary>
-public sealed record OutboxEnvelopeResponse(
-    IReadOnlyList<MobileOutboxItem> Items,
-    string? Complete
-);
-
-/// <summary>One outbox add from the HTTP off-ramp - [Id] is the hub-local op
-/// the client echoes in its ack, bounded to a safe integer by contract.</summary>
-public sealed record MobileOutboxItem(long Id, System.Text.Json.JsonElement Add);
-
-/// <summary>Where the computer believes each of a hub's durable lanes sits, by
-/// bounded lane id. [Closed] marks a lane the computer hard-retired for good
-/// (VER-134's stale-install guard) - one the client has forgotten is not
-/// "behind" but permanently [past every op the computer will ever hold], so
-/// considering it again strands the device in an eternal
-/// nothing-will-ever-send resume.</summary>
-public sealed record OutboxPositionResponse(
-    IReadOnlyList<LanePosition>? Lanes
-);
-
-/// <summary>One position entry: the ack the computer's ledger keeps for a
-/// bounded lane id, and whether that lane was hard-retired for good.</summary>
-public sealed record LanePosition(
-    long Lane,
-    long? Crossed,
-    bool? Closed
-);
-
 /// <summary>A confirmed owner message attachment - joins a chat item already
 /// committed as record truth. [Size] is byte count (positive bounded, KIP-18),
 /// [VideoSeconds] is seconds as a bounded numeric; both are nullable so a
@@ -337,21 +309,4 @@ public sealed record MobileChatItem(
     string? RefusalFleet = null,
     string? Eyes = null,
     string? Lifecycle = null
-);
-
-/// <summary>
-/// "order" is an int, so a number above 2147483647 fails the read instead of wrapping, while
-/// "fleet" takes the long range. "id" is a string, and a bare number such as 5 fails there because
-/// numbers are not coerced to text. "silent" accepts only true, false or null. All eight keys must
-/// appear. These members fill the snapshot's "agents" list.
-/// </summary>
-public sealed record MobileTeamMember(
-    string? Id,
-    long? Fleet,
-    string? Host,
-    string? Name,
-    string? Role,
-    string? Description,
-    int? Order,
-    bool? Silent
 );

@@ -1,8 +1,20 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Valberix.Core;
 
 public sealed record KnowledgeFile(string Db, string Path, string Title, string Text, string? Source = null);
+
+public sealed record Principle(
+    [property: JsonPropertyName("body")] string? Body = null,
+    [property: JsonPropertyName("key")] string? Key = null,
+    [property: JsonPropertyName("status")] string? Status = null,
+    [property: JsonPropertyName("sort_order")] long? SortOrder = null);
+
+public sealed record Preference(
+    [property: JsonPropertyName("effect")] string? Effect = null,
+    [property: JsonPropertyName("kind")] string? Kind = null,
+    [property: JsonPropertyName("subject")] string? Subject = null);
 
 public sealed record WaitAnswer(string Db, string Token);
 

@@ -68,3 +68,20 @@ public sealed record MobileCounts(
     long NeedsOpen,
     long Messages,
     long Reports);
+
+/// <summary>
+/// "order" is an int, so a number above 2147483647 fails the read instead of wrapping, while
+/// "fleet" takes the long range. "id" is a string, and a bare number such as 5 fails there because
+/// numbers are not coerced to text. "silent" accepts only true, false or null. All eight keys must
+/// appear. These members fill the snapshot's "agents" list.
+/// </summary>
+public sealed record MobileTeamMember(
+    string? Id,
+    long? Fleet,
+    string? Host,
+    string? Name,
+    string? Role,
+    string? Description,
+    int? Order,
+    bool? Silent
+);

@@ -10,12 +10,6 @@ public sealed record KnowledgeFile(
     [property: JsonPropertyName("preferences")] IReadOnlyList<KnowledgeFile.Preference>? Preferences = null,
     [property: JsonPropertyName("principles")] IReadOnlyList<KnowledgeFile.Principle>? Principles = null)
 {
-    public sealed record Principle(
-        [property: JsonPropertyName("body")] string? Body = null,
-        [property: JsonPropertyName("key")] string? Key = null,
-        [property: JsonPropertyName("status")] string? Status = null,
-        [property: JsonPropertyName("sort_order")] long? SortOrder = null);
-
     /// <summary>
     /// The attribute pins the wire name "page_title", so renaming PageName does not change the
     /// JSON.
@@ -26,11 +20,6 @@ public sealed record KnowledgeFile(
         [property: JsonPropertyName("page_title")] string? PageName = null,
         [property: JsonPropertyName("script_completed_sections")] IReadOnlyList<string>? ScriptCompletedSections = null,
         [property: JsonPropertyName("section_status_by_section_slug")] IReadOnlyDictionary<string, string>? SectionStatusBySlug = null);
-
-    public sealed record Preference(
-        [property: JsonPropertyName("effect")] string? Effect = null,
-        [property: JsonPropertyName("kind")] string? Kind = null,
-        [property: JsonPropertyName("subject")] string? Subject = null);
 }
 
 public sealed record WaitAnswer(

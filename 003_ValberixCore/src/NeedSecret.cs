@@ -51,6 +51,8 @@ public sealed record NeedSecret(string Kind, string? Env, string? Site,
 }
 
 public sealed record MobileEnrollment(string Device, string Label, string Key, double? Since = null);
+/// <summary>A non-secret enrolled-device metadata row. Never contains private key material.</summary>
+public sealed record EnrolledDevice(string DeviceId, string Name, string PublicKey);
 public sealed record MobileDeviceList(string Db, IReadOnlyList<MobileDevice> Devices)
 {
     /// <summary>

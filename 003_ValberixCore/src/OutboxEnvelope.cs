@@ -184,3 +184,31 @@ public sealed class OutboxException : Exception
 
     public Problem Kind { get; }
 }
+
+/// <summary>One device's durable inbox page - the same work the WebSocket carries.</summary>
+public sealed record OutboxEnvelopeResponse(
+    IReadOnlyList<MobileOutboxItem> Items,
+    string? Complete
+);
+
+/// <summary>One outbox add from the HTTP off-ramp - [Id] is the hub-local op
+/// the client echoes in its ack, bounded to a safe integer by contract.</summary>
+public sealed record MobileOutboxItem(long Id, System.Text.Json.JsonElement Add);
+
+/// <summary>Where the computer believes each of a hub's durable lanes sits, by
+/// bounded lane id. [Closed] marks a lane the computer hard-retired for good
+/// (VER-134's stale-install guard) - one the client has forgotten is not
+/// "behind" but permanently [past every op the computer will ever hold], so
+/// considering it again strands the device in an eternal
+/// nothing-will-ever-send resume.</summary>
+public sealed record OutboxPositionResponse(
+    IReadOnlyList<LanePosition>? Lanes
+);
+
+/// <summary>One position entry: the ack the computer's ledger keeps for a
+/// bounded lane id, and whether that lane was hard-retired for good.</summary>
+public sealed record LanePosition(
+    long Lane,
+    long? Crossed,
+    bool? Closed
+);

@@ -147,9 +147,6 @@ public static class DraftMutationKinds
 public sealed record MobileEnrollment(
     string DeviceId, string PublicKey, string PrivateKey, string Name, double Enrolled);
 
-/// <summary>A non-secret enrolled-device metadata row. Never contains private key material.</summary>
-public sealed record EnrolledDevice(string DeviceId, string Name, string PublicKey);
-
 /// <summary>Local mailbox-file knowledge. Owning mailbox_id travels only with the transfer request.</summary>
 public sealed record KnowledgeFile(string RemoteId, string LocalId, string Name, double LastSeen);
 

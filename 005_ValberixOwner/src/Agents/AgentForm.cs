@@ -173,3 +173,5 @@ public sealed record TeamLinesInput(IReadOnlyList<ReportingLinePosition> Lines)
 
     public override int GetHashCode() => AgentPatterns.SequenceHash(Lines);
 }
+
+public sealed record AgentIdentityReceipt(bool Ok, string? Error = null);

@@ -9,4 +9,3 @@ public sealed record AgentIdentityInput(string Agent, string Member, string[] Me
 /// read.
 /// </summary>
 public sealed record AgentIdentityAsk(string? RequestId, string User, string Client, string Member, string FileName, string Avatar);
-public sealed record AgentIdentityReceipt(bool Ok, string? Error = null);

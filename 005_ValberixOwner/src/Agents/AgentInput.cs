@@ -380,3 +380,5 @@ public sealed record VaultAccessControl
     public override int GetHashCode()
         => HashCode.Combine(Status, Action, AgentPatterns.SequenceHash(Reasons));
 }
+
+sealed record AddressBook(string Path);

@@ -9,4 +9,3 @@ namespace Valberix.Owner.Agents;
 /// Through AgentsJson this reads and writes as in_one, machine and boxes.
 /// </summary>
 sealed record AgentBoxes(bool InOne, string? Machine, IReadOnlyList<string> Boxes);
-sealed record AddressBook(string Path);
