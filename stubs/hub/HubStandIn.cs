@@ -33,6 +33,8 @@ public sealed partial class HubStandIn : IDisposable
         Address = address;
         Fleet = fleet;
         MapHub(routes);
+        MapPages(routes);
+        MapWrites(routes);
         MapOwner(routes);
         MapServer(routes);
         MapPeople(routes);
@@ -153,8 +155,9 @@ public sealed partial class HubStandIn : IDisposable
         JsonObject? json = null;
         if (request.ContentType?.StartsWith("application/json", StringComparison.Ordinal) == true && bytes.Length > 0)
         {
+            // A file sent up may be JSON that is no object; only an object is a write's body.
             try { json = JsonNode.Parse(bytes) as JsonObject; }
-            catch (JsonException) { return HubReply.Refuse(400, "the body is not JSON"); }
+            catch (JsonException) { }
         }
         var query = request.QueryString;
         var authorization = request.Headers["Authorization"];
@@ -167,6 +170,7 @@ public sealed partial class HubStandIn : IDisposable
             if (!route.Open && key is null) return HubReply.Refuse(401, "this hub wants a device key", "device_key_required");
             if (!route.Open && device is null) return HubReply.Refuse(401, "no device holds this key", "device_not_enrolled");
             if (device is not null) device["last_seen"] = Now;
+            if (RefuseWrites is { } busy && request.HttpMethod == "POST" && !route.Open) return HubReply.Refuse(busy, "the hub is busy");
             var db = json?["db"]?.GetValue<string>() ?? query["db"];
             if (db is not null && db != Db) return HubReply.Refuse(409, "the hub's database is another generation", code: "hub_changed");
         }

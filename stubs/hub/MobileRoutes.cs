@@ -83,6 +83,7 @@ public sealed partial class HubStandIn
             ["outcomes"] = Copy(List("outcomes")),
             ["ui_features"] = Copy(List("ui_features")),
             ["token"] = $"{boot}.{seq}.{seq}",
+            ["ended_mark"] = EndedMark(),
         };
     }
 }
