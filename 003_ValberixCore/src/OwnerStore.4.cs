@@ -93,7 +93,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     public async Task<string?> SendMessageAsync(string agent, string? text = null)
     {
         var composer = "agent:" + agent;
-        Func<StoreState, string?> words = s => text ?? ImmutableDictionary.GetValueOrDefault(s.Drafts, agent, "");
+        Func<StoreState, string?> words = s => ChatText(s, composer, agent, text);
         if (words(State) is null) return null;
         // A non-null result stops the send; "" means the staged files changed or were removed
         // meanwhile.
@@ -289,7 +289,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     {
         var composer = "task:" + task;
         var read = State;
-        string Words(StoreState s) => (text ?? ImmutableDictionary.GetValueOrDefault(s.GuidanceDrafts, task, "")).Trim();
+        string Words(StoreState s) => (text ?? ChatQuote.Compose(s.QuotesFor(composer), ImmutableDictionary.GetValueOrDefault(s.GuidanceDrafts, task, ""))).Trim();
         // A cached task page's attempt wins over the fleet list; an attempt of zero or less sends
         // nothing.
         var attempt = read.TaskPages.TryGetValue(task, out var cached) ? cached.Task.Attempt
