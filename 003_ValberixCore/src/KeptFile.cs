@@ -11,7 +11,7 @@ internal sealed record KeptFile(
 	string Name,
 	string Mime,
 	long Size,
-	MessageAttachment File,
+	MessageAttachment? File,
 	string? Failure,
 	bool AppZip = false,
 	string? Place = null);

@@ -11,7 +11,7 @@ namespace Valberix.Core;
 /// bytes themselves being the blob under <c>sha256</c>, plus the optional
 /// kept form of the file.
 /// </summary>
-public sealed record MessageAttachment(long Id, string Name, string Mime, long Size, string Sha256, double Created, AttachmentKept Kept = null)
+public sealed record MessageAttachment(long Id, string Name, string Mime, long Size, string Sha256, double Created, AttachmentKept? Kept = null)
 {
     /// Per file, bytes.
     public const long SizeLimit = 26214400;

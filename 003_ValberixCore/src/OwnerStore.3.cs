@@ -732,8 +732,8 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 Size = file.Item3.LongLength, AppZip = file.Item4 };
             Update(x => x with { Staged = WithFile(x.Staged, composer, staged) });
             KeepStaged();
-            // The empty string means success; any other result is the error message.
-            return string.Empty;
+            // The file goes up at once. The empty string means success; any other result is the error message.
+            return await UploadAsync(composer, id);
         }
         catch (Exception e) when (e is HubException or IOException or UnauthorizedAccessException or AttachmentException)
             { return e.Message; }
@@ -772,6 +772,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 uploadSends[file] = owned;
                 cancellation = owned.Token;
             }
+            Update(x => x with { Uploading = x.Uploading.Add(file) });
             UploadedFile result;
             try { result = new UploadedFile(true, await client.UploadAsync(hub, key, before.Fleet.Db, bytes,
                 one.Name ?? "file", one.Mime, one.RequestId, ClientLabel, before.Offers("text_files"), cancellation), null); }
