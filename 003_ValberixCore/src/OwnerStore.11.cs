@@ -263,6 +263,20 @@ public sealed partial class OwnerStore : IAsyncDisposable
     private void HoldPress(long need, int choice) =>
         Update(x => x with { WaitingPresses = x.WaitingPresses.SetItem(need, choice) });
 
+    /// <summary>Starts the one wait that sends a held press, unless one already runs for that need.</summary>
+    private void SendHeldPress(long need)
+    {
+        if (State is not { Hub: { } hub, Fleet: { } fleet }) return;
+        var cancel = new CancellationTokenSource();
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        lock (gate)
+        {
+            if (pressWaits.ContainsKey(need)) { cancel.Dispose(); return; }
+            pressWaits[need] = (cancel, done.Task);
+        }
+        _ = WaitToSendPressAsync(need, cancel, hub, fleet.Db, cancel.Token, done);
+    }
+
     /// <summary>Waits until a held press may be written, then sends it; gives up when the workstation, the database or
     /// the need changes, and lets go of the press either way.</summary>
     private async Task WaitToSendPressAsync(long need, CancellationTokenSource cancel, Uri hub, string database,

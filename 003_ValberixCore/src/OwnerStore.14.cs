@@ -299,6 +299,8 @@ public sealed partial class OwnerStore : IAsyncDisposable
         }
         if (gone is null) return;
         lock (gate) talkSends.Remove(gone.RequestId);
+        // A press held behind the discarded request goes now that nothing unsent waits before it.
+        if ((gone.NeedId ?? gone.TalkNeed ?? gone.LaterNeed) is { } need && State.WaitingPresses.ContainsKey(need)) SendHeldPress(need);
         SendNextReady();
     }
 
