@@ -387,10 +387,16 @@ public sealed partial class OwnerStore : IAsyncDisposable
 
     /// <summary>
     /// Adds this PC to its hub with a one-time code (§11.14): the hub gives the device key, which is
-    /// kept and taken in hand. Null once the PC took its key, else the reason it did not.
+    /// kept and taken in hand. A thirteen-letter code names the hub too, which is taken while none is
+    /// known. Null once the PC took its key, else the reason it did not.
     /// </summary>
     public async Task<string?> EnrollAsync(string code)
     {
+        if (PairingCode.Read(code) is not { } reading) return PairingCode.CodeWords;
+        var (filed, named, error) = PairingCode.Target(reading, State.Hub);
+        if (error is not null) return error;
+        if (named) TakeHub(HubClient.Address(filed.ToString()), HubSearch.None);
+        code = reading.Code;
         if (State.Hub is not { } hub) return StoreState.ConnectionChanged;
         MobileEnrollment enrollment;
         try { enrollment = await client.EnrollAsync(hub, code, null, null, ending); }
