@@ -443,6 +443,8 @@ public sealed partial class OwnerStore : IAsyncDisposable
             Use(next, role);
             if (role == HubRole.Owner) Unlock();
         }
+        // The same hub again takes up a key that is locked or did not open (Settings' unlock).
+        else if (State.KeyIsHeldBack) Unlock();
     }
 
     private bool OwnsKeyFor(Uri hub)

@@ -101,8 +101,8 @@ internal sealed class AddThisPcPage : IPageView
 
 /// <summary>
 /// Settings: the hub address and connect, the last reading and its age, this
-/// PC's key and address, adding this PC and forgetting the key. Enter in the
-/// address field always connects.
+/// PC's key (unlocking it) and address, adding this PC and forgetting the key,
+/// and what waits to be sent. Enter in the address field always connects.
 /// </summary>
 internal sealed class SettingsPage : IPageView
 {
@@ -116,6 +116,19 @@ internal sealed class SettingsPage : IPageView
     readonly Border lastBlock = new() { Height = 22 };
     readonly TextBlock lastAge = Look.Words("", 14, 20, Look.Orange);
     readonly TextBlock keyWords = Look.Words("", 14, 20);
+    readonly TextBlock keyDetail = Look.Words("", 12, 16, Look.Orange, false, true);
+    readonly Button unlock;
+    readonly Border unlockRule = Form.Rule();
+    readonly Border pendingBlock = new() { Height = 22 };
+    readonly Border pendingCard;
+    readonly TextBlock pendingTitle = Look.Words("", 14, 20);
+    readonly TextBlock pendingValue = Look.Words("", 14, 20, Look.Muted);
+    readonly TextBlock pendingDetail = Look.Words("", 12, 16, Look.Muted, false, true);
+    readonly TextBlock pendingText = Look.Words("", 12, 16, null, false, true);
+    readonly TextBlock pendingFooter = Look.Words("", 12, 16, Look.Muted, false, true);
+    readonly Button discard = Form.Plain("Discard");
+    readonly Button again = Form.Plain("Try again");
+    Guid? pendingRequest;
     readonly Grid addressRow;
     readonly TextBlock addressDetail = Look.Words("", 12, 16, Look.Muted);
     readonly TextBlock addressAge = Look.Words("", 14, 20, Look.Muted);
@@ -173,6 +186,20 @@ internal sealed class SettingsPage : IPageView
         card.Children.Add(Form.Heading("This PC"));
         var device = new StackPanel();
         device.Children.Add(Form.Row(Look.Words("Device key", 14, 20), keyWords));
+        // Why the key did not open, and the unlock the status line sends the owner to: the same hub
+        // connected again takes the key up.
+        keyDetail.Margin = new(16, 0, 16, 12);
+        AutomationProperties.SetAutomationId(keyDetail, "KeyDetail");
+        device.Children.Add(keyDetail);
+        device.Children.Add(unlockRule);
+        unlock = Form.Pressable(Form.Row(Look.Words("Unlock the key", 14, 20), null));
+        AutomationProperties.SetName(unlock, "Unlock the key");
+        unlock.Click += async (_, _) =>
+        {
+            if (source.State.Hub is { } hub)
+                Readings.Note("unlock: " + (await source.ConnectAsync(hub.ToString()) ?? "the store took the key up"));
+        };
+        device.Children.Add(unlock);
         device.Children.Add(addressRule);
         var addressText = new StackPanel
         {
@@ -204,6 +231,22 @@ internal sealed class SettingsPage : IPageView
         };
         device.Children.Add(forget);
         card.Children.Add(Form.Card(device));
+
+        // What waits to be sent, or the storage error that blocks sending, with its one action.
+        card.Children.Add(pendingBlock);
+        pendingDetail.Margin = pendingText.Margin = pendingFooter.Margin = new(16, 0, 16, 8);
+        discard.Click += (_, _) => { if (pendingRequest is { } request) source.DiscardRefused(request); };
+        again.Click += (_, _) => { if (pendingRequest is { } request) source.RetryAsync(request); };
+        pendingCard = Form.Card(new StackPanel
+        {
+            Children =
+            {
+                Form.Row(pendingTitle, pendingValue), pendingDetail, pendingText, pendingFooter,
+                Form.Row(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { discard, again } }),
+            },
+        });
+        AutomationProperties.SetAutomationId(pendingCard, "PendingSend");
+        card.Children.Add(pendingCard);
 
         credit.HorizontalAlignment = HorizontalAlignment.Center;
         credit.Margin = new(2, 22, 2, 0);
@@ -252,6 +295,29 @@ internal sealed class SettingsPage : IPageView
             StateTone.Warning => Look.Orange,
             _ => Look.Muted,
         };
+        keyDetail.Text = model.KeyDetail ?? "";
+        keyDetail.Visibility = model.KeyDetail is null ? Visibility.Collapsed : Visibility.Visible;
+        unlock.Visibility = unlockRule.Visibility =
+            model.ShowsUnlock ? Visibility.Visible : Visibility.Collapsed;
+
+        pendingBlock.Visibility = pendingCard.Visibility =
+            model.Pending is null ? Visibility.Collapsed : Visibility.Visible;
+        if (model.Pending is { } pending)
+        {
+            pendingTitle.Text = pending.Title;
+            pendingValue.Text = pending.Value;
+            pendingValue.Foreground = pending.Warning ? Look.Orange : Look.Muted;
+            pendingDetail.Text = pending.Detail;
+            pendingText.Text = pending.Text ?? "";
+            pendingText.Visibility = pending.Text is null ? Visibility.Collapsed : Visibility.Visible;
+            pendingFooter.Text = pending.Footer ?? "";
+            pendingFooter.Visibility = pending.Footer is null ? Visibility.Collapsed : Visibility.Visible;
+            // The action is the model's; the request it acts on is the one pending now.
+            pendingRequest = state.Pending?.RequestId;
+            discard.Visibility = pending.Action == WriteAction.Discard ? Visibility.Visible : Visibility.Collapsed;
+            again.Visibility = pending.Action == WriteAction.TryAgain ? Visibility.Visible : Visibility.Collapsed;
+        }
+
         bool shows = model.Address is not null;
         // The rule above the address row shares its visibility, so a hidden row leaves no stray
         // divider.
