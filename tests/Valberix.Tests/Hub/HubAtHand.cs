@@ -16,12 +16,13 @@ public sealed class HubAtHand : IAsyncDisposable
     public required MemoryKeyStore Keys { get; init; }
 
     /// <summary>
-    /// A stand-in on a free port of 127.0.0.1 (or the one given), and a store in a fresh folder connected to it;
-    /// <paramref name="enroll"/> adds the store's PC with a new code so its reads carry a device key.
+    /// A stand-in on a free port of 127.0.0.1 (or the one given), and a store in a fresh folder connected to it
+    /// (unless not <paramref name="connect"/>); <paramref name="enroll"/> adds the store's PC with a new code so its
+    /// reads carry a device key.
     /// <paramref name="settings"/> changes the store's settings before it is made (a Box, a clock...).
     /// </summary>
     public static async Task<HubAtHand> StartAsync(HubStandIn? hub = null, bool enroll = true,
-        Func<StoreSettings, StoreSettings>? settings = null)
+        Func<StoreSettings, StoreSettings>? settings = null, bool connect = true)
     {
         hub ??= HubStandIn.Start();
         var keys = new MemoryKeyStore();
@@ -34,6 +35,7 @@ public sealed class HubAtHand : IAsyncDisposable
         made = settings?.Invoke(made) ?? made;
         var store = new OwnerStore(made);
         var at = new HubAtHand { Hub = hub, Store = store, Settings = made, Keys = keys };
+        if (!connect) return at;
         Assert.Null(await store.ConnectAsync(hub.Address.ToString()));
         if (enroll)
         {
