@@ -42,7 +42,7 @@ public sealed partial class HubStandIn
             var device = new JsonObject
             {
                 ["device"] = "d" + NextId("device"),
-                ["label"] = (r.Text("kind") ?? "device") + " " + List("devices").Count,
+                ["label"] = (r.Text("kind") ?? "device") + " " + (List("devices").Count + 1),
                 ["kind"] = r.Text("kind"),
                 ["key"] = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant(),
                 ["since"] = Now,

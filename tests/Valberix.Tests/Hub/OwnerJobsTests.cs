@@ -17,8 +17,7 @@ public sealed class OwnerJobsTests
             Task.Delay(delay == OwnerStore.AnswerWait ? TimeSpan.Zero : delay, cancel);
     }
 
-    private static Task<HubAtHand> Quick(HubStandIn? hub = null) =>
-        HubAtHand.StartAsync(hub, settings: s => s with { Clock = new QuickUndo() });
+    private static Task<HubAtHand> Quick() => HubAtHand.StartAsync(settings: s => s with { Clock = new QuickUndo() });
 
     private static JsonObject Need(long id, string by, string title) => new()
     {
