@@ -56,6 +56,11 @@ public sealed class HubAtHand : IAsyncDisposable
     {
         await Store.DisposeAsync();
         Hub.Dispose();
-        try { Directory.Delete(Settings.Folder, true); } catch (DirectoryNotFoundException) { }
+        // A read that was under way as the store ended may still keep a file: the folder goes once it is done.
+        for (var i = 0; Directory.Exists(Settings.Folder); i++)
+        {
+            try { Directory.Delete(Settings.Folder, true); }
+            catch (IOException) when (i < 20) { await Task.Delay(100); }
+        }
     }
 }
