@@ -1,0 +1,305 @@
+// Stands in for the hub's owner routes (Owner's AgentsClient, ProfilesClient, ModelAccountsClient, UsageClient,
+// OwnerReads, ServersClient and the vault's VaultRoutes): the team, its profiles and default models, the servers and
+// their machines, the costs, and the central vault's catalog. Seeded from owner.json beside the program (the parts
+// fleet.json has not got); each write changes what the reads then serve. The vault keeps a sealed copy as it was sent
+// and never opens it; an owner statement is kept only when it verifies against the owner's key the fleet names.
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Valberix.Stubs.Hub;
+
+public sealed partial class HubStandIn
+{
+    /// <summary>The line fields an agent write may set; the body's keys tell which write it is.</summary>
+    private static readonly string[] Settable = ["model", "effort", "can", "screen", "title", "expertise", "account", "active", "vault", "vault_create", "runtime"];
+
+    partial void MapOwner(HubRoutes routes)
+    {
+        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "owner.json")))!.AsObject();
+        foreach (var (name, value) in seed) Fleet.TryAdd(name, value?.DeepClone());
+        foreach (var feature in List("owner_features").Select(f => (string?)f))
+            if (!List("ui_features").Any(f => (string?)f == feature)) List("ui_features").Add(feature);
+
+        // The team: its lines, open counts, accounts and the vault's catalog of logins.
+        routes.Get("ui/team", _ => TeamReading());
+        routes.Post("ui/team/agents/{agent}", r => TeamWrite(r, r.Param("agent"), line =>
+        {
+            var changed = new JsonArray();
+            foreach (var (name, value) in r.Body!.Where(p => Settable.Contains(p.Key)).ToList())
+            {
+                var before = line[name];
+                if (JsonNode.DeepEquals(before, value)) continue;
+                changed.Add(new JsonObject { ["field"] = name, ["before"] = before?.DeepClone(), ["after"] = value?.DeepClone() });
+                line[name] = value?.DeepClone();
+            }
+            var receipt = new JsonObject { ["agent"] = line["agent"]!.DeepClone(), ["changed"] = changed };
+            if (changed.Any(c => (string?)c!["field"] == "active" && (bool?)c["after"] == true))
+                receipt["activation"] = new JsonObject { ["check"] = NextId("check"), ["checked_at"] = Now };
+            return receipt;
+        }));
+        routes.Post("ui/team/agents/{agent}/rename", r => TeamWrite(r, r.Param("agent"), line =>
+        {
+            var (was, name) = ((string)line["agent"]!, r.Text("name")!);
+            if (name != was && Lines().Any(l => (string?)l!["agent"] == name)) return HubReply.Refuse(409, "another agent has that name");
+            foreach (var other in Lines().Where(l => (string?)l!["reports_to"] == was)) other!["reports_to"] = name;
+            foreach (var agent in List("agents").Where(a => (string?)a!["name"] == was)) agent!["name"] = name;
+            line["agent"] = name;
+            if (r.Text("spelling") is { } spelling) line["spelling"] = spelling;
+            return new JsonObject { ["agent"] = name, ["was"] = was, ["spelling"] = r.Text("spelling") };
+        }));
+        routes.Post("ui/team/accounts", r => TeamWrite(r, null, _ =>
+        {
+            var accounts = (JsonObject)Team()["accounts"]!;
+            var id = r.Text("account")!;
+            var was = accounts[id]?.DeepClone();
+            if (r.Body!["delete"] is JsonValue d && d.GetValue<bool>()) accounts.Remove(id);
+            else accounts[id] = new JsonObject(r.Body.Where(p => p.Key is "provider" or "title" or "kind" or "secret" or "address" or "model")
+                .Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone())));
+            return new JsonObject { ["account"] = id, ["changed"] = !JsonNode.DeepEquals(was, accounts[id]), ["deleted"] = !accounts.ContainsKey(id) };
+        }));
+
+        // The servers and what their agents report; an agent placed on a server joins the team under its lead.
+        routes.Get("ui/servers", _ => new JsonObject
+        {
+            ["db"] = Db, ["time"] = Now,
+            ["servers"] = new JsonArray(List("servers").Select(s =>
+            {
+                var row = s!.DeepClone().AsObject();
+                var agents = Lines().Where(l => (string?)l!["placement"]?["machine"] == (string?)s["name"]).Select(l => l!["agent"]!.DeepClone()).ToArray();
+                row.Remove("os");
+                row["agents"] = new JsonArray(agents);
+                row["available"] = agents.Length == 0 && (bool?)s["hub"] != true;
+                row["why"] = new JsonArray();
+                return (JsonNode)row;
+            }).ToArray()),
+        });
+        routes.Get("ui/machines", _ => new JsonObject
+        {
+            ["db"] = Db,
+            ["machines"] = new JsonArray(Lines().Where(l => l!["placement"]?["machine"] is not null).Select(l => (JsonNode)new JsonObject
+            {
+                ["agent"] = l!["agent"]!.DeepClone(), ["machine"] = l["placement"]!["machine"]!.DeepClone(), ["role"] = l["role"]!.DeepClone(),
+                ["update"] = new JsonObject { ["state"] = "current" }, ["security"] = new JsonObject(),
+                ["runtime"] = new JsonObject { ["name"] = l["placement"]!["runtime"]?.DeepClone() },
+                ["os"] = List("servers").FirstOrDefault(s => (string?)s!["name"] == (string?)l["placement"]!["machine"])?["os"]?.DeepClone() ?? new JsonObject(),
+                ["reported_at"] = Now,
+            }).ToArray()),
+        });
+        routes.Post("ui/servers/{server}/agents", r => TeamWrite(r, null, _ =>
+        {
+            var (server, agent) = (r.Param("server"), r.Text("agent")!);
+            if (!List("servers").Any(s => (string?)s!["name"] == server)) return HubReply.Refuse(404, "no such server");
+            if (Lines().Any(l => (string?)l!["agent"] == agent)) return HubReply.Refuse(409, "the team has that agent already");
+            var lead = r.Text("reports_to") ?? (string?)Lines().First(l => (string?)l!["role"] == "manager")!["agent"];
+            Lines().Add(new JsonObject
+            {
+                ["agent"] = agent, ["role"] = r.Text("role"), ["reports_to"] = lead, ["active"] = true,
+                ["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = r.Text("runtime") },
+            });
+            List("agents").Add(new JsonObject { ["name"] = agent, ["role"] = r.Text("role"), ["runtime"] = r.Text("runtime"), ["open_tasks"] = 0, ["usage"] = new JsonArray(), ["active"] = true });
+            return new JsonObject { ["agent"] = agent, ["server"] = server, ["runtime"] = r.Text("runtime"), ["job"] = NextId("job") };
+        }));
+        routes.Post("ui/servers/{server}/remove", r => TeamWrite(r, null, _ =>
+        {
+            var server = r.Param("server");
+            var row = List("servers").FirstOrDefault(s => (string?)s!["name"] == server);
+            if (row is null) return HubReply.Refuse(404, "no such server");
+            if (Lines().Any(l => (string?)l!["placement"]?["machine"] == server)) return HubReply.Refuse(409, "agents still run on this server");
+            List("servers").Remove(row);
+            return new JsonObject { ["server"] = server, ["removed"] = true };
+        }));
+        routes.Get("ui/health", _ => new JsonObject
+        {
+            ["db"] = Db, ["ok"] = true, ["time"] = Now, ["hub"] = new JsonObject { ["integrity"] = new JsonObject { ["result"] = "ok" } },
+            ["helpers"] = new JsonArray(Lines().Select(l => (JsonNode)new JsonObject { ["agent"] = l!["agent"]!.DeepClone(), ["offline"] = (bool?)l["active"] == false }).ToArray()),
+            ["warnings"] = new JsonArray(),
+        });
+        routes.Get("ui/capacity", _ => new JsonObject
+        {
+            ["db"] = Db, ["time"] = Now, ["stale_after"] = 600, ["accounts"] = new JsonArray(),
+            ["agents"] = new JsonArray(Lines().Select(l => (JsonNode)new JsonObject
+            {
+                ["agent"] = l!["agent"]!.DeepClone(), ["routes"] = new JsonArray(), ["title"] = l["title"]?.DeepClone(),
+                ["role"] = l["role"]!.DeepClone(), ["active"] = l["active"]?.DeepClone(), ["reports_to"] = l["reports_to"]?.DeepClone(),
+            }).ToArray()),
+        });
+
+        // Profiles: each agent's sections, its text and that text's SHA-256, which a save names as its base.
+        routes.Get("ui/profiles", _ => new JsonObject
+        {
+            ["db"] = Db, ["revision"] = Hash(SHA1.HashData, Profiles().ToJsonString()),
+            ["profiles"] = new JsonArray(Profiles().Select(p => (JsonNode)Profile(p.Key)).ToArray()),
+        });
+        routes.Post("ui/profiles/{agent}", r =>
+        {
+            var agent = r.Param("agent");
+            if (!Lines().Any(l => (string?)l!["agent"] == agent)) return HubReply.Refuse(404, "no such agent");
+            var was = Profiles().ContainsKey(agent) ? (string)Profile(agent)["sha256"]! : Hash(SHA256.HashData, "");
+            if (r.Text("base_sha256") != was) return HubReply.Refuse(409, "the profile changed meanwhile", code: "profile_changed");
+            Profiles()[agent] = r.Body!["sections"]!.DeepClone();
+            var now = Profile(agent);
+            var unchanged = (string)now["sha256"]! == was;
+            return new JsonObject
+            {
+                ["agent"] = agent, ["sha256"] = now["sha256"]!.DeepClone(), ["revision"] = Hash(SHA1.HashData, Profiles().ToJsonString()),
+                ["unchanged"] = unchanged, ["commit"] = unchanged ? null : Hash(SHA1.HashData, (string)now["text"]!),
+            };
+        });
+        routes.Get("ui/settings", _ => new JsonObject
+        {
+            ["db"] = Db, ["runtime_facts"] = Settings()["runtime_facts"]!.DeepClone(), ["models"] = Settings()["models"]!.DeepClone(),
+        });
+        routes.Post("ui/settings", r =>
+        {
+            var facts = (JsonObject)Settings()["runtime_facts"]!;
+            var changed = new JsonArray();
+            foreach (var (runtime, fact) in (JsonObject)r.Body!["runtime_facts"]!)
+            {
+                JsonNode? now = fact?["default_model"] is JsonObject value ? new JsonObject { ["default_model"] = new JsonObject { ["value"] = value.DeepClone() } } : null;
+                if (JsonNode.DeepEquals(facts[runtime], now)) continue;
+                changed.Add(runtime);
+                if (now is null) facts.Remove(runtime); else facts[runtime] = now;
+            }
+            return new JsonObject { ["changed"] = changed };
+        });
+
+        // Costs: each account's share of the usage held between from and to, by agent.
+        routes.Get("ui/costs", r =>
+        {
+            var (from, to) = (DateTimeOffset.Parse(r.Query["from"]!).ToUnixTimeSeconds(), DateTimeOffset.Parse(r.Query["to"]!).ToUnixTimeSeconds());
+            var held = ((JsonArray)Fleet["usage"]!["records"]!).Where(u => (double)u!["at"]! >= from && (double)u["at"]! <= to);
+            return new JsonObject
+            {
+                ["db"] = Db,
+                ["accounts"] = new JsonArray(held.GroupBy(u => (string)u!["account"]!).Select(account => (JsonNode)new JsonObject
+                {
+                    ["account"] = account.Key,
+                    ["shares"] = new JsonObject(account.GroupBy(u => (string)u!["agent"]!).Select(agent => KeyValuePair.Create(agent.Key,
+                        (JsonNode?)(agent.Sum(u => (double)u!["cost"]!) / account.Sum(u => (double)u!["cost"]!))))),
+                    ["windows"] = Fleet["usage"]!["windows"]![account.Key]?.DeepClone() ?? new JsonArray(),
+                }).ToArray()),
+            };
+        });
+
+        // The central vault: its reading, the logins' salts, the catalog, the sealed copies and the owner's statements.
+        routes.Get("ui/vault", _ => new JsonObject
+        {
+            ["db"] = Db, ["fleet"] = Vault()["fleet"]!.DeepClone(), ["central"] = Vault()["central"]!.DeepClone(),
+            ["machines"] = new JsonArray(), ["held"] = new JsonObject(), ["read_at"] = Now,
+        });
+        routes.Get("ui/state", r => r.Query["head"] == "1" ? new JsonObject { ["db"] = Db, ["time"] = Now } : null);
+        routes.Get("ui/secrets/salts", r =>
+        {
+            var login = r.Query["login"]!;
+            var salts = (JsonObject)Vault()["salts"]!;
+            salts[login] ??= new JsonObject { ["password"] = Random(16), ["totp"] = Random(16) };
+            return new JsonObject { ["login"] = login, ["password"] = salts[login]!["password"]!.DeepClone(), ["totp"] = salts[login]!["totp"]!.DeepClone() };
+        });
+        routes.Post("ui/secrets/add", r =>
+        {
+            var login = r.Text("login")!;
+            var entry = (JsonObject)(Logins()[login] ??= new JsonObject { ["grants"] = new JsonObject(), ["fingerprints"] = new JsonArray() });
+            var kept = List(entry, "fingerprints");
+            var sent = r.Body!["fingerprints"]!.AsArray();
+            var known = sent.Count(f => kept.Any(k => (string?)k!["hash"] == (string?)f!["hash"]));
+            foreach (var f in sent.Where(f => !kept.Any(k => (string?)k!["hash"] == (string?)f!["hash"]))) kept.Add(f!.DeepClone());
+            var was = entry.DeepClone();
+            foreach (var name in new[] { "title", "kind", "env", "address" }) entry[name] = r.Body[name]?.DeepClone();
+            return new JsonObject { ["login"] = login, ["stored"] = sent.Count - known, ["known"] = known, ["changed"] = !JsonNode.DeepEquals(was, entry) };
+        });
+        routes.Post("ui/vault/intake", r =>
+        {
+            var login = r.Text("login")!;
+            if (Logins()[login] is not JsonObject entry) return HubReply.Refuse(404, "no such login");
+            if (r.Text("statement") is { } statement && Refused(statement, r.Text("signature")) is { } refusal) return refusal;
+            Vault()["sealed"]![login] = r.Text("ciphertext");
+            entry["store"] = true;
+            return new JsonObject { ["login"] = login };
+        });
+        routes.Post("ui/vault/grant", r =>
+        {
+            var statement = r.Text("statement")!;
+            if (Refused(statement, r.Text("signature")) is { } refusal) return refusal;
+            List(Vault(), "statements").Add(new JsonObject { ["statement"] = statement, ["signature"] = r.Text("signature") });
+            var said = JsonNode.Parse(statement)!;
+            var grants = List(Vault()["central"]!.AsObject(), "grants");
+            foreach (var gone in grants.Where(g => (string?)g!["login"] == (string?)said["login"] && (string?)g["agent"] == (string?)said["agent"]).ToList()) grants.Remove(gone);
+            if ((string?)said["kind"] is "grant" or "model_grant")
+                grants.Add(new JsonObject { ["login"] = said["login"]!.DeepClone(), ["agent"] = said["agent"]!.DeepClone(), ["machine"] = said["machine"]!.DeepClone() });
+            return new JsonObject();
+        });
+        routes.Post("ui/secrets/grant", r =>
+        {
+            var (login, agent, grant) = (r.Text("login")!, r.Text("agent")!, r.Text("grant"));
+            if (Logins()[login] is not JsonObject entry) return HubReply.Refuse(404, "no such login");
+            if (agent != "door" && !Lines().Any(l => (string?)l!["agent"] == agent)) return HubReply.Refuse(404, "no such agent");
+            var grants = (JsonObject)(entry["grants"] ??= new JsonObject());
+            var changed = (string?)grants[agent] != grant;
+            if (grant is null) grants.Remove(agent); else grants[agent] = grant;
+            return new JsonObject { ["login"] = login, ["agent"] = agent, ["grant"] = grant, ["changed"] = changed };
+        });
+    }
+
+    private JsonObject Team() => Fleet["team"]!.AsObject();
+    private JsonArray Lines() => List(Team(), "lines");
+    private JsonObject Profiles() => Fleet["profiles"]!.AsObject();
+    private JsonObject Settings() => Fleet["settings"]!.AsObject();
+    private JsonObject Vault() => Fleet["vault"]!.AsObject();
+    private JsonObject Logins() => Vault()["logins"]!.AsObject();
+
+    /// <summary>The team's digest (a write names it as its base) and revision, both of its lines and accounts.</summary>
+    private string TeamSha256 => Hash(SHA256.HashData, new JsonArray(Lines().DeepClone(), Team()["accounts"]!.DeepClone()).ToJsonString());
+
+    private JsonObject TeamReading() => new()
+    {
+        ["db"] = Db, ["revision"] = Hash(SHA1.HashData, TeamSha256), ["sha256"] = TeamSha256,
+        ["lines"] = Lines().DeepClone(),
+        ["open_tasks"] = new JsonObject(Lines().Select(l => (string)l!["agent"]!).Select(a =>
+            KeyValuePair.Create(a, (JsonNode?)List("tasks").Count(t => (string?)t!["owner"] == a && !Ended(t))))),
+        ["accounts"] = Team()["accounts"]!.DeepClone(),
+        ["logins"] = Logins().DeepClone(),
+    };
+
+    /// <summary>A write on the team at the digest the owner read (409 team_changed past it), on one agent's line when
+    /// <paramref name="agent"/> is given; the receipt carries the team's revision and digest after it.</summary>
+    private object? TeamWrite(HubRequest r, string? agent, Func<JsonObject, object?> write)
+    {
+        if (r.Text("base_sha256") != TeamSha256) return HubReply.Refuse(409, "the team changed meanwhile", code: "team_changed");
+        var line = Lines().FirstOrDefault(l => agent is null || (string?)l!["agent"] == agent);
+        if (line is null) return HubReply.Refuse(404, "no such agent");
+        if (write(line.AsObject()) is not JsonObject receipt) return HubReply.Refuse(409, "not taken");
+        receipt["revision"] = Hash(SHA1.HashData, TeamSha256);
+        receipt["sha256"] = TeamSha256;
+        return receipt;
+    }
+
+    /// <summary>One profile as the hub serves it: its sections, and the text they make with its SHA-256.</summary>
+    private JsonObject Profile(string agent)
+    {
+        var sections = Profiles()[agent]!.AsArray();
+        var text = string.Concat(sections.Select(s => $"## {s!["title"]}\n\n{s["text"]}\n\n"));
+        return new JsonObject
+        {
+            ["agent"] = agent, ["path"] = $"agents/{agent}/profile.md", ["sha256"] = Hash(SHA256.HashData, text),
+            ["sections"] = sections.DeepClone(), ["text"] = text,
+        };
+    }
+
+    /// <summary>The refusal of an owner statement that is not signed by the owner's key the fleet names
+    /// (vault.owner_key: a P-256 point, Base64 of 65 bytes), or of another fleet; null when it is kept.</summary>
+    private HubReply? Refused(string statement, string? signature)
+    {
+        if ((string?)Vault()["owner_key"] is not { } owner) return HubReply.Refuse(403, "this hub holds no owner key");
+        var point = Convert.FromBase64String(owner);
+        using var key = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = point[1..33], Y = point[33..] } });
+        var signed = signature is not null && key.VerifyData(Encoding.UTF8.GetBytes(statement), Convert.FromBase64String(signature),
+            HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        return signed && (string?)JsonNode.Parse(statement)!["fleet"] == (string?)Vault()["fleet"] ? null
+            : HubReply.Refuse(403, "the statement is not the owner's", code: "bad_signature");
+    }
+
+    private static string Hash(Func<byte[], byte[]> hash, string text) => Convert.ToHexStringLower(hash(Encoding.UTF8.GetBytes(text)));
+
+    private static string Random(int bytes) => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(bytes));
+}
