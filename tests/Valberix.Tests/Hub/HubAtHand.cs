@@ -54,6 +54,6 @@ public sealed class HubAtHand : IAsyncDisposable
     {
         await Store.DisposeAsync();
         Hub.Dispose();
-        try { Directory.Delete(Settings.Folder, true); } catch (DirectoryNotFoundException) { }
+        try { Directory.Delete(Settings.Folder, true); } catch (IOException) { } // gone already, or a file a refresh still in flight wrote after the listing
     }
 }
