@@ -44,6 +44,7 @@ public sealed partial class HubStandIn
             if (name != was && Lines().Any(l => (string?)l!["agent"] == name)) return HubReply.Refuse(409, "another agent has that name");
             foreach (var other in Lines().Where(l => (string?)l!["reports_to"] == was)) other!["reports_to"] = name;
             foreach (var agent in List("agents").Where(a => (string?)a!["name"] == was)) agent!["name"] = name;
+            if (name != was && Profiles()[was] is { } profile) { Profiles().Remove(was); Profiles()[name] = profile; }
             line["agent"] = name;
             if (r.Text("spelling") is { } spelling) line["spelling"] = spelling;
             return new JsonObject { ["agent"] = name, ["was"] = was, ["spelling"] = r.Text("spelling") };
