@@ -163,10 +163,16 @@ public sealed class CloudStep
         if (run == null) return;
         try
         {
+            await deps.Cloud(provider).CheckTokenAsync(token, run.Token).ConfigureAwait(false);
             await ReadAsync(run, provider, use, lists).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
+        }
+        catch (Exception err)
+        {
+            // A token the provider did not take is not kept, and it is asked for again.
+            SetIf(run, v => v with { Failure = err.Message, Stopped = Stage.Token, TokenTaken = false, Stage = Stage.Token });
         }
         finally
         {
@@ -347,7 +353,7 @@ public sealed class CloudStep
     }
 
     public UseAction? UseChosen(
-        InstallJob job, IReadOnlySet<string> fleet, CloudReuse reuse,
+        InstallJob job, IReadOnlySet<string> fleet, CloudReuse? reuse,
         IReadOnlySet<string>? made = null, FleetKnown? known = null, bool placing = false, int? expectedListing = null, string? expectedServerId = null
     )
     {

@@ -388,6 +388,8 @@ public sealed partial class SetupStore : IDisposable
 
     public void ChooseExisting(string id) => hubCloud.ChooseExisting(id);
 
+    public bool AskAnotherProject() => hubCloud.AskAnotherProject();
+
     // The second fleet server's listing opens once the hub's token is taken,
     // on its own provider or else on the hub's.
     private void OpensManagersChoice()
@@ -467,6 +469,13 @@ public sealed partial class SetupStore : IDisposable
 
     public bool MakeFleet()
     {
+        // A server of the account that was chosen is checked at its address like any other VPS.
+        if (hubCloud.UseChosen(InstallJob.Hub, new HashSet<string>(), null) is CloudStep.UseAction.CheckVps chosen)
+        {
+            ChooseOtherVps();
+            _ = CheckVpsAsync(chosen.Address);
+            return true;
+        }
         // Read before the Set below and captured for the callback.
         bool managers = State.MakesManagersServer;
         Set(s => s with { ManagersRefusal = null, ManagersFull = new HashSet<CloudProvider>(), ManagersMoreShown = false });

@@ -146,11 +146,10 @@ internal sealed class FleetServersPage : IStepView
     {
         column.Show(screen.Title, screen.Waits, screen.Detail, host.ReduceMotion());
 
-        // Two radios, then the status lines, in order.
-        var options = screen.Controls.Where(c => c.Kind == SetupControlKind.Card).ToList();
-        var facts = screen.Controls.Where(c => c.Kind == SetupControlKind.Muted).Select(c => c.Words).ToList();
-        // This expects at least two radio controls and throws otherwise.
-        slider.Show(options[0].Words, options[1].Words, facts, state.ServersStep);
+        // The two end labels, then a word under each stop: one card a stop, in order.
+        var stops = screen.Controls.Where(c => c.Kind == SetupControlKind.Card).Select(c => c.Words).ToList();
+        slider.Show(screen.Controls.First(c => c.Id == "first-run-servers-lower").Words,
+            screen.Controls.First(c => c.Id == "first-run-servers-more").Words, stops, state.ServersStep);
 
         // First throws if the screen lacks this control.
         var fact = screen.Controls.First(c => c.Id == "first-run-servers-fact");

@@ -162,6 +162,7 @@ internal sealed class TokenPage : IStepView
         press = StepControls.Primary(presses, "cloud-choice-press");
         press.Click += (_, _) => host.Store.MakeFleet();
         column.Controls.Children.Add(press);
+        AnotherProject(screen);
     }
 
     /// <summary>The cloud-choice kind: one row per listed server and a chosen new server
@@ -181,21 +182,37 @@ internal sealed class TokenPage : IStepView
             return;
         }
         var rows = new System.Collections.Generic.List<SetupParts.Row>();
-        foreach (SetupControl server in screen.Controls.Where(c => c.Kind == SetupControlKind.Card && c.Id != "cloud-choice-new"))
-            rows.Add(new SetupParts.Row(Radio(false), server.Words, server.Line, MinHeight: 56, Id: server.Id));
-        // The new server row goes last and is the only one marked on. The dimming below relies on
-        // this order.
-        rows.Add(new SetupParts.Row(Radio(true), "New server", serverCard.Words, MinHeight: 56, Id: serverCard.Id));
+        var servers = screen.Controls.Where(c => c.Kind == SetupControlKind.Card && c.Id != "cloud-choice-new").ToList();
+        foreach (SetupControl server in servers)
+            rows.Add(new SetupParts.Row(Radio(server.Marked), server.Words, server.Line, MinHeight: 56, Id: server.Id));
+        // The new server row goes last. The dimming and the presses below rely on this order.
+        rows.Add(new SetupParts.Row(Radio(serverCard.Marked), "New server", serverCard.Words, MinHeight: 56, Id: serverCard.Id));
         Border card = SetupParts.Card(rows);
         if (card.Child is StackPanel cards)
-            for (int i = 0; i < cards.Children.Count - 1; i++)
-                if (cards.Children[i] is Grid) cards.Children[i].Opacity = 0.45;
+            foreach ((Grid row, SetupControl server) in cards.Children.OfType<Grid>().Zip(servers))
+            {
+                // A listed server is chosen by a press on its row; the rows not chosen are dimmed.
+                if (!server.Marked) row.Opacity = 0.45;
+                row.Background = new SolidColorBrush(global::Windows.UI.Color.FromArgb(0, 0, 0, 0));
+                string id = server.Id["cloud-choice-".Length..];
+                row.Tapped += (_, _) => host.Store.ChooseExisting(id);
+            }
         column.Controls.Children.Add(card);
         if (screen.Warning is not null) column.Controls.Children.Add(StepControls.Warning(screen.Warning));
         string text = screen.Controls.FirstOrDefault(c => c.Id == "cloud-choice-press")?.Words ?? "";
         press = StepControls.Primary(text, "cloud-choice-press");
         press.Click += (_, _) => host.Store.MakeFleet();
         column.Controls.Children.Add(press);
+        AnotherProject(screen);
+    }
+
+    /// <summary>Hetzner's link for servers in another project: its token is asked for anew.</summary>
+    private void AnotherProject(SetupScreen screen)
+    {
+        if (screen.Controls.FirstOrDefault(c => c.Id == "cloud-choice-project") is not { } project) return;
+        Button link = StepControls.Link(project.Words, project.Id);
+        link.Click += (_, _) => host.Store.AskAnotherProject();
+        column.Controls.Children.Add(link);
     }
 
     // The radio tiles are a glyph each.
