@@ -33,13 +33,12 @@ public sealed class CloudStepTests : IDisposable
         CloudOffer offer = store.State.Cloud!.Choices[^1];
         store.ChooseOffer(offer);
         Assert.True(store.MakeFleet());
-        await CloudWalk.Until(() => store.State.HubBuilt);
+        await CloudWalk.Until(() => store.State.Page == SetupPage.Installing);
 
         Account account = walk.Cloud[provider.Raw()].AccountOf(token);
         Assert.Contains($"\"{offer.Type}\"", Assert.Single(account.Servers).ToJsonString());
         Assert.Single(account.Keys);
         Assert.Single(account.Firewalls);
-        Assert.Equal(SetupPage.Installing, store.State.Page);
     }
 
     [Theory]
