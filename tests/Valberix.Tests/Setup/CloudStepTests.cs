@@ -1,9 +1,13 @@
 using System.Net.Http.Headers;
 using System.Text;
+using Valberix.Owner.Reads;
 using Valberix.Setup.Cloud;
 using Valberix.Setup.FirstRun;
 using Valberix.Setup.Network;
+using Valberix.Setup.Servers;
 using Valberix.Stubs.Cloud;
+using Valberix.Tests.Hub;
+using Valberix.Tests.Owner;
 
 namespace Valberix.Tests.Setup;
 
@@ -105,5 +109,30 @@ public sealed class CloudStepTests : IDisposable
         Assert.Empty(account.Keys);
         Assert.Empty(account.Firewalls);
         Assert.DoesNotContain(walk.Tailnet.Devices, d => d["hostname"]!.ToString() == server.Name);
+    }
+
+    [Fact]
+    public async Task AddServerMakesASecondServerThroughTheSameSteps()
+    {
+        using SetupStore store = await walk.AtTokenAsync(CloudProvider.Hetzner);
+        (string token, _) = await walk.BuiltAsync(store, CloudProvider.Hetzner);
+        await using HubAtHand hub = await HubClientsOwner.StartAsync();
+        using var add = new AddServerModel(new AddServerSettings
+        {
+            Hub = hub.Hub.Address, Calls = OwnerReads.Of(hub.Store), Box = walk.Box,
+            Remote = walk.Remote, Records = walk.Records, Tailscale = walk.Tailscale, Cloud = walk.CloudOf, Status = walk.StatusAsync,
+        });
+
+        // The token and the fleet's key are held from the first run: the offers open at once.
+        add.ChooseProvider(CloudProvider.Hetzner);
+        await CloudWalk.Until(() => add.Now.Cloud.Offer is not null);
+        Assert.True(await add.MakeServerAsync());
+        await CloudWalk.Until(() => add.Now.Install.Server is not null);
+
+        Account account = walk.Cloud["hetzner"].AccountOf(token);
+        Assert.Equal(2, account.Servers.Count);
+        Assert.Equal(2, account.Firewalls.Count);
+        Assert.Single(account.Keys);
+        Assert.Contains(walk.Tailnet.Devices, d => d["hostname"]!.ToString() == add.Now.Install.Server);
     }
 }

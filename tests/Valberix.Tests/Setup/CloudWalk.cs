@@ -19,6 +19,8 @@ internal sealed class CloudWalk : IDisposable
         Tailnet = new TailnetStandIn(Path.Combine(folder, "tailscale-status.json"));
         Cloud.Starts = Tailnet.Run;
         Records = new SetupRecords(folder);
+        Keys = new HostKeys(folder);
+        Remote = new SshRemote(Keys, () => Box.Read("app-ssh-key"));
     }
 
     public CloudStandIn Cloud { get; } = new();
@@ -29,23 +31,29 @@ internal sealed class CloudWalk : IDisposable
 
     public SetupRecords Records { get; }
 
+    public HostKeys Keys { get; }
+
+    public SshRemote Remote { get; }
+
+    public FleetNet Tailscale => new(new TailscaleApi(Tailnet, Box));
+
+    public ICloud CloudOf(CloudProvider provider) => CloudServers.For(provider, Cloud, Box);
+
+    public Task<string> StatusAsync(CancellationToken cancel) => File.ReadAllTextAsync(Tailnet.StatusFile, cancel);
+
     public void Dispose() => Directory.Delete(folder, recursive: true);
 
-    public SetupStore Store()
+    public SetupStore Store() => new(new SetupSettings
     {
-        var keys = new HostKeys(folder);
-        return new SetupStore(new SetupSettings
-        {
-            Owner = new OwnerStore(new StoreSettings { Folder = Path.Combine(folder, "store"), Keys = new MemoryKeyStore() }),
-            Box = Box,
-            Remote = new SshRemote(keys, () => Box.Read("app-ssh-key")),
-            HostKeys = keys,
-            Records = Records,
-            Tailscale = new FleetNet(new TailscaleApi(Tailnet, Box)),
-            Cloud = provider => CloudServers.For(provider, Cloud, Box),
-            Status = _ => Task.FromResult(File.ReadAllText(Tailnet.StatusFile)),
-        });
-    }
+        Owner = new OwnerStore(new StoreSettings { Folder = Path.Combine(folder, "store"), Keys = new MemoryKeyStore() }),
+        Box = Box,
+        Remote = Remote,
+        HostKeys = Keys,
+        Records = Records,
+        Tailscale = Tailscale,
+        Cloud = CloudOf,
+        Status = StatusAsync,
+    });
 
     /// <summary>A store walked to the first run's Key page, one server chosen.</summary>
     public SetupStore AtKey()
