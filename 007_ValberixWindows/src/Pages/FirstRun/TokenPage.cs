@@ -166,7 +166,7 @@ internal sealed class TokenPage : IStepView
     }
 
     /// <summary>The cloud-choice kind: one row per listed server and a chosen new server
-    /// under them; the rows above the new server are dimmed.</summary>
+    /// under them; a press on a listed server chooses it, and the listed servers not chosen are dimmed.</summary>
     private void ShowList(SetupState state, SetupScreen screen)
     {
         // This shares drawnFleet with ShowFleet. A different control text, mark or warning redraws
@@ -191,7 +191,6 @@ internal sealed class TokenPage : IStepView
         if (card.Child is StackPanel cards)
             foreach ((Grid row, SetupControl server) in cards.Children.OfType<Grid>().Zip(servers))
             {
-                // A listed server is chosen by a press on its row; the rows not chosen are dimmed.
                 if (!server.Marked) row.Opacity = 0.45;
                 row.Background = new SolidColorBrush(global::Windows.UI.Color.FromArgb(0, 0, 0, 0));
                 string id = server.Id["cloud-choice-".Length..];
