@@ -115,24 +115,25 @@ public sealed class CloudStepTests : IDisposable
     public async Task AddServerMakesASecondServerThroughTheSameSteps()
     {
         using SetupStore store = await walk.AtTokenAsync(CloudProvider.Hetzner);
-        (string token, _) = await walk.BuiltAsync(store, CloudProvider.Hetzner);
+        await walk.BuiltAsync(store, CloudProvider.Hetzner);
         await using HubAtHand hub = await HubClientsOwner.StartAsync();
         using var add = new AddServerModel(new AddServerSettings
         {
             Hub = hub.Hub.Address, Calls = OwnerReads.Of(hub.Store), Box = walk.Box,
             Remote = walk.Remote, Records = walk.Records, Tailscale = walk.Tailscale, Cloud = walk.CloudOf, Status = walk.StatusAsync,
         });
+        string token = walk.Cloud["digitalocean"].NewToken();
 
-        // The token and the fleet's key are held from the first run: the offers open at once.
-        add.ChooseProvider(CloudProvider.Hetzner);
-        await CloudWalk.Until(() => add.Now.Cloud.Offer is not null);
+        // The fleet's key is held from the first run: this provider asks for its token.
+        add.ChooseProvider(CloudProvider.DigitalOcean);
+        await add.SendTokenAsync(token);
         Assert.True(await add.MakeServerAsync());
         await CloudWalk.Until(() => add.Now.Install.Server is not null);
 
-        Account account = walk.Cloud["hetzner"].AccountOf(token);
-        Assert.Equal(2, account.Servers.Count);
-        Assert.Equal(2, account.Firewalls.Count);
+        Account account = walk.Cloud["digitalocean"].AccountOf(token);
+        Assert.Single(account.Servers);
         Assert.Single(account.Keys);
+        Assert.Single(account.Firewalls);
         Assert.Contains(walk.Tailnet.Devices, d => d["hostname"]!.ToString() == add.Now.Install.Server);
     }
 }
