@@ -595,8 +595,10 @@ public sealed class Installer
         var kept = 0;
         try
         {
+            // The installer's servers run Linux: at an address whose port is its own (the private one
+            // the network step moved to included) a first key is recorded, and a changed one refused.
             var call = new RemoteCall(Reached.Remote, command, input, new RemoteLogin.AppKey(),
-                HostKeyRule.Known, RemoteCall.ConnectTimeout)
+                Servers.ServerOps.HostKeyRuleFor(Reached, linux: true), RemoteCall.ConnectTimeout)
             {
                 Limit = TimeSpan.FromSeconds(limit)
             };

@@ -22,6 +22,7 @@ public sealed partial class StoreSource : IFleetSource, IAsyncDisposable, IKeyFo
     private readonly PcTailscale? tailscale;
     private SetupStore? firstRun;
     private SshRemote? sshRemote;
+    private AgentServerSettings? serverSettings;
     private FileChoices? choices;
     private ManagerSetup? managerSetup;
     private readonly List<ManagerSetup> renamedSetups = new();
@@ -86,7 +87,7 @@ public sealed partial class StoreSource : IFleetSource, IAsyncDisposable, IKeyFo
         clouds = provider => CloudServers.For(provider, providers, secrets); // clouds come up lazily
         // The key is read from the box on each use, not captured here.
         sshRemote = new SshRemote(remoteKnowns, () => secrets.Read("app-ssh-key"));
-        firstRun = new SetupStore(new SetupSettings
+        var settings = new SetupSettings
         {
             Owner = store,
             Box = secrets,
@@ -97,7 +98,11 @@ public sealed partial class StoreSource : IFleetSource, IAsyncDisposable, IKeyFo
             Cloud = clouds,
             Status = cancel => pc.ReadAsync(cancel),
             Choices = Choices(),
-        });
+        };
+        // The manager setup's server step joins servers over the same remote, records and clouds.
+        serverSettings = new AgentServerSettings { Box = secrets, Remote = sshRemote, Records = settings.Records,
+            Tailscale = settings.Tailscale, Cloud = clouds, Status = settings.Status };
+        firstRun = new SetupStore(settings);
         return firstRun;
     }
 
@@ -134,6 +139,7 @@ public sealed partial class StoreSource : IFleetSource, IAsyncDisposable, IKeyFo
             Fresh = ManagerSetupSettings.InFront(() => store.State, () => DateTimeOffset.UtcNow),
             CanWrite = () => store.State.CanWrite(DateTimeOffset.UtcNow),
             GrantKey = KeyForms.GrantReadAsync,
+            Server = FirstRun() is null ? null : serverSettings,
         }, mine);
     }
 
