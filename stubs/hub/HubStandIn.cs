@@ -163,7 +163,9 @@ public sealed partial class HubStandIn : IDisposable
         lock (Gate)
         {
             if (key is not null)
-                device = List("devices").OfType<JsonObject>().FirstOrDefault(d => (string?)d["key"] == key);
+                // The owner's computer is known by its key's SHA-256 alone (the claim sends only that).
+                device = List("devices").OfType<JsonObject>().FirstOrDefault(d => (string?)d["key"] == key
+                    || (string?)d["key_sha256"] == Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(key))));
             if (!route.Open && key is null) return HubReply.Refuse(401, "this hub wants a device key", "device_key_required");
             if (!route.Open && device is null) return HubReply.Refuse(401, "no device holds this key", "device_not_enrolled");
             if (device is not null) device["last_seen"] = Now;

@@ -1,0 +1,80 @@
+// Stands in for the hub's routes of the server it was installed on and of the servers that join it: the claim
+// (Setup's Claim through OwnerPcKey.ClaimAsync: the one-time code the kit's hub.sh seeded the hub with, which makes
+// the sender's owner key, named by its SHA-256, the owner's computer), the first run's calls after it (the
+// error-reports answer, the manager's sign-in), and a join (OwnerReads.JoinCodeAsync: a one-time code and the line
+// a new server runs; the server's side of it, POST /join, comes from the kit's join.sh).
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Valberix.Stubs.Hub;
+
+public sealed partial class HubStandIn
+{
+    partial void MapServer(HubRoutes routes)
+    {
+        if (!List("ui_features").Any(f => (string?)f == "error_reports")) List("ui_features").Add("error_reports");
+
+        routes.Post("claim", r =>
+        {
+            var digest = r.Headers["X-Fleet-Owner-Key-Sha256"];
+            if (Fleet["claim"] is not JsonValue claim) return HubReply.Refuse(409, "This hub is claimed already.");
+            if ((string?)claim != Encoding.UTF8.GetString(r.Bytes).Trim()) return HubReply.Refuse(403, "That is not this hub's code.");
+            if (digest is not { Length: 64 }) return HubReply.Refuse(400, "The claim names no owner key.");
+            Fleet.Remove("claim");
+            List("devices").Add(new JsonObject
+            {
+                ["device"] = "owner-pc", ["label"] = "The owner's computer", ["kind"] = "windows",
+                ["key_sha256"] = digest.ToLowerInvariant(), ["role"] = "owner", ["created"] = Now,
+            });
+            // The hub's own output says so: the kit's installer reads it from the unit's journal.
+            Console.WriteLine("claimed by the owner key " + digest[..12]);
+            return new HubReply { Json = new JsonObject { ["claimed"] = true }, Headers = { ["X-Fleet-Owner-Key"] = "kept" } };
+        }, open: true);
+
+        routes.Post("ui/error-reports", r =>
+        {
+            var send = r.Body?["send"] is JsonValue v && v.GetValue<bool>();
+            Fleet["error_reports"] = send;
+            return new JsonObject { ["send"] = send };
+        });
+
+        routes.Post("ui/machines/{agent}/signin", r =>
+        {
+            var agent = r.Param("agent");
+            var line = List("agents").OfType<JsonObject>().FirstOrDefault(a => (string?)a["name"] == agent);
+            if (line is null) return HubReply.Refuse(404, "There is no such agent.");
+            if (line["login"] is JsonObject { } open && (string?)open["state"] == "open" && r.Body?["replace"] is JsonValue replace && !replace.GetValue<bool>())
+                return HubReply.Refuse(409, "A sign-in is open already.");
+            line["login"] = new JsonObject { ["state"] = "open", ["runtime"] = r.Text("runtime"), ["opened"] = Now };
+            return new JsonObject { ["agent"] = agent };
+        });
+
+        routes.Post("ui/servers/join", r =>
+        {
+            var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
+            var expires = Now + 3600;
+            List("join_codes").Add(new JsonObject { ["code"] = code, ["kind"] = r.Text("kind"), ["expires_at"] = expires, ["created"] = Now });
+            var line = $"git clone -q https://github.com/valberix/valberix.git /root/fleet-join 2>/dev/null || git -C /root/fleet-join pull -q --ff-only; sh /root/fleet-join/join.sh --hub {Address} --code {code}";
+            return new JsonObject { ["name"] = "", ["kind"] = r.Text("kind"), ["expires_at"] = expires, ["code"] = code, ["line"] = line };
+        });
+
+        routes.Post("join", r =>
+        {
+            var code = List("join_codes").OfType<JsonObject>().FirstOrDefault(c => (string?)c["code"] == r.Text("code") && (double)c["expires_at"]! > Now);
+            if (code is null) return HubReply.Refuse(403, "That join code is not this hub's, or it ran out.");
+            var name = r.Text("name") ?? "";
+            List("join_codes").Remove(code);
+            List("servers").Add(new JsonObject
+            {
+                ["name"] = name, ["hub"] = false, ["joined"] = true, ["kind"] = code["kind"]!.DeepClone(), ["address"] = r.Text("address"),
+            });
+            Fleet["join"] = new JsonObject
+            {
+                ["name"] = "", ["kind"] = code["kind"]!.DeepClone(), ["created"] = code["created"]!.DeepClone(),
+                ["expires_at"] = code["expires_at"]!.DeepClone(), ["state"] = "joined", ["server"] = name,
+            };
+            return new JsonObject { ["server"] = name };
+        }, open: true);
+    }
+}

@@ -1,0 +1,63 @@
+#!/bin/sh
+# Stands in for the kit's hub installer (hub.sh in the project's repository, which the install's code step clones
+# into /root/fleet-kit). `--check` prints the plan and changes nothing. Without it, it sets the hub up as the real
+# one would, on this machine's stand-ins: the service user fleet (its home under $VALBERIX_SERVER/home), the hub's
+# checkout /home/fleet/fleet-pilot (a clone of the kit), and the fleet-hub unit, which runs the hub stand-in's
+# built program ($VALBERIX_HUB_DLL) at this server's tailnet address on 8765, seeded with a one-time claim code.
+# It prints FLEET_CLAIM=<code> <claim address> once the hub listens, and READY once the hub says it was claimed.
+# With FLEET_HUB_SERVER=shared the manager lives on this server too: its user, checkout and unit.
+check=no
+while [ $# -gt 0 ]; do
+    case $1 in
+    --check) check=yes ;;
+    --manager-name|--runtime) echo "$1 $2"; shift ;;
+    esac
+    shift
+done
+stop() { echo "Valberix install stopped: $*"; exit 1; }
+addr=$(tailscale ip -4 2>/dev/null) || stop "This machine is not on your private network."
+[ -r "${VALBERIX_HUB_DLL:-}" ] || stop "The hub's program is not on this server."
+command -v dotnet >/dev/null && command -v python3 >/dev/null || stop "dotnet and python3 are needed here."
+home="${VALBERIX_SERVER:?}/home"; units="$VALBERIX_SERVER/systemd"
+checkout="$home/fleet/fleet-pilot"
+agents=; [ "${FLEET_HUB_SERVER:-}" = shared ] && agents=manager
+if [ $check = yes ]; then
+    echo "The user fleet, with the hub's checkout in /home/fleet/fleet-pilot."
+    echo "The hub (fleet-hub) at http://$addr:8765/, claimed once with a code made for it."
+    for agent in $agents; do echo "The agent $agent, on this server as fleet-$agent."; done
+    exit 0
+fi
+
+clone() { if [ -d "$1/.git" ]; then git -C "$1" pull -q --ff-only; else git clone -q https://github.com/valberix/valberix.git "$1"; fi; }
+echo "Valberix step 1: this server and this copy of Valberix"
+echo "Valberix step 2: the user"
+mkdir -p "$home/fleet" "$units" && clone "$checkout" || stop "The hub's checkout could not be made."
+printf 'role=hub\nhub=http://%s:8765/\n' "$addr" >"$checkout/fleet.conf"
+code=$(python3 -c 'import secrets; print("".join(secrets.choice("ABCDEFGHJKLMNPQRSTUVWXYZ23456789") for _ in range(12)))')
+python3 - "${VALBERIX_HUB_DLL%/*}/fleet.json" "$checkout/hub-seed.json" "$code" <<'PY' || stop "The hub's first state could not be written."
+import json, sys
+fleet = json.load(open(sys.argv[1]))
+fleet["claim"] = sys.argv[3]
+json.dump(fleet, open(sys.argv[2], "w"))
+PY
+printf 'WorkingDirectory=%s\nExecStart=dotnet %s --host %s --port 8765 --seed %s\n' \
+    "$checkout" "$VALBERIX_HUB_DLL" "$addr" "$checkout/hub-seed.json" >"$units/fleet-hub.service"
+for agent in $agents; do
+    mkdir -p "$home/fleet-$agent" && clone "$home/fleet-$agent/fleet-$agent" || stop "The checkout of $agent could not be made."
+    printf 'role=agent\nhub=http://%s:8765/\n' "$addr" >"$home/fleet-$agent/fleet-$agent/fleet.conf"
+    printf 'WorkingDirectory=%s\nExecStart=python3 fleet.py helper %s\n' "$home/fleet-$agent/fleet-$agent" "$agent" >"$units/fleet-$agent.service"
+    systemctl --user restart "fleet-$agent"
+done
+echo "Valberix step 3: the hub"
+systemctl --user restart fleet-hub || stop "The hub did not start."
+journal="$units/fleet-hub.log"
+seen() { grep -q "$1" "$journal" 2>/dev/null; }
+for _ in $(seq 600); do seen "^http://$addr:8765/" && break; sleep 0.1; done
+seen "^http://$addr:8765/" || stop "The hub did not answer at http://$addr:8765/."
+echo "FLEET_CLAIM=$code http://$addr:8765/claim"
+while ! seen "^claimed by "; do
+    systemctl --user is-active -q fleet-hub || stop "The hub stopped before it was claimed."
+    sleep 0.1
+done
+echo "Valberix step 4: checking the hub"
+echo READY

@@ -1,0 +1,92 @@
+using System.Diagnostics;
+using Valberix.Core;
+using Valberix.Remote;
+using Valberix.Setup.Cloud;
+using Valberix.Setup.FirstRun;
+using Valberix.Setup.Network;
+
+namespace Valberix.Tests.Server;
+
+/// <summary>
+/// The server the installer sets up: .ci/run's sshd in its network namespace, seen through the server's stand-in
+/// (stubs/server: VALBERIX_SERVER holds its tailnet node, units and service users' homes; VALBERIX_CHECK_ROOT the
+/// files the read step looks at). The tests that use it share one machine's /root and units, so they run one at a
+/// time (the "Server" collection). Also the first run's store as the app builds it (StoreSource.FirstRun).
+/// </summary>
+public sealed class ServerAtHand : IDisposable
+{
+    public string Host { get; }
+    public int Port { get; }
+    public string Login { get; } = Need("VALBERIX_TEST_SSH_LOGIN");
+    public string Password { get; } = Need("VALBERIX_TEST_SSH_PASSWORD");
+    public string State { get; } = Need("VALBERIX_SERVER");
+    public string CheckRoot { get; } = Need("VALBERIX_CHECK_ROOT");
+    /// <summary>This server's own address on the tailnet, one of 100.64.0.0/10 (all local in the namespace).</summary>
+    public string Tailnet { get; } = $"100.{Random.Shared.Next(64, 128)}.{Random.Shared.Next(256)}.{Random.Shared.Next(1, 255)}";
+    public string Folder { get; } = Directory.CreateTempSubdirectory("valberix-server-").FullName;
+    public MemorySecretBox Box { get; } = new();
+    public MemoryChoices Choices { get; } = new();
+    public OwnerStore Owner { get; }
+    public HostKeys HostKeys { get; }
+    public SshRemote Remote { get; }
+
+    public ServerAtHand()
+    {
+        Need("VALBERIX_TEST_NETNS");
+        var address = Need("VALBERIX_TEST_SSH");
+        Host = address[..address.LastIndexOf(':')];
+        Port = int.Parse(address[(Host.Length + 1)..]);
+        Owner = new OwnerStore(new StoreSettings { Folder = Path.Combine(Folder, "store"), Keys = new MemoryKeyStore(), Box = Box });
+        HostKeys = new HostKeys(Folder);
+        Remote = new SshRemote(HostKeys, () => Box.Read("app-ssh-key"));
+        // The server is on the tailnet already, at its own address.
+        Directory.CreateDirectory(Path.Combine(State, "tailscale"));
+        File.WriteAllText(Path.Combine(State, "tailscale", "ip"), Tailnet + "\n");
+    }
+
+    private static string Need(string name) => Environment.GetEnvironmentVariable(name)
+        ?? throw new InvalidOperationException($"{name} is not set: run the tests through .ci/run, which starts the sshd, the server's stand-in and the network namespace they need.");
+
+    public SetupStore Store() => new(new SetupSettings
+    {
+        Owner = Owner,
+        Box = Box,
+        Remote = Remote,
+        HostKeys = HostKeys,
+        Records = new SetupRecords(Folder),
+        Tailscale = new FleetNet(new TailscaleApi(new SocketsHttpHandler(), Box)),
+        Cloud = provider => CloudServers.For(provider, new SocketsHttpHandler(), Box),
+        Status = _ => Task.FromResult(""),
+        Choices = Choices,
+    });
+
+    /// <summary>Root on this server takes this PC's app key (made here as the store would make it).</summary>
+    public void TakesTheAppKey()
+    {
+        var made = AppSshKey.Make();
+        Box.Write("app-ssh-key", made.PrivateKey);
+        File.AppendAllText(Need("VALBERIX_TEST_SSH_AUTHKEYS"), made.PublicLine + "\n");
+    }
+
+    /// <summary>Waits (up to two minutes) until the condition holds.</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 1200 && !done(); i++) await Task.Delay(100);
+        Assert.True(done());
+    }
+
+    public void Dispose()
+    {
+        // The units the kit started stop, and the server's state goes with them.
+        var units = Path.Combine(State, "systemd");
+        foreach (var pid in Directory.Exists(units) ? Directory.EnumerateFiles(units, "*.pid").Select(File.ReadAllText) : [])
+            Process.Start("kill", ["-TERM", "--", "-" + pid.Trim()]).WaitForExit();
+        foreach (var part in new[] { "tailscale", "systemd", "home" })
+            if (Directory.Exists(Path.Combine(State, part))) Directory.Delete(Path.Combine(State, part), true);
+        Owner.DisposeAsync().AsTask().Wait();
+        Directory.Delete(Folder, true);
+    }
+}
+
+[CollectionDefinition("Server")]
+public sealed class ServerCollection;
