@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Valberix.Core;
 using Valberix.Remote;
+using Valberix.Setup.Install;
 using Valberix.Setup.Cloud;
 using Valberix.Setup.FirstRun;
 using Valberix.Setup.Network;
@@ -68,6 +69,32 @@ public sealed class ServerAtHand : IDisposable
         File.AppendAllText(Need("VALBERIX_TEST_SSH_AUTHKEYS"), made.PublicLine + "\n");
     }
 
+    /// <summary>The first run walked to its VPS page, with this server checked and Ready (one server: the hub's).</summary>
+    public async Task<SetupStore> ReadyAsync()
+    {
+        TakesTheAppKey();
+        var store = Store();
+        store.SetUp();
+        store.ChooseReports(true);
+        store.TypeName("Iris");
+        store.ChooseName();
+        store.ChooseAi("claude");
+        store.MoveSlider(ServersStep.One);
+        store.ChooseServers();
+        store.ChooseOtherVps();
+        await store.CheckVpsAsync($"root@{Host}:{Port}");
+        Assert.Equal(VpsPhase.Ready, store.State.Vps.Phase);
+        return store;
+    }
+
+    /// <summary>Installs (or installs again) until the first run has handed over, or stopped.</summary>
+    public static async Task InstalledAsync(SetupStore store, Action install)
+    {
+        install();
+        await Until(() => store.State.HandedOver || store.State.Install is { Running: false, Failure: not null });
+        Assert.Null(store.State.Install.Failure);
+    }
+
     /// <summary>Waits (up to two minutes) until the condition holds.</summary>
     public static async Task Until(Func<bool> done)
     {
@@ -80,7 +107,7 @@ public sealed class ServerAtHand : IDisposable
         // The units the kit started stop, and the server's state goes with them.
         var units = Path.Combine(State, "systemd");
         foreach (var pid in Directory.Exists(units) ? Directory.EnumerateFiles(units, "*.pid").Select(File.ReadAllText) : [])
-            Process.Start("kill", ["-TERM", "--", "-" + pid.Trim()]).WaitForExit();
+            Process.Start(new ProcessStartInfo("kill", ["-TERM", "--", "-" + pid.Trim()]) { RedirectStandardError = true })!.WaitForExit();
         foreach (var part in new[] { "tailscale", "systemd", "home" })
             if (Directory.Exists(Path.Combine(State, part))) Directory.Delete(Path.Combine(State, part), true);
         Owner.DisposeAsync().AsTask().Wait();

@@ -1,6 +1,7 @@
 using Valberix.Core;
 using Valberix.Setup.FirstRun;
 using Valberix.Setup.Install;
+using Valberix.Setup.Servers;
 using Valberix.Tests.Server;
 
 namespace Valberix.Tests.Setup;
@@ -27,7 +28,7 @@ public sealed class InstallTests : IDisposable
 
         await store.VpsAgainAsync();
         await store.GivePasswordAsync(server.Password.ToCharArray());
-        Assert.Equal(VpsPhase.Ready, store.State.Vps.Phase);
+        Assert.True(store.State.Vps.Phase == VpsPhase.Ready, store.State.Vps.Why + " / " + store.State.Vps.KeyWarning);
 
         await store.VpsAgainAsync();
         Assert.Equal(VpsPhase.Ready, store.State.Vps.Phase);
@@ -37,18 +38,7 @@ public sealed class InstallTests : IDisposable
     [Fact]
     public async Task TheHubInstallsToReadyIsClaimedAndHandsOverAfterAStoppedRead()
     {
-        server.TakesTheAppKey();
-        using var store = server.Store();
-        store.SetUp();
-        store.ChooseReports(true);
-        store.TypeName("Iris");
-        store.ChooseName();
-        store.ChooseAi("claude");
-        store.MoveSlider(ServersStep.One);
-        store.ChooseServers();
-        store.ChooseOtherVps();
-        await store.CheckVpsAsync($"root@{server.Host}:{server.Port}");
-        Assert.Equal(VpsPhase.Ready, store.State.Vps.Phase);
+        using var store = await server.ReadyAsync();
 
         var release = Path.Combine(server.CheckRoot, "etc", "os-release");
         var debian = File.ReadAllText(release);
@@ -59,9 +49,7 @@ public sealed class InstallTests : IDisposable
         Assert.Equal(["read"], store.State.Install.Steps.Select(s => s.Step));
 
         File.WriteAllText(release, debian);
-        store.InstallAgain();
-        await ServerAtHand.Until(() => store.State.HandedOver || store.State.Install is { Running: false, Failure: not null });
-        Assert.Null(store.State.Install.Failure);
+        await ServerAtHand.InstalledAsync(store, store.InstallAgain);
 
         var hub = new Uri($"http://{server.Tailnet}:{Claim.HubPort}/");
         Assert.Equal(store.State.Install.Planned, store.State.Install.Steps.Select(s => s.Step));
@@ -70,5 +58,40 @@ public sealed class InstallTests : IDisposable
         Assert.Equal(hub.ToString(), store.State.Install.ClaimedHub);
         Assert.Equal((hub, HubRole.Owner), (server.Owner.State.Hub, server.Owner.State.Role));
         Assert.Equal("manager", store.State.HandedTo);
+    }
+}
+
+// Setup's ServerOpsModel (a machine's own page: check, restart, update) on the hub the first run installed.
+[Collection("Server")]
+public sealed class InstallServerOpsTests : IDisposable
+{
+    private readonly ServerAtHand server = new();
+
+    public void Dispose() => server.Dispose();
+
+    [Fact]
+    public async Task CheckUpdateAndRestartRunTheirPlansAndReportEachStep()
+    {
+        using var store = await server.ReadyAsync();
+        await ServerAtHand.InstalledAsync(store, store.InstallVps);
+        var ops = new ServerOpsModel("hub", new Uri(store.State.Install.ClaimedHub!), MachineCheckout.Hub, server.Remote, linux: true)
+        {
+            Host = server.Tailnet, User = "root",
+        };
+        ops.TypedPort(server.Port.ToString());
+        var said = new List<string>();
+        ops.Changed += (_, _) => { if ((ops.Updating ?? ops.Restarting) is { } step && !said.Contains(step)) said.Add(step); };
+
+        Assert.True(await ops.CheckAsync());
+        Assert.True(ops.Checks!.IsReady);
+
+        Assert.True(await ops.UpdateAsync("manager"));
+        Assert.Null(ops.UpdateFailure);
+        Assert.Equal(InstallPlan.Update(ops.Target, MachineCheckout.Hub, "manager").Steps.Select(s => s.Says), said.Skip(1));
+
+        said.Clear();
+        Assert.True(await ops.RestartAsync());
+        Assert.NotNull(ops.RestartedAt);
+        Assert.Equal(InstallPlan.Restart(ops.Target, MachineCheckout.Hub).Steps.Select(s => s.Says), said.Skip(1));
     }
 }
