@@ -61,17 +61,17 @@ internal sealed record TeamLinesAsk(
 /// <summary>Exact body for agent model/effort/can/screen settings.Update.v1.</summary>
 internal sealed record AgentSettingsAsk(
     string BaseSha256,
-    [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] string Model,
-    [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] string Effort,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] string? Model,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] string? Effort,
     IReadOnlyList<string> Can,
     ScreenSettingsInput? Screen = null);
 
 /// <summary>Exact body for agent identity title/expertise/account Replace.v1.</summary>
 internal sealed record AgentIdentityAsk(
     string BaseSha256,
-    [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] string Title,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] string? Title,
     IReadOnlyList<string> Expertise,
-    [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] string Account);
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] string? Account);
 
 /// <summary>Exact body for agent active.Toggle.v1.</summary>
 internal sealed record AgentActiveAsk(string BaseSha256, bool Active);

@@ -22,7 +22,7 @@ public sealed record JoinAsk(string Kind);
 /// The portable agent fields, shared by both hatch paths — agent/runtime/
 /// role/reports-to is the same record whether it lands on one surface or
 /// all of an account's.
-public sealed record AgentAsk(string BaseSha256, string Agent, string Runtime, string Role, string ReportsTo);
+public sealed record AgentAsk(string BaseSha256, string Agent, string Runtime, string Role, string? ReportsTo);
 
 /// Asks runner=base to hatch on the asker's own surface.
 public sealed record AccountAgentAsk(string BaseSha256, string Agent, string Account,
