@@ -14,12 +14,15 @@ public sealed partial class HubStandIn
     partial void MapServer(HubRoutes routes)
     {
         if (!List("ui_features").Any(f => (string?)f == "error_reports")) List("ui_features").Add("error_reports");
+        MapServerTeam(routes);
 
         routes.Post("claim", r =>
         {
             var digest = r.Headers["X-Fleet-Owner-Key-Sha256"];
             if (Fleet["claim"] is not JsonValue claim) return HubReply.Refuse(409, "This hub is claimed already.");
-            if ((string?)claim != Encoding.UTF8.GetString(r.Bytes).Trim()) return HubReply.Refuse(403, "That is not this hub's code.");
+            // The code as it was typed: grouped with dashes or not, in either case.
+            var given = new string(Encoding.UTF8.GetString(r.Bytes).ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
+            if ((string?)claim != given) return HubReply.Refuse(403, "That is not this hub's code.");
             if (digest is not { Length: 64 }) return HubReply.Refuse(400, "The claim names no owner key.");
             Fleet.Remove("claim");
             List("devices").Add(new JsonObject

@@ -5,6 +5,8 @@ using Valberix.Setup.Install;
 using Valberix.Setup.Cloud;
 using Valberix.Setup.FirstRun;
 using Valberix.Setup.Network;
+using Valberix.Stubs.Hub;
+using Valberix.Tests.Hub;
 
 namespace Valberix.Tests.Server;
 
@@ -60,6 +62,21 @@ public sealed class ServerAtHand : IDisposable
         Status = _ => Task.FromResult(""),
         Choices = Choices,
     });
+
+    /// <summary>
+    /// The hub stand-in in-process at a tailnet address (the namespace's), claimed by a store with a box as the first
+    /// run claims one (OwnerStore.ClaimAsync with the one-time code the hub was given), so the store is its owner's computer.
+    /// </summary>
+    public static async Task<HubAtHand> ClaimedHubAsync()
+    {
+        Need("VALBERIX_TEST_NETNS");
+        var hub = HubStandIn.Start($"100.{Random.Shared.Next(64, 128)}.{Random.Shared.Next(256)}.{Random.Shared.Next(1, 255)}", Claim.HubPort);
+        hub.Change(fleet => fleet["claim"] = "ABCDEFGHJKMN");
+        var at = await HubAtHand.StartAsync(hub, enroll: false, settings: s => s with { Box = new MemorySecretBox() });
+        Assert.Null(await at.Store.ClaimAsync(new Uri(hub.Address, "claim"), "ABCD-EFGH-JKMN"));
+        await at.Until(s => s.Role == HubRole.Owner && s.Fleet is not null);
+        return at;
+    }
 
     /// <summary>Root on this server takes this PC's app key (made here as the store would make it).</summary>
     public void TakesTheAppKey()
