@@ -48,6 +48,7 @@ public sealed partial class HubStandIn
             if (TeamLine(was) is not { } line) return HubReply.Refuse(404, "no such agent");
             if (name != was && TeamLine(name) is not null) return HubReply.Refuse(409, "another agent has that name");
             line["agent"] = name;
+            foreach (var other in TeamLines.OfType<JsonObject>().Where(l => (string?)l["reports_to"] == was)) other["reports_to"] = name;
             foreach (var agent in List("agents").OfType<JsonObject>().Where(a => (string?)a["name"] == was)) agent["name"] = name;
             return new JsonObject { ["agent"] = name, ["was"] = was };
         }));

@@ -1,7 +1,11 @@
 using System.Text.Json.Nodes;
 using Valberix.Owner.Reads;
 using Valberix.Setup.Agents;
+using Valberix.Setup.Cloud;
+using Valberix.Setup.FirstRun;
+using Valberix.Setup.Network;
 using Valberix.Stubs.Hub;
+using Valberix.Tests.Hub;
 using Valberix.Tests.Server;
 
 namespace Valberix.Tests.Setup;
@@ -28,5 +32,78 @@ public sealed class InstallAgentTests
 
         var line = (await OwnerReads.TeamAsync(calls)).Value!.LineOf("otto");
         Assert.Equal(("box-2", "codex"), (line?.Placement?.Machine, line?.Placement?.Runtime));
+    }
+}
+
+// The manager's first setup (ManagerSetup as StoreSource builds it, with its server step) against the hub stand-in,
+// whose made server is the server's stand-in at its tailnet address (in .ci/run's namespace).
+[Collection("Server")]
+public sealed class InstallManagerSetupTests : IDisposable
+{
+    private readonly ServerAtHand server = new();
+
+    public void Dispose() => server.Dispose();
+
+    private ManagerSetup Setup(HubAtHand at, AgentServerSettings servers) => new(new ManagerSetupSettings
+    {
+        Calls = OwnerReads.Of(at.Store),
+        Fleet = () => at.Store.State.Fleet,
+        Hub = () => at.Store.State.Hub,
+        Choices = server.Choices,
+        Refresh = at.Store.RefreshAsync,
+        Fresh = ManagerSetupSettings.InFront(() => at.Store.State, () => DateTimeOffset.UtcNow),
+        CanWrite = () => at.Store.State.CanWrite(DateTimeOffset.UtcNow),
+        Server = servers,
+    }, ManagerSetupMark.Shown(at.Store.State, server.Choices)!);
+
+    [Fact]
+    public async Task NamingTheManagerRenamesItOnTheHubAndItsServerStepPlacesIt()
+    {
+        await using var at = await ServerAtHand.ClaimedHubAsync();
+        // A hub just installed: its manager on no server yet, and no server free for it.
+        at.Hub.Change(fleet =>
+        {
+            fleet["servers"] = new JsonArray();
+            foreach (var line in HubStandIn.List(fleet["team"]!.AsObject(), "lines").OfType<JsonObject>()) line.Remove("placement");
+        });
+        at.Store.SetFront(true);
+        await at.Store.RefreshAsync();
+        // The server the first run made for the manager: online on this PC's tailnet, taking this PC's key.
+        server.TakesTheAppKey();
+        File.WriteAllText(Path.Combine(server.State, "tailscale", "name"), "box-9\n");
+        var status = $$"""{"BackendState": "Running", "Self": {"Online": true}, "Peer": {"n1": {"DNSName": "box-9.tail.ts.net.", "HostName": "box-9", "TailscaleIPs": ["{{server.Tailnet}}"], "Online": true} } }""";
+        new ManagerSetupMark(at.Hub.Address, at.Hub.Db, "manager", "claude", null, new FirstRunServer("box-9", server.Tailnet)).KeepChanged(server.Choices);
+        var servers = new AgentServerSettings
+        {
+            Box = server.Box, Remote = server.Remote, Records = new SetupRecords(server.Folder),
+            Tailscale = new FleetNet(new TailscaleApi(new SocketsHttpHandler(), server.Box)),
+            Cloud = provider => CloudServers.For(provider, new SocketsHttpHandler(), server.Box),
+            Status = _ => Task.FromResult(status),
+        };
+        var calls = OwnerReads.Of(at.Store);
+
+        using (var naming = Setup(at, servers))
+        {
+            naming.TypeName("Iris");
+            await naming.TakeNameAsync();
+        }
+        Assert.Equal("iris", (await OwnerReads.TeamAsync(calls)).Value!.Manager?.Agent);
+
+        await at.Store.RefreshAsync();
+        using var setup = Setup(at, servers);
+        using var run = new CancellationTokenSource();
+        var running = setup.RunAsync(run.Token);
+        await ServerAtHand.Until(() => Placed(at) == "box-9" || setup.Server!.Now.Install.Failure is not null);
+        run.Cancel();
+        await running;
+        Assert.Null(setup.Server!.Now.Install.Failure);
+        Assert.Equal("box-9", Placed(at));
+    }
+
+    private static string? Placed(HubAtHand at)
+    {
+        lock (at.Hub.Gate)
+            return (string?)HubStandIn.List(at.Hub.Fleet["team"]!.AsObject(), "lines").OfType<JsonObject>()
+                .FirstOrDefault(l => (string?)l["agent"] == "iris")?["placement"]?["machine"];
     }
 }
