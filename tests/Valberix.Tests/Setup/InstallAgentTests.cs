@@ -19,7 +19,7 @@ public sealed class InstallAgentTests
         await using var at = await ServerAtHand.ClaimedHubAsync();
         at.Hub.Change(fleet => HubStandIn.List(fleet, "servers").Add(new JsonObject
         {
-            ["name"] = "box-7", ["hub"] = false, ["joined"] = true, ["kind"] = "linux", ["address"] = "100.64.0.3",
+            ["name"] = "box-7", ["hub"] = false, ["joined"] = true, ["kind"] = "linux", ["address"] = "100.64.0.7",
         }));
         var calls = OwnerReads.Of(at.Store);
         using var add = new AddAgentModel(new AddAgentSettings { Calls = calls, Refresh = at.Store.RefreshAsync });

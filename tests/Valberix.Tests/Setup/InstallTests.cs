@@ -28,7 +28,7 @@ public sealed class InstallTests : IDisposable
 
         await store.VpsAgainAsync();
         await store.GivePasswordAsync(server.Password.ToCharArray());
-        Assert.True(store.State.Vps.Phase == VpsPhase.Ready, store.State.Vps.Why + " / " + store.State.Vps.KeyWarning);
+        Assert.Equal((VpsPhase.Ready, null), (store.State.Vps.Phase, store.State.Vps.Why));
 
         await store.VpsAgainAsync();
         Assert.Equal(VpsPhase.Ready, store.State.Vps.Phase);
@@ -43,12 +43,14 @@ public sealed class InstallTests : IDisposable
         var release = Path.Combine(server.CheckRoot, "etc", "os-release");
         var debian = File.ReadAllText(release);
         File.WriteAllText(release, debian.Replace("ID=debian", "ID=fedora"));
-        store.InstallVps();
-        await ServerAtHand.Until(() => !store.State.Install.Running);
-        Assert.Equal(InstallPlan.HubSystems, store.State.Install.Failure);
-        Assert.Equal(["read"], store.State.Install.Steps.Select(s => s.Step));
-
-        File.WriteAllText(release, debian);
+        try
+        {
+            store.InstallVps();
+            await ServerAtHand.Until(() => !store.State.Install.Running);
+            Assert.Equal(InstallPlan.HubSystems, store.State.Install.Failure);
+            Assert.Equal(["read"], store.State.Install.Steps.Select(s => s.Step));
+        }
+        finally { File.WriteAllText(release, debian); }
         await ServerAtHand.InstalledAsync(store, store.InstallAgain);
 
         var hub = new Uri($"http://{server.Tailnet}:{Claim.HubPort}/");
