@@ -230,11 +230,14 @@ public sealed class SshRemote : IRemote
                 line?.Invoke(text);
             }
         }, CancellationToken.None);
-        // The input is written whole, then closed, so the program sees its end.
-        using (var input = command.CreateInputStream())
+        // The input is written whole, then closed, so the program sees its end. A program that has
+        // ended before its input could be opened (SSH.NET refuses it then) took none: its answer stands.
+        try
         {
+            using var input = command.CreateInputStream();
             if (call.Input is { Length: > 0 } bytes) await input.WriteAsync(bytes, token).ConfigureAwait(false);
         }
+        catch (InvalidOperationException) { }
         await running.ConfigureAwait(false);
         await reading.ConfigureAwait(false);
         return new RemoteResult(command.ExitStatus, output.ToString(), command.Error,
