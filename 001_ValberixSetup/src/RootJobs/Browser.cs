@@ -824,7 +824,7 @@ public static partial class Browser
 			"      if ($i != \"dport\" && $i != \"sport\") k = 0\n" +
 			"      else if ($(i + 1) != \"{\") k = k && one($(i + 1))\n" +
 			"      else { for (j = i + 2; j <= NF && $j != \"}\"; j++) k = k && one($j); if (j > NF || j == i + 2) k = 0 }\n" +
-			"    }}}\n" +
+			"    }}\n" +
 			"    END {exit !k}'\n" +
 			"}\n" +
 			"came() {\n" +
