@@ -33,6 +33,7 @@ public sealed partial class HubStandIn : IDisposable
         Address = address;
         Fleet = fleet;
         MapHub(routes);
+        MapVault(routes);
         MapOwner(routes);
         MapServer(routes);
         MapPeople(routes);
@@ -58,6 +59,7 @@ public sealed partial class HubStandIn : IDisposable
     partial void MapOwner(HubRoutes routes);
     partial void MapServer(HubRoutes routes);
     partial void MapPeople(HubRoutes routes);
+    partial void MapVault(HubRoutes routes);
 
     public string Db => (string)Fleet["db"]!;
     /// <summary>The live token: the boot, then the state counter twice (state and activity).</summary>
