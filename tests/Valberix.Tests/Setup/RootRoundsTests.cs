@@ -7,6 +7,8 @@ namespace Valberix.Tests.Setup;
 
 // The app's root rounds (007 RootRounds → RootRoundWork), one test a round, through the classes as RootRoundWork
 // calls them: as root over SSH against the server's stand-in in .ci/run's namespace, the hub stand-in at a tailnet address.
+// The server's /root is shared with the install's tests, so these run in their collection.
+[Collection("Server")]
 public sealed class RootRoundsTests
 {
     private const string Hub = RootRoundsAtHand.HubMachine, Member = RootRoundsAtHand.Member;
@@ -18,7 +20,7 @@ public sealed class RootRoundsTests
         // The hub's machine as its install left it (the kit in its checkout), with no vault yet.
         var target = new InstallTarget(world.HubAddress);
         var code = (StepAction.Run)InstallPlan.Hub(target, InstallPlan.DefaultSource, null).Steps.Single(s => s.Id == "code").Action;
-        await world.RunAsync(target, code.Program + "; rm -rf " + Path.GetDirectoryName(VaultInstall.BrokerConfig), TimeSpan.FromMinutes(2));
+        await world.RunAsync(target, code.Program, TimeSpan.FromMinutes(2));
         var reads = world.Reads();
         Assert.Null((await reads.VaultAsync(default))!.Central);
 
@@ -62,10 +64,6 @@ public sealed class RootRoundsTests
     public async Task RootRoundRunsTheHardeningSweepAndTheBrowserPartsAndReportsEach()
     {
         await using var world = await RootRoundsAtHand.StartAsync();
-        // The member as no step of the browser parts has run on it yet.
-        const string steps = "/var/lib/fleet-browser";
-        var member = new InstallTarget(world.MemberAddress);
-        await world.RunAsync(member, "rm -rf " + steps, TimeSpan.FromSeconds(30));
         var round = new RootRound(world.Records);
         var lines = new List<string>();
         // What calls for a job is seen in one round and acted on in the next.
@@ -84,8 +82,9 @@ public sealed class RootRoundsTests
         Assert.Contains($"{Member}: a step to put in place the parts started", lines);
         Assert.Equal(2, lines.Count);
         // The step ran on the member: the agent's account the hub names is not on that machine, so it stopped there.
-        var result = await world.RunAsync(member, $"for i in $(seq 100); do [ -s {steps}/result ] && break; sleep 0.1; done; cat {steps}/result",
+        const string result = "/var/lib/fleet-browser/result";
+        var said = await world.RunAsync(new InstallTarget(world.MemberAddress), $"for i in $(seq 100); do [ -s {result} ] && break; sleep 0.1; done; cat {result}",
             TimeSpan.FromSeconds(30));
-        Assert.EndsWith(" users-changed", result.Trim());
+        Assert.EndsWith(" users-changed", said.Trim());
     }
 }
