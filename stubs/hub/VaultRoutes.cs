@@ -4,7 +4,7 @@
 // the age key file it names); the owner's signed recovery and pin statements, kept only when they verify against the
 // owner's key that vault holds; the servers and the machines with each one's address and SSH login; the state's head.
 // The hub keeps its fleet for the kit on its machine in $VALBERIX_SERVER/hubs/<address>.json, where central-vault
-// reads it.
+// reads it. Mapped before the owner's routes, so these answer where another part maps the same route.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
