@@ -91,7 +91,13 @@ public sealed partial class HubStandIn
         {
             var (server, agent) = (r.Param("server"), r.Text("agent")!);
             if (!List("servers").Any(s => (string?)s!["name"] == server)) return HubReply.Refuse(404, "no such server");
-            if (Lines().Any(l => (string?)l!["agent"] == agent)) return HubReply.Refuse(409, "the team has that agent already");
+            // An agent of the team with no place yet (the manager before its setup) is placed; a placed one is refused.
+            if (Lines().FirstOrDefault(l => (string?)l!["agent"] == agent) is JsonObject placing)
+            {
+                if (placing["placement"] is not null) return HubReply.Refuse(409, "the team has that agent already");
+                placing["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = r.Text("runtime") };
+                return new JsonObject { ["agent"] = agent, ["server"] = server, ["runtime"] = r.Text("runtime"), ["job"] = NextId("job") };
+            }
             var lead = r.Text("reports_to") ?? (string?)Lines().First(l => (string?)l!["role"] == "manager")!["agent"];
             Lines().Add(new JsonObject
             {

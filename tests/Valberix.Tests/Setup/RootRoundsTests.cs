@@ -54,7 +54,9 @@ public sealed class RootRoundsTests
         await new AccessLine(world.Records).RoundAsync(world.Hub, servers.Servers, line, world.Servers(reads), world.Tailnet,
             world.RunAsync, RootRoundsAtHand.Now());
 
-        Assert.Contains(line, File.ReadAllLines(AccessLine.RootKeys));
+        // Root's keys on the server, read there: the sshd's sessions have a /root of their own.
+        Assert.Contains(line, (await world.RunAsync(new InstallTarget(world.HubAddress), "cat " + AccessLine.RootKeys,
+            TimeSpan.FromSeconds(20))).Split('\n'));
         var marks = world.Records.Marks();
         Assert.True(marks.InPlace(Hub, world.HubAddress, world.Hub, AccessLine.Fingerprint(line)));
         Assert.DoesNotContain(marks.All.Keys, mark => mark == AccessMarks.Name(Member, world.MemberAddress, world.Hub));
