@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Valberix.Core;
 using Valberix.Core.Members;
+using Valberix.Windows.Pages.Members;
 
 namespace Valberix.Windows.Fleet;
 
@@ -23,6 +24,7 @@ internal sealed class MemberStoreSource : IMemberSource, IAsyncDisposable
     private readonly HttpMailboxTransport transport;
 
     private bool ended;
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, string> handlesAsked = new();
     private readonly CancellationTokenSource stop = new();
     private readonly object gate = new();
 
@@ -148,6 +150,7 @@ internal sealed class MemberStoreSource : IMemberSource, IAsyncDisposable
     /// <summary>Takes one of the person's handles off this PC.</summary>
     public string? RemoveHandle(Guid link, string app)
     {
+        handlesAsked.TryRemove(link, out _);
         return store.RemoveHandle(link, app);
     }
 
@@ -167,9 +170,19 @@ internal sealed class MemberStoreSource : IMemberSource, IAsyncDisposable
 
     public bool GaveUp(Guid link, string request) => store.GaveUp(link, request);
 
-    public MemberBranch? Branch(Guid link) => null;
+    public MemberBranch? Branch(Guid link) =>
+        Snapshot.Links.FirstOrDefault(view => view.Id == link) is { } view ? MemberFleet.Branches(view.Link)[0] : null;
 
-    public IReadOnlyList<MemberHandle> Handles(Guid link) => Array.Empty<MemberHandle>();
+    /// <summary>The person's chat apps on this company: the team is asked once a link (and again after a
+    /// removal), and what shows is the answer the store keeps, as the company page reads the devices.</summary>
+    public IReadOnlyList<MemberHandle> Handles(Guid link)
+    {
+        if (!handlesAsked.TryGetValue(link, out var ask) && store.Handles(link) is { } asked)
+            ask = handlesAsked.GetOrAdd(link, asked);
+        return (ask is null ? null : store.Answer(link, ask)?.Objects("handles"))?
+            .Where(one => one.Text("app") is not null && one.Text("shown") is not null)
+            .Select(one => new MemberHandle(one.Text("app")!, one.Text("shown")!)).ToList() ?? [];
+    }
 
     /// <summary>Starts the store's loop once, unless this source has ended.</summary>
     private void Run()

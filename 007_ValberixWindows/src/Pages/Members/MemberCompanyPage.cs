@@ -122,7 +122,16 @@ internal sealed class MemberCompanyPage : IMemberPage
             DrawBranch(branch);
         DrawApps(view);
         DrawDevices(other);
-        DrawLeave(view.Link.Company?.Name ?? MemberWords.COMPANY_WORD, view.Link.CompanyLeaveAsked.HasValue);
+        if (view.Link.Phase == SharedLinkPhase.Active)
+            DrawLeave(view.Link.Company?.Name ?? MemberWords.COMPANY_WORD, view.Link.CompanyLeaveAsked.HasValue);
+        else
+        {
+            // A link no longer shared has nothing to leave: it is only forgotten on this PC.
+            Button forget = Capsules.Danger("Forget");
+            forget.Margin = new Thickness(0, 22, 0, 24);
+            forget.Click += Forget;
+            form.Children.Add(forget);
+        }
     }
 
     private void DrawBranch(Fleet.MemberBranch branch)
