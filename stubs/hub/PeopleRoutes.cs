@@ -14,17 +14,17 @@ public sealed partial class HubStandIn
     public ISharedLinksMailboxTransport? Relay { get; set; }
 
     /// <summary>The team's side of the member links, made on first use once <see cref="Relay"/> is set.</summary>
-    public TeamSide? Team
+    public TeamSide? People
     {
         get { lock (Gate) return team ??= Relay is null ? null : new TeamSide(this, Relay); }
     }
 
     partial void MapPeople(HubRoutes routes)
     {
-        routes.Post("ui/people/codes", r => Team is { } people
+        routes.Post("ui/people/codes", r => People is { } people
             ? people.MakeCode(r.Text("person"), r.Text("role"))
             : HubReply.Refuse(503, "this hub has no member relay"));
-        routes.Post("ui/people/codes/join", r => Team is not { } people
+        routes.Post("ui/people/codes/join", r => People is not { } people
             ? HubReply.Refuse(503, "this hub has no member relay")
             : SharedLinkTyped.Code(r.Text("code") ?? "").Value is { } code && SharedLinkTyped.Number(r.Text("number") ?? "") is { } number
               && people.LetIn(code, number) is { } check

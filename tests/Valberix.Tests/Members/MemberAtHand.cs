@@ -19,7 +19,7 @@ public sealed class TeamAtHand : IAsyncDisposable
 
     public required HubAtHand Owner { get; init; }
     public RelayStandIn Relay { get; } = new();
-    public TeamSide Team => Owner.Hub.Team!;
+    public TeamSide Team => Owner.Hub.People!;
 
     public static async Task<TeamAtHand> StartAsync()
     {
@@ -42,7 +42,7 @@ public sealed class TeamAtHand : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        Owner.Hub.Team?.Dispose();
+        Owner.Hub.People?.Dispose();
         await Owner.DisposeAsync();
     }
 }
