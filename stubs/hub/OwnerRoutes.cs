@@ -61,32 +61,6 @@ public sealed partial class HubStandIn
         }));
 
         // The servers and what their agents report; an agent placed on a server joins the team under its lead.
-        routes.Get("ui/servers", _ => new JsonObject
-        {
-            ["db"] = Db, ["time"] = Now,
-            ["servers"] = new JsonArray(List("servers").Select(s =>
-            {
-                var row = s!.DeepClone().AsObject();
-                var agents = Lines().Where(l => (string?)l!["placement"]?["machine"] == (string?)s["name"]).Select(l => l!["agent"]!.DeepClone()).ToArray();
-                row.Remove("os");
-                row["agents"] = new JsonArray(agents);
-                row["available"] = agents.Length == 0 && (bool?)s["hub"] != true;
-                row["why"] = new JsonArray();
-                return (JsonNode)row;
-            }).ToArray()),
-        });
-        routes.Get("ui/machines", _ => new JsonObject
-        {
-            ["db"] = Db,
-            ["machines"] = new JsonArray(Lines().Where(l => l!["placement"]?["machine"] is not null).Select(l => (JsonNode)new JsonObject
-            {
-                ["agent"] = l!["agent"]!.DeepClone(), ["machine"] = l["placement"]!["machine"]!.DeepClone(), ["role"] = l["role"]!.DeepClone(),
-                ["update"] = new JsonObject { ["state"] = "current" }, ["security"] = new JsonObject(),
-                ["runtime"] = new JsonObject { ["name"] = l["placement"]!["runtime"]?.DeepClone() },
-                ["os"] = List("servers").FirstOrDefault(s => (string?)s!["name"] == (string?)l["placement"]!["machine"])?["os"]?.DeepClone() ?? new JsonObject(),
-                ["reported_at"] = Now,
-            }).ToArray()),
-        });
         routes.Post("ui/servers/{server}/agents", r => TeamWrite(r, null, _ =>
         {
             var (server, agent) = (r.Param("server"), r.Text("agent")!);
@@ -190,12 +164,6 @@ public sealed partial class HubStandIn
         });
 
         // The central vault: its reading, the logins' salts, the catalog, the sealed copies and the owner's statements.
-        routes.Get("ui/vault", _ => new JsonObject
-        {
-            ["db"] = Db, ["fleet"] = Vault()["fleet"]!.DeepClone(), ["central"] = Vault()["central"]!.DeepClone(),
-            ["machines"] = new JsonArray(), ["held"] = new JsonObject(), ["read_at"] = Now,
-        });
-        routes.Get("ui/state", r => r.Query["head"] == "1" ? new JsonObject { ["db"] = Db, ["time"] = Now } : null);
         routes.Get("ui/secrets/salts", r =>
         {
             var login = r.Query["login"]!;

@@ -16,7 +16,6 @@ public sealed partial class HubStandIn
         // What the app checks before these calls and the team and server reads they go with.
         foreach (var feature in new[] { "error_reports", "servers", "machines" })
             if (!List("ui_features").Any(f => (string?)f == feature)) List("ui_features").Add(feature);
-        MapServerTeam(routes);
 
         routes.Post("claim", r =>
         {

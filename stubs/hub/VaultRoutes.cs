@@ -6,7 +6,6 @@
 // The hub keeps its fleet for the kit on its machine in $VALBERIX_SERVER/hubs/<address>.json, where central-vault
 // reads it. Mapped before the owner's routes, so these answer where another part maps the same route.
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Valberix.Stubs.Hub;
@@ -136,14 +135,11 @@ public sealed partial class HubStandIn
     /// the central vault holds (DER ECDSA P-256 over SHA-256 of the statement's UTF-8); null otherwise.</summary>
     private JsonObject? OwnerSays(HubRequest r, string kind)
     {
-        var (statement, signature, owner) = (r.Text("statement"), r.Text("signature"), (string?)VaultKept()["owner_key"]);
-        if (statement is null || signature is null || owner is null) return null;
-        var point = Convert.FromBase64String(owner);
-        using var key = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = point[1..33], Y = point[33..] } });
-        if (!key.VerifyData(Encoding.UTF8.GetBytes(statement), Convert.FromBase64String(signature), HashAlgorithmName.SHA256,
-                DSASignatureFormat.Rfc3279DerSequence)) return null;
+        VaultKept();
+        // Signed by the owner's key the vault holds, for the vault's fleet (OwnerRoutes' Refused), and of this kind.
+        if (r.Text("statement") is not { } statement || Refused(statement, r.Text("signature")) is not null) return null;
         var said = JsonNode.Parse(statement) as JsonObject;
-        return (string?)said?["kind"] == kind && (string?)said["fleet"] == (string?)VaultKept()["fleet"] ? said : null;
+        return (string?)said?["kind"] == kind ? said : null;
     }
 
     private static HubReply RefusedStatement() => HubReply.Refuse(403, "the statement is not the owner's", code: "bad_signature");
