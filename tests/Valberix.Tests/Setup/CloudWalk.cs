@@ -41,7 +41,8 @@ internal sealed class CloudWalk : IDisposable
 
     public Task<string> StatusAsync(CancellationToken cancel) => File.ReadAllTextAsync(Tailnet.StatusFile, cancel);
 
-    public void Dispose() => Directory.Delete(folder, recursive: true);
+    // A write the store had under way as the test ended may still land in the folder: then it stays in the temp folder.
+    public void Dispose() { try { Directory.Delete(folder, recursive: true); } catch (IOException) { } }
 
     public SetupStore Store() => new(new SetupSettings
     {
