@@ -77,7 +77,9 @@ public sealed class MemberPc : IAsyncDisposable
         Assert.NotNull(Store.Joins.Start(code, DateTimeOffset.UtcNow));
         await Until(() => Store.Joins.State(code)?.Link is not null);
         var link = Store.Joins.State(code)!.Link!.Value;
-        Assert.NotNull(Store.Joins.Join(link, name, DateTimeOffset.UtcNow));
+        // Join is pressed on the offer page, which shows once the store holds the opened offer.
+        string? sent = null;
+        await Until(() => (sent ??= Store.Joins.Join(link, name, DateTimeOffset.UtcNow)) is not null);
         await Until(() => View(link)?.Number is not null);
         var check = await letIn(View(link)!.Number!);
         await Until(() => View(link)?.Link.Phase == SharedLinkPhase.Checking);
