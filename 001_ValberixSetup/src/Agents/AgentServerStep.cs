@@ -64,13 +64,13 @@ public sealed class AgentServerStep
         cloud.Changed += () =>
         {
             CloudStep.View now = cloud.Now;
-            // Latched. Nothing in this class ever sets keyEnded back to false.
+            // Latched until a key is made (SendKeyAsync).
             if (now.KeyEnded)
             {
                 lock (gate)
                     keyEnded = true;
             }
-            // AsksKey is OR'd, so an ended key keeps asking until a page reset clears it.
+            // AsksKey is OR'd, so an ended key keeps asking until a page reset or a made key clears it.
             Set(v => v with
             {
                 Cloud = now,
@@ -174,6 +174,59 @@ public sealed class AgentServerStep
     }
 
     public void ChooseOffer(CloudOffer offer) => cloud.Choose(offer);
+
+    /// Makes the network's fleet client from the pasted key, as the first run's
+    /// key page does; a key that is ready joins the stopped run again, or opens
+    /// the chosen provider.
+    public async Task SendKeyAsync(string key)
+    {
+        string trimmed = key.Trim();
+        AgentServerView before = Now;
+        bool took = false;
+        // While one key is in use, no second is taken.
+        if (trimmed.Length > 0)
+            Set(v =>
+            {
+                if (v is not { AsksKey: true, Key.Busy: false }) return v;
+                took = true;
+                return v with { Key = new KeyView(true, null, null, null) };
+            });
+        if (!took)
+            return;
+        KeyView done;
+        try
+        {
+            FleetKeySetup setup = await settings.Tailscale.MakeFleetClientAsync(trimmed, ends).ConfigureAwait(false);
+            if (setup is { KeyMade: true, Place: { } place })
+                choices.Set(PolicyChoice, place.Kept);
+            // The key is ready only when no policy lines are left for the owner to add.
+            done = new KeyView(false, null, setup.LinesToAdd, setup.Asks, setup.KeyMade && setup.LinesToAdd is null);
+        }
+        catch (OperationCanceledException) { done = KeyView.Start; }
+        catch (Exception error) { done = new KeyView(false, error.Message, null, null); }
+        if (done.Made)
+            lock (gate)
+                keyEnded = false;
+        Set(v => v with { Key = done, AsksKey = !done.Made });
+        if (!done.Made)
+            return;
+        if (before.Install.Failure is not null)
+            JoinAgain();
+        else if (before.Provider is { } provider)
+            Open(provider);
+    }
+
+    /// Makes a server from the offer shown, then joins it to the hub once it is
+    /// on the network. False when nothing was started.
+    public bool MakeServer()
+    {
+        string? name = null;
+        return !Now.Runs && cloud.MakeNew(hub, (made, _) => name = made, target =>
+        {
+            Join(target, name);
+            return Task.CompletedTask;
+        });
+    }
 
     /// Joins the chosen server to the hub in the background, then hands it
     /// over. Returns false when another run is already in flight or the step

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Valberix.Core;
 using Valberix.Owner.Reads;
+using Valberix.Setup.Cloud;
 using Valberix.Setup.FirstRun;
 using Valberix.Setup.Install;
 
@@ -651,6 +652,27 @@ public sealed class ManagerSetup : IDisposable
 
       case "agent-setup-share-again":
         ShareAgain();
+        return Task.CompletedTask;
+
+      // The server step's own controls.
+      case "add-machine-way-linux":
+        Server?.ChooseVps();
+        return Task.CompletedTask;
+
+      case "cloud-choice-new":
+        if (Server?.Now.Cloud.Offer is { } offer) Server.ChooseOffer(offer);
+        return Task.CompletedTask;
+
+      case "cloud-choice-press":
+        Server?.MakeServer();
+        return Task.CompletedTask;
+
+      case "first-run-install-again":
+        Server?.JoinAgain();
+        return Task.CompletedTask;
+
+      case var card when card.StartsWith("add-server-cloud-", StringComparison.Ordinal):
+        if (CloudProviders.FromRaw(card["add-server-cloud-".Length..]) is { } provider) Server?.ChooseProvider(provider);
         return Task.CompletedTask;
 
       default:

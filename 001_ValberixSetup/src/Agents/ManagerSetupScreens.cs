@@ -97,10 +97,7 @@ public static class ManagerSetupScreens
 							null, progress,
 							Drawn: false);
 			case AgentSetupPage.Server:
-				// The server screen is built with its progress but is never drawn, so TakesWindow
-				// is false on this page.
-				var server = AgentServerScreens.Of(v, progress);
-				return server with { Drawn = false };
+				return AgentServerScreens.Of(v, progress);
 			case AgentSetupPage.Provider:
 				return Providers(v, progress);
 			case AgentSetupPage.Installing:

@@ -87,7 +87,7 @@ internal sealed class ManagerSetupPage : Grid {
         };
         AutomationProperties.SetName(back, "Back");
         AutomationProperties.SetAutomationId(back, "agent-setup-back");
-        back.Click += (_, _) => setup.BackToName();
+        back.Click += (_, _) => Back();
         Children.Add(back);
         progress.HorizontalAlignment = HorizontalAlignment.Center;
         progress.VerticalAlignment = VerticalAlignment.Top;
@@ -102,7 +102,7 @@ internal sealed class ManagerSetupPage : Grid {
             if (back.Visibility != Visibility.Visible) {
                 return;
             }
-            setup.BackToName();
+            Back();
             e.Handled = true;
         };
         KeyboardAccelerators.Add(escape);
@@ -125,6 +125,17 @@ internal sealed class ManagerSetupPage : Grid {
             e.Handled = true;
         };
         return accelerator;
+    }
+
+    /// <summary>
+    /// The server step goes back within itself; every other screen goes back to naming.
+    /// </summary>
+    private void Back() {
+        if (setup.View.Page?.Kind == AgentSetupPage.Server && setup.Server is { } server) {
+            server.Back();
+        } else {
+            setup.BackToName();
+        }
     }
 
     private bool Reduced => !settings.AnimationsEnabled;
@@ -298,6 +309,10 @@ internal sealed class ManagerSetupPage : Grid {
                 case SetupControlKind.Paste:
                     paste = kept != null && keptOf is (var kid, var kwords) && kid == control.Id && kwords == control.Words
                         ? kept
+                        : control.Id == "add-server-tailscale-key"
+                        ? new PasteField(control.Words, control.Id, t => t.StartsWith("tskey-api-", StringComparison.Ordinal), key => _ = setup.Server?.SendKeyAsync(key))
+                        : control.Id == "add-server-cloud-token"
+                        ? new PasteField(control.Words, control.Id, t => t.Length >= 20 && !t.Contains(' '), token => _ = setup.Server?.SendTokenAsync(token))
                         : new PasteField(
                             control.Words,
                             control.Id,
@@ -313,8 +328,11 @@ internal sealed class ManagerSetupPage : Grid {
                 case SetupControlKind.Button:
                     var button = StepControls.Primary(control.Words, control.Id);
                     var id = control.Id;
-                    // Each Button replaces onwards, so Enter presses the last button drawn.
-                    onwards = () => _ = setup.PressAsync(id);
+                    // Each Button replaces onwards, so Enter presses the last button drawn. The server
+                    // step's sign-in opens its link.
+                    onwards = id == "install-network-sign-in"
+                        ? () => { if (setup.Server?.Now.Install.NetworkSignIn is { } join) OpenSignIn(join.Url, null); }
+                        : () => _ = setup.PressAsync(id);
                     button.Click += (_, _) => onwards?.Invoke();
                     column.Controls.Children.Add(button);
                     break;
@@ -335,16 +353,17 @@ internal sealed class ManagerSetupPage : Grid {
         var grid = new Grid { ColumnSpacing = 14 };
         for (var i = 0; i < cards.Count; i++) {
             var card = cards[i];
-            // The card Id must begin with this prefix; a shorter Id throws here.
-            var provider = card.Id["agent-setup-provider-".Length..];
+            // A provider's card names it after this prefix; the server step's cards are pressed by
+            // their ids.
+            var provider = card.Id.StartsWith("agent-setup-provider-", StringComparison.Ordinal) ? card.Id["agent-setup-provider-".Length..] : null;
             grid.ColumnDefinitions.Add(new ColumnDefinition());
             var button = StepControls.Card(
-                StepControls.CardLine(ProviderPage.Logo(provider, 28, 7), card.Words, card.Marked),
+                StepControls.CardLine(ProviderPage.Logo(provider ?? card.Id, 28, 7), card.Words, card.Marked),
                 card.Words,
                 card.Id);
             button.IsEnabled = !busy;
             cardButtons.Add(button);
-            button.Click += (_, _) => _ = setup.ChooseAsync(provider);
+            button.Click += (_, _) => _ = provider is null ? setup.PressAsync(card.Id) : setup.ChooseAsync(provider);
             Grid.SetColumn(button, i);
             grid.Children.Add(button);
         }
