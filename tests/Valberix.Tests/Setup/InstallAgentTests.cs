@@ -56,11 +56,10 @@ public sealed class InstallManagerSetupTests : IDisposable
         Server = servers,
     }, ManagerSetupMark.Shown(at.Store.State, server.Choices)!);
 
-    [Fact]
-    public async Task NamingTheManagerRenamesItOnTheHubAndItsServerStepPlacesIt()
+    // A hub just installed: its manager on no server yet, and no server free for it.
+    private static async Task<HubAtHand> JustInstalledAsync()
     {
-        await using var at = await ServerAtHand.ClaimedHubAsync();
-        // A hub just installed: its manager on no server yet, and no server free for it.
+        var at = await ServerAtHand.ClaimedHubAsync();
         at.Hub.Change(fleet =>
         {
             fleet["servers"] = new JsonArray();
@@ -68,6 +67,13 @@ public sealed class InstallManagerSetupTests : IDisposable
         });
         at.Store.SetFront(true);
         await at.Store.RefreshAsync();
+        return at;
+    }
+
+    [Fact]
+    public async Task NamingTheManagerRenamesItOnTheHubAndItsServerStepPlacesIt()
+    {
+        await using var at = await JustInstalledAsync();
         // The server the first run made for the manager: online on this PC's tailnet, taking this PC's key.
         server.TakesTheAppKey();
         File.WriteAllText(Path.Combine(server.State, "tailscale", "name"), "box-9\n");
@@ -100,10 +106,61 @@ public sealed class InstallManagerSetupTests : IDisposable
         Assert.Equal("box-9", Placed(at));
     }
 
-    private static string? Placed(HubAtHand at)
+    [Fact]
+    public async Task TheManagerWithNoServerMakesOneAtAProviderThatJoinsTheHubAndIsPlacedOnIt()
+    {
+        await using var at = await JustInstalledAsync();
+        using var walk = new CloudWalk();
+        server.TakesTheAppKey();
+        // The server the provider makes is this one: the tailnet address and name its start-up script joins with are the
+        // server's stand-in's.
+        walk.Cloud.Starts = script =>
+        {
+            walk.Tailnet.Run(script);
+            var made = walk.Tailnet.Devices[^1];
+            File.WriteAllText(Path.Combine(server.State, "tailscale", "ip"), made["addresses"]![0] + "\n");
+            File.WriteAllText(Path.Combine(server.State, "tailscale", "name"), made["hostname"] + "\n");
+        };
+        new ManagerSetupMark(at.Hub.Address, at.Hub.Db, "manager", "claude").KeepChanged(server.Choices);
+        using var setup = Setup(at, new AgentServerSettings
+        {
+            Box = server.Box, Remote = server.Remote, Records = walk.Records,
+            Tailscale = walk.Tailscale, Cloud = walk.CloudOf, Status = walk.StatusAsync,
+        });
+        // What ManagerSetupPage does with the screen's controls: it opens the setup, presses a card or button by its id,
+        // and sends the key and token pastes to the server step.
+        async Task PressAsync(string id)
+        {
+            await ServerAtHand.Until(() => ManagerSetupScreens.Of(setup.View).Controls.Any(c => c.Id == id));
+            await setup.PressAsync(id);
+        }
+        setup.Visit();
+        using var run = new CancellationTokenSource();
+        var running = setup.RunAsync(run.Token);
+
+        await PressAsync("add-machine-way-linux");
+        await PressAsync("add-server-cloud-hetzner");
+        Assert.Contains(ManagerSetupScreens.Of(setup.View).Controls, c => c.Id == "add-server-tailscale-key");
+        await setup.Server!.SendKeyAsync(walk.Tailnet.NewAccessToken());
+        Assert.Contains(ManagerSetupScreens.Of(setup.View).Controls, c => c.Id == "add-server-cloud-token");
+        await setup.Server.SendTokenAsync(walk.Cloud["hetzner"].NewToken());
+        await PressAsync("cloud-choice-new");
+        await PressAsync("cloud-choice-press");
+        await ServerAtHand.Until(() => Placed(at, "manager") is not null || setup.Server.Now.Install.Failure is not null);
+        run.Cancel();
+        await running;
+
+        Assert.Null(setup.Server.Now.Install.Failure);
+        string name = walk.Records.Builds.All().Single().Name;
+        Assert.Equal(name, Placed(at, "manager"));
+        lock (at.Hub.Gate)
+            Assert.Contains(HubStandIn.List(at.Hub.Fleet, "servers").OfType<JsonObject>(), s => (string?)s["name"] == name && (bool)s["joined"]!);
+    }
+
+    private static string? Placed(HubAtHand at, string agent = "iris")
     {
         lock (at.Hub.Gate)
             return (string?)HubStandIn.List(at.Hub.Fleet["team"]!.AsObject(), "lines").OfType<JsonObject>()
-                .FirstOrDefault(l => (string?)l["agent"] == "iris")?["placement"]?["machine"];
+                .FirstOrDefault(l => (string?)l["agent"] == agent)?["placement"]?["machine"];
     }
 }
