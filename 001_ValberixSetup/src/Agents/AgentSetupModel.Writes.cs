@@ -14,28 +14,8 @@ public sealed partial class AgentSetupModel
     private async Task PlaceAsync(string server, string provider, bool named, CancellationToken cancel)
     {
         Refusal = null;
-        try
-        {
-            var team = (await OwnerReads.TeamAsync(calls!, cancel).ConfigureAwait(false)).Value;
-            if (team is null)
-            {
-                Refusal = NoAnswer;
-                return;
-            }
-            var role = team.LineOf(Agent)?.Role == "lead" ? "lead" : "worker";
-            await OwnerReads.AddAgentAsync(calls!, server, team.Sha256, Agent, provider, role, null,
-                cancel: cancel).ConfigureAwait(false);
-        }
-        catch (HubException rejected) when (rejected.Kind == HubErrorKind.Refusal)
-        {
-            Refusal = rejected.HubWords ?? rejected.Message;
-            if (!await StillTakesAsync(server, named, cancel).ConfigureAwait(false)) Joined = null;
-        }
-        catch (Exception ex) when (ex is HubException or InvalidOperationException or ArgumentException
-                                        or JsonException)
-        {
-            Refusal = NoAnswer;
-        }
+        if (await InstallAgainAsync(server, provider, cancel).ConfigureAwait(false)
+            && !await StillTakesAsync(server, named, cancel).ConfigureAwait(false)) Joined = null;
     }
 
     /// <summary>

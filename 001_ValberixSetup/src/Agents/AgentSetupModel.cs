@@ -535,9 +535,9 @@ public sealed partial class AgentSetupModel
 
     /// <summary>
     /// Ask the hub to add the agent to the server again with the chosen provider, keeping its role on the
-    /// team as lead or worker.
+    /// team as lead or worker. True when the hub refused it.
     /// </summary>
-    private async Task InstallAgainAsync(string server, string provider, CancellationToken cancel)
+    private async Task<bool> InstallAgainAsync(string server, string provider, CancellationToken cancel)
     {
         try
         {
@@ -548,7 +548,7 @@ public sealed partial class AgentSetupModel
             if (team is null)
             {
                 Refusal = NoAnswer;
-                return;
+                return false;
             }
 
             // Anything other than exactly lead, including no line for this agent, is re-added as a
@@ -562,12 +562,14 @@ public sealed partial class AgentSetupModel
             // Checked before the general clause; the hub's own words are preferred over the
             // exception message.
             Refusal = rejected.HubWords ?? rejected.Message;
+            return true;
         }
         catch (Exception ex) when (ex is HubException or InvalidOperationException or ArgumentException
                                         or JsonException)
         {
             Refusal = NoAnswer;
         }
+        return false;
     }
 
     /// <summary>The check id the hub had when this device asked for a check.</summary>
