@@ -1536,6 +1536,8 @@ public sealed partial class SetupStore : IDisposable
                 });
                 if (managersCloud.Now is { Stage: CloudStep.Stage.Choosing, Stopped: CloudStep.Stage.Making })
                     managersCloud.Cancel();
+                // The hub's step is set aside too, so the provider chosen next asks for its token.
+                hubCloud.Cancel();
                 ResetVps();
                 Go(SetupPage.Cloud);
                 return;

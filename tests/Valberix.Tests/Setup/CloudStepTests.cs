@@ -73,6 +73,24 @@ public sealed class CloudStepTests : IDisposable
     }
 
     [Fact]
+    public async Task BackFromAFailedInstallAsksAnotherProviderForItsToken()
+    {
+        using SetupStore store = await walk.AtTokenAsync(CloudProvider.Hetzner);
+        await walk.BuiltAsync(store, CloudProvider.Hetzner);
+        // Root on the new server takes no key of this PC's: the install stops.
+        await CloudWalk.Until(() => store.State.Install is { Running: false, Failure: not null });
+
+        store.Back();
+        store.ChooseProvider(CloudProvider.DigitalOcean);
+        Assert.Contains(SetupScreens.Of(store.State).Controls, c => c.Id == "first-run-cloud-token");
+        string token = walk.Cloud["digitalocean"].NewToken();
+        await store.SendTokenAsync(token);
+        Assert.Equal(token, Encoding.UTF8.GetString(walk.Box.Read(CloudProvider.DigitalOcean.BoxName())!));
+        Assert.Equal(CloudProvider.DigitalOcean, store.State.Cloud!.Provider);
+        Assert.NotEmpty(store.State.Cloud.Choices);
+    }
+
+    [Fact]
     public async Task TheKeyPageMakesTheFleetClientWithAKeyTailscaleKnows()
     {
         using SetupStore store = walk.AtKey();
