@@ -87,6 +87,10 @@ public sealed class HubReply
         return new HubReply { Status = status, Json = json };
     }
 
+    /// <summary>A refusal in the hub's own words as plain text (the claim's answer is read as words).</summary>
+    public static HubReply Words(int status, string words) =>
+        new() { Status = status, Bytes = System.Text.Encoding.UTF8.GetBytes(words), ContentType = "text/plain; charset=utf-8" };
+
     public static HubReply Raw(byte[] bytes, string contentType, params (string Name, string Value)[] headers) =>
         new() { Bytes = bytes, ContentType = contentType, Headers = headers.ToDictionary(h => h.Name, h => h.Value) };
 }

@@ -133,7 +133,13 @@ public sealed partial class HubStandIn : IDisposable
     {
         try
         {
-            var reply = await ReplyAsync(context.Request);
+            HubReply reply;
+            // A handler that fails is answered as the hub's fault, so the caller is not left waiting.
+            try { reply = await ReplyAsync(context.Request); }
+            catch (Exception e) when (e is not (HttpListenerException or IOException or ObjectDisposedException))
+            {
+                reply = HubReply.Refuse(500, "the hub hit an error: " + e.Message, code: "hub_fault");
+            }
             var response = context.Response;
             response.StatusCode = reply.Status;
             response.ContentType = reply.ContentType;

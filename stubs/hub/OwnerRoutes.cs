@@ -1,6 +1,7 @@
 // Stands in for the hub's owner routes (Owner's AgentsClient, ProfilesClient, ModelAccountsClient, UsageClient,
-// OwnerReads, ServersClient and the vault's VaultRoutes): the team, its profiles and default models, the servers and
-// their machines, the costs, and the central vault's catalog. Seeded from owner.json beside the program (the parts
+// OwnerReads, ServersClient and the vault's VaultRoutes): the team, its profiles, memory, notes, triggers and default
+// models, the servers, their shape and machines (what each machine's daemon reported: sign-in, check, update, the
+// manager's session), the costs, and the central vault's catalog. Seeded from owner.json beside the program (the parts
 // fleet.json has not got); each write changes what the reads then serve. The vault keeps a sealed copy as it was sent
 // and never opens it; an owner statement is kept only when it verifies against the owner's key the fleet names.
 using System.Security.Cryptography;
@@ -33,7 +34,13 @@ public sealed partial class HubStandIn
                 changed.Add(new JsonObject { ["field"] = name, ["before"] = before?.DeepClone(), ["after"] = value?.DeepClone() });
                 line[name] = value?.DeepClone();
             }
-            var receipt = new JsonObject { ["agent"] = line["agent"]!.DeepClone(), ["changed"] = changed };
+            // A change waits on the agent's machine to take it: the hub asks that machine for an update.
+            if (changed.Count > 0) line["settings_pending"] = true;
+            var receipt = new JsonObject
+            {
+                ["agent"] = line["agent"]!.DeepClone(), ["changed"] = changed, ["settings_pending"] = changed.Count > 0,
+                ["updates_requested"] = changed.Count > 0 ? new JsonArray(line["agent"]!.DeepClone()) : new JsonArray(),
+            };
             if (changed.Any(c => (string?)c!["field"] == "active" && (bool?)c["after"] == true))
                 receipt["activation"] = new JsonObject { ["check"] = NextId("check"), ["checked_at"] = Now };
             return receipt;
@@ -44,10 +51,68 @@ public sealed partial class HubStandIn
             if (name != was && Lines().Any(l => (string?)l!["agent"] == name)) return HubReply.Refuse(409, "another agent has that name");
             foreach (var other in Lines().Where(l => (string?)l!["reports_to"] == was)) other!["reports_to"] = name;
             foreach (var agent in List("agents").Where(a => (string?)a!["name"] == was)) agent!["name"] = name;
-            if (name != was && Profiles()[was] is { } profile) { Profiles().Remove(was); Profiles()[name] = profile; }
+            // What the hub keeps by the agent's name goes with it: its profile, memory, notes, machine and triggers.
+            if (name != was)
+                foreach (var kept in new[] { Profiles(), Kept("lessons"), Kept("agent_notes"), Kept("machines") })
+                    if (kept[was] is { } value) { kept.Remove(was); kept[name] = value; }
+            foreach (var trigger in List("triggers").Where(t => (string?)t!["agent"] == was)) trigger!["agent"] = name;
             line["agent"] = name;
             if (r.Text("spelling") is { } spelling) line["spelling"] = spelling;
             return new JsonObject { ["agent"] = name, ["was"] = was, ["spelling"] = r.Text("spelling") };
+        }));
+        // The whole reporting lines, each agent's role and lead; the lines name the team's agents, no more, no fewer.
+        routes.Post("ui/team/lines", r => TeamWrite(r, null, _ =>
+        {
+            var sent = r.Body!["lines"]!.AsArray();
+            if (sent.Count != Lines().Count || !sent.All(s => Line((string)s!["agent"]!) is not null))
+                return HubReply.Refuse(409, "the lines are not the team's agents");
+            var changed = new JsonArray();
+            foreach (var given in sent)
+            {
+                var line = Line((string)given!["agent"]!)!;
+                JsonObject Position(JsonNode n) => new() { ["role"] = n["role"]?.DeepClone(), ["reports_to"] = n["reports_to"]?.DeepClone() };
+                var (before, after) = (Position(line), Position(given));
+                if (JsonNode.DeepEquals(before, after)) continue;
+                changed.Add(new JsonObject { ["agent"] = line["agent"]!.DeepClone(), ["before"] = before, ["after"] = after.DeepClone() });
+                (line["role"], line["reports_to"]) = (after["role"]?.DeepClone(), after["reports_to"]?.DeepClone());
+            }
+            return new JsonObject { ["changed"] = changed, ["updates_requested"] = new JsonArray(changed.Select(c => c!["agent"]!.DeepClone()).ToArray()) };
+        }));
+        // Where an agent could move (a server of no other agent's, not the hub), and the move itself, which starts a job.
+        routes.Get("ui/team/agents/{agent}/move", r => Line(r.Param("agent")) is not { } line ? HubReply.Refuse(404, "no such agent") : new JsonObject
+        {
+            ["db"] = Db, ["agent"] = line["agent"]!.DeepClone(), ["server"] = line["placement"]?["machine"]?.DeepClone(),
+            ["servers"] = new JsonArray(List("servers").Select(s =>
+            {
+                var (name, agents, hub) = ((string)s!["name"]!, PlacedOn((string)s["name"]!).Count(), (bool?)s["hub"] == true);
+                var here = name == (string?)line["placement"]?["machine"];
+                var to = !here && agents == 0 && !hub;
+                return (JsonNode)new JsonObject
+                {
+                    ["name"] = name, ["hub"] = hub, ["agents"] = agents, ["to"] = to, ["kind"] = s["kind"]?.DeepClone(), ["waits"] = new JsonArray(),
+                    ["why"] = to ? new JsonArray() : new JsonArray(here ? "here" : hub ? "hub" : "taken"),
+                };
+            }).ToArray()),
+        });
+        routes.Post("ui/team/agents/{agent}/move", r => TeamWrite(r, r.Param("agent"), line =>
+        {
+            var (server, was) = (r.Text("server")!, (string?)line["placement"]?["machine"]);
+            if (!List("servers").Any(s => (string?)s!["name"] == server)) return HubReply.Refuse(404, "no such server");
+            if (server != was && PlacedOn(server).Any()) return HubReply.Refuse(409, "another agent runs on that server");
+            var runtime = r.Text("runtime") ?? (string?)line["placement"]?["runtime"];
+            line["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = runtime };
+            return new JsonObject { ["agent"] = line["agent"]!.DeepClone(), ["server"] = server, ["runtime"] = runtime, ["job"] = NextId("job"), ["was"] = was };
+        }));
+        // An agent leaves the team (never the manager, nor a lead others report to); a placed one's server removes it in a job.
+        routes.Post("ui/team/agents/{agent}/remove", r => TeamWrite(r, r.Param("agent"), line =>
+        {
+            var agent = (string)line["agent"]!;
+            if ((string?)line["role"] == "manager" || Lines().Any(l => (string?)l!["reports_to"] == agent))
+                return HubReply.Refuse(409, "agents report to it");
+            Lines().Remove(line);
+            foreach (var row in List("agents").Where(a => (string?)a!["name"] == agent).ToList()) List("agents").Remove(row);
+            var server = (string?)line["placement"]?["machine"];
+            return new JsonObject { ["agent"] = agent, ["server"] = server, ["job"] = server is null ? null : (JsonNode)NextId("job") };
         }));
         routes.Post("ui/team/accounts", r => TeamWrite(r, null, _ =>
         {
@@ -65,21 +130,27 @@ public sealed partial class HubStandIn
         {
             var (server, agent) = (r.Param("server"), r.Text("agent")!);
             if (!List("servers").Any(s => (string?)s!["name"] == server)) return HubReply.Refuse(404, "no such server");
+            // On one of the team's accounts the agent runs that account's program: grok for xAI, opencode for the rest.
+            var account = r.Text("account");
+            if (account is not null && Team()["accounts"]![account] is null) return HubReply.Refuse(404, "no such account");
+            var runtime = account is null ? r.Text("runtime") : (string?)Team()["accounts"]![account]!["provider"] == "xai" ? "grok" : "opencode";
             // An agent of the team with no place yet (the manager before its setup) is placed; a placed one is refused.
             if (Lines().FirstOrDefault(l => (string?)l!["agent"] == agent) is JsonObject placing)
             {
                 if (placing["placement"] is not null) return HubReply.Refuse(409, "the team has that agent already");
-                placing["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = r.Text("runtime") };
-                return new JsonObject { ["agent"] = agent, ["server"] = server, ["runtime"] = r.Text("runtime"), ["job"] = NextId("job") };
+                placing["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = runtime };
+                if (account is not null) placing["account"] = account;
+                return new JsonObject { ["agent"] = agent, ["server"] = server, ["runtime"] = runtime, ["job"] = NextId("job") };
             }
-            var lead = r.Text("reports_to") ?? (string?)Lines().First(l => (string?)l!["role"] == "manager")!["agent"];
+            var lead = r.Text("reports_to") ?? (string?)Lines().FirstOrDefault(l => (string?)l!["role"] == "manager")?["agent"];
+            if (lead is null) return HubReply.Refuse(409, "the team has no manager to report to");
             Lines().Add(new JsonObject
             {
-                ["agent"] = agent, ["role"] = r.Text("role"), ["reports_to"] = lead, ["active"] = true,
-                ["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = r.Text("runtime") },
+                ["agent"] = agent, ["role"] = r.Text("role"), ["reports_to"] = lead, ["active"] = true, ["account"] = account,
+                ["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = runtime },
             });
-            List("agents").Add(new JsonObject { ["name"] = agent, ["role"] = r.Text("role"), ["runtime"] = r.Text("runtime"), ["open_tasks"] = 0, ["usage"] = new JsonArray(), ["active"] = true });
-            return new JsonObject { ["agent"] = agent, ["server"] = server, ["runtime"] = r.Text("runtime"), ["job"] = NextId("job") };
+            List("agents").Add(new JsonObject { ["name"] = agent, ["role"] = r.Text("role"), ["runtime"] = runtime, ["open_tasks"] = 0, ["usage"] = new JsonArray(), ["active"] = true });
+            return new JsonObject { ["agent"] = agent, ["server"] = server, ["runtime"] = runtime, ["job"] = NextId("job") };
         }));
         routes.Post("ui/servers/{server}/remove", r => TeamWrite(r, null, _ =>
         {
@@ -90,11 +161,29 @@ public sealed partial class HubStandIn
             List("servers").Remove(row);
             return new JsonObject { ["server"] = server, ["removed"] = true };
         }));
-        routes.Get("ui/health", _ => new JsonObject
+        // A server made ready for an agent's program: a prepare job the server's row then shows.
+        routes.Post("ui/servers/{server}/prepare", r =>
         {
-            ["db"] = Db, ["ok"] = true, ["time"] = Now, ["hub"] = new JsonObject { ["integrity"] = new JsonObject { ["result"] = "ok" } },
-            ["helpers"] = new JsonArray(Lines().Select(l => (JsonNode)new JsonObject { ["agent"] = l!["agent"]!.DeepClone(), ["offline"] = (bool?)l["active"] == false }).ToArray()),
-            ["warnings"] = new JsonArray(),
+            var (server, agent, runtime) = (List("servers").OfType<JsonObject>().FirstOrDefault(s => (string?)s["name"] == r.Param("server")), r.Text("agent"), r.Text("runtime"));
+            if (server is null) return HubReply.Refuse(404, "no such server");
+            if (agent is null || Line(agent) is null) return HubReply.Refuse(404, "no such agent");
+            server["job"] = new JsonObject { ["id"] = NextId("job"), ["kind"] = "prepare", ["state"] = "queued", ["created"] = Now, ["updated"] = Now, ["agent"] = agent, ["runtime"] = runtime };
+            return new JsonObject { ["agent"] = agent, ["server"] = server["name"]!.DeepClone(), ["runtime"] = runtime, ["job"] = server["job"]!["id"]!.DeepClone() };
+        });
+        // The fleet's shape: on one server the agents share the hub's machine.
+        routes.Post("ui/servers/shape", r => TeamWrite(r, null, _ =>
+            (Fleet["shape"] = new JsonObject { ["step"] = r.Text("step"), ["hub_shared"] = r.Text("step") == "one" }).DeepClone()));
+        routes.Get("ui/health", _ =>
+        {
+            // A manager whose session its machine reported down.
+            var down = Lines().Where(l => (string?)l!["role"] == "manager" && (string?)Kept("machines")[(string)l["agent"]!]?["session"]?["state"] == "down")
+                .Select(l => (JsonNode)new JsonObject { ["kind"] = "manager_down", ["detail"] = "The manager session is not running.", ["agent"] = l!["agent"]!.DeepClone() }).ToArray();
+            return new JsonObject
+            {
+                ["db"] = Db, ["ok"] = down.Length == 0, ["time"] = Now, ["hub"] = new JsonObject { ["integrity"] = new JsonObject { ["result"] = "ok" } },
+                ["helpers"] = new JsonArray(Lines().Select(l => (JsonNode)new JsonObject { ["agent"] = l!["agent"]!.DeepClone(), ["offline"] = (bool?)l["active"] == false }).ToArray()),
+                ["warnings"] = new JsonArray(down),
+            };
         });
         routes.Get("ui/capacity", _ => new JsonObject
         {
@@ -127,6 +216,24 @@ public sealed partial class HubStandIn
                 ["unchanged"] = unchanged, ["commit"] = unchanged ? null : Hash(SHA1.HashData, (string)now["text"]!),
             };
         });
+        // What each agent keeps: its lessons, its note's versions (newest first; none is revision 0) and the triggers.
+        routes.Get("ui/memory/{agent}", r =>
+        {
+            if (Line(r.Param("agent")) is null) return HubReply.Refuse(404, "no such agent");
+            var lessons = Kept("lessons")[r.Param("agent")]?.DeepClone().AsArray() ?? new JsonArray();
+            return new JsonObject { ["db"] = Db, ["agent"] = r.Param("agent"), ["total"] = lessons.Count, ["lessons"] = lessons };
+        });
+        routes.Get("ui/notes/{agent}", r =>
+        {
+            if (Line(r.Param("agent")) is null) return HubReply.Refuse(404, "no such agent");
+            var versions = Kept("agent_notes")[r.Param("agent")]?.DeepClone().AsArray() ?? new JsonArray();
+            return new JsonObject
+            {
+                ["db"] = Db, ["agent"] = r.Param("agent"), ["revision"] = versions.FirstOrDefault()?["revision"]?.DeepClone() ?? 0,
+                ["text"] = versions.FirstOrDefault()?["text"]?.DeepClone(), ["versions"] = versions,
+            };
+        });
+        routes.Get("ui/triggers", _ => new JsonObject { ["db"] = Db, ["triggers"] = List("triggers").DeepClone() });
         routes.Get("ui/settings", _ => new JsonObject
         {
             ["db"] = Db, ["runtime_facts"] = Settings()["runtime_facts"]!.DeepClone(), ["models"] = Settings()["models"]!.DeepClone(),
@@ -162,6 +269,31 @@ public sealed partial class HubStandIn
                 }).ToArray()),
             };
         });
+
+        // An agent's machine, as the hub holds what its daemon reported: the sign-in's code (kept, never served back),
+        // a check, an update to the release the hub wants, and the manager's session; the daemon takes each from there.
+        routes.Post("ui/machines/{agent}/signin/code", r => MachineWrite(r, machine =>
+        {
+            if (machine["login"] is not JsonObject login || (string?)login["state"] != "needs_owner" || (bool?)login["wants_code"] != true)
+                return HubReply.Refuse(409, "No sign-in waits for a code.");
+            (login["state"], login["updated_at"], machine["code"]) = ("signing_in", Now, r.Text("code"));
+            return new JsonObject();
+        }));
+        routes.Post("ui/machines/{agent}/check", r => MachineWrite(r, machine =>
+            new JsonObject { ["check"] = (machine["check"] = new JsonObject { ["id"] = NextId("check"), ["state"] = "requested", ["requested_at"] = Now }).DeepClone() }));
+        routes.Post("ui/machines/{agent}/update", r => MachineWrite(r, machine =>
+        {
+            var desired = (string?)Fleet["desired_revision"];
+            var current = (string?)machine["revision"] == desired;
+            if (!current) machine["update"] = new JsonObject { ["state"] = "requested", ["requested_at"] = Now };
+            return new JsonObject { ["state"] = current ? "current" : "requested", ["desired_revision"] = desired };
+        }));
+        routes.Post("ui/machines/{agent}/manager", r => MachineWrite(r, machine =>
+        {
+            if ((string?)Line(r.Param("agent"))!["role"] != "manager") return HubReply.Refuse(409, "That agent is not the manager.");
+            machine["session"] = new JsonObject { ["state"] = "requested", ["requested_at"] = Now };
+            return new JsonObject { ["state"] = "requested" };
+        }));
 
         // The central vault: its reading, the logins' salts, the catalog, the sealed copies and the owner's statements.
         routes.Get("ui/secrets/salts", r =>
@@ -222,6 +354,19 @@ public sealed partial class HubStandIn
     private JsonObject Settings() => Fleet["settings"]!.AsObject();
     private JsonObject Vault() => Fleet["vault"]!.AsObject();
     private JsonObject Logins() => Vault()["logins"]!.AsObject();
+    private JsonObject? Line(string agent) => Lines().OfType<JsonObject>().FirstOrDefault(l => (string?)l["agent"] == agent);
+    /// <summary>The fleet's object of that name (what the hub keeps by agent), made when it is missing.</summary>
+    private JsonObject Kept(string name) => Fleet[name] as JsonObject ?? (JsonObject)(Fleet[name] = new JsonObject());
+
+    /// <summary>A write on a placed agent's machine; the receipt names the agent.</summary>
+    private object? MachineWrite(HubRequest r, Func<JsonObject, object?> write)
+    {
+        var agent = r.Param("agent");
+        if (Line(agent)?["placement"] is null) return HubReply.Refuse(404, "There is no such machine.");
+        var answer = write((JsonObject)(Kept("machines")[agent] ??= new JsonObject()));
+        if (answer is JsonObject receipt) receipt["agent"] = agent;
+        return answer;
+    }
 
     /// <summary>The team's digest (a write names it as its base) and revision, both of its lines and accounts.</summary>
     private string TeamSha256 => Hash(SHA256.HashData, new JsonArray(Lines().DeepClone(), Team()["accounts"]!.DeepClone()).ToJsonString());
@@ -236,6 +381,24 @@ public sealed partial class HubStandIn
         ["logins"] = Logins().DeepClone(),
     };
 
+    /// <summary>GET ui/state: each agent of the team as its line, its machine and its row in the fleet have it.</summary>
+    private JsonObject StateReading() => new()
+    {
+        ["schema_version"] = 1, ["db"] = Db, ["time"] = Now, ["ui_features"] = List("ui_features").DeepClone(),
+        ["agents"] = new JsonArray(Lines().OfType<JsonObject>().Select(l =>
+        {
+            var row = List("agents").FirstOrDefault(a => (string?)a!["name"] == (string?)l["agent"]);
+            return (JsonNode)new JsonObject
+            {
+                ["name"] = l["agent"]!.DeepClone(), ["role"] = l["role"]!.DeepClone(), ["can"] = l["can"]?.DeepClone() ?? new JsonArray(),
+                ["runtime"] = l["placement"]?["runtime"]?.DeepClone() ?? row?["runtime"]?.DeepClone() ?? "",
+                ["title"] = l["title"]?.DeepClone(), ["active"] = l["active"]?.DeepClone(), ["reports_to"] = l["reports_to"]?.DeepClone(),
+                ["placed"] = l["placement"] is not null, ["signed_in"] = Kept("machines")[(string)l["agent"]!]?["signed_in"]?.DeepClone(),
+                ["last_seen"] = row?["last_seen"]?.DeepClone(),
+            };
+        }).ToArray()),
+    };
+
     /// <summary>A write on the team at the digest the owner read (409 team_changed past it), on one agent's line when
     /// <paramref name="agent"/> is given; the receipt carries the team's revision and digest after it.</summary>
     private object? TeamWrite(HubRequest r, string? agent, Func<JsonObject, object?> write)
@@ -243,7 +406,9 @@ public sealed partial class HubStandIn
         if (r.Text("base_sha256") != TeamSha256) return HubReply.Refuse(409, "the team changed meanwhile", code: "team_changed");
         var line = Lines().FirstOrDefault(l => agent is null || (string?)l!["agent"] == agent);
         if (line is null) return HubReply.Refuse(404, "no such agent");
-        if (write(line.AsObject()) is not JsonObject receipt) return HubReply.Refuse(409, "not taken");
+        // A refusal of the write itself is answered as it is.
+        var answer = write(line.AsObject());
+        if (answer is not JsonObject receipt) return answer;
         receipt["revision"] = Hash(SHA1.HashData, TeamSha256);
         receipt["sha256"] = TeamSha256;
         return receipt;

@@ -20,11 +20,11 @@ public sealed partial class HubStandIn
         routes.Post("claim", r =>
         {
             var digest = r.Headers["X-Fleet-Owner-Key-Sha256"];
-            if (Fleet["claim"] is not JsonValue claim) return HubReply.Refuse(409, "This hub is claimed already.");
+            if (Fleet["claim"] is not JsonValue claim) return HubReply.Words(409, "This hub is claimed already.");
             // The code as it was typed: grouped with dashes or not, in either case.
             var given = new string(Encoding.UTF8.GetString(r.Bytes).ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
-            if ((string?)claim != given) return HubReply.Refuse(403, "That is not this hub's code.");
-            if (digest is not { Length: 64 }) return HubReply.Refuse(400, "The claim names no owner key.");
+            if ((string?)claim != given) return HubReply.Words(403, "That is not this hub's code.");
+            if (digest is not { Length: 64 }) return HubReply.Words(400, "The claim names no owner key.");
             Fleet.Remove("claim");
             List("devices").Add(new JsonObject
             {

@@ -2,9 +2,9 @@
 // RootRound, read through 007's RoundReads): GET ui/vault with the hub's own machine and login, the vault's machines
 // and the central vault as it stands on the hub's machine (hubsetup.py central-vault's /etc/fleet-vault/vault.json and
 // the age key file it names); the owner's signed recovery and pin statements, kept only when they verify against the
-// owner's key that vault holds; the servers and the machines with each one's address and SSH login; the state's head.
-// The hub keeps its fleet for the kit on its machine in $VALBERIX_SERVER/hubs/<address>.json, where central-vault
-// reads it. Mapped before the owner's routes, so these answer where another part maps the same route.
+// owner's key that vault holds; the servers and the machines with each one's address and SSH login and what its
+// daemon reported; the state. The hub keeps its fleet for the kit on its machine in $VALBERIX_SERVER/hubs/<address>.json,
+// where central-vault reads it. Mapped before the owner's routes, so these answer where another part maps the same route.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
@@ -23,10 +23,10 @@ public sealed partial class HubStandIn
         routes.Post("ui/vault/pin", r => OwnerSays(r, "pin") is not { } said ? RefusedStatement()
             : Set(CentralKept()["pins"] as JsonObject ?? (JsonObject)(CentralKept()["pins"] = new JsonObject()),
                 (string)said["machine"]!, new JsonObject { ["recipient"] = said["recipient"]!.DeepClone(), ["at"] = said["at"]!.DeepClone() }));
-        routes.Get("ui/state", r => r.Query["head"] == "1" ? new JsonObject { ["db"] = Db, ["time"] = Now } : null);
+        routes.Get("ui/state", r => r.Query["head"] == "1" ? new JsonObject { ["db"] = Db, ["time"] = Now } : StateReading());
         routes.Get("ui/servers", _ => new JsonObject
         {
-            ["db"] = Db, ["time"] = Now,
+            ["db"] = Db, ["time"] = Now, ["shape"] = Fleet["shape"]?.DeepClone(), ["hub_shared"] = Fleet["shape"]?["hub_shared"]?.DeepClone(),
             ["servers"] = new JsonArray(List("servers").Select(s =>
             {
                 var row = s!.DeepClone().AsObject();
@@ -40,14 +40,20 @@ public sealed partial class HubStandIn
         });
         routes.Get("ui/machines", _ => new JsonObject
         {
-            ["db"] = Db,
-            ["machines"] = new JsonArray(List("servers").SelectMany(s => PlacedOn((string)s!["name"]!).Select(l => (JsonNode)new JsonObject
+            ["db"] = Db, ["desired_revision"] = Fleet["desired_revision"]?.DeepClone(),
+            // What each machine's daemon reported (the fleet's "machines", by agent), and the settings the hub holds for it.
+            ["machines"] = new JsonArray(List("servers").SelectMany(s => PlacedOn((string)s!["name"]!).Select(l =>
             {
-                ["agent"] = l["agent"]!.DeepClone(), ["machine"] = s["name"]!.DeepClone(), ["role"] = l["role"]?.DeepClone(),
-                ["update"] = new JsonObject { ["state"] = "current" }, ["security"] = new JsonObject(),
-                ["runtime"] = new JsonObject { ["name"] = l["placement"]!["runtime"]?.DeepClone() },
-                ["os"] = s["os"]?.DeepClone() ?? new JsonObject(), ["reported_at"] = Now,
-                ["address"] = s["address"]?.DeepClone(), ["access"] = s["access"]?.DeepClone(),
+                var m = Kept("machines")[(string)l["agent"]!];
+                return (JsonNode)new JsonObject
+                {
+                    ["agent"] = l["agent"]!.DeepClone(), ["machine"] = s["name"]!.DeepClone(), ["role"] = l["role"]?.DeepClone(),
+                    ["update"] = m?["update"]?.DeepClone() ?? new JsonObject { ["state"] = "current" }, ["security"] = new JsonObject(),
+                    ["runtime"] = new JsonObject { ["name"] = l["placement"]!["runtime"]?.DeepClone(), ["signed_in"] = m?["signed_in"]?.DeepClone() },
+                    ["os"] = s["os"]?.DeepClone() ?? new JsonObject(), ["reported_at"] = Now, ["stale"] = false,
+                    ["address"] = s["address"]?.DeepClone(), ["access"] = s["access"]?.DeepClone(), ["settings_pending"] = (bool?)l["settings_pending"] ?? false,
+                    ["revision"] = m?["revision"]?.DeepClone(), ["login"] = m?["login"]?.DeepClone(), ["check"] = m?["check"]?.DeepClone(), ["verify"] = m?["verify"]?.DeepClone(),
+                };
             })).ToArray()),
         });
     }
