@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+using Valberix.Core;
 using Valberix.Owner.Agents;
 using Valberix.Owner.Reads;
 using Valberix.Owner.Servers;
@@ -29,6 +31,33 @@ public sealed class HubClientsTests
     }
 
     [Fact]
+    public async Task AgentsClientLinesMovePrepareAndRemoveReadBack()
+    {
+        await using var at = await HubClientsOwner.StartAsync();
+        var agents = AgentsClient.On(at.Store);
+        var reads = OwnerReads.Of(at.Store);
+        var team = (await agents.TeamAsync()).Value!;
+
+        var lines = (await agents.SaveLinesAsync(new TeamLinesInput(
+            [new ReportingLinePosition("manager", "manager"), new ReportingLinePosition("writer", "lead", "manager")]), team.Sha256)).Value!;
+        Assert.Equal("lead", (await agents.TeamAsync()).Value!.LineOf("writer")!.Role);
+
+        var targets = (await agents.MoveTargetsAsync("writer")).Value!;
+        Assert.Equal("box-1", targets.Server);
+        Assert.Equal(["box-2"], targets.Servers.Where(s => s.To).Select(s => s.Name));
+        var moved = Assert.IsType<MenuMoveResult.Moved>((await agents.MoveAgentAsync("writer", "box-2", lines.Sha256)).Value);
+        Assert.Equal("box-1", moved.Receipt.Was);
+        Assert.Equal("box-2", (await OwnerReads.ServersAsync(reads)).Value!.ServerOf("writer")!.Name);
+
+        var prepared = (await agents.PrepareRuntimeAsync("box-2", "writer", "claude")).Value!;
+        Assert.Equal(prepared.Job, (await OwnerReads.ServersAsync(reads)).Value!.Servers.Single(s => s.Name == "box-2").Preparation("writer")!.Id);
+
+        var removed = (await agents.RemoveAgentAsync("writer", moved.Receipt.Sha256)).Value!;
+        Assert.Equal("box-2", removed.Server);
+        Assert.Null((await agents.TeamAsync()).Value!.LineOf("writer"));
+    }
+
+    [Fact]
     public async Task ProfilesClientSavesAProfileAndTheDefaultModels()
     {
         await using var at = await HubClientsOwner.StartAsync();
@@ -43,6 +72,20 @@ public sealed class HubClientsTests
 
         await profiles.SaveDefaultModelAsync("codex", new ModelDefaultSetting("gpt-5-codex", "high"));
         Assert.Equal(new ModelDefaultSetting("gpt-5-codex", "high"), (await profiles.SettingsAsync()).Value!.Defaults["codex"]);
+    }
+
+    [Fact]
+    public async Task ProfilesClientReadsTheMemoryNotesAndTriggersARenamedAgentKeeps()
+    {
+        await using var at = await HubClientsOwner.StartAsync();
+        var reads = OwnerReads.Of(at.Store);
+        await OwnerReads.RenameAsync(reads, "writer", (await OwnerReads.TeamAsync(reads)).Value!.Sha256, "scribe");
+
+        var profiles = ProfilesClient.On(at.Store);
+        Assert.Equal("Link the price table, do not copy it.", Assert.Single((await profiles.MemoryAsync("scribe")).Value!.Lessons).Text);
+        var notes = (await profiles.NotesAsync("scribe")).Value!;
+        Assert.Equal((2, "Launch pages: the note, then the table."), (notes.Revision, notes.Said));
+        Assert.Equal("scribe", Assert.Single((await profiles.TriggersAsync()).Value!.Triggers).Agent);
     }
 
     [Fact]
@@ -73,6 +116,17 @@ public sealed class HubClientsTests
     }
 
     [Fact]
+    public async Task UsageClientStatesAnAgentPlacedOnAServer()
+    {
+        await using var at = await HubClientsOwner.StartAsync();
+        var reads = OwnerReads.Of(at.Store);
+        await OwnerReads.AddAgentAsync(reads, "box-2", (await OwnerReads.TeamAsync(reads)).Value!.Sha256, "tester", "claude", "worker");
+
+        var tester = (await new UsageClient(at.Store).StateAsync()).Value!.Agent("tester")!;
+        Assert.Equal(("worker", "claude", "manager", true), (tester.Role, tester.Runtime, tester.ReportsTo, tester.Placed));
+    }
+
+    [Fact]
     public async Task OwnerReadsServersMachinesAndAnAgentPlacedWithNoOneToReportTo()
     {
         await using var at = await HubClientsOwner.StartAsync();
@@ -88,6 +142,19 @@ public sealed class HubClientsTests
     }
 
     [Fact]
+    public async Task OwnerReadsMovesAnAgentAndAddsOneOnAnAccount()
+    {
+        await using var at = await HubClientsOwner.StartAsync();
+        var calls = OwnerReads.Of(at.Store);
+        var moved = (await OwnerReads.MoveAsync(calls, "writer", (await OwnerReads.TeamAsync(calls)).Value!.Sha256, "box-2", "claude")).Value!;
+        Assert.Equal("box-2", (await OwnerReads.MachinesAsync(calls)).Value!.Of("writer")!.Machine);
+
+        await OwnerReads.AddAgentOnAccountAsync(calls, "box-1", moved.Sha256, "helper", "router");
+        var line = (await OwnerReads.TeamAsync(calls)).Value!.LineOf("helper")!;
+        Assert.Equal(("router", "opencode"), (line.AccountId, line.Placement!.Runtime));
+    }
+
+    [Fact]
     public async Task ServersClientReadsHealthAndCapacityAndRemovesAServer()
     {
         await using var at = await HubClientsOwner.StartAsync();
@@ -99,5 +166,43 @@ public sealed class HubClientsTests
         var sha = (await OwnerReads.TeamAsync(reads)).Value!.Sha256;
         Assert.True((await ServersClient.RemoveServerAsync(calls, "box-2", sha)).Value!.Removed);
         Assert.DoesNotContain((await OwnerReads.ServersAsync(reads)).Value!.Servers, s => s.Name == "box-2");
+    }
+
+    [Fact]
+    public async Task ServersClientKeepsTheShapeAndAsksAnUpdateAndTheManagersStart()
+    {
+        await using var at = await HubClientsOwner.StartAsync();
+        var calls = ServersClient.On(at.Store);
+        var reads = OwnerReads.Of(at.Store);
+
+        await ServersClient.KeepShapeAsync(calls, (await OwnerReads.TeamAsync(reads)).Value!.Sha256, "one");
+        var servers = (await OwnerReads.ServersAsync(reads)).Value!;
+        Assert.Equal(("one", true), (servers.KeptStep, servers.HubShared));
+
+        var update = (await ServersClient.UpdateMachineAsync(calls, "writer")).Value!;
+        var machines = (await OwnerReads.MachinesAsync(reads)).Value!;
+        Assert.Equal((update.DesiredRevision, "requested"), (machines.DesiredRevision, machines.Of("writer")!.Update.State));
+
+        // The manager's machine reports its session down; the owner starts it.
+        at.Hub.Change(fleet => fleet["machines"] = JsonNode.Parse("""{"manager": {"session": {"state": "down"}}}"""));
+        Assert.Contains((await ServersClient.HealthAsync(calls)).Value!.Warnings, w => w.Kind == "manager_down");
+        await ServersClient.StartManagerAsync(calls, "manager");
+        Assert.Empty((await ServersClient.HealthAsync(calls)).Value!.Warnings);
+    }
+
+    [Fact]
+    public async Task ARefusedWriteKeepsItsOwnStatusAndWords()
+    {
+        await using var at = await HubClientsOwner.StartAsync();
+        var calls = ServersClient.On(at.Store);
+        var reads = OwnerReads.Of(at.Store);
+        var sha = (await OwnerReads.TeamAsync(reads)).Value!.Sha256;
+
+        var unknown = await Assert.ThrowsAsync<HubException>(() => ServersClient.RemoveServerAsync(calls, "box-9", sha));
+        Assert.Equal((404, "no such server"), (unknown.Status, unknown.HubWords));
+        var busy = await Assert.ThrowsAsync<HubException>(() => ServersClient.RemoveServerAsync(calls, "box-1", sha));
+        Assert.Equal((409, "agents still run on this server"), (busy.Status, busy.HubWords));
+        var taken = await Assert.ThrowsAsync<HubException>(() => OwnerReads.RenameAsync(reads, "writer", sha, "manager"));
+        Assert.Equal((409, "another agent has that name"), (taken.Status, taken.HubWords));
     }
 }
