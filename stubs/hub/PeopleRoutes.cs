@@ -1,6 +1,7 @@
 // Stands in for the hub's people routes that member links start from: the owner makes a code for a person
 // (ui/people/codes), and lets a join on it in with the number its member reads out (ui/people/codes/join), which
-// gives the 4 check digits to tell them. The team side (TeamSide.cs) answers the joiners on the member relay.
+// gives the 4 check digits to tell them, and ends a person's links (ui/people/end). The team side (TeamSide.cs)
+// answers the joiners on the member relay.
 using System.Text.Json.Nodes;
 using Valberix.Core.Members;
 
@@ -30,5 +31,8 @@ public sealed partial class HubStandIn
               && people.LetIn(code, number) is { } check
                 ? new JsonObject { ["check"] = check }
                 : HubReply.Refuse(409, "no join on this code shows that number", code: "wrong"));
+        routes.Post("ui/people/end", r => People is not { } people
+            ? HubReply.Refuse(503, "this hub has no member relay")
+            : people.End(r.Text("person") ?? "") ? new JsonObject { ["ok"] = true } : HubReply.Refuse(404, "no device of this person is in"));
     }
 }

@@ -2,7 +2,7 @@
 // team's leg of each link a member's PC or device joins with one, answered over the member relay. Every offer and
 // answer is sealed and opened with Core's own link code (SharedLinkJoinValues, SharedLinkWire, SharedLinkJoinDigits),
 // so the member's checks (the offer's commitment to its key, the 10-digit number, the 4 check digits) run as they
-// would against a hub.
+// would against a hub; a link the team ends hears the end notice sealed under the link's end key.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -11,13 +11,15 @@ using static Valberix.Core.Members.SharedLinkJson;
 
 namespace Valberix.Stubs.Hub;
 
-/// <summary>One person of the team: their chats with the agents, and the count their posts are put in order by.</summary>
+/// <summary>One person of the team: their chats with the agents, the count their posts are put in order by, and
+/// their chat apps (each with the agent it reaches).</summary>
 public sealed class TeamPerson(string name, string? role)
 {
     public string Name { get; } = name;
     public string? Role { get; } = role;
     public long Count { get; set; }
     public Dictionary<string, List<TeamLine>> Chats { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, string> Handles { get; } = new(StringComparer.Ordinal);
 }
 
 /// <summary>One line of a member's chat: n in its chat, "you" (the member) or "agent", the text, and when.</summary>
@@ -39,7 +41,7 @@ public sealed class TeamSide : IDisposable
     private readonly CancellationTokenSource stop = new();
     private CancellationTokenSource turn = new();
     /// <summary>What the hub's fleet says of the team, read under the hub's gate before this side takes its own.</summary>
-    private (string From, string? Company, List<(string Name, string Role, SharedLinkJson AI)> Agents) fleet;
+    private (string From, JsonObject? Company, List<(string Name, string Role, SharedLinkJson AI)> Agents, List<(string? Requester, SharedLinkJson Job)> Jobs) fleet;
 
     /// <summary>A code the hub made: its letters, its box at the relay and the key that owns it, what it is for
     /// ("join" a person, or "device" for a person already in), and until when.</summary>
@@ -123,6 +125,16 @@ public sealed class TeamSide : IDisposable
             Tell(who, puts, ("ev", Text("news")), ("agent", Text(agent)), ("n", Number(n)));
         }
         await PutAllAsync(puts);
+    }
+
+    /// <summary>The owner ends a person's links: each of their devices that is in hears the team's end notice.
+    /// False when none is in.</summary>
+    public bool End(string person)
+    {
+        var puts = new List<(string, byte[], string?)>();
+        lock (gate) End(links.Where(link => link.Approved && link.Person?.Name == person), puts);
+        PutAllAsync(puts).GetAwaiter().GetResult();
+        return puts.Count > 0;
     }
 
     /// <summary>The boxes a person's devices read the team's answers in.</summary>
@@ -327,6 +339,32 @@ public sealed class TeamSide : IDisposable
                 Tell(person, puts, ("ev", Text("device_added")), ("ref", Text(joining.Ref)), ("kind", Text(joining.Kind)));
                 Tell(person, puts, ("ev", Text("device_ended")), ("code_id", Text(joining.Code.Id)), ("why", Text("done")));
                 return Reply(id, ("ok", Flag(true)), ("confirm", Text(SharedLinkJoinDigits.Check(joining.Ts, joining.K, joining.RD))));
+            case "device_remove" when person is not null:
+                if (links.FirstOrDefault(one => one.Person == person && one.Approved && !one.Gone && one.Ref == asked.Text("ref")) is not { } device)
+                    return Refused(id, "not_found");
+                End([device], puts);
+                return Reply(id, ("ok", Flag(true)));
+            case "connect" when person is not null:
+                if (asked.Text("app") is not { } app || !SharedLinkEngine.ConnectApps.Contains(app)
+                    || asked.Text("agent") is not { } reach || fleet.Agents.All(one => one.Name != reach))
+                    return Refused(id, "cannot_chat");
+                person.Handles[app] = reach;
+                return Reply(id, ("ok", Flag(true)));
+            case "handles" when person is not null:
+                return Reply(id, ("ok", Flag(true)), ("handles", List(person.Handles.Select(one => Object([("app", Text(one.Key)), ("shown", Text(one.Value))])))));
+            case "remove_handle" when person is not null:
+                return person.Handles.Remove(asked.Text("app") ?? "") ? Reply(id, ("ok", Flag(true))) : Refused(id, "not_found");
+            case "work" when person is not null:
+                return Reply(id, ("ok", Flag(true)), ("jobs", List(fleet.Jobs.Where(job => job.Requester == person.Name).Select(job => job.Job))));
+            case "logo":
+                var large = asked.Whole("size") == SharedLinkEngine.LogoSide;
+                return Logo(large ? "png128" : "png") is { } logo && asked.Text("logo") == logo.Id
+                    ? Reply(id, ("ok", Flag(true)), ("png", Text(logo.Png)), ("size", large ? Number(SharedLinkEngine.LogoSide) : Null))
+                    : Refused(id, "not_found");
+            case "leave_person" when person is not null:
+                // The person leaves the company: every device of theirs is out, the others hear the end.
+                End(links.Where(one => one.Person == person && one.Approved), puts);
+                return Reply(id, ("ok", Flag(true)), ("state", Text("ended")));
             case "leave":
                 link.Gone = true;
                 Turn();
@@ -346,6 +384,17 @@ public sealed class TeamSide : IDisposable
                 .Select(one => Object([("ask", Text(one.Ask!)), ("kind", Text(one.Kind)), ("wrong", Number(0))])))));
     }
 
+    /// <summary>Ends links: each is read no more, and hears the team's end notice, sealed under its end key on its box down.</summary>
+    private void End(IEnumerable<Link> ending, List<(string, byte[], string?)> puts)
+    {
+        foreach (var one in ending.Where(one => !one.Gone).ToList())
+        {
+            one.Gone = true;
+            puts.Add((one.Keys.BoxDown, SharedLinkWire.Seal(one.Keys.End, Object([("state", Text("ended"))]).Written), null));
+        }
+        Turn();
+    }
+
     /// <summary>An event for every device of the person that is in, on its box down.</summary>
     private void Tell(TeamPerson person, List<(string, byte[], string?)> puts, params (string, SharedLinkJson)[] fields)
     {
@@ -363,17 +412,28 @@ public sealed class TeamSide : IDisposable
 
     private static string NumberOf(Link link) => SharedLinkJoinDigits.Number(link.Ts, link.K, link.RD!);
 
-    /// <summary>The owner and company the hub's fleet names, and its agents as a link shows them, with the maker
-    /// behind each as far as its runtime says.</summary>
-    private (string, string?, List<(string, string, SharedLinkJson)>) Fleet()
+    /// <summary>The owner and company the hub's fleet names, its agents as a link shows them, with the maker
+    /// behind each as far as its runtime says, and its tasks as a member's work list shows them, by who asked.</summary>
+    private (string, JsonObject?, List<(string, string, SharedLinkJson)>, List<(string?, SharedLinkJson)>) Fleet()
     {
         lock (hub.Gate)
-            return ((string?)hub.Fleet["owner"]?["name"] ?? "", (string?)hub.Fleet["company"]?["name"],
+            return ((string?)hub.Fleet["owner"]?["name"] ?? "", hub.Fleet["company"]?.DeepClone() as JsonObject,
                 hub.List("agents").OfType<JsonObject>().Select(agent => ((string)agent["name"]!, (string?)agent["role"] ?? "",
-                    Object([("maker", Text((string?)agent["runtime"] switch { "claude" => "anthropic", "codex" => "openai", _ => "none" }))]))).ToList());
+                    Object([("maker", Text((string?)agent["runtime"] switch { "claude" => "anthropic", "codex" => "openai", _ => "none" }))]))).ToList(),
+                hub.List("tasks").OfType<JsonObject>().Select(task => ((string?)task["requester"], Object([
+                    ("n", Number((long)task["id"]!)), ("agent", Text((string)task["owner"]!)), ("title", Text((string)task["title"]!)),
+                    ("state", Text((string?)task["state"] switch { "completed" => "done", "failed" or "rejected" => "failed", "canceled" => "canceled", _ => "working" })),
+                    ("at", Number((long?)(task["delivered"] ?? task["started"] ?? task["created"]) ?? 0))]))).ToList());
     }
 
-    private SharedLinkJson Company() => fleet.Company is { } name ? Object([("name", Text(name))]) : Null;
+    /// <summary>The company as a link shows it: its name, and each logo the fleet holds by the id a link asks it by.</summary>
+    private SharedLinkJson Company() => fleet.Company is not { } company ? Null : Object([
+        ("name", (string?)company["name"] is { } name ? Text(name) : Null),
+        ("logo", Logo("png") is { } logo ? Text(logo.Id) : Null), ("logo128", Logo("png128") is { } large ? Text(large.Id) : Null)]);
+
+    /// <summary>The company's logo of one size as the fleet holds it (a PNG in base64), and its id: the start of its hash.</summary>
+    private (string Png, string Id)? Logo(string size) => (string?)fleet.Company?[size] is { } png
+        ? (png, SharedLinkWire.Hex(SHA256.HashData(Encoding.UTF8.GetBytes(png)))[..16]) : null;
 
     private static string Reply(string id, params (string, SharedLinkJson)[] fields) => Object([("id", Text(id)), .. fields]).Written;
 
