@@ -35,6 +35,9 @@ public sealed class TeamAtHand : IAsyncDisposable
     public Func<string, Task<string>> LetIn(string code) => async number =>
         (string)(await PostAsync("ui/people/codes/join", new JsonObject { ["code"] = code, ["number"] = number }))["check"]!;
 
+    /// <summary>The owner ends a person's links.</summary>
+    public Task EndAsync(string person) => PostAsync("ui/people/end", new JsonObject { ["person"] = person });
+
     /// <summary>An owner's write, with the call of the enrolled PC (its key, the hub's database).</summary>
     private async Task<JsonObject> PostAsync(string route, JsonObject body) =>
         (await Owner.Store.OwnerPostAsync(new OwnerCall(Owner.Hub.Address, Owner.Keys.Read(), Owner.Hub.Db, Owner.Settings.ClientLabel!),
@@ -57,11 +60,12 @@ public sealed class MemberPc : IAsyncDisposable
     private readonly Task loop;
 
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "valberix-members-" + Guid.NewGuid().ToString("N"));
+    public MemorySecretBox Box { get; } = new();
     public SharedLinksStore Store { get; }
 
     public MemberPc(RelayStandIn relay)
     {
-        Store = new SharedLinksStore(Folder, new MemorySecretBox(), new SharedLinksMailboxClient(relay, "https://platform.example"));
+        Store = new SharedLinksStore(Folder, Box, new SharedLinksMailboxClient(relay, "https://platform.example"));
         loop = Task.Run(() => Store.RunAsync(stop.Token));
     }
 
@@ -86,6 +90,14 @@ public sealed class MemberPc : IAsyncDisposable
         Assert.Equal(SharedLinkCheckKind.Right, Store.Joins.Check(link, check, DateTimeOffset.UtcNow)?.Kind);
         await Until(() => View(link) is { Link.Phase: SharedLinkPhase.Active, Link.Agents.Count: > 0 });
         return View(link)!;
+    }
+
+    /// <summary>The team's answer to an ask of the member's (as the member pages read it), once it came.</summary>
+    public async Task<SharedLinkMessage> AnswerAsync(Guid link, string? asked)
+    {
+        Assert.NotNull(asked);
+        await Until(() => Store.Answer(link, asked) is not null);
+        return Store.Answer(link, asked)!;
     }
 
     /// <summary>Waits (up to 40 s: the store's own pace, a list every 5 s while waiting) until it holds.</summary>

@@ -17,6 +17,8 @@ public class MemberJobsTests
         var joined = await pc.JoinAsync(code, "Ana", team.LetIn(code));
         Assert.Equal("Northwind", joined.Link.Company?.Name);
         Assert.Equal(["manager", "writer"], joined.Link.Agents.Select(agent => agent.Agent));
+        // The company's logo, asked by the id the team names it by, is kept for the company page.
+        await Until(() => pc.Store.Logo(joined.Id) is not null);
 
         // One letter off, with the check letter that fits it: a code no team made.
         var seven = (code[0] == 'B' ? "C" : "B") + code[1..7];
@@ -27,7 +29,7 @@ public class MemberJobsTests
     }
 
     [Fact]
-    public async Task A_message_reaches_the_team_and_its_answer_shows_on_the_PC()
+    public async Task A_message_reaches_the_team_and_its_answer_shows_on_the_PC_and_a_chat_app_is_connected_until_removed()
     {
         await using var team = await TeamAtHand.StartAsync();
         await using var pc = new MemberPc(team.Relay);
@@ -39,10 +41,18 @@ public class MemberJobsTests
         await team.Team.SayAsync("Ana", "writer", "Yes, it is on the site.");
         await Until(() => pc.View(link)!.Link.Conversations.GetValueOrDefault("writer")?.Messages
             .Any(message => message is { Who: SharedWho.Agent, Text: "Yes, it is on the site." }) == true);
+
+        // A chat app connected to an agent is among the person's handles until it is removed.
+        Assert.NotNull(pc.Store.Connect(link, "whatsapp", "writer", "en"));
+        await Until(() => pc.View(link)!.Connect?.Answer?.Flag("ok") == true);
+        Assert.Equal([("whatsapp", "writer")], (await pc.AnswerAsync(link, pc.Store.Handles(link))).Objects("handles")!
+            .Select(one => (one.Text("app"), one.Text("shown"))));
+        Assert.True((await pc.AnswerAsync(link, pc.Store.RemoveHandle(link, "whatsapp"))).Flag("ok"));
+        Assert.Empty((await pc.AnswerAsync(link, pc.Store.Handles(link))).Objects("handles")!);
     }
 
     [Fact]
-    public async Task A_device_code_is_made_and_the_team_letting_the_device_in_ends_it()
+    public async Task A_device_code_is_made_the_team_letting_the_device_in_ends_it_and_the_device_is_removed()
     {
         await using var team = await TeamAtHand.StartAsync();
         await using var pc = new MemberPc(team.Relay);
@@ -62,6 +72,30 @@ public class MemberJobsTests
         });
         Assert.Equal(SharedLinkPurpose.Device, added.Link.Kind);
         await Until(() => pc.View(link)!.Devices is { Code: null, Ended: "done", Added.Count: 1 });
+
+        // Removed, the device is gone from the person's devices, and its link is ended.
+        Assert.True((await pc.AnswerAsync(link, pc.Store.DeviceRemove(link, pc.View(link)!.Devices.Added[0].Ref))).Flag("ok"));
+        await Until(() => phone.View(added.Id)?.Link.Phase == SharedLinkPhase.Ended);
+        Assert.Equal([true], (await pc.AnswerAsync(link, pc.Store.ListDevices(link))).Objects("devices")!.Select(device => device.Flag("this")));
+    }
+
+    [Fact]
+    public async Task A_link_the_team_ends_shows_Ended_and_forgotten_leaves_no_folder_or_keys()
+    {
+        await using var team = await TeamAtHand.StartAsync();
+        await using var pc = new MemberPc(team.Relay);
+        var code = await team.CodeAsync();
+        var link = (await pc.JoinAsync(code, "Ana", team.LetIn(code))).Id;
+        var keys = "member-links/" + link.ToString("D");
+        Assert.NotNull(pc.Box.Read(keys));
+
+        await team.EndAsync("Ana");
+        await Until(() => pc.View(link)?.Link.Phase == SharedLinkPhase.Ended);
+        // Forget, as the company page offers it on a link that is no longer shared.
+        pc.Store.Remove(link);
+        Assert.Empty(pc.Store.Snapshot().Links);
+        Assert.False(Directory.Exists(Path.Combine(pc.Folder, link.ToString("D"))));
+        Assert.Null(pc.Box.Read(keys));
     }
 
     [Fact]
