@@ -1,8 +1,9 @@
 # Stands in for the kit's fleet.py (in the project's repository, cloned into each service user's checkout):
 # `verify --json` prints the checks of this server as the install's verify step reads them, each computed from
-# what runs here (the units under $VALBERIX_SERVER/systemd, the hub named in fleet.conf, the tailnet address, the
-# checkout's revision); `helper AGENT` is an agent's helper, which only stays up (the hub stand-in does the work).
-import json, os, shutil, subprocess, sys, time, urllib.request
+# what runs here (the units under $VALBERIX_SERVER/systemd, the hub named in fleet.conf and the state it keeps in the
+# hub's checkout, hub.json, the tailnet address, the checkout's revision); `helper AGENT` is an agent's helper, which
+# only stays up (the hub stand-in does the work).
+import json, shutil, subprocess, sys, time, urllib.request
 
 
 def run(*command):
@@ -20,7 +21,6 @@ def check(name, ok, says, fix=None, state=None):
 def verify():
     conf = dict(line.strip().split("=", 1) for line in open("fleet.conf") if "=" in line)
     hub, role = conf.get("hub", ""), conf.get("role", "")
-    units = os.path.join(os.environ["VALBERIX_SERVER"], "systemd")
     checks = []
     if role == "hub":
         up = run("systemctl", "--user", "is-active", "-q", "fleet-hub")[0] == 0
@@ -34,8 +34,9 @@ def verify():
     checks.append(check("hub_answers", answers, f"The hub answers at {hub}." if answers else f"The hub does not answer at {hub}."))
     if role == "hub":
         try:
-            claimed = any(line.startswith("claimed by ") for line in open(os.path.join(units, "fleet-hub.log")))
-        except OSError:
+            kept = json.load(open("hub.json"))
+            claimed = not kept.get("claim") and any(d.get("role") == "owner" for d in kept.get("devices", []))
+        except (OSError, ValueError):
             claimed = False
         checks.append(check("owner_claimed", claimed, "Your computer claimed this hub." if claimed
                             else "No computer has claimed this hub yet."))

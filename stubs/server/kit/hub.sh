@@ -3,14 +3,17 @@
 # into /root/fleet-kit). `--check` prints the plan and changes nothing. Without it, it sets the hub up as the real
 # one would, on this machine's stand-ins: the service user fleet (its home under $VALBERIX_SERVER/home), the hub's
 # checkout /home/fleet/fleet-pilot (a clone of the kit), and the fleet-hub unit, which runs the hub stand-in's
-# built program ($VALBERIX_HUB_DLL) at this server's tailnet address on 8765, seeded with a one-time claim code.
+# built program ($VALBERIX_HUB_DLL) at this server's tailnet address on 8765 as a hub just installed there: this
+# server its hub, the manager (--manager-name, else manager; --runtime) on no server yet, and a one-time claim code.
+# The hub keeps its state in the checkout's hub.json, so a restart keeps its claim.
 # It prints FLEET_CLAIM=<code> <claim address> once the hub listens, and READY once the hub says it was claimed.
 # With FLEET_HUB_SERVER=shared the manager lives on this server too: its user, checkout and unit.
-check=no
+check=no; manager=manager; runtime=
 while [ $# -gt 0 ]; do
     case $1 in
     --check) check=yes ;;
-    --manager-name|--runtime) echo "$1 $2"; shift ;;
+    --manager-name) manager=$2; shift ;;
+    --runtime) runtime=$2; shift ;;
     esac
     shift
 done
@@ -20,10 +23,11 @@ addr=$(tailscale ip -4 2>/dev/null) || stop "This machine is not on your private
 command -v dotnet >/dev/null && command -v python3 >/dev/null || stop "dotnet and python3 are needed here."
 home="${VALBERIX_SERVER:?}/home"; units="$VALBERIX_SERVER/systemd"
 checkout="$home/fleet/fleet-pilot"
-agents=; [ "${FLEET_HUB_SERVER:-}" = shared ] && agents=manager
+agents=; [ "${FLEET_HUB_SERVER:-}" = shared ] && agents=$manager
 if [ $check = yes ]; then
     echo "The user fleet, with the hub's checkout in /home/fleet/fleet-pilot."
     echo "The hub (fleet-hub) at http://$addr:8765/, claimed once with a code made for it."
+    echo "The manager $manager${runtime:+ ($runtime)}, on no server until you place it."
     for agent in $agents; do echo "The agent $agent, on this server as fleet-$agent."; done
     exit 0
 fi
@@ -34,14 +38,11 @@ echo "Valberix step 2: the user"
 mkdir -p "$home/fleet" "$units" && clone "$checkout" || stop "The hub's checkout could not be made."
 printf 'role=hub\nhub=http://%s:8765/\n' "$addr" >"$checkout/fleet.conf"
 code=$(python3 -c 'import secrets; print("".join(secrets.choice("ABCDEFGHJKLMNPQRSTUVWXYZ23456789") for _ in range(12)))')
-python3 - "${VALBERIX_HUB_DLL%/*}/fleet.json" "$checkout/hub-seed.json" "$code" <<'PY' || stop "The hub's first state could not be written."
-import json, sys
-fleet = json.load(open(sys.argv[1]))
-fleet["claim"] = sys.argv[3]
-json.dump(fleet, open(sys.argv[2], "w"))
-PY
-printf 'WorkingDirectory=%s\nExecStart=dotnet %s --host %s --port 8765 --seed %s\n' \
-    "$checkout" "$VALBERIX_HUB_DLL" "$addr" "$checkout/hub-seed.json" >"$units/fleet-hub.service"
+name=$(tailscale status --json | python3 -c 'import json, sys; print(json.load(sys.stdin)["Self"]["HostName"])')
+# A new install starts a new hub: the state an earlier one kept goes.
+rm -f "$checkout/hub.json"
+printf 'WorkingDirectory=%s\nExecStart=dotnet %s --host %s --port 8765 --state %s --server %s --manager-name %s%s --claim %s\n' \
+    "$checkout" "$VALBERIX_HUB_DLL" "$addr" "$checkout/hub.json" "$name" "$manager" "${runtime:+ --runtime $runtime}" "$code" >"$units/fleet-hub.service"
 for agent in $agents; do
     mkdir -p "$home/fleet-$agent" && clone "$home/fleet-$agent/fleet-$agent" || stop "The checkout of $agent could not be made."
     printf 'role=agent\nhub=http://%s:8765/\n' "$addr" >"$home/fleet-$agent/fleet-$agent/fleet.conf"
