@@ -44,8 +44,13 @@ public sealed partial class HubStandIn : IDisposable
         _ = Task.Run(ServeAsync);
     }
 
-    /// <summary>Starts a hub at host:port (port 0: a free one), its fleet read from the seed (fleet.json beside the program).</summary>
-    public static HubStandIn Start(string host = "127.0.0.1", int port = 0, string? seedPath = null)
+    /// <summary>Where the hub keeps its fleet after each change (the program's --state), as the hub keeps its
+    /// database; null: in memory only.</summary>
+    public string? StateFile { get; set; }
+
+    /// <summary>Starts a hub at host:port (port 0: a free one), its fleet the one given or read from the seed
+    /// (fleet.json beside the program).</summary>
+    public static HubStandIn Start(string host = "127.0.0.1", int port = 0, string? seedPath = null, JsonObject? fleet = null)
     {
         if (port == 0)
         {
@@ -54,8 +59,8 @@ public sealed partial class HubStandIn : IDisposable
             port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
         }
-        var seed = File.ReadAllText(seedPath ?? Path.Combine(AppContext.BaseDirectory, "fleet.json"));
-        return new HubStandIn(new Uri($"http://{host}:{port}/"), JsonNode.Parse(seed)!.AsObject());
+        fleet ??= JsonNode.Parse(File.ReadAllText(seedPath ?? Path.Combine(AppContext.BaseDirectory, "fleet.json")))!.AsObject();
+        return new HubStandIn(new Uri($"http://{host}:{port}/"), fleet);
     }
 
     partial void MapOwner(HubRoutes routes);
@@ -82,6 +87,11 @@ public sealed partial class HubStandIn : IDisposable
             seq++;
             was = moved;
             moved = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            if (StateFile is { } file)
+            {
+                File.WriteAllText(file + ".new", Fleet.ToJsonString());
+                File.Move(file + ".new", file, overwrite: true);
+            }
         }
         was.TrySetResult();
     }

@@ -3,6 +3,7 @@
 // the sender's owner key, named by its SHA-256, the owner's computer), the first run's calls after it (the
 // error-reports answer, the manager's sign-in), and a join (OwnerReads.JoinCodeAsync: a one-time code and the line
 // a new server runs; the server's side of it, POST /join, comes from the kit's join.sh).
+// A hub the kit's hub.sh installs starts with the fleet Installed makes.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -80,5 +81,35 @@ public sealed partial class HubStandIn
             };
             return new JsonObject { ["server"] = name };
         }, open: true);
+    }
+
+    /// <summary>The fleet of a hub just installed on a server (the kit's hub.sh): a new db, that server as the hub at
+    /// its address, the manager of that name with its runtime (when the install gave one) on no server yet, and no
+    /// other agent, account, task, device or vault; not claimed yet, the claim code given. The hub's own facts (its
+    /// features and its runtimes' models) are the seeds'.</summary>
+    public static JsonObject Installed(string server, string address, string manager, string? runtime, string? claim)
+    {
+        JsonNode Seed(string name) => JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, name)))!;
+        var (fleet, owner) = (Seed("fleet.json"), Seed("owner.json"));
+        return new JsonObject
+        {
+            ["db"] = "fleet-" + Random(3), ["claim"] = claim,
+            ["ui_features"] = fleet["ui_features"]!.DeepClone(), ["owner_features"] = owner["owner_features"]!.DeepClone(),
+            ["settings"] = owner["settings"]!.DeepClone(),
+            ["agents"] = new JsonArray(new JsonObject
+            {
+                ["name"] = manager, ["role"] = "manager", ["runtime"] = runtime, ["open_tasks"] = 0, ["usage"] = new JsonArray(),
+                ["active"] = true, ["direct_chat"] = true,
+            }),
+            ["team"] = new JsonObject
+            {
+                ["lines"] = new JsonArray(new JsonObject { ["agent"] = manager, ["role"] = "manager", ["active"] = true }),
+                ["accounts"] = new JsonObject(),
+            },
+            ["servers"] = new JsonArray(new JsonObject { ["name"] = server, ["hub"] = true, ["joined"] = true, ["kind"] = "linux", ["address"] = address }),
+            ["profiles"] = new JsonObject(),
+            ["usage"] = new JsonObject { ["windows"] = new JsonObject(), ["records"] = new JsonArray() },
+            ["vault"] = new JsonObject { ["logins"] = new JsonObject(), ["salts"] = new JsonObject(), ["sealed"] = new JsonObject() },
+        };
     }
 }
