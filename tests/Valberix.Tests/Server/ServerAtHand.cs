@@ -64,14 +64,15 @@ public sealed class ServerAtHand : IDisposable
     });
 
     /// <summary>
-    /// The hub stand-in in-process at a tailnet address (the namespace's), claimed by a store with a box as the first
+    /// The hub stand-in in-process at a tailnet address (the namespace's) as the kit installs one (HubStandIn.Installed:
+    /// its server hub-box, the manager "manager" of claude on no server), claimed by a store with a box as the first
     /// run claims one (OwnerStore.ClaimAsync with the one-time code the hub was given), so the store is its owner's computer.
     /// </summary>
     public static async Task<HubAtHand> ClaimedHubAsync()
     {
         Need("VALBERIX_TEST_NETNS");
-        var hub = HubStandIn.Start($"100.{Random.Shared.Next(64, 128)}.{Random.Shared.Next(256)}.{Random.Shared.Next(1, 255)}", Claim.HubPort);
-        hub.Change(fleet => fleet["claim"] = "ABCDEFGHJKMN");
+        var address = $"100.{Random.Shared.Next(64, 128)}.{Random.Shared.Next(256)}.{Random.Shared.Next(1, 255)}";
+        var hub = HubStandIn.Start(address, Claim.HubPort, fleet: HubStandIn.Installed("hub-box", address, "manager", "claude", "ABCDEFGHJKMN"));
         var at = await HubAtHand.StartAsync(hub, enroll: false, settings: s => s with { Box = new MemorySecretBox() });
         Assert.Null(await at.Store.ClaimAsync(new Uri(hub.Address, "claim"), "ABCD-EFGH-JKMN"));
         await at.Until(s => s.Role == HubRole.Owner && s.Fleet is not null);
@@ -86,10 +87,11 @@ public sealed class ServerAtHand : IDisposable
         File.AppendAllText(Need("VALBERIX_TEST_SSH_AUTHKEYS"), made.PublicLine + "\n");
     }
 
-    /// <summary>The first run walked to its VPS page, with this server checked and Ready (one server: the hub's).</summary>
-    public async Task<SetupStore> ReadyAsync()
+    /// <summary>The first run walked to its VPS page, with this server checked and Ready (one server: the hub's): as
+    /// root, which takes the app key, or as the login with its password, which may sudo.</summary>
+    public async Task<SetupStore> ReadyAsync(bool password = false)
     {
-        TakesTheAppKey();
+        if (!password) TakesTheAppKey();
         var store = Store();
         store.SetUp();
         store.ChooseReports(true);
@@ -99,7 +101,8 @@ public sealed class ServerAtHand : IDisposable
         store.MoveSlider(ServersStep.One);
         store.ChooseServers();
         store.ChooseOtherVps();
-        await store.CheckVpsAsync($"root@{Host}:{Port}");
+        await store.CheckVpsAsync($"{(password ? Login : "root")}@{Host}:{Port}");
+        if (password) await store.GivePasswordAsync(Password.ToCharArray());
         Assert.Equal(VpsPhase.Ready, store.State.Vps.Phase);
         return store;
     }

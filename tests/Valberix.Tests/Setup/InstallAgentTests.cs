@@ -59,13 +59,8 @@ public sealed class InstallManagerSetupTests : IDisposable
     [Fact]
     public async Task NamingTheManagerRenamesItOnTheHubAndItsServerStepPlacesIt()
     {
-        await using var at = await ServerAtHand.ClaimedHubAsync();
         // A hub just installed: its manager on no server yet, and no server free for it.
-        at.Hub.Change(fleet =>
-        {
-            fleet["servers"] = new JsonArray();
-            foreach (var line in HubStandIn.List(fleet["team"]!.AsObject(), "lines").OfType<JsonObject>()) line.Remove("placement");
-        });
+        await using var at = await ServerAtHand.ClaimedHubAsync();
         at.Store.SetFront(true);
         await at.Store.RefreshAsync();
         // The server the first run made for the manager: online on this PC's tailnet, taking this PC's key.

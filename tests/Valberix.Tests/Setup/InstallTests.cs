@@ -1,4 +1,5 @@
 using Valberix.Core;
+using Valberix.Owner.Reads;
 using Valberix.Setup.FirstRun;
 using Valberix.Setup.Install;
 using Valberix.Setup.Servers;
@@ -36,6 +37,14 @@ public sealed class InstallTests : IDisposable
     }
 
     [Fact]
+    public async Task AServerReachedByThePasswordLoginInstallsAsRootThroughSudo()
+    {
+        using var store = await server.ReadyAsync(password: true);
+        await ServerAtHand.InstalledAsync(store, store.InstallVps);
+        Assert.True(store.State.Install.Checklist!.IsReady);
+    }
+
+    [Fact]
     public async Task TheHubInstallsToReadyIsClaimedAndHandsOverAfterAStoppedRead()
     {
         using var store = await server.ReadyAsync();
@@ -59,7 +68,12 @@ public sealed class InstallTests : IDisposable
         Assert.True(store.State.Install.Checklist!.IsReady);
         Assert.Equal(hub.ToString(), store.State.Install.ClaimedHub);
         Assert.Equal((hub, HubRole.Owner), (server.Owner.State.Hub, server.Owner.State.Role));
-        Assert.Equal("manager", store.State.HandedTo);
+        // The hub as the install said: the manager named in the first run, on no server yet; this server its hub.
+        Assert.Equal("iris", store.State.HandedTo);
+        var team = (await OwnerReads.TeamAsync(OwnerReads.Of(server.Owner))).Value!;
+        Assert.Equal(("iris", null), (team.Manager?.Agent, team.Manager?.Placement));
+        var servers = (await OwnerReads.ServersAsync(OwnerReads.Of(server.Owner))).Value!.Servers;
+        Assert.Equal((server.Tailnet, true), (servers.Single().Address, servers.Single().Hub));
     }
 }
 
@@ -87,13 +101,16 @@ public sealed class InstallServerOpsTests : IDisposable
         Assert.True(await ops.CheckAsync());
         Assert.True(ops.Checks!.IsReady);
 
-        Assert.True(await ops.UpdateAsync("manager"));
+        Assert.True(await ops.UpdateAsync("iris"));
         Assert.Null(ops.UpdateFailure);
-        Assert.Equal(InstallPlan.Update(ops.Target, MachineCheckout.Hub, "manager").Steps.Select(s => s.Says), said.Skip(1));
+        Assert.Equal(InstallPlan.Update(ops.Target, MachineCheckout.Hub, "iris").Steps.Select(s => s.Says), said.Skip(1));
 
         said.Clear();
         Assert.True(await ops.RestartAsync());
         Assert.NotNull(ops.RestartedAt);
         Assert.Equal(InstallPlan.Restart(ops.Target, MachineCheckout.Hub).Steps.Select(s => s.Says), said.Skip(1));
+        // Back from the restart, the hub runs, still claimed, and its owner's computer still reads it.
+        Assert.True(ops.Checks!.IsReady, ops.Checks.Line);
+        Assert.NotNull((await OwnerReads.TeamAsync(OwnerReads.Of(server.Owner))).Value);
     }
 }

@@ -83,6 +83,9 @@ public sealed class RootRoundsTests
         Assert.Contains($"{Hub}: hardened: ssh takes keys only, npm waits for a release to age", lines);
         Assert.Contains($"{Member}: a step to put in place the parts started", lines);
         Assert.Equal(2, lines.Count);
+        // ssh was on, so the hub's machine took the overlay: its sshd, as sshd -T reads its config, takes keys only.
+        Assert.Contains("passwordauthentication no", (await world.RunAsync(new InstallTarget(world.HubAddress), "sshd -T",
+            TimeSpan.FromSeconds(20))).Split('\n'));
         // The step ran on the member (its result says running until it ends): the agent's account the hub names is not on that machine, so it stopped there.
         const string result = "/var/lib/fleet-browser/result";
         var said = await world.RunAsync(new InstallTarget(world.MemberAddress), $"for i in $(seq 250); do [ -s {result} ] && ! grep -q ' running$' {result} && break; sleep 0.1; done; cat {result}",
