@@ -56,24 +56,13 @@ public sealed class InstallManagerSetupTests : IDisposable
         Server = servers,
     }, ManagerSetupMark.Shown(at.Store.State, server.Choices)!);
 
-    // A hub just installed: its manager on no server yet, and no server free for it.
-    private static async Task<HubAtHand> JustInstalledAsync()
-    {
-        var at = await ServerAtHand.ClaimedHubAsync();
-        at.Hub.Change(fleet =>
-        {
-            fleet["servers"] = new JsonArray();
-            foreach (var line in HubStandIn.List(fleet["team"]!.AsObject(), "lines").OfType<JsonObject>()) line.Remove("placement");
-        });
-        at.Store.SetFront(true);
-        await at.Store.RefreshAsync();
-        return at;
-    }
-
     [Fact]
     public async Task NamingTheManagerRenamesItOnTheHubAndItsServerStepPlacesIt()
     {
-        await using var at = await JustInstalledAsync();
+        // A hub just installed: its manager on no server yet, and no server free for it.
+        await using var at = await ServerAtHand.ClaimedHubAsync();
+        at.Store.SetFront(true);
+        await at.Store.RefreshAsync();
         // The server the first run made for the manager: online on this PC's tailnet, taking this PC's key.
         server.TakesTheAppKey();
         File.WriteAllText(Path.Combine(server.State, "tailscale", "name"), "box-9\n");
@@ -109,7 +98,9 @@ public sealed class InstallManagerSetupTests : IDisposable
     [Fact]
     public async Task TheManagerWithNoServerMakesOneAtAProviderThatJoinsTheHubAndIsPlacedOnIt()
     {
-        await using var at = await JustInstalledAsync();
+        await using var at = await ServerAtHand.ClaimedHubAsync();
+        at.Store.SetFront(true);
+        await at.Store.RefreshAsync();
         using var walk = new CloudWalk();
         server.TakesTheAppKey();
         // The server the provider makes is this one: the tailnet address and name its start-up script joins with are the
