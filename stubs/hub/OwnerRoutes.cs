@@ -48,7 +48,7 @@ public sealed partial class HubStandIn
         routes.Post("ui/team/agents/{agent}/rename", r => TeamWrite(r, r.Param("agent"), line =>
         {
             var (was, name) = ((string)line["agent"]!, r.Text("name")!);
-            if (name != was && Lines().Any(l => (string?)l!["agent"] == name)) return HubReply.Refuse(409, "another agent has that name");
+            if (name != was && Line(name) is not null) return HubReply.Refuse(409, "another agent has that name");
             foreach (var other in Lines().Where(l => (string?)l!["reports_to"] == was)) other!["reports_to"] = name;
             foreach (var agent in List("agents").Where(a => (string?)a!["name"] == was)) agent!["name"] = name;
             // What the hub keeps by the agent's name goes with it: its profile, memory, notes, machine and triggers.
@@ -135,7 +135,7 @@ public sealed partial class HubStandIn
             if (account is not null && Team()["accounts"]![account] is null) return HubReply.Refuse(404, "no such account");
             var runtime = account is null ? r.Text("runtime") : (string?)Team()["accounts"]![account]!["provider"] == "xai" ? "grok" : "opencode";
             // An agent of the team with no place yet (the manager before its setup) is placed; a placed one is refused.
-            if (Lines().FirstOrDefault(l => (string?)l!["agent"] == agent) is JsonObject placing)
+            if (Line(agent) is { } placing)
             {
                 if (placing["placement"] is not null) return HubReply.Refuse(409, "the team has that agent already");
                 placing["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = runtime };
@@ -204,7 +204,7 @@ public sealed partial class HubStandIn
         routes.Post("ui/profiles/{agent}", r =>
         {
             var agent = r.Param("agent");
-            if (!Lines().Any(l => (string?)l!["agent"] == agent)) return HubReply.Refuse(404, "no such agent");
+            if (Line(agent) is null) return HubReply.Refuse(404, "no such agent");
             var was = Profiles().ContainsKey(agent) ? (string)Profile(agent)["sha256"]! : Hash(SHA256.HashData, "");
             if (r.Text("base_sha256") != was) return HubReply.Refuse(409, "the profile changed meanwhile", code: "profile_changed");
             Profiles()[agent] = r.Body!["sections"]!.DeepClone();
@@ -340,7 +340,7 @@ public sealed partial class HubStandIn
         {
             var (login, agent, grant) = (r.Text("login")!, r.Text("agent")!, r.Text("grant"));
             if (Logins()[login] is not JsonObject entry) return HubReply.Refuse(404, "no such login");
-            if (agent != "door" && !Lines().Any(l => (string?)l!["agent"] == agent)) return HubReply.Refuse(404, "no such agent");
+            if (agent != "door" && Line(agent) is null) return HubReply.Refuse(404, "no such agent");
             var grants = (JsonObject)(entry["grants"] ??= new JsonObject());
             var changed = (string?)grants[agent] != grant;
             if (grant is null) grants.Remove(agent); else grants[agent] = grant;
