@@ -44,16 +44,20 @@ public sealed partial class HubStandIn
             return new JsonObject { ["send"] = send };
         });
 
-        routes.Post("ui/machines/{agent}/signin", r =>
+        // The agent's machine's daemon opens its runtime's sign-in: a link on that runtime's sign-in host, which gives a
+        // code to paste back.
+        routes.Post("ui/machines/{agent}/signin", r => MachineWrite(r, machine =>
         {
-            var agent = r.Param("agent");
-            var line = List("agents").OfType<JsonObject>().FirstOrDefault(a => (string?)a["name"] == agent);
-            if (line is null) return HubReply.Refuse(404, "There is no such agent.");
-            if (line["login"] is JsonObject { } open && (string?)open["state"] == "open" && r.Body?["replace"] is JsonValue replace && !replace.GetValue<bool>())
+            if ((string?)machine["login"]?["state"] == "needs_owner" && r.Body?["replace"] is JsonValue replace && !replace.GetValue<bool>())
                 return HubReply.Refuse(409, "A sign-in is open already.");
-            line["login"] = new JsonObject { ["state"] = "open", ["runtime"] = r.Text("runtime"), ["opened"] = Now };
-            return new JsonObject { ["agent"] = agent };
-        });
+            var runtime = r.Text("runtime");
+            machine["login"] = new JsonObject
+            {
+                ["id"] = NextId("login"), ["runtime"] = runtime, ["state"] = "needs_owner", ["started_at"] = Now, ["updated_at"] = Now,
+                ["wants_code"] = true, ["url"] = $"https://{(runtime == "codex" ? "auth.openai.com" : "claude.ai")}/oauth/authorize?state={Random(8)}",
+            };
+            return new JsonObject();
+        }));
 
         routes.Post("ui/servers/join", r =>
         {
@@ -84,26 +88,27 @@ public sealed partial class HubStandIn
     }
 
     /// <summary>The fleet of a hub just installed on a server (the kit's hub.sh): a new db, that server as the hub at
-    /// its address, the manager of that name with its runtime (when the install gave one) on no server yet, and no
-    /// other agent, account, task, device or vault; not claimed yet, the claim code given. The hub's own facts (its
-    /// features and its runtimes' models) are the seeds'.</summary>
-    public static JsonObject Installed(string server, string address, string manager, string? runtime, string? claim)
+    /// its address, the manager of that name with its runtime (when the install gave one, else none yet) on no server
+    /// and not on yet, and no other agent, account, task, device or vault; not claimed yet, the claim code given; the
+    /// release it wants the revision of the checkout it runs from. The hub's own facts (its features and its runtimes'
+    /// models) are the seeds'.</summary>
+    public static JsonObject Installed(string server, string address, string manager, string? runtime, string? claim, string? revision = null)
     {
         JsonNode Seed(string name) => JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, name)))!;
         var (fleet, owner) = (Seed("fleet.json"), Seed("owner.json"));
         return new JsonObject
         {
-            ["db"] = "fleet-" + Random(3), ["claim"] = claim,
+            ["db"] = "fleet-" + Random(3), ["claim"] = claim, ["desired_revision"] = revision,
             ["ui_features"] = fleet["ui_features"]!.DeepClone(), ["owner_features"] = owner["owner_features"]!.DeepClone(),
             ["settings"] = owner["settings"]!.DeepClone(),
             ["agents"] = new JsonArray(new JsonObject
             {
-                ["name"] = manager, ["role"] = "manager", ["runtime"] = runtime, ["open_tasks"] = 0, ["usage"] = new JsonArray(),
-                ["active"] = true, ["direct_chat"] = true,
+                ["name"] = manager, ["role"] = "manager", ["runtime"] = runtime ?? "", ["open_tasks"] = 0, ["usage"] = new JsonArray(),
+                ["active"] = false, ["direct_chat"] = true,
             }),
             ["team"] = new JsonObject
             {
-                ["lines"] = new JsonArray(new JsonObject { ["agent"] = manager, ["role"] = "manager", ["active"] = true }),
+                ["lines"] = new JsonArray(new JsonObject { ["agent"] = manager, ["role"] = "manager", ["active"] = false }),
                 ["accounts"] = new JsonObject(),
             },
             ["servers"] = new JsonArray(new JsonObject { ["name"] = server, ["hub"] = true, ["joined"] = true, ["kind"] = "linux", ["address"] = address }),
