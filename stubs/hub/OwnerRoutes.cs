@@ -7,6 +7,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace Valberix.Stubs.Hub;
 
@@ -101,6 +102,7 @@ public sealed partial class HubStandIn
             if (server != was && PlacedOn(server).Any()) return HubReply.Refuse(409, "another agent runs on that server");
             var runtime = r.Text("runtime") ?? (string?)line["placement"]?["runtime"];
             line["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = runtime };
+            if (Row((string)line["agent"]!) is { } row) (row["machine"], row["runtime"]) = (server, runtime);
             return new JsonObject { ["agent"] = line["agent"]!.DeepClone(), ["server"] = server, ["runtime"] = runtime, ["job"] = NextId("job"), ["was"] = was };
         }));
         // An agent leaves the team (never the manager, nor a lead others report to); a placed one's server removes it in a job.
@@ -129,7 +131,10 @@ public sealed partial class HubStandIn
         routes.Post("ui/servers/{server}/agents", r => TeamWrite(r, null, _ =>
         {
             var (server, agent) = (r.Param("server"), r.Text("agent")!);
-            if (!List("servers").Any(s => (string?)s!["name"] == server)) return HubReply.Refuse(404, "no such server");
+            if (List("servers").FirstOrDefault(s => (string?)s!["name"] == server) is not { } row) return HubReply.Refuse(404, "no such server");
+            // As ui/servers has it: a server another agent runs on, or the hub's own, is not one to place on.
+            if (PlacedOn(server).Any()) return HubReply.Refuse(409, "another agent runs on that server");
+            if ((bool?)row["hub"] == true) return HubReply.Refuse(409, "that server is the hub's");
             // On one of the team's accounts the agent runs that account's program: grok for xAI, opencode for the rest.
             var account = r.Text("account");
             if (account is not null && Team()["accounts"]![account] is null) return HubReply.Refuse(404, "no such account");
@@ -140,6 +145,7 @@ public sealed partial class HubStandIn
                 if (placing["placement"] is not null) return HubReply.Refuse(409, "the team has that agent already");
                 placing["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = runtime };
                 if (account is not null) placing["account"] = account;
+                if (Row(agent) is { } placed) (placed["machine"], placed["runtime"]) = (server, runtime);
                 return new JsonObject { ["agent"] = agent, ["server"] = server, ["runtime"] = runtime, ["job"] = NextId("job") };
             }
             var lead = r.Text("reports_to") ?? (string?)Lines().FirstOrDefault(l => (string?)l!["role"] == "manager")?["agent"];
@@ -149,7 +155,10 @@ public sealed partial class HubStandIn
                 ["agent"] = agent, ["role"] = r.Text("role"), ["reports_to"] = lead, ["active"] = true, ["account"] = account,
                 ["placement"] = new JsonObject { ["machine"] = server, ["runtime"] = runtime },
             });
-            List("agents").Add(new JsonObject { ["name"] = agent, ["role"] = r.Text("role"), ["runtime"] = runtime, ["open_tasks"] = 0, ["usage"] = new JsonArray(), ["active"] = true });
+            List("agents").Add(new JsonObject
+            {
+                ["name"] = agent, ["role"] = r.Text("role"), ["runtime"] = runtime, ["machine"] = server, ["open_tasks"] = 0, ["usage"] = new JsonArray(), ["active"] = true,
+            });
             return new JsonObject { ["agent"] = agent, ["server"] = server, ["runtime"] = runtime, ["job"] = NextId("job") };
         }));
         routes.Post("ui/servers/{server}/remove", r => TeamWrite(r, null, _ =>
@@ -270,28 +279,45 @@ public sealed partial class HubStandIn
             };
         });
 
-        // An agent's machine, as the hub holds what its daemon reported: the sign-in's code (kept, never served back),
-        // a check, an update to the release the hub wants, and the manager's session; the daemon takes each from there.
+        // An agent's machine, as the hub holds what its daemon reported, and the daemon's part, which the hub does when the
+        // owner asks: the sign-in's code (kept, never served back) signs the runtime in, a check passes on a signed-in
+        // machine, an update brings it to the release the hub wants, and the manager's session runs.
         routes.Post("ui/machines/{agent}/signin/code", r => MachineWrite(r, machine =>
         {
             if (machine["login"] is not JsonObject login || (string?)login["state"] != "needs_owner" || (bool?)login["wants_code"] != true)
                 return HubReply.Refuse(409, "No sign-in waits for a code.");
-            (login["state"], login["updated_at"], machine["code"]) = ("signing_in", Now, r.Text("code"));
+            if (!Regex.IsMatch(r.Text("code") ?? "", @"\A[A-Za-z0-9][A-Za-z0-9._#-]{3,200}\z"))
+                return HubReply.Refuse(400, "That is not a sign-in code.");
+            (login["state"], login["updated_at"], machine["code"], machine["signed_in"]) = ("done", Now, r.Text("code"), true);
             return new JsonObject();
         }));
         routes.Post("ui/machines/{agent}/check", r => MachineWrite(r, machine =>
-            new JsonObject { ["check"] = (machine["check"] = new JsonObject { ["id"] = NextId("check"), ["state"] = "requested", ["requested_at"] = Now }).DeepClone() }));
+        {
+            var check = new JsonObject { ["id"] = NextId("check"), ["state"] = "requested", ["requested_at"] = Now };
+            var receipt = new JsonObject { ["check"] = check.DeepClone() };
+            // The daemon runs it at once: it passes where the runtime is signed in, and fails with words where it is not.
+            var (runtime, passed) = ((string?)Line(r.Param("agent"))!["placement"]!["runtime"], (bool?)machine["signed_in"] == true);
+            (machine["check"], check["state"], check["completed_at"]) = (check, passed ? "completed" : "failed", Now);
+            if (!passed) check["detail"] = $"{runtime} is not signed in on this server.";
+            else machine["verify"] = new JsonObject
+            {
+                ["check"] = check["id"]!.DeepClone(), ["checked_at"] = Now, ["holds"] = true,
+                ["revision"] = (string?)machine["revision"] ?? (string?)Fleet["desired_revision"] ?? "",
+                ["items"] = new JsonArray(new JsonObject { ["kind"] = "runtime", ["ref"] = runtime, ["state"] = "ok", ["detail"] = "", ["required"] = true }),
+            };
+            return receipt;
+        }));
         routes.Post("ui/machines/{agent}/update", r => MachineWrite(r, machine =>
         {
             var desired = (string?)Fleet["desired_revision"];
             var current = (string?)machine["revision"] == desired;
-            if (!current) machine["update"] = new JsonObject { ["state"] = "requested", ["requested_at"] = Now };
+            (machine["revision"], machine["update"]) = (desired, new JsonObject { ["state"] = "current", ["requested_at"] = Now, ["finished_at"] = Now });
             return new JsonObject { ["state"] = current ? "current" : "requested", ["desired_revision"] = desired };
         }));
         routes.Post("ui/machines/{agent}/manager", r => MachineWrite(r, machine =>
         {
             if ((string?)Line(r.Param("agent"))!["role"] != "manager") return HubReply.Refuse(409, "That agent is not the manager.");
-            machine["session"] = new JsonObject { ["state"] = "requested", ["requested_at"] = Now };
+            machine["session"] = new JsonObject { ["state"] = "running", ["requested_at"] = Now };
             return new JsonObject { ["state"] = "requested" };
         }));
 
@@ -355,6 +381,8 @@ public sealed partial class HubStandIn
     private JsonObject Vault() => Fleet["vault"]!.AsObject();
     private JsonObject Logins() => Vault()["logins"]!.AsObject();
     private JsonObject? Line(string agent) => Lines().OfType<JsonObject>().FirstOrDefault(l => (string?)l["agent"] == agent);
+    /// <summary>The agent's row in the fleet (what the snapshot serves of it).</summary>
+    private JsonObject? Row(string agent) => List("agents").OfType<JsonObject>().FirstOrDefault(a => (string?)a["name"] == agent);
     /// <summary>The fleet's object of that name (what the hub keeps by agent), made when it is missing.</summary>
     private JsonObject Kept(string name) => Fleet[name] as JsonObject ?? (JsonObject)(Fleet[name] = new JsonObject());
 
@@ -381,23 +409,40 @@ public sealed partial class HubStandIn
         ["logins"] = Logins().DeepClone(),
     };
 
-    /// <summary>GET ui/state: each agent of the team as its line, its machine and its row in the fleet have it.</summary>
+    /// <summary>GET ui/state: each agent of the team as its line, its machine, its row in the fleet and its usage
+    /// records have it.</summary>
     private JsonObject StateReading() => new()
     {
         ["schema_version"] = 1, ["db"] = Db, ["time"] = Now, ["ui_features"] = List("ui_features").DeepClone(),
         ["agents"] = new JsonArray(Lines().OfType<JsonObject>().Select(l =>
         {
-            var row = List("agents").FirstOrDefault(a => (string?)a!["name"] == (string?)l["agent"]);
+            var row = Row((string)l["agent"]!);
+            var held = ((JsonArray)Fleet["usage"]!["records"]!).Where(u => (string?)u!["agent"] == (string?)l["agent"]).ToList();
             return (JsonNode)new JsonObject
             {
                 ["name"] = l["agent"]!.DeepClone(), ["role"] = l["role"]!.DeepClone(), ["can"] = l["can"]?.DeepClone() ?? new JsonArray(),
                 ["runtime"] = l["placement"]?["runtime"]?.DeepClone() ?? row?["runtime"]?.DeepClone() ?? "",
                 ["title"] = l["title"]?.DeepClone(), ["active"] = l["active"]?.DeepClone(), ["reports_to"] = l["reports_to"]?.DeepClone(),
                 ["placed"] = l["placement"] is not null, ["signed_in"] = Kept("machines")[(string)l["agent"]!]?["signed_in"]?.DeepClone(),
-                ["last_seen"] = row?["last_seen"]?.DeepClone(),
+                ["last_seen"] = row?["last_seen"]?.DeepClone(), ["usage"] = held.Count == 0 ? null : Usage(held),
             };
         }).ToArray()),
     };
+
+    /// <summary>An agent's usage as its records add up: the tokens of its turns, from the first record to the last.</summary>
+    private static JsonObject Usage(List<JsonNode?> held)
+    {
+        var (input, output, at) = (held.Sum(u => (long)u!["input"]!), held.Sum(u => (long)u!["output"]!), held.Select(u => (double)u!["at"]!).ToList());
+        return new JsonObject
+        {
+            ["tokens"] = new JsonObject
+            {
+                ["input"] = input, ["output"] = output, ["cache_read"] = 0, ["cache_write"] = 0, ["total"] = input + output, ["sessions"] = held.Count,
+                ["collected_at"] = at.Max(), ["since"] = at.Min(), ["last_activity"] = at.Max(),
+                ["source"] = (string?)held[0]!["account"], ["scope"] = "Work recorded by Valberix",
+            },
+        };
+    }
 
     /// <summary>A write on the team at the digest the owner read (409 team_changed past it), on one agent's line when
     /// <paramref name="agent"/> is given; the receipt carries the team's revision and digest after it.</summary>
