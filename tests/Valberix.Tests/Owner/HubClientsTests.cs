@@ -116,17 +116,6 @@ public sealed class HubClientsTests
     }
 
     [Fact]
-    public async Task UsageClientStatesAnAgentPlacedOnAServer()
-    {
-        await using var at = await HubClientsOwner.StartAsync();
-        var reads = OwnerReads.Of(at.Store);
-        await OwnerReads.AddAgentAsync(reads, "box-2", (await OwnerReads.TeamAsync(reads)).Value!.Sha256, "tester", "claude", "worker");
-
-        var tester = (await new UsageClient(at.Store).StateAsync()).Value!.Agent("tester")!;
-        Assert.Equal(("worker", "claude", "manager", true), (tester.Role, tester.Runtime, tester.ReportsTo, tester.Placed));
-    }
-
-    [Fact]
     public async Task OwnerReadsServersMachinesAndAnAgentPlacedWithNoOneToReportTo()
     {
         await using var at = await HubClientsOwner.StartAsync();
@@ -135,10 +124,17 @@ public sealed class HubClientsTests
         Assert.Equal("box-1", (await OwnerReads.MachinesAsync(calls)).Value!.Of("writer")!.Machine);
 
         var sha = (await OwnerReads.TeamAsync(calls)).Value!.Sha256;
+        var taken = await Assert.ThrowsAsync<HubException>(() => OwnerReads.AddAgentAsync(calls, "box-1", sha, "tester", "claude", "worker"));
+        Assert.Equal((409, "another agent runs on that server"), (taken.Status, taken.HubWords));
         var placed = (await OwnerReads.AddAgentAsync(calls, "box-2", sha, "tester", "claude", "worker", reportsTo: null)).Value!;
         Assert.True(placed.Job > 0);
         Assert.Contains("tester", (await OwnerReads.ServersAsync(calls)).Value!.Servers.Single(s => s.Name == "box-2").Agents);
-        Assert.Equal("manager", (await OwnerReads.TeamAsync(calls)).Value!.LineOf("tester")!.ReportsTo);
+
+        // The state has it under the manager, and each agent's usage as its records add up.
+        var state = (await new UsageClient(at.Store).StateAsync()).Value!;
+        var tester = state.Agent("tester")!;
+        Assert.Equal(("worker", "claude", "manager", true), (tester.Role, tester.Runtime, tester.ReportsTo, tester.Placed));
+        Assert.Equal(99000, state.Agent("writer")!.Usage!.Tokens!.Total);
     }
 
     [Fact]
@@ -181,7 +177,7 @@ public sealed class HubClientsTests
 
         var update = (await ServersClient.UpdateMachineAsync(calls, "writer")).Value!;
         var machines = (await OwnerReads.MachinesAsync(reads)).Value!;
-        Assert.Equal((update.DesiredRevision, "requested"), (machines.DesiredRevision, machines.Of("writer")!.Update.State));
+        Assert.Equal((update.DesiredRevision, update.DesiredRevision, "current"), (machines.DesiredRevision, machines.Of("writer")!.Revision, machines.Of("writer")!.Update.State));
 
         // The manager's machine reports its session down; the owner starts it.
         at.Hub.Change(fleet => fleet["machines"] = JsonNode.Parse("""{"manager": {"session": {"state": "down"}}}"""));

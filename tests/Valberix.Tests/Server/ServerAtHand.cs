@@ -87,9 +87,9 @@ public sealed class ServerAtHand : IDisposable
         File.AppendAllText(Need("VALBERIX_TEST_SSH_AUTHKEYS"), made.PublicLine + "\n");
     }
 
-    /// <summary>The first run walked to its VPS page, with this server checked and Ready (one server: the hub's): as
-    /// root, which takes the app key, or as the login with its password, which may sudo.</summary>
-    public async Task<SetupStore> ReadyAsync(bool password = false)
+    /// <summary>The first run walked to its VPS page, with this server checked and Ready (one server, the hub's, or
+    /// the servers chosen): as root, which takes the app key, or as the login with its password, which may sudo.</summary>
+    public async Task<SetupStore> ReadyAsync(ServersStep servers = ServersStep.One, bool password = false)
     {
         if (!password) TakesTheAppKey();
         var store = Store();
@@ -98,7 +98,7 @@ public sealed class ServerAtHand : IDisposable
         store.TypeName("Iris");
         store.ChooseName();
         store.ChooseAi("claude");
-        store.MoveSlider(ServersStep.One);
+        store.MoveSlider(servers);
         store.ChooseServers();
         store.ChooseOtherVps();
         await store.CheckVpsAsync($"{(password ? Login : "root")}@{Host}:{Port}");

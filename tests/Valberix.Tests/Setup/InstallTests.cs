@@ -1,5 +1,6 @@
 using Valberix.Core;
 using Valberix.Owner.Reads;
+using Valberix.Setup.Agents;
 using Valberix.Setup.FirstRun;
 using Valberix.Setup.Install;
 using Valberix.Setup.Servers;
@@ -47,7 +48,7 @@ public sealed class InstallTests : IDisposable
     [Fact]
     public async Task TheHubInstallsToReadyIsClaimedAndHandsOverAfterAStoppedRead()
     {
-        using var store = await server.ReadyAsync();
+        using var store = await server.ReadyAsync(ServersStep.Two);
 
         var release = Path.Combine(server.CheckRoot, "etc", "os-release");
         var debian = File.ReadAllText(release);
@@ -68,12 +69,12 @@ public sealed class InstallTests : IDisposable
         Assert.True(store.State.Install.Checklist!.IsReady);
         Assert.Equal(hub.ToString(), store.State.Install.ClaimedHub);
         Assert.Equal((hub, HubRole.Owner), (server.Owner.State.Hub, server.Owner.State.Role));
-        // The hub as the install said: the manager named in the first run, on no server yet; this server its hub.
+        // The hub as the install said: the manager named in the first run, on no server yet; the first run keeps the
+        // record the manager's setup starts from.
         Assert.Equal("iris", store.State.HandedTo);
         var team = (await OwnerReads.TeamAsync(OwnerReads.Of(server.Owner))).Value!;
         Assert.Equal(("iris", null), (team.Manager?.Agent, team.Manager?.Placement));
-        var servers = (await OwnerReads.ServersAsync(OwnerReads.Of(server.Owner))).Value!.Servers;
-        Assert.Equal((server.Tailnet, true), (servers.Single().Address, servers.Single().Hub));
+        Assert.Equal(new ManagerSetupMark(hub, server.Owner.State.Fleet!.Db, "iris", "claude"), ManagerSetupMark.Read(server.Choices));
     }
 }
 
