@@ -174,10 +174,10 @@ internal sealed class MemberOfferPage : IMemberPage
         if (key == logoDrawn)
             return;
         logoDrawn = key;
-        // Prefers the small logo and falls back to the full one when there is no small one or it
+        // Prefers the 128 logo and falls back to the other one when there is no 128 one or it
         // returns null.
-        var entry = offer.HasLogo128 ? context.Members.Logo(link, large: false) : null;
-        entry ??= offer.HasLogo ? context.Members.Logo(link, large: true) : null;
+        var entry = offer.HasLogo128 ? context.Members.Logo(link, large: true) : null;
+        entry ??= offer.HasLogo ? context.Members.Logo(link, large: false) : null;
         var tile = MemberLook.Logo(entry, 64);
         logo.Content = tile;
         // Collapsed when bytes are missing or do not decode, so no empty gap with a bottom margin
