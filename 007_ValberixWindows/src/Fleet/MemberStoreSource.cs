@@ -144,6 +144,7 @@ internal sealed class MemberStoreSource : IMemberSource, IAsyncDisposable
     /// <summary>Takes one of the person's handles onto this PC for the given agent.</summary>
     public string? Connect(Guid link, string app, string agent)
     {
+        handlesAsked.TryRemove(link, out _);
         return store.Connect(link, app, agent, Language);
     }
 
@@ -174,7 +175,7 @@ internal sealed class MemberStoreSource : IMemberSource, IAsyncDisposable
         Snapshot.Links.FirstOrDefault(view => view.Id == link) is { } view ? MemberFleet.Branches(view.Link)[0] : null;
 
     /// <summary>The person's chat apps on this company: the team is asked once a link (and again after a
-    /// removal), and what shows is the answer the store keeps, as the company page reads the devices.</summary>
+    /// connection or a removal), and what shows is the answer the store keeps, as the company page reads the devices.</summary>
     public IReadOnlyList<MemberHandle> Handles(Guid link)
     {
         if (!handlesAsked.TryGetValue(link, out var ask) && store.Handles(link) is { } asked)
