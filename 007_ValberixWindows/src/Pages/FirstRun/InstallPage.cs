@@ -245,11 +245,7 @@ internal sealed class InstallPage : IStepView
         var panel = new StackPanel { Spacing = 18 };
         if (screen.Controls.FirstOrDefault(c => c.Id == "install-network-row") is { } row)
         {
-            panel.Children.Add(SetupParts.Card(new[]
-            {
-                new SetupParts.Row(SetupParts.WarningGlyph, row.Words, row.Line, screen.Warning,
-                    Id: row.Id, TitleSize: 14, Tall: true),
-            }, 460));
+            panel.Children.Add(NetworkRow(row, screen.Warning));
         }
 
         // While a key is being sent there is no field, so paste stays null and Enter falls through
@@ -279,6 +275,13 @@ internal sealed class InstallPage : IStepView
         }
         return panel;
     }
+
+    // The row that says the server is not on the network, with its line and the warning under it.
+    internal static Border NetworkRow(SetupControl row, string? warning) => SetupParts.Card(new[]
+    {
+        new SetupParts.Row(SetupParts.WarningGlyph, row.Words, row.Line, warning,
+            Id: row.Id, TitleSize: 14, Tall: true),
+    }, 460);
 
     private StackPanel Checks(VerifyChecklist checklist)
     {

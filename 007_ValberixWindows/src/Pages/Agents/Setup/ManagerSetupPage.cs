@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Linq;
 using Valberix.Owner.Reads;
 using Valberix.Setup.Agents;
+using Valberix.Setup.Cloud;
 using Valberix.Setup.FirstRun;
 using Valberix.Windows.Fleet;
 using Valberix.Windows.Pages.FirstRun;
@@ -325,6 +326,16 @@ internal sealed class ManagerSetupPage : Grid {
                 case SetupControlKind.Code:
                     column.Controls.Children.Add(new CodeBox(control.Words, control.Id));
                     break;
+                // The key's policy lines and the install's network row, as the first run's key and
+                // install pages draw theirs; the warning stays below, where each Show renews it.
+                case SetupControlKind.Muted when control.Id == "add-server-key-lines":
+                    var lines = new PolicyLinesBox();
+                    lines.Show(control);
+                    column.Controls.Children.Add(lines.View);
+                    break;
+                case SetupControlKind.Muted or SetupControlKind.Row when control.Id == "install-network-row":
+                    column.Controls.Children.Add(InstallPage.NetworkRow(control, null));
+                    break;
                 case SetupControlKind.Button:
                     var button = StepControls.Primary(control.Words, control.Id);
                     var id = control.Id;
@@ -354,11 +365,13 @@ internal sealed class ManagerSetupPage : Grid {
         for (var i = 0; i < cards.Count; i++) {
             var card = cards[i];
             // A provider's card names it after this prefix; the server step's cards are pressed by
-            // their ids.
+            // their ids, with the first run's cloud glyphs: a cloud's tile, else the server's.
             var provider = card.Id.StartsWith("agent-setup-provider-", StringComparison.Ordinal) ? card.Id["agent-setup-provider-".Length..] : null;
+            var cloud = card.Id.StartsWith("add-server-cloud-", StringComparison.Ordinal) ? CloudProviders.FromRaw(card.Id["add-server-cloud-".Length..]) : null;
             grid.ColumnDefinitions.Add(new ColumnDefinition());
             var button = StepControls.Card(
-                StepControls.CardLine(ProviderPage.Logo(provider ?? card.Id, 28, 7), card.Words, card.Marked),
+                StepControls.CardLine(provider is not null ? ProviderPage.Logo(provider, 28, 7)
+                    : cloud is { } pv ? SetupParts.CloudTile(pv, 28) : SetupParts.ServerCardTile(), card.Words, card.Marked, card.Line),
                 card.Words,
                 card.Id);
             button.IsEnabled = !busy;
