@@ -29,12 +29,14 @@ public class MemberJobsTests
     }
 
     [Fact]
-    public async Task A_message_reaches_the_team_and_its_answer_shows_on_the_PC_and_a_chat_app_is_connected_until_removed()
+    public async Task A_message_reaches_the_team_its_answer_shows_a_chat_app_is_connected_until_removed_and_a_link_the_team_ends_is_forgotten()
     {
         await using var team = await TeamAtHand.StartAsync();
         await using var pc = new MemberPc(team.Relay);
         var code = await team.CodeAsync();
         var link = (await pc.JoinAsync(code, "Ana", team.LetIn(code))).Id;
+        var keys = "member-links/" + link.ToString("D");
+        Assert.NotNull(pc.Box.Read(keys));
 
         Assert.True(pc.Store.Send(link, "writer", "Is the launch note ready?").Sent);
         await Until(() => team.Team.Chat("Ana", "writer").Any(line => line is { Who: "you", Text: "Is the launch note ready?" }));
@@ -49,6 +51,15 @@ public class MemberJobsTests
             .Select(one => (one.Text("app"), one.Text("shown"))));
         Assert.True((await pc.AnswerAsync(link, pc.Store.RemoveHandle(link, "whatsapp"))).Flag("ok"));
         Assert.Empty((await pc.AnswerAsync(link, pc.Store.Handles(link))).Objects("handles")!);
+
+        // The team ends the link; forgotten, it leaves no folder or keys.
+        await team.EndAsync("Ana");
+        await Until(() => pc.View(link)?.Link.Phase == SharedLinkPhase.Ended);
+        // Forget, as the company page offers it on a link that is no longer shared.
+        pc.Store.Remove(link);
+        Assert.Empty(pc.Store.Snapshot().Links);
+        Assert.False(Directory.Exists(Path.Combine(pc.Folder, link.ToString("D"))));
+        Assert.Null(pc.Box.Read(keys));
     }
 
     [Fact]
@@ -77,25 +88,6 @@ public class MemberJobsTests
         Assert.True((await pc.AnswerAsync(link, pc.Store.DeviceRemove(link, pc.View(link)!.Devices.Added[0].Ref))).Flag("ok"));
         await Until(() => phone.View(added.Id)?.Link.Phase == SharedLinkPhase.Ended);
         Assert.Equal([true], (await pc.AnswerAsync(link, pc.Store.ListDevices(link))).Objects("devices")!.Select(device => device.Flag("this")));
-    }
-
-    [Fact]
-    public async Task A_link_the_team_ends_shows_Ended_and_forgotten_leaves_no_folder_or_keys()
-    {
-        await using var team = await TeamAtHand.StartAsync();
-        await using var pc = new MemberPc(team.Relay);
-        var code = await team.CodeAsync();
-        var link = (await pc.JoinAsync(code, "Ana", team.LetIn(code))).Id;
-        var keys = "member-links/" + link.ToString("D");
-        Assert.NotNull(pc.Box.Read(keys));
-
-        await team.EndAsync("Ana");
-        await Until(() => pc.View(link)?.Link.Phase == SharedLinkPhase.Ended);
-        // Forget, as the company page offers it on a link that is no longer shared.
-        pc.Store.Remove(link);
-        Assert.Empty(pc.Store.Snapshot().Links);
-        Assert.False(Directory.Exists(Path.Combine(pc.Folder, link.ToString("D"))));
-        Assert.Null(pc.Box.Read(keys));
     }
 
     [Fact]
