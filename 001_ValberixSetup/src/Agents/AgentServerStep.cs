@@ -187,23 +187,15 @@ public sealed class AgentServerStep
         if (trimmed.Length > 0)
             Set(v =>
             {
-                if (v is not { AsksKey: true, Key.Busy: false }) return v;
+                if (v is not { AsksKey: true, Key.Busy: false })
+                    return v;
                 took = true;
                 return v with { Key = new KeyView(true, null, null, null) };
             });
         if (!took)
             return;
-        KeyView done;
-        try
-        {
-            FleetKeySetup setup = await settings.Tailscale.MakeFleetClientAsync(trimmed, ends).ConfigureAwait(false);
-            if (setup is { KeyMade: true, Place: { } place })
-                choices.Set(PolicyChoice, place.Kept);
-            // The key is ready only when no policy lines are left for the owner to add.
-            done = new KeyView(false, null, setup.LinesToAdd, setup.Asks, setup.KeyMade && setup.LinesToAdd is null);
-        }
-        catch (OperationCanceledException) { done = KeyView.Start; }
-        catch (Exception error) { done = new KeyView(false, error.Message, null, null); }
+        KeyView done = await SetupStore.MakeKeyAsync(settings.Tailscale, choices, trimmed, ends)
+            .ConfigureAwait(false);
         if (done.Made)
             lock (gate)
                 keyEnded = false;

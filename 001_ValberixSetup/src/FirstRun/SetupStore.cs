@@ -334,17 +334,7 @@ public sealed partial class SetupStore : IDisposable
             return s with { Key = new KeyView(true, null, null, null) };
         });
         if (!took) return;
-        KeyView done;
-        try
-        {
-            FleetKeySetup setup = await settings.Tailscale.MakeFleetClientAsync(trimmed).ConfigureAwait(false);
-            // The policy place is kept only when a key was made; Policy() reads it back.
-            if (setup is { KeyMade: true, Place: { } place }) settings.Choices.Set("tailscalePolicyPlace", place.Kept);
-            // The key is ready only when no policy lines are left for the owner to add.
-            done = new KeyView(false, null, setup.LinesToAdd, setup.Asks, setup.KeyMade && setup.LinesToAdd is null);
-        }
-        catch (OperationCanceledException) { done = KeyView.Start; }
-        catch (Exception error) { done = new KeyView(false, error.Message, null, null); }
+        KeyView done = await MakeKeyAsync(settings.Tailscale, settings.Choices, trimmed).ConfigureAwait(false);
         // A Start again or a Dispose since the key was sent drops its result.
         lock (gate) if (disposed || epoch != at) return;
         Set(s => s with
@@ -354,6 +344,23 @@ public sealed partial class SetupStore : IDisposable
             FleetKeyEnded = s.FleetKeyEnded && !done.Made
         });
         if (done.Made && State.Page == SetupPage.Key) Onwards();
+    }
+
+    // Makes the fleet client from a trimmed key and keeps its policy place, for the Key page here and
+    // the manager setup's server step (AgentServerStep); returns the key view it ends on.
+    internal static async Task<KeyView> MakeKeyAsync(IFleetNet net, ISetupChoices choices, string trimmed,
+                                                     CancellationToken cancel = default)
+    {
+        try
+        {
+            FleetKeySetup setup = await net.MakeFleetClientAsync(trimmed, cancel).ConfigureAwait(false);
+            // The policy place is kept only when a key was made; Policy() reads it back.
+            if (setup is { KeyMade: true, Place: { } place }) choices.Set("tailscalePolicyPlace", place.Kept);
+            // The key is ready only when no policy lines are left for the owner to add.
+            return new KeyView(false, null, setup.LinesToAdd, setup.Asks, setup.KeyMade && setup.LinesToAdd is null);
+        }
+        catch (OperationCanceledException) { return KeyView.Start; }
+        catch (Exception error) { return new KeyView(false, error.Message, null, null); }
     }
 
     public void ChooseProvider(CloudProvider provider) => Choose(SetupPage.Token, provider);
