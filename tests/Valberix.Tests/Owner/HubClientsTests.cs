@@ -172,7 +172,8 @@ public sealed class HubClientsTests
 
         var update = (await ServersClient.UpdateMachineAsync(calls, "writer")).Value!;
         var machines = (await OwnerReads.MachinesAsync(reads)).Value!;
-        Assert.Equal((update.DesiredRevision, update.DesiredRevision, "current"), (machines.DesiredRevision, machines.Of("writer")!.Revision, machines.Of("writer")!.Update.State));
+        var writer = machines.Of("writer")!;
+        Assert.Equal((update.DesiredRevision, update.DesiredRevision, "current"), (machines.DesiredRevision, writer.Revision, writer.Update.State));
 
         await ServersClient.StartManagerAsync(calls, "manager");
     }
