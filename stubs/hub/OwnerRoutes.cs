@@ -288,7 +288,7 @@ public sealed partial class HubStandIn
                 return HubReply.Refuse(409, "No sign-in waits for a code.");
             if (!Regex.IsMatch(r.Text("code") ?? "", @"\A[A-Za-z0-9][A-Za-z0-9._#-]{3,200}\z"))
                 return HubReply.Refuse(400, "That is not a sign-in code.");
-            (login["state"], login["updated_at"], machine["code"], machine["signed_in"]) = ("done", Now, r.Text("code"), true);
+            (login["state"], login["updated_at"], machine["code"]) = ("signing_in", Now, r.Text("code"));
             return new JsonObject();
         }));
         routes.Post("ui/machines/{agent}/check", r => MachineWrite(r, machine =>

@@ -38,7 +38,7 @@ public sealed partial class HubStandIn
                 return (JsonNode)row;
             }).ToArray()),
         });
-        routes.Get("ui/machines", _ => new JsonObject
+        routes.Get("ui/machines", _ => SignsIn(new JsonObject
         {
             ["db"] = Db, ["desired_revision"] = Fleet["desired_revision"]?.DeepClone(),
             // What each machine's daemon reported (the fleet's "machines", by agent), and the settings the hub holds for it.
@@ -55,7 +55,17 @@ public sealed partial class HubStandIn
                     ["revision"] = m?["revision"]?.DeepClone(), ["login"] = m?["login"]?.DeepClone(), ["check"] = m?["check"]?.DeepClone(), ["verify"] = m?["verify"]?.DeepClone(),
                 };
             })).ToArray()),
-        });
+        }));
+    }
+
+    /// <summary>A machines reading as it is served; then each daemon that showed a sent code on its way (signing_in)
+    /// has signed it in, done on the next read.</summary>
+    private JsonObject SignsIn(JsonObject reading)
+    {
+        foreach (var (_, machine) in Kept("machines"))
+            if (machine?["login"] is JsonObject login && (string?)login["state"] == "signing_in")
+                (login["state"], login["updated_at"], machine["signed_in"]) = ("done", Now, true);
+        return reading;
     }
 
     /// <summary>The fleet's vault: its fleet id (made when the fleet has none), the central vault's state as the hub

@@ -121,8 +121,9 @@ public sealed class InstallManagerSetupTests : IDisposable
         Assert.True(setup.TakesCode);
         Assert.Equal("claude.ai", setup.View.SignIn!.Link!.Host);
         Assert.True(await setup.SendCodeAsync("AB12-CD34"));
+        Assert.True(setup.View.SignIn!.Waits);
 
-        // Signed in: the setup has its server checked, then turns the manager on.
+        // Signed in (the code read on its way, then done): the setup has its server checked, then turns the manager on.
         await setup.StepAsync();
         Assert.Equal(AgentSetupPage.Activate, setup.View.Page!.Kind);
         await setup.StepAsync();
