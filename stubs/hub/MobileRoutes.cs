@@ -69,6 +69,7 @@ public sealed partial class HubStandIn
         JsonArray Copy(IEnumerable<JsonNode?> items) => new(items.Select(i => i?.DeepClone()).ToArray());
         var needs = List("needs");
         var tasks = List("tasks");
+        RunSessions();
         return new JsonObject
         {
             ["schema_version"] = 1,

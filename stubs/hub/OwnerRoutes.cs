@@ -396,6 +396,23 @@ public sealed partial class HubStandIn
         return answer;
     }
 
+    /// <summary>The daemons' part in what the snapshot shows: a manager's machine runs its session once the manager is on
+    /// and its runtime signed in, and an agent's row names a running session alive ("manager") while the agent is on;
+    /// a stopped agent's row names none.</summary>
+    private void RunSessions()
+    {
+        foreach (var line in Lines().OfType<JsonObject>())
+        {
+            var (agent, on) = ((string)line["agent"]!, (bool?)line["active"] == true);
+            var machine = Kept("machines")[agent] as JsonObject;
+            if (on && (string?)line["role"] == "manager" && (bool?)machine?["signed_in"] == true)
+                machine!["session"] ??= new JsonObject { ["state"] = "running", ["requested_at"] = Now };
+            if (Row(agent) is not { } row) continue;
+            if (on && (string?)machine?["session"]?["state"] == "running") row["alive"] = "manager";
+            else row.Remove("alive");
+        }
+    }
+
     /// <summary>The team's digest (a write names it as its base) and revision, both of its lines and accounts.</summary>
     private string TeamSha256 => Hash(SHA256.HashData, new JsonArray(Lines().DeepClone(), Team()["accounts"]!.DeepClone()).ToJsonString());
 

@@ -88,15 +88,15 @@ public sealed partial class HubStandIn
     }
 
     /// <summary>The fleet of a hub just installed on a server (the kit's hub.sh): a new db, that server as the hub at
-    /// its address, the manager of that name with its runtime (when the install gave one, else none yet) on no server
-    /// and not on yet, and no other agent, account, task, device or vault; not claimed yet, the claim code given; the
-    /// release it wants the revision of the checkout it runs from. The hub's own facts (its features and its runtimes'
-    /// models) are the seeds'.</summary>
-    public static JsonObject Installed(string server, string address, string manager, string? runtime, string? claim, string? revision = null)
+    /// its address, the manager of that name with its runtime (when the install gave one, else none yet) on no server,
+    /// or on the hub's own server when it is <paramref name="shared"/> (one server), and not on yet, and no other agent,
+    /// account, task, device or vault; not claimed yet, the claim code given; the release it wants the revision of the
+    /// checkout it runs from. The hub's own facts (its features and its runtimes' models) are the seeds'.</summary>
+    public static JsonObject Installed(string server, string address, string manager, string? runtime, string? claim, string? revision = null, bool shared = false)
     {
         JsonNode Seed(string name) => JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, name)))!;
         var (fleet, owner) = (Seed("fleet.json"), Seed("owner.json"));
-        return new JsonObject
+        var installed = new JsonObject
         {
             ["db"] = "fleet-" + Random(3), ["claim"] = claim, ["desired_revision"] = revision,
             ["ui_features"] = fleet["ui_features"]!.DeepClone(), ["owner_features"] = owner["owner_features"]!.DeepClone(),
@@ -116,5 +116,10 @@ public sealed partial class HubStandIn
             ["usage"] = new JsonObject { ["windows"] = new JsonObject(), ["records"] = new JsonArray() },
             ["vault"] = new JsonObject { ["logins"] = new JsonObject(), ["salts"] = new JsonObject(), ["sealed"] = new JsonObject() },
         };
+        // Shared, the manager is placed on the hub's server with its runtime: its team line and its row in the fleet.
+        if (shared)
+            (installed["team"]!["lines"]![0]!["placement"], installed["agents"]![0]!["machine"]) =
+                (new JsonObject { ["machine"] = server, ["runtime"] = runtime }, server);
+        return installed;
     }
 }

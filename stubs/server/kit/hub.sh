@@ -4,8 +4,8 @@
 # one would, on this machine's stand-ins: the service user fleet (its home under $VALBERIX_SERVER/home), the hub's
 # checkout /home/fleet/fleet-pilot (a clone of the kit), and the fleet-hub unit, which runs the hub stand-in's
 # built program ($VALBERIX_HUB_DLL) at this server's tailnet address on 8765 as a hub just installed there: this
-# server its hub, the manager (--manager-name, else manager; --runtime) on no server yet, a one-time claim code, and
-# the checkout's revision as the release the hub wants.
+# server its hub, the manager (--manager-name, else manager; --runtime) on no server yet (on this one with
+# FLEET_HUB_SERVER=shared), a one-time claim code, and the checkout's revision as the release the hub wants.
 # The hub keeps its state in the checkout's hub.json, so a restart keeps its claim.
 # It prints FLEET_CLAIM=<code> <claim address> once the hub listens, and READY once the hub says it was claimed.
 # With FLEET_HUB_SERVER=shared the manager lives on this server too: its user, checkout and unit.
@@ -28,8 +28,8 @@ agents=; [ "${FLEET_HUB_SERVER:-}" = shared ] && agents=$manager
 if [ $check = yes ]; then
     echo "The user fleet, with the hub's checkout in /home/fleet/fleet-pilot."
     echo "The hub (fleet-hub) at http://$addr:8765/, claimed once with a code made for it."
-    echo "The manager $manager${runtime:+ ($runtime)}, on no server until you place it."
-    for agent in $agents; do echo "The agent $agent, on this server as fleet-$agent."; done
+    if [ -n "$agents" ]; then echo "The manager $manager${runtime:+ ($runtime)}, on this server as fleet-$manager."
+    else echo "The manager $manager${runtime:+ ($runtime)}, on no server until you place it."; fi
     exit 0
 fi
 
@@ -42,9 +42,9 @@ code=$(python3 -c 'import secrets; print("".join(secrets.choice("ABCDEFGHJKLMNPQ
 name=$(tailscale status --json | python3 -c 'import json, sys; print(json.load(sys.stdin)["Self"]["HostName"])')
 # A new install starts a new hub: the state an earlier one kept goes.
 rm -f "$checkout/hub.json"
-printf 'WorkingDirectory=%s\nExecStart=dotnet %s --host %s --port 8765 --state %s --server %s --manager-name %s%s --claim %s --revision %s\n' \
-    "$checkout" "$VALBERIX_HUB_DLL" "$addr" "$checkout/hub.json" "$name" "$manager" "${runtime:+ --runtime $runtime}" "$code" \
-    "$(git -C "$checkout" rev-parse HEAD)" >"$units/fleet-hub.service"
+printf 'WorkingDirectory=%s\nExecStart=dotnet %s --host %s --port 8765 --state %s --server %s --manager-name %s%s%s --claim %s --revision %s\n' \
+    "$checkout" "$VALBERIX_HUB_DLL" "$addr" "$checkout/hub.json" "$name" "$manager" "${runtime:+ --runtime $runtime}" \
+    "${agents:+ --hub-server shared}" "$code" "$(git -C "$checkout" rev-parse HEAD)" >"$units/fleet-hub.service"
 for agent in $agents; do
     mkdir -p "$home/fleet-$agent" && clone "$home/fleet-$agent/fleet-$agent" || stop "The checkout of $agent could not be made."
     printf 'role=agent\nhub=http://%s:8765/\n' "$addr" >"$home/fleet-$agent/fleet-$agent/fleet.conf"

@@ -59,7 +59,7 @@ public sealed class InstallManagerSetupTests : IDisposable
     }, ManagerSetupMark.Shown(server.Owner.State, server.Choices)!);
 
     [Fact]
-    public async Task TheManagerIsRenamedPlacedOnAServerMadeAtAProviderSignedInCheckedAndTurnedOn()
+    public async Task TheManagerIsRenamedPlacedOnAServerMadeAtAProviderSignedInCheckedTurnedOnAndItsSetupEnds()
     {
         // The first run on an own VPS with two servers: the hub installed, claimed and handed over to its manager.
         using var first = await server.ReadyAsync(ServersStep.Two);
@@ -129,5 +129,10 @@ public sealed class InstallManagerSetupTests : IDisposable
         await setup.StepAsync();
         Assert.Null(setup.View.Refusal);
         Assert.True((await OwnerReads.TeamAsync(calls)).Value!.Manager!.Active);
+
+        // On and signed in, the manager's daemon runs its session: the first setup ends, and its kept record goes.
+        await setup.StepAsync();
+        Assert.True(setup.View.Ended);
+        Assert.Null(ManagerSetupMark.Read(server.Choices));
     }
 }

@@ -43,6 +43,9 @@ public sealed class InstallTests : IDisposable
         using var store = await server.ReadyAsync(password: true);
         await ServerAtHand.InstalledAsync(store, store.InstallVps);
         Assert.True(store.State.Install.Checklist!.IsReady);
+        // One server: the manager lives on the hub's own server, and the handover asked its sign-in there.
+        Assert.True(store.HandedOver!.SignInAsked);
+        Assert.True((await OwnerReads.ServersAsync(OwnerReads.Of(server.Owner))).Value!.ServerOf("iris")?.Hub);
     }
 
     [Fact]
