@@ -60,7 +60,7 @@ public static class SignIn
         // Only a job in the needs_owner state lends its prompt; a job in any other state is
         // ignored.
         Valberix.Owner.Reads.JobPrompt? owed = job?.State == "needs_owner" ? job.Prompt : null;
-        Valberix.Owner.Reads.MachineLogin? state = machine?.Login is { IsOpen: true } open ? open : null;
+        Valberix.Owner.Reads.MachineLogin? state = machine?.LoginOf(provider) is { IsOpen: true } open ? open : null;
         // The link and the code each prefer the job's prompt and fall back to the open login
         // separately, so they can come from different sources.
         Uri? page = owed?.SignInUrl ?? state?.SignInUrl;
