@@ -26,7 +26,7 @@ public sealed partial class FleetClient
         // Both shapes must hold, or the result is null rather than an exception. The secret starts
         // with tskey-client-, has at most 256 characters, and holds only ASCII letters, digits and
         // hyphens. Neither shape allows '\n', so Stored always splits back into exactly two lines.
-        if (!IsId(id) || !secret!.StartsWith("tskey-client-", StringComparison.Ordinal)
+        if (!IsId(id) || secret == null || !secret.StartsWith("tskey-client-", StringComparison.Ordinal)
            || secret.Length > 256 || !Plain().IsMatch(secret))
             return null;
         return new FleetClient(id!, secret);
@@ -37,7 +37,9 @@ public sealed partial class FleetClient
     {
         // Only '\n' splits, so a stored "\r\n" leaves '\r' on the id, which IdShape rejects. A
         // trailing line break makes three lines and so gives null.
-        string[] lines = System.Text.Encoding.UTF8.GetString(stored!).Split('\n');
+        if (stored == null)
+            return null;
+        string[] lines = System.Text.Encoding.UTF8.GetString(stored).Split('\n');
         return lines.Length == 2 ? Of(lines[0], lines[1]) : null;
     }
 
@@ -47,7 +49,7 @@ public sealed partial class FleetClient
     /// <summary>True for anything an oauth client's id can be.</summary>
     public static bool IsId(string? id)
     {
-        return IdShape().IsMatch(id!);
+        return id != null && IdShape().IsMatch(id);
     }
 
     /// <summary>The id, and no reading of the secret at all.</summary>
