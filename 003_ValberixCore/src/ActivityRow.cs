@@ -32,7 +32,7 @@ public sealed record ActivityRow(
     /// </summary>
     public bool ScriptIsOpen => LastEventId == Event.Id || Status is not ("completed" or "failed");
 
-    public bool IsCall => Event.Type == "tool_call" && !IsScript && Subagent == null && Event.Status is "completed" or "failed";
+    public bool IsCall => Event.Type == "tool_call" && !IsScript && Subagent == null && Status is "completed" or "failed";
 
     internal (long Attempt, string Session, string? Parent) Thread => (Event.Attempt, Event.Session, Event.Parent);
 
