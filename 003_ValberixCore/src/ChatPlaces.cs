@@ -54,11 +54,13 @@ public sealed record ChatPlaces
             {
                 // The asking message stays shown when an open need's message is on its way, or
                 // when the need does not offer the message's text. It also stays when an answered
-                // need was answered in words. Otherwise it is hidden.
+                // need was answered in words. Otherwise it is hidden, when the need gets a row.
                 if (!(need.IsOpen
                         ? asked.OnItsWay || !need.Offers(asked.Text)
                         : need.AnsweredInWords))
-                    hidden.Add(asked.Id);
+                {
+                    if (split > 0 || whole) hidden.Add(asked.Id);
+                }
                 else if (split > 0 || whole)
                     spoken.Add(need.Id);
             }
