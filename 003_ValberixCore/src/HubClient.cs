@@ -915,9 +915,11 @@ public sealed class HubClient : IDisposable
         // ask for the file's own type, unencoded, so the checks below hold for the exact bytes
         request.Headers.Accept.Clear();
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(file.Mime));
-        // The handler would otherwise decompress gzip. Identity keeps Content-Length equal to the
-        // stored file's byte count.
+        // The handler would otherwise ask for and decompress gzip; an explicit gzip entry with
+        // q=0 stops it adding one. Identity keeps Content-Length equal to the stored file's byte
+        // count.
         request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("identity"));
+        request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip", 0));
         // The file's own byte count is the body cap, so a longer body reads as null and fails the
         // size check.
         var (status, body, response) = await this.OutputReadAsync(request, (int)file.Bytes, cancel);
