@@ -59,7 +59,7 @@ public sealed partial record MessageBlock(MessageBlock.Kinds Kind, string Text, 
 
         void EndList() { indents.Clear(); openItem = false; }
 
-        var lines = text.Split('\n');
+        var lines = text.Replace("\r\n", "\n").Split('\n');
         for (var i = 0; i < lines.Length; i++)
         {
             var line = lines[i];
@@ -235,9 +235,20 @@ public sealed partial record MessageBlock(MessageBlock.Kinds Kind, string Text, 
         return count;
     }
 
-    /// <summary>Drops <paramref name="count"/> leading characters, keeping the rest as written.</summary>
+    /// <summary>Drops up to <paramref name="count"/> leading columns, a tab as four, keeping the rest as written.</summary>
     private static string DropLeading(string line, int count)
-        => line.Length <= count ? "" : line[count..];
+    {
+        var i = 0;
+        var width = 0;
+        while (i < line.Length && width < count)
+        {
+            var step = line[i] == '\t' ? 4 : line[i] == ' ' ? 1 : 0;
+            if (step == 0 || width + step > count) break;
+            width += step;
+            i++;
+        }
+        return line[i..];
+    }
 
     /// <summary>The cells of one <c>| a | b |</c> line, or <c>null</c> when it is not one.</summary>
     private static List<string>? TableRow(string line)
