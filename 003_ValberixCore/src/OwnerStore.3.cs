@@ -162,9 +162,9 @@ public sealed partial class OwnerStore : IAsyncDisposable
         try
         {
             string? anchor = null;
-            // State is read again on each pass, so a task that no longer counts as over stops
+            // State is read again on each pass, so a task whose Over no longer matches stops
             // further pages. An OlderThanLoaded anchor also ends the loop.
-            while (!cancel.IsCancellationRequested && TaskIsOver(State, at.Task)
+            while (!cancel.IsCancellationRequested && TaskIsOver(State, at.Task) == at.Over
                 && anchor is null or not ActivityHistory.OlderThanLoaded)
             {
                 // Pages hold at most 50 events each.
