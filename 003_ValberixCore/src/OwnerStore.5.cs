@@ -291,6 +291,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             // Without self-service, a queued later stays in its lane. Only a sending one is marked
             // stopped and then settled below.
             if (!s.SelfServiceOffered()) { dropped = sending; return sending ? s with { Repair = RepairNotice.Stopped } : s; }
+            dropped = true;
             if (sending) return s with { Repair = RepairNotice.Stopped };
             return RemoveFromOutbox(s, request.RequestId) with { Repair = RepairNotice.Stopped };
         });
