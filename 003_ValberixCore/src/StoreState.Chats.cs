@@ -88,7 +88,7 @@ public sealed partial record StoreState
         // refused, and is not itself the answer to this item.
         if (OutboxLanes.IsEmpty && Pending is { } pending && pending.Scope == scope)
             return Sending && pending.Refusal is null && pending.NeedId != scope.Id;
-        return true;
+        return ActiveScopeCount < 4;
     }
 
     /// <summary>
