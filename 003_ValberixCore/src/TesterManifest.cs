@@ -415,7 +415,7 @@ public static class WindowsUpdate
             };
         }
         // The system requirement is only judged for a build that is newer.
-        if (manifest.MinimumSystem is { } need && !Meets(need, system))
+        if (manifest.MinimumSystem is { } need && (system is null || !Meets(need, system)))
         {
             return new UpdateReading
             {
