@@ -12,22 +12,22 @@ namespace Valberix.Owner.Agents;
 
 public sealed class AgentProfile
 {
-    public string? DisplayName { get; }
-    public string? Subtitle { get; }
-    public string? Personality { get; }
-    public string? SystemPrompt { get; }
-    public int Position { get; }
-    public string? Beliefs { get; }
-    public string? Lineage { get; }
-    public bool Helper { get; }
-    public bool Mailbox { get; }
-    public string? Picture { get; }
-    public string? Folder { get; }
-    public string? Oneness { get; }
+    public string? DisplayName { get; init; }
+    public string? Subtitle { get; init; }
+    public string? Personality { get; init; }
+    public string? SystemPrompt { get; init; }
+    public int Position { get; init; }
+    public string? Beliefs { get; init; }
+    public string? Lineage { get; init; }
+    public bool Helper { get; init; }
+    public bool Mailbox { get; init; }
+    public string? Picture { get; init; }
+    public string? Folder { get; init; }
+    public string? Oneness { get; init; }
     /// <summary>
     /// This starts as an empty array, not null.
     /// </summary>
-    public string[] SharedZones { get; } = [];
+    public string[] SharedZones { get; init; } = [];
 }
 
 /// <summary>
@@ -80,7 +80,8 @@ public sealed partial record TriggerSchedule(string Kind, string? At = null, int
     /// Time and record equality then fails.
     /// </summary>
     [JsonIgnore]
-    public bool IsValid => Normalized == this;
+    public bool IsValid => Normalized is var n && n with { Days = Days } == this
+        && (n.Days is null ? Days is null : Days is not null && n.Days.SequenceEqual(Days));
 }
 /// <summary>
 /// These are nullable but have no defaults, so each key must still be present when read, even if
