@@ -178,7 +178,7 @@ public sealed partial record TeamSettingsReceipt(
         if (!HasCommonSettingsFields(agent) || Activation is not null) return false;
         // An answer that changed nothing proves this runtime request only when no updates were
         // requested either.
-        if (Changed.Count == 0) return UpdatesRequested.Count == 0;
+        if (Changed.Count == 0) return (UpdatesRequested?.Count ?? 0) == 0;
         var want = new AgentSettingValue.Text(runtime);
         // At least one runtime change with exactly this value is required, so a receipt that only
         // clears the model, effort or account is refused. Those companions must be cleared to
