@@ -289,6 +289,14 @@ internal sealed class TriggerCheckJsonConverter : System.Text.Json.Serialization
             if (value.Bytes is { } bytes) writer.WriteNumber("bytes", bytes);
             if (value.CodeBy is not null) writer.WriteString("code_by", value.CodeBy);
             if (value.RunOn is not null) writer.WriteString("run_on", value.RunOn);
+            if (value.Approval is { } approval)
+            {
+                writer.WritePropertyName("approval");
+                writer.WriteStartObject();
+                writer.WriteNumber("prompt", approval.Prompt);
+                writer.WriteString("approver", approval.Approver);
+                writer.WriteEndObject();
+            }
         }
         else if (value.IsRead)
         {
