@@ -69,9 +69,9 @@ public sealed record CapacityAccount(
                 // only by whether a reading exists.
                 return ReadAt is null ? new AllowanceState.Unknown() : new AllowanceState.AwaitingReading();
         }
-        // limited without `Until`: a retry time keeps the account used up
+        // limited without `Until`: a retry time not yet passed keeps the account used up
         if (RetryAt is double rt)
-            return new AllowanceState.UsedUp(null);
+            return rt <= time ? new AllowanceState.AwaitingReading() : new AllowanceState.UsedUp(rt);
         // limited without `Until` or retry time: a fresh reading keeps the account used up
         if (ReadAt is double ra && Stale != true && (time - ra) <= staleAfter
             && time >= ra - 60)
