@@ -91,7 +91,7 @@ internal sealed class RootRoundWork : IRootRoundWork
         var calls = settings.Calls();
         // Calls bound to another hub or database generation mean the place is out of date, so
         // nothing runs.
-        if (calls.Hub != place.Hub || calls.Database != place.Generation)
+        if (calls is null || calls.Hub != place.Hub || calls.Database != place.Generation)
             return null;
         if (kind == RootRoundKind.Vault && settings.Vault is NoVaultRound)
             return null;
@@ -162,7 +162,7 @@ internal sealed class RootRoundWork : IRootRoundWork
 
                     // Agents and tasks are shared only when the stored fleet belongs to this
                     // generation. Otherwise both lists go as null.
-                    var fleet = state.Fleet is { Db: var d } f && d == place.Generation ? f : null;
+                    var fleet = state?.Fleet is { Db: var d } f && d == place.Generation ? f : null;
                     var donation = new RootFleet(place.Hub, list.Time, list.Join,
                         files, fleet?.Agents.Select(BrowserAgent.Of).ToList(),
                         fleet is null ? null : Valberix.Core.Activity.AllTasks(fleet, null)
