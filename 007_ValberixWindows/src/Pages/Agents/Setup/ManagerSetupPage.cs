@@ -341,10 +341,11 @@ internal sealed class ManagerSetupPage : Grid {
                     var id = control.Id;
                     // Each Button replaces onwards, so Enter presses the last button drawn. The server
                     // step's sign-in opens its link.
-                    onwards = id == "install-network-sign-in"
+                    Action press = id == "install-network-sign-in"
                         ? () => { if (setup.Server?.Now.Install.NetworkSignIn is { } join) OpenSignIn(join.Url, null); }
                         : () => _ = setup.PressAsync(id);
-                    button.Click += (_, _) => onwards?.Invoke();
+                    onwards = press;
+                    button.Click += (_, _) => press();
                     column.Controls.Children.Add(button);
                     break;
             }
