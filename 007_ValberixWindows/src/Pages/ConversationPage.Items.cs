@@ -74,6 +74,9 @@ internal sealed class MessageFooter : StackPanel
 
     public void Hide()
     {
+        row = null;
+        text = "";
+        time.Text = "";
         always = false;
         Draw();
     }
