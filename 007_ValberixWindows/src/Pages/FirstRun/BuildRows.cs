@@ -14,7 +14,9 @@ internal static class BuildRows
     public static IReadOnlyList<FleetBuildRow> Of(SetupState s, bool managersChoiceOpen, DateTimeOffset now)
     {
         if (!s.MakesManagersServer) return [Hub(s, now)];
-        return [Hub(s, now), Managers(s, managersChoiceOpen, now)!];
+        var managers = Managers(s, managersChoiceOpen, now);
+        if (managers is null) return [Hub(s, now)];
+        return [Hub(s, now), managers];
     }
 
     public static FleetBuildRow Hub(SetupState s, DateTimeOffset now)
