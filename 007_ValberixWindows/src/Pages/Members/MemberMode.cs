@@ -170,6 +170,8 @@ internal sealed class MemberMode
         back.Add(Place);
         forward.Clear();
         Place = place;
+        // A code page reached from a list follows only its own code.
+        if (place is MemberPlace.Code code) following = code.Typed;
         // Go draws without Follow; the place asked for is shown as is.
         Draw(context.Members.Snapshot);
     }
