@@ -44,10 +44,23 @@ static class Shadows {
             shapes.Size = geometry.Size = layer.Size = size;
             layer.Offset = new Vector3((float)gap.X, (float)gap.Y, 0);
         }
-        target.SizeChanged += (_, _) => fit();
+        SizeChangedEventHandler onSize = (_, _) => fit();
         // LayoutUpdated also catches moves that leave the size unchanged. It fires on every layout
         // pass, so fit runs often.
-        target.LayoutUpdated += (_, _) => fit();
+        EventHandler<object> onLayout = (_, _) => fit();
+        void attach() {
+            target.SizeChanged -= onSize;
+            target.SizeChanged += onSize;
+            target.LayoutUpdated -= onLayout;
+            target.LayoutUpdated += onLayout;
+        }
+        void detach() {
+            target.SizeChanged -= onSize;
+            target.LayoutUpdated -= onLayout;
+        }
+        attach();
+        target.Loaded += (_, _) => attach();
+        target.Unloaded += (_, _) => detach();
         return host;
     }
 }
