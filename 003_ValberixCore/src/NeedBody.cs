@@ -11,7 +11,7 @@ public static class NeedBody
     public static IReadOnlyList<Block> Blocks(string text)
     {
         var blocks = new List<Block> { };
-        foreach (string line in text.Split('\n'))
+        foreach (string line in text.Replace("\r\n", "\n").Split('\n'))
         {
             string trimmed = line.Trim('\t', ' ');
             // Empty lines add no block.
