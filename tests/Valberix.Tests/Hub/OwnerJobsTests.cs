@@ -96,6 +96,32 @@ public sealed class OwnerJobsTests
     }
 
     [Fact]
+    public async Task AFinishedScriptFoldsIntoTheCallItMade()
+    {
+        await using var at = await HubAtHand.StartAsync();
+        JsonNode Event(long id, string type, string call, string status, string? title = null, string? output = null) => new JsonObject
+        {
+            ["id"] = id, ["attempt"] = 1, ["session"] = "s-20-1", ["seq"] = id, ["ts"] = 1767140000 + id, ["type"] = type,
+            ["tool_call_id"] = call, ["status"] = status, ["title"] = title, ["output"] = output,
+        };
+        // The script and its call start pending; their updates finish them.
+        at.Hub.Change(_ =>
+        {
+            var events = at.Hub.ByTask("events", 20);
+            events.Add(Event(1, "tool_call", "script", "pending", title: "exec: price table"));
+            events.Add(Event(2, "tool_call", "read", "pending", title: "Read prices.csv"));
+            events.Add(Event(3, "tool_call_update", "read", "completed"));
+            events.Add(Event(4, "tool_call_update", "script", "completed", output: "Script completed"));
+        });
+        at.Store.OpenTask(20);
+        await at.Store.RefreshAsync();
+        await at.Until(s => s.TaskPages.TryGetValue(20, out var page) && page.Activity?.Rows.Count == 2);
+        var shown = Assert.Single(at.Store.State.TaskPages[20].Activity!.TopRows);
+        Assert.Equal("Read prices.csv", shown.Row.Event.Title);
+        Assert.Equal(1, shown.Script?.Event.Id);
+    }
+
+    [Fact]
     public async Task TheBoardAndTheEndedTasksReadFromTheHub()
     {
         await using var at = await HubAtHand.StartAsync();
