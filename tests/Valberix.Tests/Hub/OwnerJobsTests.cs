@@ -76,6 +76,22 @@ public sealed class OwnerJobsTests
     }
 
     [Fact]
+    public async Task AReportWithWindowsLineEndsKeepsItsTable()
+    {
+        await using var at = await HubAtHand.StartAsync();
+        at.Hub.Change(_ => at.Hub.Chat("manager").Add(new JsonObject
+        {
+            ["kind"] = "report", ["ts"] = 1767222300.0, ["id"] = 2, ["text"] = "The prices:\r\n\r\n| tier | price |\r\n|---|---|\r\n| team | 12 |",
+        }));
+        at.Store.OpenChat("manager");
+        await at.Store.RefreshAsync();
+        await at.Until(s => s.Items("manager").Any(i => i.Id == "report-2"));
+        var row = Screens.Chat(at.Store.State, "manager", DateTimeOffset.UtcNow, ScreenContext.Local).Rows.Single(r => r.Key == "item-report-2");
+        Assert.Equal([MessageBlock.Kinds.Paragraph, MessageBlock.Kinds.Table], row.Blocks.Select(b => b.Kind));
+        Assert.Equal(["team", "12"], row.Blocks[1].Rows[1]);
+    }
+
+    [Fact]
     public async Task GuidanceAndAPauseReachTheTaskAndItsOutputsRead()
     {
         await using var at = await HubAtHand.StartAsync();
