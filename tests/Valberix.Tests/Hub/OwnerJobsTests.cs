@@ -138,6 +138,16 @@ public sealed class OwnerJobsTests
     }
 
     [Fact]
+    public async Task ARunningTaskShowsItsEvents()
+    {
+        await using var at = await HubAtHand.StartAsync();
+        // Task 21 is still working; its thread's one event is read all the same.
+        at.Store.OpenTask(21);
+        await at.Store.RefreshAsync();
+        await at.Until(s => s.TaskPages.TryGetValue(21, out var page) && page.Activity is { Cursor: 1 });
+    }
+
+    [Fact]
     public async Task TheBoardAndTheEndedTasksReadFromTheHub()
     {
         await using var at = await HubAtHand.StartAsync();
