@@ -76,6 +76,22 @@ public sealed class OwnerJobsTests
     }
 
     [Fact]
+    public async Task AReportWithWindowsLineEndsKeepsItsTable()
+    {
+        await using var at = await HubAtHand.StartAsync();
+        at.Hub.Change(_ => at.Hub.Chat("manager").Add(new JsonObject
+        {
+            ["kind"] = "report", ["ts"] = 1767222300.0, ["id"] = 2, ["text"] = "The prices:\r\n\r\n| tier | price |\r\n|---|---|\r\n| team | 12 |",
+        }));
+        at.Store.OpenChat("manager");
+        await at.Store.RefreshAsync();
+        await at.Until(s => s.Items("manager").Any(i => i.Id == "report-2"));
+        var row = Screens.Chat(at.Store.State, "manager", DateTimeOffset.UtcNow, ScreenContext.Local).Rows.Single(r => r.Key == "item-report-2");
+        Assert.Equal([MessageBlock.Kinds.Paragraph, MessageBlock.Kinds.Table], row.Blocks.Select(b => b.Kind));
+        Assert.Equal(["team", "12"], row.Blocks[1].Rows[1]);
+    }
+
+    [Fact]
     public async Task GuidanceAndAPauseReachTheTaskAndItsOutputsRead()
     {
         await using var at = await HubAtHand.StartAsync();
@@ -93,6 +109,42 @@ public sealed class OwnerJobsTests
         var file = Assert.Single(at.Store.State.Outputs!.Files);
         await at.Store.ViewOutputAsync(file);
         Assert.Equal("# Launch\n\nValberix ships on the first of the month.\n", at.Store.State.Outputs!.Opened!.Text);
+    }
+
+    [Fact]
+    public async Task AFinishedScriptFoldsIntoTheCallItMade()
+    {
+        await using var at = await HubAtHand.StartAsync();
+        JsonNode Event(long id, string type, string call, string status, string? title = null, string? output = null) => new JsonObject
+        {
+            ["id"] = id, ["attempt"] = 1, ["session"] = "s-20-1", ["seq"] = id, ["ts"] = 1767140000 + id, ["type"] = type,
+            ["tool_call_id"] = call, ["status"] = status, ["title"] = title, ["output"] = output,
+        };
+        // The script and its call start pending; their updates finish them.
+        at.Hub.Change(_ =>
+        {
+            var events = at.Hub.ByTask("events", 20);
+            events.Add(Event(1, "tool_call", "script", "pending", title: "exec: price table"));
+            events.Add(Event(2, "tool_call", "read", "pending", title: "Read prices.csv"));
+            events.Add(Event(3, "tool_call_update", "read", "completed"));
+            events.Add(Event(4, "tool_call_update", "script", "completed", output: "Script completed"));
+        });
+        at.Store.OpenTask(20);
+        await at.Store.RefreshAsync();
+        await at.Until(s => s.TaskPages.TryGetValue(20, out var page) && page.Activity?.Rows.Count == 2);
+        var shown = Assert.Single(at.Store.State.TaskPages[20].Activity!.TopRows);
+        Assert.Equal("Read prices.csv", shown.Row.Event.Title);
+        Assert.Equal(1, shown.Script?.Event.Id);
+    }
+
+    [Fact]
+    public async Task ARunningTaskShowsItsEvents()
+    {
+        await using var at = await HubAtHand.StartAsync();
+        // Task 21 is still working; its thread's one event is read all the same.
+        at.Store.OpenTask(21);
+        await at.Store.RefreshAsync();
+        await at.Until(s => s.TaskPages.TryGetValue(21, out var page) && page.Activity is { Cursor: 1 });
     }
 
     [Fact]
