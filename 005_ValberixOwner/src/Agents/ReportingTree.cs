@@ -180,14 +180,14 @@ public sealed record ReportingTree
                     if (!kids.TryGetValue(item, out var grandchildren) || !grandchildren.Any(IsUnseen))
                     {
                         nodes.Add(new Node(item, depth, y, true));
-                        y += 46;
+                        y += Row;
                         continue;
                     }
                     // A team gets a 12 px gap above it, except when it opens the very first row at
                     // the top level.
-                    if (y != 44 || depth > 1)
+                    if (y != Edge || depth > 1)
                     {
-                        y += 12;
+                        y += TeamGap;
                     }
                     var top = y;
                     var start = nodes.Count;
@@ -204,8 +204,7 @@ public sealed record ReportingTree
                         }
                         if (!firstY.HasValue)
                         {
-                            var value = nodes[i].Y;
-                            firstY = value;
+                            firstY = nodes[i].Y;
                         }
                         lastY = nodes[i].Y;
                     }
@@ -213,10 +212,10 @@ public sealed record ReportingTree
                     // first row. Example: a first-level lead with two single-row reports at 44 and
                     // 90 leaves y at 136, giving a box at x 452, y 24, 86 tall, with the lead's
                     // mark at 67.
-                    teams.Add((ReportingTree.MarkX(depth + 1) - 10, top - 20.0, y - 46 - top + 40, depth));
+                    teams.Add((ReportingTree.MarkX(depth + 1) - 10, top - BoxInset, y - Row - top + 40, depth));
                     var middle = Math.Floor(((firstY ?? top) + (lastY ?? top)) / 2.0);
                     nodes.Add(new Node(item, depth, middle, true));
-                    y += 12;
+                    y += TeamGap;
                 }
             }
         }
@@ -255,25 +254,25 @@ public sealed record ReportingTree
         var manager = lines.FirstOrDefault((l) => l.Role == "manager")?.Agent;
         var byAgent = new Dictionary<string, ReportingLinePosition>();
         // TryAdd keeps the first line for an agent, and later duplicates are ignored.
-        foreach (ReportingLinePosition reportingLinePosition in lines)
-            byAgent.TryAdd(reportingLinePosition.Agent, reportingLinePosition);
+        foreach (ReportingLinePosition line in lines)
+            byAgent.TryAdd(line.Agent, line);
         layout.kids = new Dictionary<string, List<string>>();
         ReportingLinePosition treeLinePos;
-        foreach (ReportingLinePosition reportingLinePosition2 in lines)
+        foreach (ReportingLinePosition line in lines)
         {
-            if (!(reportingLinePosition2.Agent == manager))
+            if (!(line.Agent == manager))
             {
-                var boss = reportingLinePosition2.ReportsTo;
+                var boss = line.ReportsTo;
                 // A link is made only to a boss who has a line, is not the member, and holds the
                 // manager or lead role. Any other report lands in the unlinked list.
-                if (boss != null && !(boss == reportingLinePosition2.Agent) && byAgent.TryGetValue(boss, out treeLinePos))
+                if (boss != null && !(boss == line.Agent) && byAgent.TryGetValue(boss, out treeLinePos))
                 {
                     var role = treeLinePos.Role;
-                    if ((role == "manager" || role == "lead") && !(boss == reportingLinePosition2.Agent))
+                    if ((role == "manager" || role == "lead") && !(boss == line.Agent))
                     {
                         if (!layout.kids.TryGetValue(boss, out var reports))
                             layout.kids[boss] = reports = new List<string>();
-                        reports.Add(reportingLinePosition2.Agent);
+                        reports.Add(line.Agent);
                     }
                 }
             }
@@ -282,7 +281,7 @@ public sealed record ReportingTree
         layout.seen = new HashSet<string>();
         layout.deepest = 1;
         layout.teams = new List<(double, double, double, int)>();
-        layout.y = 44;
+        layout.y = Edge;
         if (manager != null)
         {
             // Marking the manager seen stops a loop back to the manager from placing it again as a
@@ -290,30 +289,30 @@ public sealed record ReportingTree
             layout.seen.Add(manager);
             layout.Place(manager, 1);
         }
-        foreach (ReportingLinePosition reportingLinePosition3 in lines)
+        foreach (ReportingLinePosition line in lines)
         {
             // Members never reached from the manager are listed at the first level after the tree,
             // unlinked and without a connector.
-            if (!(reportingLinePosition3.Agent == manager) && layout.seen.Add(reportingLinePosition3.Agent))
+            if (!(line.Agent == manager) && layout.seen.Add(line.Agent))
             {
-                layout.nodes.Add(new Node(reportingLinePosition3.Agent, 1, layout.y, false));
-                layout.y += 46;
+                layout.nodes.Add(new Node(line.Agent, 1, layout.y, false));
+                layout.y += Row;
             }
         }
         // Example: deepest level 3 gives 238 + 448 + 218 = 904. Levels 1 and 2 stay at the 680
         // least.
-        layout.width = Math.Max(680, ReportingTree.MarkX(layout.deepest) + 224 - 6);
+        layout.width = Math.Max(Least, ReportingTree.MarkX(layout.deepest) + 224 - 6);
         var boxList = layout.teams.Select(layout.ToBox).ToList();
         var firstLevel = layout.nodes.Where((n) => n.Depth == 1).Select((n) => n.Y).ToList();
         // The user's and manager's marks sit at the floored midpoint of the first level. With no
         // first-level marks, they sit at the top edge.
-        var middle = firstLevel.Count == 0 ? 44.0 : Math.Floor((firstLevel.Min() + firstLevel.Max()) / 2.0);
-        var lowest = Math.Max(layout.nodes.Count > 0 ? layout.nodes.Max((n) => n.Y) : 44.0, boxList.Count > 0 ? boxList.Max((b) => b.MaxY - 20.0) : 0.0);
+        var middle = firstLevel.Count == 0 ? Edge : Math.Floor((firstLevel.Min() + firstLevel.Max()) / 2.0);
+        var lowest = Math.Max(layout.nodes.Count > 0 ? layout.nodes.Max((n) => n.Y) : Edge, boxList.Count > 0 ? boxList.Max((b) => b.MaxY - BoxInset) : 0.0);
         height = Math.Max(lowest + 44 + 6, middle + 62);
         width = layout.width;
         this.manager = manager;
-        managerAt = new TreePoint(150, middle);
-        youAt = new TreePoint(42, middle);
+        managerAt = new TreePoint(ManagerX, middle);
+        youAt = new TreePoint(YouX, middle);
         nodes = layout.nodes;
         boxes = boxList;
         var connectors = new List<Line>();
@@ -328,24 +327,24 @@ public sealed record ReportingTree
         {
             placed.TryAdd(node.Agent, node);
         }
-        foreach (ReportingTree.Node node2 in layout.nodes)
+        foreach (ReportingTree.Node node in layout.nodes)
         {
-            if (node2.Linked && byAgent.TryGetValue(node2.Agent, out treeLinePos))
+            if (node.Linked && byAgent.TryGetValue(node.Agent, out treeLinePos))
             {
                 var boss = treeLinePos.ReportsTo;
                 if (boss != null)
                 {
                     if (boss == manager)
                     {
-                        connectors.Add(new Line(node2.Agent, new TreePoint(176, middle), new TreePoint(228, node2.Y)));
+                        connectors.Add(new Line(node.Agent, new TreePoint(176, middle), new TreePoint(228, node.Y)));
                     }
                     else if (placed.TryGetValue(boss, out var parent))
                     {
                         // The line leaves past the lead's name, counting at most 150 px of it.
                         // Example: a first-level lead whose name measures 200 starts its lines at
                         // 274 + 150 + 14 = 438.
-                        double fromX = WordsX(parent.Depth) + Math.Min(wordsWidth(boss), 150) + 14;
-                        connectors.Add(new Line(node2.Agent, new TreePoint(fromX, parent.Y), new TreePoint(MarkX(node2.Depth) - 14, node2.Y)));
+                        double fromX = WordsX(parent.Depth) + Math.Min(wordsWidth(boss), WordsMost) + 14;
+                        connectors.Add(new Line(node.Agent, new TreePoint(fromX, parent.Y), new TreePoint(MarkX(node.Depth) - 14, node.Y)));
                     }
                 }
             }
