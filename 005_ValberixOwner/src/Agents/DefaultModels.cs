@@ -237,8 +237,8 @@ internal sealed class DefaultModelsPageJsonConverter : JsonConverter<DefaultMode
             if (level.ValueKind != JsonValueKind.String || level.GetString() is not { } text) return false;
             levels.Add(text);
         }
-        if (!TryOptionalString(item, "default_effort", out var dflt)) return false;
-        option = new DefaultModelOption(m, d, flag.GetBoolean(), levels, dflt);
+        if (!TryOptionalString(item, "default_effort", out var defaultEffort)) return false;
+        option = new DefaultModelOption(m, d, flag.GetBoolean(), levels, defaultEffort);
         return true;
     }
 }

@@ -105,15 +105,15 @@ public static partial class ModelServerAddress
         else
         {
             if (authority.IndexOfAny(['[', ']']) >= 0) return refusal;
-            var colon2 = authority.IndexOf(':');
-            if (colon2 < 0) { host = authority.ToLowerInvariant(); port = null; }
+            var portColon = authority.IndexOf(':');
+            if (portColon < 0) { host = authority.ToLowerInvariant(); port = null; }
             else
             {
                 // A second colon means an unbracketed IPv6 literal or a stray colon. Either is
                 // refused, because IPv6 must be bracketed here.
-                if (authority.IndexOf(':', colon2 + 1) >= 0) return refusal;
-                host = authority[..colon2].ToLowerInvariant();
-                port = authority[(colon2 + 1)..];
+                if (authority.IndexOf(':', portColon + 1) >= 0) return refusal;
+                host = authority[..portColon].ToLowerInvariant();
+                port = authority[(portColon + 1)..];
             }
             if (host.Length == 0) return refusal;
             bracketed = false;
@@ -208,13 +208,13 @@ public static partial class ModelServerAddress
         else
         {
             if (authority.IndexOfAny(['[', ']']) >= 0) return null;
-            var colon2 = authority.IndexOf(':');
-            if (colon2 < 0) { host = authority.ToLowerInvariant(); port = null; }
+            var portColon = authority.IndexOf(':');
+            if (portColon < 0) { host = authority.ToLowerInvariant(); port = null; }
             else
             {
-                if (authority.IndexOf(':', colon2 + 1) >= 0) return null;
-                host = authority[..colon2].ToLowerInvariant();
-                port = authority[(colon2 + 1)..];
+                if (authority.IndexOf(':', portColon + 1) >= 0) return null;
+                host = authority[..portColon].ToLowerInvariant();
+                port = authority[(portColon + 1)..];
             }
         }
         if (host.Length == 0) return null;

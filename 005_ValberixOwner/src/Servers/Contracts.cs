@@ -63,13 +63,13 @@ public sealed record ServerAccess(ServerSsh? Ssh, bool IsRead)
             // only the port.
             if (
                 portNode.ValueKind != JsonValueKind.Number
-                || !portNode.TryGetInt32(out var value2)
+                || !portNode.TryGetInt32(out var portNumber)
             )
             {
                 return new ServerAccess(null, false);
             }
 
-            port = value2;
+            port = portNumber;
         }
 
         return new ServerAccess(new ServerSsh(user, port), true);

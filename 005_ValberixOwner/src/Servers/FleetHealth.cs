@@ -190,8 +190,8 @@ public sealed record FleetHealth(
             .Select(w => w.Agent!).ToHashSet(StringComparer.Ordinal);
         // One agent is named in the lead, while several are counted.
         var lead = agents.Count == 1 ? book.Label(agents[0]) + " runs an older version" : $"{agents.Count} agents run an older version";
-        var names2 = agents.Select(a => failed.Contains(a) ? book.Label(a) + " (its update failed)" : book.Label(a));
-        return new HealthBlock(group, lead, string.Join(", ", names2) + ".", Array.Empty<string>(),
+        var labels = agents.Select(a => failed.Contains(a) ? book.Label(a) + " (its update failed)" : book.Label(a));
+        return new HealthBlock(group, lead, string.Join(", ", labels) + ".", Array.Empty<string>(),
             new[] { new HealthWarningAction.UpdateFleet(agents) });
     }
 

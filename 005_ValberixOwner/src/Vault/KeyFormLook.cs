@@ -53,20 +53,20 @@ public sealed class KeyFormLook
             preset.Replace is not null);
         // The address row shows only when the request brings no host. For a key, it also needs no
         // replacement.
-        var shows = !sendsAHost && (login.Kind == SecretKind.Login || preset.Replace is null);
+        var showsAddress = !sendsAHost && (login.Kind == SecretKind.Login || preset.Replace is null);
         var fixedName = request && preset.Env.Length > 0;
         // A key asks for its variable name unless the request both fixes the name and replaces a
         // key.
         var asksName = login.Kind == SecretKind.ApiKey && (!fixedName || preset.Replace is null);
         // The note also opens when this exact warning is the message, so the note that caused it
         // stays in view. The text must match the warning word for word.
-        var shows2 = form.ShowsNote && (detailsOpen || form.NoteOpened || form.Message ==
+        var showsNote = form.ShowsNote && (detailsOpen || form.NoteOpened || form.Message ==
             "The note looks like it holds a key. A note is never a key.");
         var asker = form.Asker is { } agent ? label(agent) : "the agent";
         // Ordinal dedupe lists an agent that appears twice only once.
         var holders = form.Holders.Distinct(StringComparer.Ordinal).ToList();
         // A request that gives the key to exactly one agent hides the access section.
-        var wide = request && preset.Give.Count == 1;
+        var givesOne = request && preset.Give.Count == 1;
         var inCard = place == KeyFormAt.Card && request;
         var rows = new List<KeyFormRow>();
         if (fieldsAlone)
@@ -82,7 +82,7 @@ public sealed class KeyFormLook
                 rows.Add(new KeyFormRow("secret-password", "Key", KeyRowValue.Secret, "Key", null, ""));
             }
 
-            if (shows2)
+            if (showsNote)
             {
                 rows.Add(new KeyFormRow("secret-note", "Note", KeyRowValue.Text, "Note", null, ""));
             }
@@ -96,7 +96,7 @@ public sealed class KeyFormLook
 
             if (login.Kind == SecretKind.Login)
             {
-                if (shows)
+                if (showsAddress)
                 {
                     rows.Add(new KeyFormRow("secret-url", "Address", KeyRowValue.Text, "https://",
                         "The sign-in page, with https://.", ""));
@@ -128,7 +128,7 @@ public sealed class KeyFormLook
                 }
 
                 rows.Add(new KeyFormRow("secret-password", "Key", KeyRowValue.Secret, "Key", null, ""));
-                if (shows)
+                if (showsAddress)
                 {
                     rows.Add(new KeyFormRow("secret-url", "Service address", KeyRowValue.Text,
                         "https://api.example.com",
@@ -136,7 +136,7 @@ public sealed class KeyFormLook
                 }
             }
 
-            if (shows2)
+            if (showsNote)
             {
                 rows.Add(new KeyFormRow("secret-note", "Note", KeyRowValue.Text, "Note", null, ""));
             }
@@ -248,7 +248,7 @@ public sealed class KeyFormLook
             ColumnTitles = inCard ? rows.Select(r => r.Title).ToList() : [],
             WidestWords = inCard && asksName && fixedName ? preset.Env : "",
             Fits = form.Phase == SecretFormPhase.Form && preset.Replace is null ? state.Fits : [],
-            ShowsAccess = form.Phase == SecretFormPhase.Form && holders.Count > 0 && !wide &&
+            ShowsAccess = form.Phase == SecretFormPhase.Form && holders.Count > 0 && !givesOne &&
                 preset.Replace is null,
             AccessLines = KeyAccessLine.Of(form.Access, holders, login.Kind == SecretKind.Login),
             Managing = state.Managing,
