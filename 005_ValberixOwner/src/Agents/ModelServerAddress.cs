@@ -68,7 +68,7 @@ public static partial class ModelServerAddress
         // allowed.
         if (address.Length > Most || address.Length == 0) return refusal;
         // "Printable ASCII, no spaces, no # ? @ \ — checked before anything is parsed."
-        if (((IEnumerable<char>)address).Any(c => (uint)(c - 0x21) > 0x5D || c is '#' or '?' or '@' or '\\')) return refusal;
+        if (address.Any(c => (uint)(c - 0x21) > 0x5D || c is '#' or '?' or '@' or '\\')) return refusal;
 
         var colon = address.IndexOf("://", StringComparison.Ordinal);
         // A "://" at the very start leaves no scheme, and a missing one gives -1. Both are

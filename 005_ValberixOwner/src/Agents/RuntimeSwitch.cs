@@ -170,7 +170,7 @@ internal sealed class RuntimeSwitchConverter : JsonConverter<RuntimeSwitch>
         // Ready requires a JSON true and a recognised target, so a report of ready with an unknown
         // provider still reads as not ready.
         var ready = element.TryGetProperty("ready", out var value) && value.ValueKind == JsonValueKind.True && to != null;
-        var missing = ReadStrings(element, "missing") ?? (IReadOnlyList<string>)Array.Empty<string>();
+        var missing = ReadStrings(element, "missing") ?? Array.Empty<string>();
         RuntimeSwitchBusy? busy = null;
         if (element.TryGetProperty("busy", out var raw) && raw.ValueKind != JsonValueKind.Null)
         {

@@ -53,7 +53,7 @@ public sealed class CapacityFeed
         // agent's state.
         if ( route.Group is null )
             return route.State is "available"
-                   ? ( RouteAvailability )new RouteAvailability.LocalModel()
+                   ? new RouteAvailability.LocalModel()
                    : new RouteAvailability.Agent( route.State );
         var account = Report?.Account( route.Group );
         // If the account is missing or its state disagrees with the route, the agent's state is
