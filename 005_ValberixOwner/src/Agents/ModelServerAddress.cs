@@ -68,7 +68,7 @@ public static partial class ModelServerAddress
         // allowed.
         if (address.Length > Most || address.Length == 0) return refusal;
         // "Printable ASCII, no spaces, no # ? @ \ — checked before anything is parsed."
-        if (((IEnumerable<char>)address).Any(c => (uint)(c - 0x21) > 0x5D || c is '#' or '?' or '@' or '\\')) return refusal;
+        if (address.Any(c => (uint)(c - 0x21) > 0x5D || c is '#' or '?' or '@' or '\\')) return refusal;
 
         var colon = address.IndexOf("://", StringComparison.Ordinal);
         // A "://" at the very start leaves no scheme, and a missing one gives -1. Both are
@@ -105,15 +105,15 @@ public static partial class ModelServerAddress
         else
         {
             if (authority.IndexOfAny(['[', ']']) >= 0) return refusal;
-            var colon2 = authority.IndexOf(':');
-            if (colon2 < 0) { host = authority.ToLowerInvariant(); port = null; }
+            var portColon = authority.IndexOf(':');
+            if (portColon < 0) { host = authority.ToLowerInvariant(); port = null; }
             else
             {
                 // A second colon means an unbracketed IPv6 literal or a stray colon. Either is
                 // refused, because IPv6 must be bracketed here.
-                if (authority.IndexOf(':', colon2 + 1) >= 0) return refusal;
-                host = authority[..colon2].ToLowerInvariant();
-                port = authority[(colon2 + 1)..];
+                if (authority.IndexOf(':', portColon + 1) >= 0) return refusal;
+                host = authority[..portColon].ToLowerInvariant();
+                port = authority[(portColon + 1)..];
             }
             if (host.Length == 0) return refusal;
             bracketed = false;
@@ -208,13 +208,13 @@ public static partial class ModelServerAddress
         else
         {
             if (authority.IndexOfAny(['[', ']']) >= 0) return null;
-            var colon2 = authority.IndexOf(':');
-            if (colon2 < 0) { host = authority.ToLowerInvariant(); port = null; }
+            var portColon = authority.IndexOf(':');
+            if (portColon < 0) { host = authority.ToLowerInvariant(); port = null; }
             else
             {
-                if (authority.IndexOf(':', colon2 + 1) >= 0) return null;
-                host = authority[..colon2].ToLowerInvariant();
-                port = authority[(colon2 + 1)..];
+                if (authority.IndexOf(':', portColon + 1) >= 0) return null;
+                host = authority[..portColon].ToLowerInvariant();
+                port = authority[(portColon + 1)..];
             }
         }
         if (host.Length == 0) return null;
