@@ -15,11 +15,11 @@ namespace Valberix.Setup.RootJobs;
 /// </summary>
 public sealed class AccessMarks
 {
-    readonly Dictionary<string, string> zo;
+    readonly Dictionary<string, string> fingerprints;
 
-    public AccessMarks(Dictionary<string, string> all) { zo = all; }
+    public AccessMarks(Dictionary<string, string> all) { fingerprints = all; }
 
-    public IReadOnlyDictionary<string, string> All => zo;
+    public IReadOnlyDictionary<string, string> All => fingerprints;
 
     public AccessMarks() : this(new(StringComparer.Ordinal)) { }
 
@@ -31,7 +31,7 @@ public sealed class AccessMarks
 
     /// <summary>True when this machine at this address already carries this exact key.</summary>
     public bool InPlace(string machine, string address, Uri hub, string fingerprint) =>
-        zo.TryGetValue(Name(machine, address, hub), out string? got) && got == fingerprint;
+        fingerprints.TryGetValue(Name(machine, address, hub), out string? got) && got == fingerprint;
 
     /// <summary>
     /// Records this machine at this address as carrying this fingerprint, and forgets any earlier
@@ -43,9 +43,9 @@ public sealed class AccessMarks
         // The keys are copied first because the dictionary cannot change while it is being
         // enumerated. The prefix ends in a space, so machine "a" never clears the marks of machine
         // "ab".
-        foreach (string old in zo.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).ToList())
-            zo.Remove(old);
-        zo[Name(machine, address, hub)] = fingerprint;
+        foreach (string old in fingerprints.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).ToList())
+            fingerprints.Remove(old);
+        fingerprints[Name(machine, address, hub)] = fingerprint;
     }
 }
 
@@ -55,12 +55,12 @@ public sealed class AccessMarks
 /// </summary>
 public sealed partial class AccessLine
 {
-    readonly RootRecords zp;
+    readonly RootRecords records;
     public static readonly TimeSpan RunLimit = TimeSpan.FromSeconds(60);
 
     public AccessLine(RootRecords records)
     {
-        zp = records;
+        this.records = records;
         tries = new Dictionary<string, JobTries>(StringComparer.Ordinal);
     }
 
@@ -157,7 +157,7 @@ public sealed partial class AccessLine
             string mark = AccessMarks.Name(server.Name, server.Address, hub);
             // The mark holds the fingerprint, so a new key or a new address makes the machine run
             // again.
-            if (zp.Marks().InPlace(server.Name, server.Address, hub, fingerprint)) continue;
+            if (records.Marks().InPlace(server.Name, server.Address, hub, fingerprint)) continue;
             // Failed tries are held only in memory and are keyed by mark, so a new address starts
             // with no backoff.
             if (tries.TryGetValue(mark, out JobTries? was) && !was.IsDue(now)) continue;
@@ -170,9 +170,9 @@ public sealed partial class AccessLine
                 if (!IsInPlace(output)) throw new InvalidOperationException("the line is not in the file");
                 // Marks are read again after the awaited run rather than reusing the ones read
                 // before it.
-                AccessMarks marks = zp.Marks();
+                AccessMarks marks = records.Marks();
                 marks.Keep(fingerprint, server.Name, server.Address, hub);
-                zp.KeepMarks(marks);
+                records.KeepMarks(marks);
                 tries.Remove(mark);
             }
             catch (Exception cause) when (cause is not OutOfMemoryException)
