@@ -11,7 +11,7 @@ public sealed partial class AgentSignIn
     /// </summary>
     async Task<bool> ReadAsync(AgentSetupModel model, string agent, CancellationToken cancel)
     {
-        var state = avp.State();
+        var state = settings.State();
         if (state.Hub is not { } hub || state.Fleet is not { } fleet) return false;
         var reading = await model.ReadAsync(fleet, cancel).ConfigureAwait(false);
         cancel.ThrowIfCancellationRequested();

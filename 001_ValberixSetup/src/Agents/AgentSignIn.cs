@@ -26,7 +26,7 @@ public sealed partial class AgentSignIn
 {
     public AgentSignIn(AgentSignInSettings settings)
     {
-        avp = settings;
+        this.settings = settings;
     }
 
     /// <summary>How often the chat re-reads the sign-in already running for an agent, while it is open there.</summary>
@@ -39,7 +39,7 @@ public sealed partial class AgentSignIn
 
     public event EventHandler Changed;
 
-    AgentSignInSettings avp;
+    AgentSignInSettings settings;
 
     public const string SignedOut = "signed_out";
 
@@ -180,15 +180,15 @@ public sealed partial class AgentSignIn
     /// </summary>
     ManagerSetupSettings SetupSettings() => new()
     {
-        Calls = avp.Calls,
-        Fleet = () => avp.State().Fleet,
-        Hub = () => avp.State().Hub,
-        Choices = avp.Choices,
-        Refresh = avp.Refresh,
-        Fresh = ManagerSetupSettings.InFront(avp.State, avp.Now),
-        CanWrite = () => avp.State().CanWrite(avp.Now()),
-        Pause = avp.Pause,
-        GrantKey = avp.GrantKey,
+        Calls = settings.Calls,
+        Fleet = () => settings.State().Fleet,
+        Hub = () => settings.State().Hub,
+        Choices = settings.Choices,
+        Refresh = settings.Refresh,
+        Fresh = ManagerSetupSettings.InFront(settings.State, settings.Now),
+        CanWrite = () => settings.State().CanWrite(settings.Now()),
+        Pause = settings.Pause,
+        GrantKey = settings.GrantKey,
     };
 
     /// <summary>
@@ -237,7 +237,7 @@ public sealed partial class AgentSignIn
 
     async Task RunAsync(string agent, CancellationToken cancel)
     {
-        var model = new AgentSetupModel(avp.Calls, agent, false, null, null);
+        var model = new AgentSetupModel(settings.Calls, agent, false, null, null);
         while (!cancel.IsCancellationRequested)
         {
             bool answered;
@@ -258,7 +258,7 @@ public sealed partial class AgentSignIn
             try
             {
                 // An answered look waits 30 seconds. One with no answer is retried after 2.
-                await avp.Pause(answered ? Every : NotCurrent, cancel).ConfigureAwait(false);
+                await settings.Pause(answered ? Every : NotCurrent, cancel).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
