@@ -180,10 +180,9 @@ public static partial class AgentSetupFlow
 
         if (switchingTo is { } chosen)
         {
-            var job2 = job;
             // A failed prepare for the provider just chosen goes back to the provider page and is
             // not shown as switching.
-            if (job2?.Kind == "prepare" && job2.State is "failed" && job2.Runtime == chosen)
+            if (job?.Kind == "prepare" && job.State is "failed" && job.Runtime == chosen)
             {
                 return AgentPage.Of(AgentSetupPage.Provider);
             }
