@@ -380,8 +380,8 @@ public sealed class ManagerSetup : IDisposable
 
     var kind = View.Page?.Kind;
     if (kind == AgentSetupPage.Activate && (model.SigningInAgain(reading) || model.Placing(reading))
-        && settings.Refresh is { } reput)
-      await reput().ConfigureAwait(false);
+        && settings.Refresh is { } refresh)
+      await refresh().ConfigureAwait(false);
 
     if (Over(reading))
     {

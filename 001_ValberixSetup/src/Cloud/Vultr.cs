@@ -53,10 +53,10 @@ internal sealed class Vultr(HttpMessageHandler handler, Valberix.Core.ISecretBox
                 ["tags"] = new JsonArray(Tag(order.Use)),
                 ["user_data"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(userData)),
             };
-            CloudAnswer requested2 = await CreateCallAsync("instances", body, made, call, cancel)
+            CloudAnswer answer = await CreateCallAsync("instances", body, made, call, cancel)
                 .ConfigureAwait(false);
-            if (!requested2.Ok) throw await FailedAsync(requested2, made, call).ConfigureAwait(false);
-            string? id = Json.String(Json.At(Json.At(requested2.Object, "instance"), "id"));
+            if (!answer.Ok) throw await FailedAsync(answer, made, call).ConfigureAwait(false);
+            string? id = Json.String(Json.At(Json.At(answer.Object, "instance"), "id"));
             if (string.IsNullOrEmpty(id)) throw await UnreadAsync(made, call).ConfigureAwait(false);
             // The server id is recorded before waiting, so a server that never becomes ready is
             // still known to UndoAsync.
