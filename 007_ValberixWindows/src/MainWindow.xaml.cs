@@ -725,12 +725,12 @@ public sealed partial class MainWindow : Window
         {
             source.OpenChat(null);
             source.OpenTask(null);
-            var hope = phase == Phase.Searching ? null : FirstRunPage();
+            var firstRunHost = phase == Phase.Searching ? null : FirstRunPage();
             Enter(phase == Phase.Searching
                     ? new Showing.Search()
-                    : new Showing.FirstRun(hope!),
-                hope ?? new Grid { Background = Look.CanvasBrush });
-            if (hope is null)
+                    : new Showing.FirstRun(firstRunHost!),
+                firstRunHost ?? new Grid { Background = Look.CanvasBrush });
+            if (firstRunHost is null)
                 AutomationProperties.SetName(PageHost, "Your own team of AI agents");
             ShowPane();
             return;

@@ -474,7 +474,7 @@ internal sealed class RootRounds
 
     /// <summary>Runs one round under the hour's limit, says how it ended when it was stopped or failed, takes the round off
     /// the schedule when it ends, and then takes a turn. A vault round's answer is kept for the hub it ran in.</summary>
-    private async Task RunAsync(RootRoundKind kind, RoundPlace place, StoreState occu, CancellationTokenSource stop)
+    private async Task RunAsync(RootRoundKind kind, RoundPlace place, StoreState reading, CancellationTokenSource stop)
     {
         using var timer = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
 
@@ -484,7 +484,7 @@ internal sealed class RootRounds
             // the round is stopped or when the finally below cancels the timer.
             _ = TimeLimitAsync(kind, stop, timer.Token);
 
-            var ended = await work.RunAsync(kind, place, occu, stop.Token).ConfigureAwait(false);
+            var ended = await work.RunAsync(kind, place, reading, stop.Token).ConfigureAwait(false);
 
             if (kind is RootRoundKind.Vault)
             {

@@ -205,9 +205,9 @@ public sealed partial class StoreSource : IFleetSource, IAsyncDisposable, IKeyFo
     {
         // Saved state opens locally; connecting and enrolling stay explicit user actions.
         if (!fromProofs || Proofs.Variable("VALBERIX_HUB") is not { } address) return null;
-        var sawn = await store.ConnectAsync(address);
+        var error = await store.ConnectAsync(address);
         // A non-null result from connecting is returned as-is, with no enrollment attempted.
-        if (sawn is not null) return sawn;
+        if (error is not null) return error;
         var code = Proofs.Variable("VALBERIX_DEVICE_CODE");
         // An empty or missing device code skips enrollment.
         return code is { Length: > 0 } ? await store.EnrollAsync(code) : null;

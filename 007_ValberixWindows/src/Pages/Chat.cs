@@ -78,9 +78,9 @@ internal sealed class FoldFace : Grid
         status.Text = state;
         status.Foreground = warn ? Look.Orange : Look.Muted;
         status.Visibility = state.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
-        double shevron = chat ? 10 : 9;
-        chevron.Content = Icons.Of(open ? Icons.ChevronDown : Icons.ChevronRight, ink, shevron);
-        chevron.Width = chevron.Height = shevron;
+        double chevronSize = chat ? 10 : 9;
+        chevron.Content = Icons.Of(open ? Icons.ChevronDown : Icons.ChevronRight, ink, chevronSize);
+        chevron.Width = chevron.Height = chevronSize;
         // With a state, the title column takes the spare width, which pushes the status and
         // chevron to the far edge. Without one, the face hugs its content on the left.
         bool apart = state.Length > 0;

@@ -122,11 +122,11 @@ internal sealed class FileTileView : Grid
             visual = card;
         }
         // The whole visual sits inside one button, so a tap anywhere on it opens the file.
-        var b2 = new Button { Style = (Style)Application.Current.Resources["QuietButtonStyle"],
+        var button = new Button { Style = (Style)Application.Current.Resources["QuietButtonStyle"],
             HorizontalAlignment = HorizontalAlignment.Right, Content = visual };
-        ToolTipService.SetToolTip(b2, tile.Hover);
-        AutomationProperties.SetName(b2, tile.Name);
-        b2.Click += (_, _) => open(tile);
-        Children.Add(b2);
+        ToolTipService.SetToolTip(button, tile.Hover);
+        AutomationProperties.SetName(button, tile.Name);
+        button.Click += (_, _) => open(tile);
+        Children.Add(button);
     }
 }

@@ -184,10 +184,10 @@ internal static class Look
         var r = (mark.Light.Red + mark.Deep.Red) / 2.0;
         var g = (mark.Light.Green + mark.Deep.Green) / 2.0;
         var b = (mark.Light.Blue + mark.Deep.Blue) / 2.0;
-        var glum = 0.2126 * Linear(r) + 0.7152 * Linear(g) + 0.0722 * Linear(b);
-        // White-on-colour contrast is (1 + 0.05) / (glum + 0.05), so white is chosen while glum <=
+        var luminance = 0.2126 * Linear(r) + 0.7152 * Linear(g) + 0.0722 * Linear(b);
+        // White-on-colour contrast is (1 + 0.05) / (luminance + 0.05), so white is chosen while luminance <=
         // 0.3. A grey of 0.5 gives Linear about 0.214 and contrast about 3.98, so it takes white.
-        var whiteInk = 1.05 / (glum + 0.05) >= 3;
+        var whiteInk = 1.05 / (luminance + 0.05) >= 3;
         return (Color.FromArgb(255, (byte)Math.Round(r * 255), (byte)Math.Round(g * 255), (byte)Math.Round(b * 255)),
                 whiteInk ? Colors.White : Ink);
     }

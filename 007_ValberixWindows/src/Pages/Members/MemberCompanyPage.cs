@@ -297,9 +297,9 @@ internal sealed class MemberCompanyPage : IMemberPage
             // The PC row always comes first, so every other device gets a rule above it.
             card.Children.Add(Form.Rule());
             string place = "device:" + device.Ref;
-            string device2 = MemberWords.DeviceName(device.Kind);
+            string deviceName = MemberWords.DeviceName(device.Kind);
             card.Children.Add(Form.Row(
-                Lead(Tile(Icons.Of(Icons.Desktop, Look.Text, 16)), device2, null),
+                Lead(Tile(Icons.Of(Icons.Desktop, Look.Text, 16)), deviceName, null),
                 asking == place
                     ? Confirm("Remove", () =>
                     {
@@ -308,7 +308,7 @@ internal sealed class MemberCompanyPage : IMemberPage
                         // dropped from the list.
                         if (ask is not null) removals[device.Ref] = ask;
                     })
-                    : Bin(device2, place)));
+                    : Bin(deviceName, place)));
         }
         form.Children.Add(Form.Card(card));
     }

@@ -41,10 +41,10 @@ internal sealed class MemberWaitPage : IMemberPage
         title.Shimmer = !context.ReduceMotion();
         // Null both when the snapshot no longer holds this link and when the link has no number
         // yet.
-        var line2 = snapshot.Links.FirstOrDefault(v => v.Id == link)?.Number;
-        number.Text = line2 is null ? "" : SharedLinkTyped.ShownNumber(line2);
+        var linkNumber = snapshot.Links.FirstOrDefault(v => v.Id == link)?.Number;
+        number.Text = linkNumber is null ? "" : SharedLinkTyped.ShownNumber(linkNumber);
         // The number and the wait line appear and disappear together, and only once a number
         // exists.
-        number.Visibility = this.line.Visibility = line2 is null ? Visibility.Collapsed : Visibility.Visible;
+        number.Visibility = this.line.Visibility = linkNumber is null ? Visibility.Collapsed : Visibility.Visible;
     }
 }
