@@ -15,7 +15,7 @@ public sealed partial class AddAgentModel
         var handingOff = press.IsHandingOff;
         var key = KeyLocked();
         var selected = SelectedLocked();
-        var listed = servers?.Servers ?? (IReadOnlyList<ServerEntry>)[];
+        var listed = servers?.Servers ?? [];
         var open = listed.Where(AgentSetupFlow.IsFree).ToList();
         var page = otherPages.Count > 0 ? otherPages[^1] : null;
         return new AddAgentView

@@ -1058,7 +1058,7 @@ public sealed partial class SetupStore : IDisposable
                 }
                 catch (FleetKeyException error) { keyRefused = error; }
                 InstallPlan plan = InstallPlan.Hub(target, "https://github.com/valberix/valberix.git", authKey,
-                    s.HubName, s.OneServer, s.Shaped ? s.ServersStep : (ServersStep?)null, s.ChosenAi);
+                    s.HubName, s.OneServer, s.Shaped ? s.ServersStep : null, s.ChosenAi);
                 log.Hide(plan.Redactions);
                 SetRun(x => x with { Install = x.Install with { Planned = plan.Steps.Select(p => p.Id).ToList() } });
                 Installer installer = MakeInstaller(plan, authKey, sudo);

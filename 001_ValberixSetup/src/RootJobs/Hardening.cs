@@ -150,7 +150,7 @@ public static class Hardening
         {
             var last = finished.FindLast(l => l.Length > 0);
             var why = last == null ? "nothing" : RootJob.Prefix(last, 200);
-            return finished.Count != lines.Count ? (SweepOutcome)new SweepOutcome.Failed($"the program started and did not end: {why}")
+            return finished.Count != lines.Count ? new SweepOutcome.Failed($"the program started and did not end: {why}")
                 : new SweepOutcome.NotStarted($"the program did not start: {why}");
         }
         var values = new Dictionary<string, string>(StringComparer.Ordinal);
