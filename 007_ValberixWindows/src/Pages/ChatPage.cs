@@ -270,7 +270,7 @@ internal sealed class ChatPage : Grid, IPageView, IThreadContext, IAnswers
         composer.Show(model.Composer.Placeholder, model.Composer.ShowsPlus, model.Composer.CanSend);
         composer.Hovers(model.Composer.PlusHover, model.Composer.SendHover);
         composer.ShowHold(model.Composer.KeyHold);
-        ((TextBlock)((Border)((ContentControl)latest).Content).Child).Text = model.LatestWords;
+        ((TextBlock)((Border)latest.Content).Child).Text = model.LatestWords;
         AutomationProperties.SetName(latest, model.LatestWords);
         note.Text = model.Composer.Note ?? "";
         note.Foreground = model.Composer.NoteIsWarning ? Look.Orange : Look.Muted;

@@ -324,7 +324,7 @@ internal sealed class QuoteOverlay
             Children = { input },
         };
         Grid.SetColumn(add, 1);
-        ((Grid)actionRow).Children.Add(add);
+        actionRow.Children.Add(add);
 
         var hintRow = new Grid
         {
@@ -344,7 +344,7 @@ internal sealed class QuoteOverlay
             Foreground = Look.Muted,
         };
         Grid.SetColumn(rightHint, 1);
-        ((Grid)hintRow).Children.Add(rightHint);
+        hintRow.Children.Add(rightHint);
 
         var rootSize = root.Size;
         // The card width stays between 280 and 420, aiming for 16 margins. A root 600 wide gives

@@ -36,7 +36,7 @@ internal sealed class CloudPage : IStepView {
             var provider = CloudProviders.FromRaw(c.Id["first-run-cloud-".Length..]);
             FrameworkElement glyph = provider is { } pv ? SetupParts.CloudTile(pv, 34) : SetupParts.ServerCardTile();
             glyph.HorizontalAlignment = HorizontalAlignment.Left;
-            var lift = Look.Words(c.Words, 15, 20, (Brush?)null, semibold: true);
+            var lift = Look.Words(c.Words, 15, 20, null, semibold: true);
             var line = Look.Words(c.Line ?? "", 15, 20, Look.Muted);
             glyph.Margin = new Thickness(0, 0, 0, 14);
             var card = StepControls.Card(new StackPanel { Padding = new Thickness(18), Children = { glyph, lift, line } }, c.Words, c.Id, minHeight: 104);
