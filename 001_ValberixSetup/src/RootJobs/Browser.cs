@@ -745,7 +745,7 @@ public static partial class Browser
 		// "stopped". The script is written to a temporary file and renamed, so a step never starts
 		// from half a script. --collect lets the unit name be used again even after a failed run,
 		// and --no-block returns without waiting for the step.
-		string header = $"printf '\\n%s\\n' {Started} || exit 1\n" +
+		return $"printf '\\n%s\\n' {Started} || exit 1\n" +
 			$"umask 022\n" +
 			$"r={empty}; d=\"$r{Folder}\"; s=\"$d/step\"; n=\n" +
 			$"l=$(head -n 1 \"$d/result\" 2>/dev/null | tr -cd 'a-z0-9 -')\n" +
@@ -758,7 +758,6 @@ public static partial class Browser
 			$"  fi\n" +
 			$"else [ -z \"$n\" ] || rm -f \"$n\"; echo \"{Mark} failed $l\"\n" +
 			$"fi";
-		return header;
 	}
 
 	// The script the step's unit runs: it records its result in the state folder, then removes the

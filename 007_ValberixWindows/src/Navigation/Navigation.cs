@@ -101,7 +101,9 @@ public sealed class History
         {
             if (arguments[i] != "-openPage") { continue; }
             var value = arguments[i + 1];
-            var page = value switch
+            // Only the first -openPage counts, even when its value gives null; later ones are not
+            // looked at.
+            return value switch
             {
                 "needs" => Core.Page.Needs,
                 "tasks" or "activity" => Core.Page.Tasks,
@@ -114,9 +116,6 @@ public sealed class History
                     => Core.Page.OfTask(id),
                 _ => null,
             };
-            // Only the first -openPage counts, even when its value gives null; later ones are not
-            // looked at.
-            return page;
         }
         return null;
     }

@@ -453,7 +453,7 @@ internal static class StepMarks
     /// <summary>A faint white ring drawn as fine round dots.</summary>
     public static Ellipse NextRing(double side)
     {
-        Ellipse ring = new()
+        return new Ellipse
         {
             Width = side,
             Height = side,
@@ -462,7 +462,6 @@ internal static class StepMarks
             StrokeDashArray = new DoubleCollection { 0.06666666666666667, 3.466666666666667 },
             StrokeDashCap = PenLineCap.Round
         };
-        return ring;
     }
 
     /// <summary>Two upward chevrons in any brush.</summary>
