@@ -39,7 +39,7 @@ internal sealed class StepsBar : Grid
         this.steps = steps;
         Width = Width0;
         Height = Thickness;
-        ColumnSpacing = 6;
+        ColumnSpacing = Gap;
         HorizontalAlignment = HorizontalAlignment.Center;
         // The three are a progress display, not something to steer with: they are
         // not buttons and say nothing a reader could act on.
