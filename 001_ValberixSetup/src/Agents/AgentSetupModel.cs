@@ -237,8 +237,7 @@ public sealed partial class AgentSetupModel
         var prior = Reading;
         // A carried listing is kept only for the same Db; a listing from another database is
         // dropped rather than shown against this one.
-        var carriedServers = prior?.Servers is { } kept && kept.Db == fleet.Db ? kept : null;
-        var servers = carriedServers;
+        var servers = prior?.Servers is { } kept && kept.Db == fleet.Db ? kept : null;
         if (features.Contains("servers"))
         {
             try

@@ -60,9 +60,8 @@ public static partial class ClaimCode
     {
         // Reading from the end makes the last printed line win. A trailing \r is whitespace, so it
         // only ends the code and is never part of it.
-        foreach (var raw in log.Split('\n').Reverse())
+        foreach (var line in log.Split('\n').Reverse())
         {
-            var line = raw;
             var mark = line.IndexOf(LogMark, StringComparison.Ordinal);
             if (mark < 0) continue;
             var rest = line[(mark + LogMark.Length)..];

@@ -233,11 +233,10 @@ public static class FleetPolicy
                 case TokenKind.String:
                     if (named is not null)
                     {
-                        var name = named;
                         // Only the first occurrence keeps its position; repeats go to twice. For
                         // an object or array value the position is just inside its opener.
-                        if (!members.ContainsKey(name)) members[name] = (token.Start + 1, (byte)'"');
-                        else twice.Add(name);
+                        if (!members.ContainsKey(named)) members[named] = (token.Start + 1, (byte)'"');
+                        else twice.Add(named);
                         named = key = null;
                         break;
                     }
@@ -255,9 +254,8 @@ public static class FleetPolicy
                     if (IsSpace(b)) break;
                     if (named is not null)
                     {
-                        var name = named;
-                        if (!members.ContainsKey(name)) members[name] = (token.Start + 1, b);
-                        else twice.Add(name);
+                        if (!members.ContainsKey(named)) members[named] = (token.Start + 1, b);
+                        else twice.Add(named);
                         named = null;
                     }
                     switch (b)
