@@ -19,7 +19,7 @@ internal sealed class StepsBar : Grid
     /// Columns share this width equally, minus the 6-pixel gaps between them: with three steps,
     /// (240 - 12) / 3 = 76 pixels per slot.
     /// </summary>
-    private const double Width0 = 240;
+    private const double BarWidth = 240;
 
     private static readonly Brush Track = Look.Brush(Look.White(0.1));
     private static readonly Brush Done = Look.Brush(global::Windows.UI.Color.FromArgb((byte)Math.Round(158.1), 230, 230, 230));
@@ -37,7 +37,7 @@ internal sealed class StepsBar : Grid
     public StepsBar(IReadOnlyList<string> steps)
     {
         this.steps = steps;
-        Width = Width0;
+        Width = BarWidth;
         Height = Thickness;
         ColumnSpacing = Gap;
         HorizontalAlignment = HorizontalAlignment.Center;
