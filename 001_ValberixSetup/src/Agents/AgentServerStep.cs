@@ -509,11 +509,11 @@ public sealed class AgentServerStep
                 if (list is not null)
                 {
                     // The name the hub recorded for this join's own code.
-                    JoinState? read_ = list.Join;
+                    JoinState? joinState = list.Join;
                     // The hub's recorded name replaces the asked one only when the join state
                     // belongs to this code. A state left by another join is ignored.
-                    if (read_ is { State: "joined" } && read_.Server is { } recorded
-                        && read_.IsOf(code.Name, code.Kind, code.ExpiresAt))
+                    if (joinState is { State: "joined" } && joinState.Server is { } recorded
+                        && joinState.IsOf(code.Name, code.Kind, code.ExpiresAt))
                         server = recorded;
 
                     ServerEntry? own = list.Servers.FirstOrDefault(s =>
