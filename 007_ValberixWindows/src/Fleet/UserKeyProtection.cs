@@ -59,31 +59,31 @@ internal sealed class UserKeyProtection : IKeyProtection
         var entropy = GCHandle.Alloc(Purpose, GCHandleType.Pinned);
         // This starts with a zero pointer, so the cleanup below wipes and frees only a buffer that
         // the call handed back.
-        var out_ = new Blob();
+        var outBlob = new Blob();
         try
         {
             var inBlob = new Blob { Size = data.Length, Data = input.AddrOfPinnedObject() };
             var entBlob = new Blob { Size = Purpose.Length, Data = entropy.AddrOfPinnedObject() };
             bool ok = protect
-                ? CryptProtectData(ref inBlob, null, ref entBlob, IntPtr.Zero, IntPtr.Zero, UiForbidden, ref out_)
-                : CryptUnprotectData(ref inBlob, IntPtr.Zero, ref entBlob, IntPtr.Zero, IntPtr.Zero, UiForbidden, ref out_);
+                ? CryptProtectData(ref inBlob, null, ref entBlob, IntPtr.Zero, IntPtr.Zero, UiForbidden, ref outBlob)
+                : CryptUnprotectData(ref inBlob, IntPtr.Zero, ref entBlob, IntPtr.Zero, IntPtr.Zero, UiForbidden, ref outBlob);
             // GetLastWin32Error holds the crypt32 error here because the imports set SetLastError.
             if (!ok)
                 throw new System.IO.IOException($"Windows could not {(protect ? "protect" : "open")} the device key (error {Marshal.GetLastWin32Error()}).");
             // The result is copied into a managed array because the native buffer is wiped and
             // released below.
-            var result = new byte[out_.Size];
-            Marshal.Copy(out_.Data, result, 0, out_.Size);
+            var result = new byte[outBlob.Size];
+            Marshal.Copy(outBlob.Data, result, 0, outBlob.Size);
             return result;
         }
         finally
         {
             // Wipe the output buffer before freeing it: it may hold the
             // raw key.
-            if (out_.Data != IntPtr.Zero)
+            if (outBlob.Data != IntPtr.Zero)
             {
-                for (int i = 0; i < out_.Size; i++) Marshal.WriteByte(out_.Data, i, 0);
-                LocalFree(out_.Data);
+                for (int i = 0; i < outBlob.Size; i++) Marshal.WriteByte(outBlob.Data, i, 0);
+                LocalFree(outBlob.Data);
             }
             // Unpinning happens in finally, so a failed call or a throw does not leave either
             // array pinned.

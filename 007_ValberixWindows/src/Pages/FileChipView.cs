@@ -38,19 +38,19 @@ internal sealed class FileChipView : Grid
         Grid.SetColumn(text, 1);
         g.Children.Add(text);
         // The panel is added even when it has no buttons, and its auto column then takes no width.
-        var act_ = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         if (act is not null && chip.ShowsSendAgain)
         {
             var b = Buttons.IconOnly(Icons.Refresh, chip.SendAgainHover, 20, 12, Look.Muted);
-            b.Click += (_, _) => act(chip, true); act_.Children.Add(b);
+            b.Click += (_, _) => act(chip, true); actions.Children.Add(b);
         }
         if (act is not null && chip.ShowsTakeOut)
         {
             var b = Buttons.IconOnly(Icons.Dismiss12, chip.TakeOutHover, 20, 12, Look.Muted);
-            b.Click += (_, _) => act(chip, false); act_.Children.Add(b);
+            b.Click += (_, _) => act(chip, false); actions.Children.Add(b);
         }
-        Grid.SetColumn(act_, 2);
-        g.Children.Add(act_);
+        Grid.SetColumn(actions, 2);
+        g.Children.Add(actions);
         Children.Add(g);
         // Screen readers announce the chip by its file name rather than by its combined contents.
         AutomationProperties.SetName(this, chip.File.Name);
