@@ -482,7 +482,7 @@ public sealed class Installer
         // The hub is only asked when the address is private; for other addresses the wait goes on.
         if (!ClaimCode.IsPrivateAddress(Reached.Host))
             return false;
-        var hub = new Uri($"http://{Reached.Host}:8765/");
+        var hub = new Uri($"http://{Reached.Host}:{Claim.HubPort}/");
         switch (await readHub(hub, cancel))
         {
             case HubRead.Serves:
