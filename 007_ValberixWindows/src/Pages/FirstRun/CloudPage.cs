@@ -9,7 +9,7 @@ namespace Valberix.Windows.Pages.FirstRun;
 /// <summary>Choosing where the servers live: one card per way, three to a row. "Another VPS" lives here too; the card set swells to more rows then.</summary>
 internal sealed class CloudPage : IStepView {
     private readonly StepHost host;
-    private readonly StepColumn column = new(540) { Mark = SetupParts.QuietMark() };
+    private readonly StepColumn column = new(StepLook.CardsWidth) { Mark = SetupParts.QuietMark() };
     private readonly Grid cards = new() { ColumnSpacing = 14, RowSpacing = 14 };
     private bool drawn;
 

@@ -104,7 +104,7 @@ internal sealed class StepProgress : StackPanel
 internal sealed class FleetServersPage : IStepView
 {
     private readonly StepHost host;
-    private readonly StepColumn column = new(540);
+    private readonly StepColumn column = new(StepLook.CardsWidth);
     private readonly TextBlock headline = StepLook.Words("", null, 17, 22, true);
     private readonly ServersSlider slider;
     private readonly StackPanel boxes = new() { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center };

@@ -20,7 +20,7 @@ internal sealed class InstallPage : IStepView
 
     private readonly StepHost host;
     private readonly BuildView build;
-    private readonly StepColumn column = new(460);
+    private readonly StepColumn column = new(StepLook.Width);
     private readonly TextBlock warning = StepControls.Warning("");
     private PasteField? paste;
     private Button? again;
@@ -66,7 +66,7 @@ internal sealed class InstallPage : IStepView
 
         // Building has boxes — they want the width the welcome page gets; every other screen
         // fits the reading column. And the picture drops from the middle to somewhere above it.
-        column.Width = view == InstallMode.Build ? 700 : 460;
+        column.Width = view == InstallMode.Build ? BuildView.Width : StepLook.Width;
         // Raised screens sit 104 from the top with 40 below; the rest stay centred with no margin.
         var raised = view is InstallMode.Stop or InstallMode.Network
             or InstallMode.Checks or InstallMode.Approve;
@@ -138,7 +138,7 @@ internal sealed class InstallPage : IStepView
                 if (steps?.Lines != null)
                 {
                     column.Controls.Children.Add(SetupParts.Steps(steps.Lines,
-                        380, steps.Id));
+                        StepLook.FieldWidth, steps.Id));
                 }
                 // A token is accepted only at 20 or more characters with no spaces; the send runs
                 // without being awaited.
@@ -204,7 +204,7 @@ internal sealed class InstallPage : IStepView
                 return new SetupParts.Row(mark, step.Title, null, null,
                     words.Length == 0 ? null : state, false, null, 40,
                     $"install-step-{step.Step}");
-            }), 460));
+            }), SetupParts.FormWidth));
             panel.Children.Add(tried);
         }
 
@@ -223,7 +223,7 @@ internal sealed class InstallPage : IStepView
         {
             new SetupParts.Row(SetupParts.WarningGlyph, "The install stopped", null, install.Failure,
                 Id: "install-stopped", TitleSize: 14, Tall: true),
-        }, 460);
+        }, SetupParts.FormWidth);
         // Places the actions in a second auto row of the row's grid, under the text and spanning
         // two columns; if the card does not have that shape the button is not shown.
         if (card.Child is StackPanel row && row.Children.LastOrDefault() is Grid grid)
@@ -252,7 +252,7 @@ internal sealed class InstallPage : IStepView
         // to false unless a retry button was drawn.
         if (!state.Key.Busy)
         {
-            panel.Children.Add(SetupParts.Steps(SetupScreens.KeySteps, 380,
+            panel.Children.Add(SetupParts.Steps(SetupScreens.KeySteps, StepLook.FieldWidth,
                 "install-network-key-steps"));
             paste = new PasteField("Paste it here", "install-network-key",
                 t => t.StartsWith("tskey-api-", StringComparison.Ordinal),
@@ -281,7 +281,7 @@ internal sealed class InstallPage : IStepView
     {
         new SetupParts.Row(SetupParts.WarningGlyph, row.Words, row.Line, warning,
             Id: row.Id, TitleSize: 14, Tall: true),
-    }, 460);
+    }, SetupParts.FormWidth);
 
     private StackPanel Checks(VerifyChecklist checklist)
     {
@@ -311,7 +311,7 @@ internal sealed class InstallPage : IStepView
                 : check.Warned ? SetupParts.WarningGlyph : SetupParts.DoneGlyph,
                 check.Title, check.Says, check.Passed ? null : check.Fix,
                 note, false, null, 40, "verify-" + check.Check, 14, true, 12);
-        }), 460));
+        }), SetupParts.FormWidth));
         return panel;
     }
 
@@ -355,7 +355,7 @@ internal sealed class InstallPage : IStepView
             ? new SetupParts.Row(SetupParts.WarningGlyph, row.Words,
                 Id: row.Id, TitleSize: 14)
             : new SetupParts.Row(NetworkGlyph, row.Words, Id: row.Id,
-                Accessory: press, MinHeight: 56, TitleSize: 14)), 460);
+                Accessory: press, MinHeight: 56, TitleSize: 14)), SetupParts.FormWidth);
     }
 
     /// <summary>

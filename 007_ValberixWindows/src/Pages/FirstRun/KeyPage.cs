@@ -17,8 +17,8 @@ namespace Valberix.Windows.Pages.FirstRun;
 internal sealed class KeyPage : IStepView
 {
     private readonly StepHost host;
-    private readonly StepColumn column = new(460) { Mark = StepMarks.Network() };
-    private readonly StackPanel steps = SetupParts.Steps(SetupScreens.KeySteps, 380, "first-run-key-steps");
+    private readonly StepColumn column = new(StepLook.Width) { Mark = StepMarks.Network() };
+    private readonly StackPanel steps = SetupParts.Steps(SetupScreens.KeySteps, StepLook.FieldWidth, "first-run-key-steps");
     private readonly PasteField paste;
     private readonly PolicyLinesBox policy = new();
     private readonly TextBlock warning = StepControls.Warning("");

@@ -10,7 +10,7 @@ namespace Valberix.Windows.Pages.FirstRun;
 internal sealed class NamePage : IStepView
 {
     private readonly StepHost host;
-    private readonly StepColumn column = new(460);
+    private readonly StepColumn column = new(StepLook.Width);
     private readonly StepField field = new("Name", "first-run-name");
     private readonly TextBlock label = StepLook.Words("Manager name", Look.Muted, 15, 21, false);
     private readonly Button next = StepControls.Primary("Continue", "first-run-name-continue");

@@ -10,7 +10,7 @@ namespace Valberix.Windows.Pages.FirstRun;
 internal sealed class NetworkPage : IStepView
 {
     private readonly StepHost host;
-    private readonly StepColumn column = new(460) { Mark = StepMarks.Network() };
+    private readonly StepColumn column = new(StepLook.Width) { Mark = StepMarks.Network() };
     private readonly Button connect = StepControls.Primary("Connect Tailscale", "first-run-network-connect");
     private readonly TextBlock signIn = StepLook.Words("Sign in to Tailscale to continue.", Look.Muted, 15, 21, false);
     private readonly Button again = StepControls.Link("Open Tailscale again", "first-run-network-again");

@@ -19,7 +19,7 @@ internal sealed class ProviderPage : IStepView
     private static readonly Dictionary<string, ImageSource?> Logos = [];
 
     private readonly StepHost host;
-    private readonly StepColumn column = new(460);
+    private readonly StepColumn column = new(StepLook.Width);
     private readonly Grid cards = new() { RowSpacing = 8 };
     private string? shownFor;
     private string? markFor;

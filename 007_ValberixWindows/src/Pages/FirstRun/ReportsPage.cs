@@ -12,7 +12,7 @@ namespace Valberix.Windows.Pages.FirstRun;
     internal sealed class ReportsPage : IStepView
     {
         readonly StepHost host;
-        readonly StepColumn column = new(700);
+        readonly StepColumn column = new(StepLook.ReportsWidth);
         readonly Grid cards = new() { ColumnSpacing = 14 };
         readonly TextBlock later = StepLook.Words("", Look.Muted, 15);
         (bool Sends, bool None)? marked;

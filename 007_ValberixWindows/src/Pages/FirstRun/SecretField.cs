@@ -18,7 +18,7 @@ internal sealed class SecretField : Grid
 
     public SecretField(string placeholder, string id)
     {
-        Width = 380;
+        Width = StepLook.FieldWidth;
         Height = 34;
         HorizontalAlignment = HorizontalAlignment.Center;
         frame = new Border { CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(1) };

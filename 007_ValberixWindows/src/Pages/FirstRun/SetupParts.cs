@@ -71,7 +71,7 @@ internal static class SetupParts
     /// Each line may carry an inline [link](url); an address the link rule does not allow
     /// is shown as plain text.
     /// </remarks>
-    public static StackPanel Steps(IReadOnlyList<string> lines, double width = 380, string? id = null, System.Action? open = null)
+    public static StackPanel Steps(IReadOnlyList<string> lines, double width = StepLook.FieldWidth, string? id = null, System.Action? open = null)
     {
         var panel = new StackPanel { Width = width, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
         for (var i = 0; i < lines.Count; i++)

@@ -242,7 +242,7 @@ internal sealed class StepField : Grid
     public StepField(string placeholder, string id)
     {
         // Fixed size. The 2-unit focus line sits on the frame's bottom edge inside these 34 units.
-        Width = 380;
+        Width = StepLook.FieldWidth;
         Height = 34;
         HorizontalAlignment = HorizontalAlignment.Center;
         frame = new Border

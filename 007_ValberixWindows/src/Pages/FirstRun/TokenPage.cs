@@ -16,7 +16,7 @@ namespace Valberix.Windows.Pages.FirstRun;
 internal sealed class TokenPage : IStepView
 {
     private readonly StepHost host;
-    private readonly StepColumn column = new(width: 460);
+    private readonly StepColumn column = new(width: StepLook.Width);
     private readonly BuildView build;
     private readonly FleetSelect hubSelect = new("first-run-fleet-hub");
     private readonly FleetSelect managersSelect = new("first-run-fleet-manager");
@@ -93,7 +93,7 @@ internal sealed class TokenPage : IStepView
                 SetupControl? steps = screen.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.Steps);
                 SetupControl? input = screen.Controls.FirstOrDefault(c => c.Kind == SetupControlKind.Paste);
                 if (steps?.Lines is { } lines)
-                    column.Controls.Children.Add(SetupParts.Steps(lines, 380, steps.Id));
+                    column.Controls.Children.Add(SetupParts.Steps(lines, StepLook.FieldWidth, steps.Id));
                 if (input is not null)
                 {
                     bool managers = shown.Mode == TokenMode.ManagersToken;

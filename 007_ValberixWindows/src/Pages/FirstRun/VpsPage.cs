@@ -12,7 +12,7 @@ namespace Valberix.Windows.Pages.FirstRun;
 internal sealed class VpsPage : IStepView
 {
     private readonly StepHost host;
-    private readonly StepColumn column = new(460);
+    private readonly StepColumn column = new(StepLook.Width);
     private readonly StepField address = new("Address", "first-run-vps-address");
     private readonly SecretField password = new("Password", "first-run-vps-password");
     private readonly SecretField passphrase = new("Passphrase", "first-run-vps-passphrase");
@@ -88,7 +88,7 @@ internal sealed class VpsPage : IStepView
         void Flush()
         {
             if (rows.Count == 0) return;
-            column.Controls.Children.Add(SetupParts.Card(rows.ToList(), 460));
+            column.Controls.Children.Add(SetupParts.Card(rows.ToList(), SetupParts.FormWidth));
             rows.Clear();
         }
         foreach (var c in s.Controls)

@@ -22,7 +22,7 @@ internal sealed class WelcomePage : IStepView {
     /// the same agent.
     /// </summary>
     private readonly StepHost host;
-    private readonly StackPanel column = new() { Width = 800, HorizontalAlignment = HorizontalAlignment.Center };
+    private readonly StackPanel column = new() { Width = StepLook.WelcomeWidth, HorizontalAlignment = HorizontalAlignment.Center };
     private readonly Grid teamRoom = new() { HorizontalAlignment = HorizontalAlignment.Center };
     private readonly Canvas team = new();
     private readonly StackPanel words = new();
@@ -205,7 +205,7 @@ internal sealed class WelcomePage : IStepView {
         if (column.XamlRoot is { } window && window.Size.Height > 0) {
             // An unbounded height gives the words their natural DesiredSize; 800 stands in for the
             // column width before layout.
-            words.Measure(new(column.ActualWidth > 0 ? column.ActualWidth : 800, double.PositiveInfinity));
+            words.Measure(new(column.ActualWidth > 0 ? column.ActualWidth : StepLook.WelcomeWidth, double.PositiveInfinity));
             // The room is the window height less a fixed 176.
             height = window.Size.Height - 48 - 128;
             above = title.DesiredSize.Height + sentence.DesiredSize.Height + way.DesiredSize.Height + addThisPc.DesiredSize.Height;
