@@ -326,7 +326,7 @@ public sealed class AgentServerStep
                 try
                 {
                     if (settings.Tailscale.IsHeld)
-                        authKey = await settings.Tailscale.AuthKeyAsync(target.Host, 900).ConfigureAwait(false);
+                        authKey = await settings.Tailscale.AuthKeyAsync(target.Host, TailscaleApi.KeyLifeSeconds).ConfigureAwait(false);
                 }
                 catch (FleetKeyException exception)
                 {

@@ -1054,7 +1054,7 @@ public sealed partial class SetupStore : IDisposable
                 try
                 {
                     if (settings.Tailscale.IsHeld)
-                        authKey = await settings.Tailscale.AuthKeyAsync("hub", 900, cancel).ConfigureAwait(false);
+                        authKey = await settings.Tailscale.AuthKeyAsync("hub", TailscaleApi.KeyLifeSeconds, cancel).ConfigureAwait(false);
                 }
                 catch (FleetKeyException error) { keyRefused = error; }
                 InstallPlan plan = InstallPlan.Hub(target, "https://github.com/valberix/valberix.git", authKey,
@@ -1269,7 +1269,7 @@ public sealed partial class SetupStore : IDisposable
                 // A refused fleet key is swallowed only when the join line carries tags. Otherwise
                 // it reaches the outer catch and stops the join.
                 if (settings.Tailscale.IsHeld)
-                    authKey = await settings.Tailscale.AuthKeyAsync(target.Host, 900, cancel).ConfigureAwait(false);
+                    authKey = await settings.Tailscale.AuthKeyAsync(target.Host, TailscaleApi.KeyLifeSeconds, cancel).ConfigureAwait(false);
             }
             catch (FleetKeyException error) when (NetworkSignIn.Tags(line).Count > 0)
             {

@@ -1084,7 +1084,7 @@ public sealed partial class AddServerModel : IDisposable
                     try
                     {
                         if (settings.Tailscale.IsHeld)
-                            authKey = await settings.Tailscale.AuthKeyAsync(target.Host, 900, ends).ConfigureAwait(false);
+                            authKey = await settings.Tailscale.AuthKeyAsync(target.Host, TailscaleApi.KeyLifeSeconds, ends).ConfigureAwait(false);
                     }
                     catch (FleetKeyException error)
                     {
