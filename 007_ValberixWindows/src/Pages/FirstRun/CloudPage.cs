@@ -9,7 +9,7 @@ namespace Valberix.Windows.Pages.FirstRun;
 /// <summary>Choosing where the servers live: one card per way, three to a row. "Another VPS" lives here too; the card set swells to more rows then.</summary>
 internal sealed class CloudPage : IStepView {
     private readonly StepHost host;
-    private readonly StepColumn column = new(540) { Mark = SetupParts.QuietMark() };
+    private readonly StepColumn column = new(StepLook.CardsWidth) { Mark = SetupParts.QuietMark() };
     private readonly Grid cards = new() { ColumnSpacing = 14, RowSpacing = 14 };
     private bool drawn;
 
@@ -36,7 +36,7 @@ internal sealed class CloudPage : IStepView {
             var provider = CloudProviders.FromRaw(c.Id["first-run-cloud-".Length..]);
             FrameworkElement glyph = provider is { } pv ? SetupParts.CloudTile(pv, 34) : SetupParts.ServerCardTile();
             glyph.HorizontalAlignment = HorizontalAlignment.Left;
-            var lift = Look.Words(c.Words, 15, 20, (Brush?)null, semibold: true);
+            var lift = Look.Words(c.Words, 15, 20, null, semibold: true);
             var line = Look.Words(c.Line ?? "", 15, 20, Look.Muted);
             glyph.Margin = new Thickness(0, 0, 0, 14);
             var card = StepControls.Card(new StackPanel { Padding = new Thickness(18), Children = { glyph, lift, line } }, c.Words, c.Id, minHeight: 104);

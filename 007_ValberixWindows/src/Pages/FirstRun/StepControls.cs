@@ -242,7 +242,7 @@ internal sealed class StepField : Grid
     public StepField(string placeholder, string id)
     {
         // Fixed size. The 2-unit focus line sits on the frame's bottom edge inside these 34 units.
-        Width = 380;
+        Width = StepLook.FieldWidth;
         Height = 34;
         HorizontalAlignment = HorizontalAlignment.Center;
         frame = new Border
@@ -453,7 +453,7 @@ internal static class StepMarks
     /// <summary>A faint white ring drawn as fine round dots.</summary>
     public static Ellipse NextRing(double side)
     {
-        Ellipse ring = new()
+        return new Ellipse
         {
             Width = side,
             Height = side,
@@ -462,7 +462,6 @@ internal static class StepMarks
             StrokeDashArray = new DoubleCollection { 0.06666666666666667, 3.466666666666667 },
             StrokeDashCap = PenLineCap.Round
         };
-        return ring;
     }
 
     /// <summary>Two upward chevrons in any brush.</summary>
