@@ -207,7 +207,7 @@ public sealed class InstallFolder
             {
                 SetCurrent(running.Build);
                 Log(who, $"build {running.Line} had its first good start (its window drew, and the store read its folder): it is current" +
-                         (was is { } was0 ? $", and build {was0} is previous" : ""));
+                         (was is { } previous ? $", and build {previous} is previous" : ""));
             }
             // Also true when the build was already current and nothing was written.
             landed = true;

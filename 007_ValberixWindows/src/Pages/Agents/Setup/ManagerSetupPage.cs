@@ -32,7 +32,7 @@ internal sealed class ManagerSetupPage : Grid {
     private readonly Action changed;
     private readonly StepProgress progress = new();
     private readonly Grid room = new();
-    private readonly StepColumn column = new(460);
+    private readonly StepColumn column = new(StepLook.Width);
     private readonly ScrollViewer scroll;
     private readonly Button back;
     private readonly List<Button> cardButtons = [];
@@ -305,10 +305,10 @@ internal sealed class ManagerSetupPage : Grid {
                     column.Controls.Children.Add(bar);
                     break;
                 case SetupControlKind.Steps:
-                    column.Controls.Children.Add(SetupParts.Steps(control.Lines ?? [], 380, control.Id, OpenSignIn));
+                    column.Controls.Children.Add(SetupParts.Steps(control.Lines ?? [], StepLook.FieldWidth, control.Id, OpenSignIn));
                     break;
                 case SetupControlKind.Paste:
-                    paste = kept != null && keptOf is (var kid, var kwords) && kid == control.Id && kwords == control.Words
+                    paste = kept != null && keptOf is (var keptId, var keptWords) && keptId == control.Id && keptWords == control.Words
                         ? kept
                         : control.Id == "add-server-tailscale-key"
                         ? new PasteField(control.Words, control.Id, t => t.StartsWith("tskey-api-", StringComparison.Ordinal), key => _ = setup.Server?.SendKeyAsync(key))
@@ -372,7 +372,7 @@ internal sealed class ManagerSetupPage : Grid {
             grid.ColumnDefinitions.Add(new ColumnDefinition());
             var button = StepControls.Card(
                 StepControls.CardLine(provider is not null ? ProviderPage.Logo(provider, 28, 7)
-                    : cloud is { } pv ? SetupParts.CloudTile(pv, 28) : SetupParts.ServerCardTile(), card.Words, card.Marked, card.Line),
+                    : cloud is { } cloudProvider ? SetupParts.CloudTile(cloudProvider, 28) : SetupParts.ServerCardTile(), card.Words, card.Marked, card.Line),
                 card.Words,
                 card.Id);
             button.IsEnabled = !busy;
