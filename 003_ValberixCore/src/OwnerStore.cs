@@ -452,7 +452,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     Task<string?> SendQuestionsAsync(long need, IReadOnlyList<int> pressed)
     {
         var item = State.Fleet?.Needs.FirstOrDefault(n => n.Id == need);
-        var questions = item != null ? CardQuestions.Drawn(State, item) : (IReadOnlyList<CardQuestion>)Array.Empty<CardQuestion>();
+        var questions = item != null ? CardQuestions.Drawn(State, item) : Array.Empty<CardQuestion>();
         // The presses are checked again against the card as it is at send time.
         if (item == null || questions.Count != pressed.Count || CardQuestions.Ends(questions, pressed[0])
             || pressed.Select((k, i) => k >= 0 && k < questions[i].Options.Count).Any(ok => !ok))

@@ -1550,7 +1550,7 @@ public static partial class Screens
         bool ended = row.EndedWithoutResult(task.Attempt, stopped);
         var children = row.Subagent is not null && evt.ToolKey is { } toolKey && activity is not null
             ? ActivityTimeline.Children(activity.Rows, toolKey)
-            : (IReadOnlyList<ActivityRow>)Array.Empty<ActivityRow>();
+            : Array.Empty<ActivityRow>();
         return new StepRowModel(key,
             row.Subagent is not null ? StepSymbol.Subagent : StepWords.Symbol(evt.Kind),
             row.Subagent?.Name ?? StepWords.ToolTitle(evt.Title),

@@ -1522,7 +1522,7 @@ public sealed class SharedLinkEngine
 
         // Reads a big-endian 32-bit value. A first byte of 128 or more makes it negative, which
         // the width < 1 and height < 1 tests then reject.
-        int Side(int at) => (int)png[at] << 24 | png[at + 1] << 16 | png[at + 2] << 8 | png[at + 3];
+        int Side(int at) => png[at] << 24 | png[at + 1] << 16 | png[at + 2] << 8 | png[at + 3];
         var width = Side(16);
         // Height is read only once the width has passed, and both must lie in 1..128.
         if (width < 1 || width > LogoSide || Side(20) is var height && (height < 1 || height > LogoSide))

@@ -47,9 +47,9 @@ public sealed record SharedLinkJoinAgent
         // nesting deeper.
         RuntimeHelpers.EnsureSufficientExecutionStack();
         builder.Append("Words = ");
-        builder.Append((object)Words);
+        builder.Append(Words);
         builder.Append(", AI = ");
-        builder.Append((object)AI);
+        builder.Append(AI);
         return true;
     }
 }
