@@ -73,7 +73,7 @@ internal sealed class StoreView
                 ).AtHand;
             }
         }
-        var viewed = new StoreView
+        return new StoreView
         {
             Pane = Screens.Pane(s, Page.Tasks, now, context),
             Line = Screens.Line(s, now),
@@ -99,7 +99,6 @@ internal sealed class StoreView
             Settings = Screens.Settings(s, "", now, context),
             Search = s.Search,
         };
-        return viewed;
     }
 
     /// <summary>Which parts differ between this view and an earlier one, and

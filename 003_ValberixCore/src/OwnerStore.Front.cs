@@ -214,11 +214,10 @@ public sealed partial class OwnerStore : IAsyncDisposable
     double UntilRead()
     {
         var current = State;
-        var delay = LiveChanges.UntilRead(
+        return LiveChanges.UntilRead(
             lastReadUptime,
             clock.Uptime,
             current.OpenChat is null && current.OpenTask is null && current.Pending is null ? 30 : 10);
-        return delay;
     }
 
     public void OpenChat(string agent)

@@ -580,7 +580,7 @@ public static partial class Screens
             // The recommended words are put first, so every other label moves down by one.
             replies = new[] { rWords }.Concat(replies).ToList();
         }
-        var shown = new OptionsModel
+        return new OptionsModel
         {
             Kind = kind,
             Labels = ValueList.Of(replies),
@@ -595,7 +595,6 @@ public static partial class Screens
             RecommendedMark = recommended is null
                 ? null : MarkLook.Of(s.MarkOf(need.By), AgentState.Online),
         };
-        return shown;
     }
 
     static AnswerBoxModel AnswerBox(StoreState s, OwnerNeed need)
