@@ -48,6 +48,6 @@ public sealed record AnswerBoxModel
     public static bool CanSend(StoreState s, DateTimeOffset now, long need, string text, int files,
         bool filesWait = false, bool held = false, bool wordsOnly = false) =>
         s.CanWrite(OutboxScope.Need(need), now) && !filesWait && !held &&
-        new System.Globalization.StringInfo(text.Trim()).LengthInTextElements is <= 16000 and var n &&
+        new System.Globalization.StringInfo(text.Trim()).LengthInTextElements is <= StoreState.TextLimit and var n &&
         (n > 0 || (files > 0 && !wordsOnly));
 }

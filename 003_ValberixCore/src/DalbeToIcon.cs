@@ -21,7 +21,7 @@ public sealed record DalbeToIcon(
         this with
         {
             Parts = Parts
-                .Select(p => p with { Data = SvgPath.Write(SvgPath.Mirrored(SvgPath.Parse(p.Data), 24.0)) })
+                .Select(p => p with { Data = SvgPath.Write(SvgPath.Mirrored(SvgPath.Parse(p.Data), DalbeToIcons.Side)) })
                 .ToArray(),
         };
 }

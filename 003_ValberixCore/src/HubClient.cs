@@ -105,7 +105,7 @@ public sealed class HubClient : IDisposable
         if (etag != null) request.Headers.TryAddWithoutValidation("If-None-Match", etag);
         request.Headers.TryAddWithoutValidation(DrawsHeader, string.Join(",", Draws));
         Answer answer;
-        try { answer = await this.SendAsync(request, limit: 2_000_000, this.options.RequestTimeout, cancel, allow304: true); }
+        try { answer = await this.SendAsync(request, limit: HubDecode.SnapshotLimit, this.options.RequestTimeout, cancel, allow304: true); }
         catch (HubException e) when (e.Kind == HubErrorKind.Refusal && e.Status == 404)
         {
             // a hub that does not offer the phone routes refuses this read at the route
@@ -133,7 +133,7 @@ public sealed class HubClient : IDisposable
         // exactly.
         if (since is { } after) query.Add(("since", after.ToString("R", CultureInfo.InvariantCulture)));
         using var request = Request(HttpMethod.Get, hub, "ui/mobile/chat/" + agent, key, query);
-        var answer = await this.SendAsync(request, limit: 1_000_000, this.options.RequestTimeout, cancel);
+        var answer = await this.SendAsync(request, limit: HubDecode.ChatLimit, this.options.RequestTimeout, cancel);
         return HubDecode.ChatPage(answer.Body, database, agent);
     }
 
@@ -146,7 +146,7 @@ public sealed class HubClient : IDisposable
         if (id <= 0 || since < 0) throw HubException.InvalidResponse("GET /ui/mobile/task", "not a task and a cursor", null);
         using var request = Request(HttpMethod.Get, hub, $"ui/mobile/task/{id}", key,
             [("db", database), ("since", since.ToString(CultureInfo.InvariantCulture))]);
-        var answer = await this.SendAsync(request, limit: 2_000_000, this.options.RequestTimeout, cancel);
+        var answer = await this.SendAsync(request, limit: HubDecode.TaskLimit, this.options.RequestTimeout, cancel);
         return HubDecode.TaskPage(answer.Body, database, id);
     }
 
@@ -258,7 +258,7 @@ public sealed class HubClient : IDisposable
         Uri hub, string key, string database, string path, CancellationToken cancel = default)
     {
         using var request = Request(HttpMethod.Get, hub, "ui/knowledge", key, [("db", database), ("path", path)]);
-        var answer = await this.SendAsync(request, limit: 8_388_608, this.options.KnowledgeTimeout, cancel);
+        var answer = await this.SendAsync(request, limit: HubDecode.KnowledgeLimit, this.options.KnowledgeTimeout, cancel);
         return HubDecode.Knowledge(answer.Body, database, path);
     }
 
@@ -278,7 +278,7 @@ public sealed class HubClient : IDisposable
             [("db", database), ("since", since.Text), ("wait", seconds_)]);
         try
         {
-            var answer = await this.SendAsync(request, limit: 4096, this.options.WaitTimeout, cancel);
+            var answer = await this.SendAsync(request, limit: HubDecode.WaitLimit, this.options.WaitTimeout, cancel);
             return HubDecode.Wait(answer.Body, database);
         }
         catch (HubException e) when (e.Kind == HubErrorKind.Refusal && e.Status == 409)
@@ -1012,7 +1012,7 @@ public sealed class HubClient : IDisposable
             throw HubException.InvalidResponse("GET /ui/tasks/events", "not a task and a cursor", null);
         // Out-of-range limits are clamped, not refused. For example, 0 becomes 1 and 900 becomes
         // 500.
-        limit = Math.Clamp(limit, 1, 500);
+        limit = Math.Clamp(limit, 1, TaskEventPage.Most);
         using var request = Request(HttpMethod.Get, hub,
             $"ui/tasks/{task}/events", key,
             [("db", database), ("after", after.ToString(CultureInfo.InvariantCulture)),

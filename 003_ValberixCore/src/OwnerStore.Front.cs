@@ -42,7 +42,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     double lastWholeRead = double.NegativeInfinity;
     readonly HashSet<string> indexedChats = new();
     readonly HashSet<string> chatsAgain = new();
-    int windowSize = 60;
+    int windowSize = Screens.EarlierStep;
 
     internal OwnerStore(StoreSettings settings, HubClient client)
     {
@@ -226,7 +226,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         {
             // Switching agents resets the window to 60. Reopening the same agent keeps a window
             // that was enlarged.
-            if (agent != windowAgent) windowSize = 60;
+            if (agent != windowAgent) windowSize = Screens.EarlierStep;
             windowAgent = agent;
         }
         Update(x => x with { OpenChat = agent });
@@ -436,7 +436,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 && !restart;
             // A full read with fewer than 30 items holds the whole history; for example, 12 items
             // means whole. Incremental reads keep the earlier flag.
-            whole = since is null ? page.Items.Count < 30 || whole : whole;
+            whole = since is null ? page.Items.Count < StoreState.ChatFirstPage || whole : whole;
             var latest = new Dictionary<string, MobileChatItem>();
             // When a page repeats an id, the later entry wins.
             foreach (var item in page.Items) latest[item.Id] = item;

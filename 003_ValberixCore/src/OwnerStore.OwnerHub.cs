@@ -191,7 +191,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     /// </summary>
     public async Task<OwnerAnswer<T>?> OwnerGetAsync<T>(
         string route, JsonTypeInfo<T> type, IReadOnlyList<(string Name, string Value)>? query = null,
-        int limit = 16 * 1024 * 1024, CancellationToken cancel = default)
+        int limit = HubClient.OwnerReadLimit, CancellationToken cancel = default)
         where T : class
     {
         var call = Call() ?? throw new InvalidOperationException("this PC is not the owner's computer of a hub that it read");
@@ -215,7 +215,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     public async Task<OwnerAnswer<T>?> OwnerGetAsync<T>(
         OwnerCall call, string route, JsonTypeInfo<T> type,
         IReadOnlyList<(string Name, string Value)>? query = null,
-        int limit = 16 * 1024 * 1024, CancellationToken cancel = default)
+        int limit = HubClient.OwnerReadLimit, CancellationToken cancel = default)
         where T : class =>
         Regenerated(await client.OwnerGetAsync(call, route, type, query, limit, cancel));
 

@@ -141,7 +141,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             // a hub-change failure, and a stored one only when it came from another place or is
             // older than 2700 (Created 1000, Time 3701 gives 2701, so it is re-uploaded).
             if ((fresh.File is not null || fresh.Failure != "Not sent. The hub connection changed.") &&
-                (fresh.File is not { } kept || fresh.Place == here && fleet.Time - kept.Created <= 2700)) continue;
+                (fresh.File is not { } kept || fresh.Place == here && fleet.Time - kept.Created <= StoreState.UploadStaysFor)) continue;
             // Stop if the hub place changed during earlier uploads in this loop.
             if (State.FilesPlace != here) return "Not sent. The hub connection changed.";
             var cleared = false;

@@ -424,7 +424,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
 
     private int WindowLimit(string agent)
     {
-        int shown = agent == windowAgent ? windowSize : 60;
+        int shown = agent == windowAgent ? windowSize : Screens.EarlierStep;
         // One row more than shown is read. int.MaxValue is kept as it is, so adding one cannot
         // overflow.
         return shown >= int.MaxValue ? shown : shown + 1;

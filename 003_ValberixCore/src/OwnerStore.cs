@@ -300,7 +300,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 // and non-empty text. Length is counted in text elements, so 16000 limits what is
                 // seen, not UTF-16 chars.
                 if (drawn.Count == 0 || answer.Pressed.Count >= drawn.Count ||
-                    answer.Words.Length == 0 || new StringInfo(answer.Words).LengthInTextElements > 16000)
+                    answer.Words.Length == 0 || new StringInfo(answer.Words).LengthInTextElements > StoreState.TextLimit)
                     return null;
                 return PendingRequest.New(hub, database, settings.ClientLabel, answer.Words, item.Id,
                     null, null, null, null, null, null, null, null,

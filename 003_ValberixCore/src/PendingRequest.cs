@@ -115,7 +115,7 @@ public sealed record PendingRequest
             case { Kind: "need_clarify" } c:
                 string question = NormalizedOwnerText(Text);
                 if (c.Target <= 0 || question.Length == 0 ||
-                    NeedClarify.Length(question) > 2000)
+                    NeedClarify.Length(question) > NeedClarify.Most)
                     throw new OutboxException(OutboxException.Problem.InvalidRecord);
                 fields["text"] = question;
                 break;

@@ -494,7 +494,7 @@ public static partial class Screens
             Given = s.ClarifyGiven.GetValueOrDefault(need.Id),
             Placeholder = "Message to " + s.Names.Label(need.By), KeyHold = held,
             CanSend = began && s.CanWrite(OutboxScope.Need(need.Id), now)
-                && text.Length > 0 && NeedClarify.Length(text) <= 2000
+                && text.Length > 0 && NeedClarify.Length(text) <= NeedClarify.Most
                 && !s.AnswersTaken.ContainsKey(need.Id) && held is null,
         };
     }
@@ -606,7 +606,7 @@ public static partial class Screens
         (string, bool)? note = s.StorageError is { } error ? (error, true)
             : s.FileError is { } fileError ? (fileError, true)
             : s.FileWaitWords(scope) is { } wait ? wait
-            : typed > 16000 ? ("Use no more than 16,000 characters.", true)
+            : typed > StoreState.TextLimit ? ("Use no more than 16,000 characters.", true)
             : typed <= 15500 ? null
             : (typed.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " of 16,000 characters", false);
         return new AnswerBoxModel
@@ -723,7 +723,7 @@ public static partial class Screens
         {
             (note, warning) = wait;
         }
-        else if (typed > 16000)
+        else if (typed > StoreState.TextLimit)
         {
             note = "Use no more than 16,000 characters.";
             warning = true;
@@ -746,7 +746,7 @@ public static partial class Screens
             PlusHover = AttachWords.PlusHover(s.Staged.GetValueOrDefault(scope)?.Count ?? 0),
             Note = note, NoteIsWarning = warning,
             CanSend = canChat && s.CanWrite(s.ChatScope(agent), now) && !filesWait
-                && typed <= 16000 && (typed > 0 || files.Count > 0) && held is null,
+                && typed <= StoreState.TextLimit && (typed > 0 || files.Count > 0) && held is null,
             SendHover = "Send this message to " + s.Names.Label(agent),
         };
     }

@@ -81,7 +81,7 @@ public sealed partial record StoreState
         {
             if (!SendingScopes.Contains(scope) || lane[0].Refusal is not null) return false;
             if (scope.Kind == "need" && lane.Any(r => r.NeedId == scope.Id)) return false;
-            return lane.Count < 32;
+            return lane.Count < Outbox.MaxPerScopeDepth;
         }
         if (SendingScopes.Contains(scope)) return true;
         // With a single Pending in the same scope, writing is allowed only while it sends, is not

@@ -1344,9 +1344,9 @@ public sealed class SharedLinkEngine
         }
 
         // Keeps the newest 2000: at 2050 messages, the oldest 50 are removed.
-        if (conversation.Messages.Count > 2000)
+        if (conversation.Messages.Count > SharedConversation.Kept)
         {
-            conversation.Messages.RemoveRange(0, conversation.Messages.Count - 2000);
+            conversation.Messages.RemoveRange(0, conversation.Messages.Count - SharedConversation.Kept);
         }
 
         conversation.Replying = message.Flag("replying") == true;

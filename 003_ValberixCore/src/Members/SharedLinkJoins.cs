@@ -80,7 +80,7 @@ internal sealed class SharedLinkJoinCode(string lookup, string code)
     /// HelloGaps[0] and hello 9 waits HelloGaps[5].
     /// </summary>
     public DateTimeOffset HelloAt => LastHello is { } last && Hellos > 0 ?
-        last + SharedLinkJoins.HelloGaps[Math.Min(Hellos, 6) - 1]
+        last + SharedLinkJoins.HelloGaps[Math.Min(Hellos, SharedLinkJoins.HellosMost) - 1]
         : DateTimeOffset.MinValue;
 
     public void End(SharedLinkCodeLine? line, DateTimeOffset now, bool keepPair = false)

@@ -55,7 +55,7 @@ public sealed class SharedLinkMessage
         {
             // Nesting past 32 makes the parser throw JsonException, which the catch below turns
             // into null.
-            using var document = JsonDocument.Parse(sheet, new JsonDocumentOptions { MaxDepth = 32 });
+            using var document = JsonDocument.Parse(sheet, new JsonDocumentOptions { MaxDepth = SharedLinkWire.DepthMost });
             // Clone is needed because the document is disposed when the using ends, which would
             // leave RootElement unreadable. An array, string or other non-object root gives null.
             return document.RootElement.ValueKind == JsonValueKind.Object

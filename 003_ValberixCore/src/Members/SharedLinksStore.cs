@@ -121,8 +121,8 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
         }
         // The disk is read outside the gate. The same limit, 14 KiB large or 12 KiB small, bounds
         // both the read and the check.
-        var bytes = ReadFile(Path.Combine(LinkFolder(id), large ? "logo128.png" : "logo.png"), large ? 14 * 1024 : 12 * 1024);
-        return bytes is not null && SharedLinkEngine.LogoPng(Convert.ToBase64String(bytes), large ? 14 * 1024 : 12 * 1024) is not null ? bytes : null;
+        var bytes = ReadFile(Path.Combine(LinkFolder(id), large ? "logo128.png" : "logo.png"), large ? SharedLinkEngine.Logo128Bytes : SharedLinkEngine.LogoBytes);
+        return bytes is not null && SharedLinkEngine.LogoPng(Convert.ToBase64String(bytes), large ? SharedLinkEngine.Logo128Bytes : SharedLinkEngine.LogoBytes) is not null ? bytes : null;
     }
 
     /// <summary>A member's answer to a request of theirs, if it came back (M1640 §8.5).</summary>
