@@ -11,7 +11,7 @@ namespace Valberix.Core;
 public sealed partial class OwnerStore : IAsyncDisposable
 {
     /// <summary>The words a press is settled with when it could not go.</summary>
-    static class Settings
+    static class PressWords
     {
         public const string ChoiceNotDelivered = "The earlier choice was not sent. Press it again.";
         public const string PressRefused = "The hub cannot take this choice now. It goes as soon as the hub answers.";

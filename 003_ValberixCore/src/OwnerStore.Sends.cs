@@ -196,7 +196,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             HoldPress(need, choice);
             return Task.CompletedTask;
         }
-        Update(x => x.PressBrowseDropped ? x.WithMessage(Settings.ChoiceNotDelivered) : x with { Failure = Settings.PressRefused });
+        Update(x => x.PressBrowseDropped ? x.WithMessage(PressWords.ChoiceNotDelivered) : x with { Failure = PressWords.PressRefused });
         var cancel = new CancellationTokenSource();
         var token = cancel.Token;
         // Continuations run asynchronously, not inline on the polling thread that completes it.

@@ -1824,13 +1824,13 @@ public static partial class Screens
         var agents = (fleet?.Agents ?? []).Where(a => words.Length == 0 || s.Names.Matches(a.Name, words, culture))
             .Select(a =>
             {
-                var s1 = s.StatusOf(a.Name, now);
+                var status = s.StatusOf(a.Name, now);
                 var (waiting, _) = WaitingRequest(s, a);
                 return waiting is null
                     ? new SearchAgentRow(a.Name, s.Names.Label(a.Name), ChatLine.Preview(a.Name, a.Last, fleet!.Tasks, fleet.UiFeatures),
-                        MarkLook.Of(s.MarkOf(a.Name), s1.MarkState)) { Role = s.Names.Role(a.Name) }
+                        MarkLook.Of(s.MarkOf(a.Name), status.MarkState)) { Role = s.Names.Role(a.Name) }
                     : new SearchAgentRow(a.Name, s.Names.Label(a.Name), waiting.Title,
-                        MarkLook.Of(s.MarkOf(a.Name), s1.MarkState)) { NeedsYou = true, Role = s.Names.Role(a.Name) };
+                        MarkLook.Of(s.MarkOf(a.Name), status.MarkState)) { NeedsYou = true, Role = s.Names.Role(a.Name) };
             }).ToList();
         var raw = fleet is null ? new List<MobileTaskHead>() : s.AllTasks().OrderByDescending(t => Activity.ActivityTime(t)).ThenByDescending(t => t.Id).ToList();
         // An empty query lists every agent and the 20 most recent tasks. Otherwise titles match

@@ -170,10 +170,10 @@ public sealed record StoreChange
                 after.LaterTaken.GetValueOrDefault(id) != before.LaterTaken.GetValueOrDefault(id) ||
                 after.LaterTaken.ContainsKey(id) != before.LaterTaken.ContainsKey(id))
                 _ = needs.Add(id);
-        var tasks1 = new HashSet<long>();
+        var taskPages = new HashSet<long>();
         foreach (var (id, page) in after.TaskPages)
             if (!before.TaskPages.TryGetValue(id, out var was) || !was.Equals(page))
-                _ = tasks1.Add(id);
+                _ = taskPages.Add(id);
 
         // a send in flight is the request and its pickup together, the card
         // may be on that agent's chat screen, which is named by its own need
@@ -197,7 +197,7 @@ public sealed record StoreChange
                     else if (r.LaterNeed is { } later) _ = needs.Add(later);
                     // a command-addressed request sits on its target task's page
                     else if (r.Command is { } command)
-                        _ = tasks1.Add(command.Target);
+                        _ = taskPages.Add(command.Target);
                     else _ = chats.Add(r.Recipient ?? "manager");
                 }
             // While a send changes, every current agent's chat is refreshed as well.
@@ -217,7 +217,7 @@ public sealed record StoreChange
             before.Refreshing != after.Refreshing;
 
         return new StoreChange { Before = before, After = after,
-            Fleet = fleet, Agents = agents, Chats = chats, Needs = needs, Tasks = tasks, TaskPages = tasks1,
+            Fleet = fleet, Agents = agents, Chats = chats, Needs = needs, Tasks = tasks, TaskPages = taskPages,
             Connection = connection, Pending = pending };
     }
 
