@@ -1,10 +1,10 @@
 namespace Valberix.Core;
 
 /// What one chat message reads as, once the running checkout is laid over
-/// it (I-934): the body, delivered? seen? correction? and let me see them?
+/// it: the body, delivered? seen? correction? and let me see them?
 public sealed record ChatRow
 {
-    /// Stable identity for the list's scroll-position keep (I-1082): a user
+    /// Stable identity for the list's scroll-position keep: a user
     /// message keys as `u{serial}` (so a new message stops being the newest
     /// just by arriving), anything else by roll position.
     public string Key { get; init; } = "";
@@ -19,12 +19,12 @@ public sealed record ChatRow
     public string Text { get; init; } = "";
 
     /// text in words, with each run of tool work folded into a
-    /// collapsed block (I-1108).
+    /// collapsed block.
     public ValueList<MessageBlock> Blocks { get; init; } = ValueList<MessageBlock>.Empty;
     public double Time { get; init; }
     /// The clock slot, already in words — ago minutes or hours, else HH:mm.
     public string? TimeWords { get; init; }
-    /// The slot greys or relights on this shake (I-1055); a warning the
+    /// The slot greys or relights on this shake; a warning the
     /// first time an agent hears a mob message, neutral once holding.
     public bool SlotIsWarning { get; init; }
     /// <summary>
@@ -40,18 +40,18 @@ public sealed record ChatRow
     /// the copy button's
     /// tooltip (no-ui.md §Copy message).
     public string CopyWords => "Copy message";
-    /// The "✓ seen →" correction tag (I-936): on a user row, let me read
+    /// The "✓ seen →" correction tag: on a user row, let me read
     /// this as the correction it says it is.
     public bool Correction { get; init; }
-    /// The reading state (I-1100): a ringed "read" mark once the agent it
-    /// was Pushed to has the size it wrote (I-1096) — off Attention, since
-    /// a WriteResult arriving is the read event. "Pushed" (I-1107): the OS
+    /// The reading state: a ringed "read" mark once the agent it
+    /// was Pushed to has the size it wrote — off Attention, since
+    /// a WriteResult arriving is the read event. "Pushed": the OS
     /// clock told it over (HistorySnapshot§Pushed), and the unpushed state
     /// is bare Delivered — no word.
     public bool Read { get; init; }
     public bool Pushed { get; init; }
     /// The message's attached files, right of its bubble in the grid's
-    /// second column, one line each (I-929, I-1113). The dock shows what
+    /// second column, one line each. The dock shows what
     /// is held to ride the next send; the chat shows what the words say;
     /// the trash ride-along deletes the file itself.
     public ValueList<MessageAttachment> Files { get; init; } = ValueList<MessageAttachment>.Empty;
@@ -61,15 +61,15 @@ public sealed record ChatRow
     /// </summary>
     public RequestCard? Request { get; init; }
 
-    /// A receipt in this chat's hand (I-1068): whose hand wrote the agent's
+    /// A receipt in this chat's hand: whose hand wrote the agent's
     /// session line — His on a user message, Mine on one another agent
     /// wrote. "'s" after either corner's tag reads the corner as first or
-    /// third person (I-1080). Never Third on a row — that corner is the
+    /// third person. Never Third on a row — that corner is the
     /// floor's.
     public HandLook Hand { get; init; } = HandLook.His;
 }
 
-/// The one chat waiting tray in every corner's hand (I-1109): the sentence
+/// The one chat waiting tray in every corner's hand: the sentence
 /// blinking at the chat's end while output stays withheld without a click
 /// — delivered normally and auto-fire settings such as window focus, foreground window,
 /// screen in use, and idle (skip list §mode-holds).
@@ -85,11 +85,11 @@ public sealed record ChatModel
     public string Agent { get; init; } = "";
     public string Label { get; init; } = "";
     /// The post-colon role, exactly as the statement word carried it
-    /// (I-1114) — the name's architecture note; null before the agent
+    /// — the name's architecture note; null before the agent
     /// announces.
     public string? Role { get; init; }
     /// The identity line's trail after the name: " · " and the role, or
-    /// nothing before the agent announces one (I-1114).
+    /// nothing before the agent announces one.
     public string PillTrail => Role is null ? "" : " · " + Role;
 
     /// The chat head's statement line (shape.md §Pill mode) — mirrored:
@@ -103,10 +103,10 @@ public sealed record ChatModel
     /// </summary>
     public string PillWords { get; init; } = "";
 
-    /// The transcript in words (I-1071): each message once, in order —
+    /// The transcript in words: each message once, in order —
     /// delivered? seen? correction?
     public ValueList<ChatRow> Rows { get; init; } = ValueList<ChatRow>.Empty;
-    /// The held request, in this agent's hand (I-938). Never null past the
+    /// The held request, in this agent's hand. Never null past the
     /// shell: Line.Held, Shows the hold set.
     public WaitingLineModel Waiting { get; init; } = null!;
     public MarkLook WaitingMark { get; init; }
@@ -119,8 +119,8 @@ public sealed record ChatModel
     /// </summary>
     public string LoadingWords => "Reading…";
 
-    /// The head's "earlier news" trigger, in words (I-1051) — the sheet
-    /// it opens is ChatBackRead (I-1067); null where the pointed file's
+    /// The head's "earlier news" trigger, in words — the sheet
+    /// it opens is ChatBackRead; null where the pointed file's
     /// tail reads none.
     public string? Earlier { get; init; }
     /// The scroll-down arrow's tooltip (no-ui.md §Conversation).
@@ -137,7 +137,7 @@ public sealed record ChatModel
     /// The compose panel (no-ui.md §Conversation's compose panel — held words,
     /// attached files, voice, make-request).
     public ComposerModel Composer { get; init; } = new();
-    /// The panel behind the statement line (I-962, no-ui.md §Conversation's one plan —
+    /// The panel behind the statement line (no-ui.md §Conversation's one plan —
     /// the statement the bar's `?` opens): the words that do not move every
     /// refresh — the window title, the transcript pointer and when
     /// it was last written (a Gone transcript reads Ended and no mtime —

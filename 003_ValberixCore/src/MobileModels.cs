@@ -51,9 +51,9 @@ public sealed record ComputerAnswer(string? Markdown, string? Unavailable);
 /// names the last answer id the caller saw - nothing is ever lost.</summary>
 public sealed record WaitAnswer(string? Outcome, string? Answer, string? Task, string? Terminal, string? Last);
 
-/// <summary>What a send hands back: the answer id (VER-46), and the time the
+/// <summary>What a send hands back: the answer id, and the time the
 /// pane has been away - true once a send happened while the human's surface
-/// was not watching (VER-44's owed observation).</summary>
+/// was not watching.</summary>
 public sealed record SendReceipt(string? Answer, bool? Away);
 
 /// <summary>What a safety-control POST hands back: the durable clear/resume
@@ -129,12 +129,12 @@ public sealed record MobileAgent(
 /// several questions and/or files to read, collapsed into ONE record. The
 /// contract's field set only grows, never drops, renames or retypes. Paper and
 /// in-memory it is still shaped as the original grouping: the outbox backing
-/// stays byte-identical with the prior client (charter 2) and the durable page
-/// carries banked structured answers (PLAN-semistructure SS8, VER-4.2 sent
-/// leg). Exchange fields ride underneath that shape held; they are minted,
+/// stays byte-identical with the prior client and the durable page
+/// carries banked structured answers.
+/// Exchange fields ride underneath that shape held; they are minted,
 /// validated and retained but nothing produces them yet, so wire bytes and
 /// every consumer are unchanged by carrying them. [Question] is a single
-/// numeric literal - the contract says never a bare number in Dart (hub 0);
+/// numeric literal - the contract says never a bare number in Dart;
 /// the consuming edge narrows it to the id it echoes in an answer.
 /// [Kind] tells an owner ask from a delegated note. Absent fields stay
 /// absent on the wire.</summary>
@@ -267,23 +267,22 @@ public sealed record MessageAttachment(
 /// <summary>One unified-chat item - a chatted message or a reply. [Kind] is
 /// "message" or "reply"; [Sender] names the fleet that received the message /
 /// the reply authenticated as. [Answer], [Args], [Procedure], and [Refused]
-/// carry the sent needs-input leg (PLAN-4a §2/§4, VER-4.2): each names the
+/// carry the sent needs-input leg: each names the
 /// scope this message fulfilled - the need the human clicked Send on, or the
 /// exact outcome the answerer's program refused - matching the panel's
 /// owner.response / tool.denied / program.refused answer ids. [QuestionFor]
-/// names the persisted ask a reply answered (PLAN-semistructure SS8 "pinned
-/// before any array exists" + VER-4.2 numbering interlock), carried only when
+/// names the persisted ask a reply answered, carried only when
 /// the reply body exactly equals that ask's prompt and owns a captured marker
-/// (host VER-4.2, the generation fence); old replies without it stay
+/// (the generation fence); old replies without it stay
 /// interpretations of this sender's newest marker. [Pictures] carries the
 /// message's typed photo attachments - their handles first exist when the
-/// body is written, so the chat item gets them at delivery (hub VER-VIS
-/// section 5). Needs [TaskVisibility] on the paired client:
+/// body is written, so the chat item gets them at delivery.
+/// Needs [TaskVisibility] on the paired client:
 /// old clients tolerate it and ignore the tag when there is no header.
 /// [Injection] is nonnull when the computer delivered this send into a live
 /// agent's cockpit; null means held because no path opened, never accepted into a
-/// queue. [Delivery] carries the daemon's shared delivery fields (PLAN-record
-/// §4, VER-4.3's consumer; wire shape fixed by VER-138) - [State] is one of
+/// queue. [Delivery] carries the daemon's shared delivery fields
+/// - [State] is one of
 /// "delivered" / "refused" / "notsent", and an owner message refused because
 /// its receiving cockpit is stopped reads "refused" with [Reason]
 /// "unavailable", never as held or waiting. Null is honestly unknown yet, not

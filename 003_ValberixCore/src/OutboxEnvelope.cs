@@ -197,7 +197,7 @@ public sealed record MobileOutboxItem(long Id, System.Text.Json.JsonElement Add)
 
 /// <summary>Where the computer believes each of a hub's durable lanes sits, by
 /// bounded lane id. [Closed] marks a lane the computer hard-retired for good
-/// (VER-134's stale-install guard) - one the client has forgotten is not
+/// (the stale-install guard) - one the client has forgotten is not
 /// "behind" but permanently [past every op the computer will ever hold], so
 /// considering it again strands the device in an eternal
 /// nothing-will-ever-send resume.</summary>

@@ -49,7 +49,7 @@ public sealed record KeptEndedBlock(
     string State,
     double At);
 
-/// <summary>A device's response to one permission surface (PLAN-4b.md §8).
+/// <summary>A device's response to one permission surface.
 /// Every conforming type carries its surface id and its version back, the
 /// same discipline the blob envelopes hold.</summary>
 public sealed record TaskPermission(long? Version, long? Id, string? Surface);

@@ -125,7 +125,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
         return bytes is not null && SharedLinkEngine.LogoPng(Convert.ToBase64String(bytes), large ? SharedLinkEngine.Logo128Bytes : SharedLinkEngine.LogoBytes) is not null ? bytes : null;
     }
 
-    /// <summary>A member's answer to a request of theirs, if it came back (M1640 §8.5).</summary>
+    /// <summary>A member's answer to a request of theirs, if it came back (§8.5).</summary>
     public SharedLinkMessage? Answer(Guid id, string request)
     {
         lock (gate)
@@ -135,7 +135,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
         }
     }
 
-    /// <summary>Whether a member's request this machine waited on lost the team's patience (M1640 §8.9).</summary>
+    /// <summary>Whether a member's request this machine waited on lost the team's patience (§8.9).</summary>
     public bool GaveUp(Guid id, string request)
     {
         lock (gate)
@@ -280,7 +280,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
 
     private void Leave(Guid id, DateTimeOffset now) => Change(() => Engine(id)?.Leave(now), true);
 
-    /// <summary>Wakes a sweep that is waiting (M1624-T03): a send, a drawn answer or a removal must not
+    /// <summary>Wakes a sweep that is waiting: a send, a drawn answer or a removal must not
     /// wait out a pass that slept until a retry was due.</summary>
     public void WakeUp()
     {
@@ -291,7 +291,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
             if (!disposed && wake.CurrentCount == 0) wake.Release();
     }
 
-    /// <summary>Stops the loop. Everything that waited is woken, then nothing may move (M1619-T07).</summary>
+    /// <summary>Stops the loop. Everything that waited is woken, then nothing may move.</summary>
     public void Dispose()
     {
         lock (wakeGate)
@@ -448,7 +448,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
     }
 
     /// <summary>Asks the team for what is on its glass — one name at a time, as links do
-    /// (M1624-T06 §7.3).</summary>
+    /// (§7.3).</summary>
     private async Task FindAsync(string lookup, CancellationToken cancel)
     {
         SharedLinkFound answer;
@@ -869,7 +869,7 @@ public sealed partial class SharedLinksStore : ISharedLinkJoinHost, IDisposable
         finally { CryptographicOperations.ZeroMemory(bytes); }
     }
 
-    /// <summary>A logo is kept beside the link's own file, under its own name, and its link is pointed at that file (M1617-T04).</summary>
+    /// <summary>A logo is kept beside the link's own file, under its own name, and its link is pointed at that file.</summary>
     private bool KeepLogos(Guid id, SharedLinkEngine engine)
     {
         var changed = false;
