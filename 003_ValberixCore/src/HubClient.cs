@@ -998,7 +998,7 @@ public sealed class HubClient : IDisposable
             case 422:
                 return new OutputException(OutputException.Problem.RefusedText);
             default:
-                var reason = HubDecode.Refusal(body ?? []).Item1;
+                var reason = HubDecode.Refusal(body ?? []).Error;
                 return OutputException.Refusal(status, reason != null && reason.Length > 500 ? reason[..500] : reason);
         }
     }

@@ -170,7 +170,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 return false;
             // A waiting key refused before is not tried again until WaitsRetry has passed since
             // that refusal.
-            if (hold.WaitsRefused is { } before && before.Item1 == waiting && clock.Uptime - before.Item2 < WaitsRetry.TotalSeconds)
+            if (hold.WaitsRefused is { } before && before.Part == waiting && clock.Uptime - before.Retry < WaitsRetry.TotalSeconds)
                 return false;
             // Switches the hand to the waiting key and returns true.
             keyHold = hold with { Hand = new KeyHand.Waiting(waiting) };

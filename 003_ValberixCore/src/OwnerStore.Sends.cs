@@ -160,7 +160,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         }
         if (Cancelled()) return "";
         var after = State;
-        if (after.FilesWait(composer)) return after.FileWaitWords(composer)?.Item1;
+        if (after.FilesWait(composer)) return after.FileWaitWords(composer)?.Words;
         var still = FilesOnTheirWay(after, composer);
         return after.Staged.GetValueOrDefault(composer) is { } list && list.Any(f =>
             f.Failure == "Not sent. The hub connection changed." && !(f.Id is { } id && still.Contains(id)))

@@ -62,10 +62,10 @@ public sealed record StoreChange
             // before-snapshot and the ended state is the same object. If it was collected or names
             // another snapshot, the task lists are compared instead.
             var full = after.Fleet?.TaskChanges is { } chg &&
-                chg.Item1.TryGetTarget(out var snap) && ReferenceEquals(snap, before.Fleet) &&
+                chg.Predecessor.TryGetTarget(out var snap) && ReferenceEquals(snap, before.Fleet) &&
                 ReferenceEquals(before.Ended, after.Ended);
             if (full)
-                tasks.UnionWith(after.Fleet!.TaskChanges!.Value.Item2);
+                tasks.UnionWith(after.Fleet!.TaskChanges!.Value.Changed);
             else
             {
                 was = before.AllTasks();

@@ -323,7 +323,7 @@ public sealed class SharedLinkJoins
                 record.CodeKept = false;
             return true;
         });
-        return result?.Item2 == true;
+        return result?.Published == true;
     }
 
     /// A link is gone: its code reads the link's last state, and its try is
