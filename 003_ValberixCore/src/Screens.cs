@@ -494,7 +494,7 @@ public static partial class Screens
             Given = s.ClarifyGiven.GetValueOrDefault(need.Id),
             Placeholder = "Message to " + s.Names.Label(need.By), KeyHold = held,
             CanSend = began && s.CanWrite(OutboxScope.Need(need.Id), now)
-                && text.Length > 0 && NeedClarify.Length(text) <= 2000
+                && text.Length > 0 && NeedClarify.Length(text) <= NeedClarify.Most
                 && !s.AnswersTaken.ContainsKey(need.Id) && held is null,
         };
     }
@@ -580,7 +580,7 @@ public static partial class Screens
             // The recommended words are put first, so every other label moves down by one.
             replies = new[] { rWords }.Concat(replies).ToList();
         }
-        var shown = new OptionsModel
+        return new OptionsModel
         {
             Kind = kind,
             Labels = ValueList.Of(replies),
@@ -595,7 +595,6 @@ public static partial class Screens
             RecommendedMark = recommended is null
                 ? null : MarkLook.Of(s.MarkOf(need.By), AgentState.Online),
         };
-        return shown;
     }
 
     static AnswerBoxModel AnswerBox(StoreState s, OwnerNeed need)
@@ -607,7 +606,7 @@ public static partial class Screens
         (string, bool)? note = s.StorageError is { } error ? (error, true)
             : s.FileError is { } fileError ? (fileError, true)
             : s.FileWaitWords(scope) is { } wait ? wait
-            : typed > 16000 ? ("Use no more than 16,000 characters.", true)
+            : typed > StoreState.TextLimit ? ("Use no more than 16,000 characters.", true)
             : typed <= 15500 ? null
             : (typed.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " of 16,000 characters", false);
         return new AnswerBoxModel
@@ -724,7 +723,7 @@ public static partial class Screens
         {
             (note, warning) = wait;
         }
-        else if (typed > 16000)
+        else if (typed > StoreState.TextLimit)
         {
             note = "Use no more than 16,000 characters.";
             warning = true;
@@ -747,7 +746,7 @@ public static partial class Screens
             PlusHover = AttachWords.PlusHover(s.Staged.GetValueOrDefault(scope)?.Count ?? 0),
             Note = note, NoteIsWarning = warning,
             CanSend = canChat && s.CanWrite(s.ChatScope(agent), now) && !filesWait
-                && typed <= 16000 && (typed > 0 || files.Count > 0) && held is null,
+                && typed <= StoreState.TextLimit && (typed > 0 || files.Count > 0) && held is null,
             SendHover = "Send this message to " + s.Names.Label(agent),
         };
     }
@@ -1550,7 +1549,7 @@ public static partial class Screens
         bool ended = row.EndedWithoutResult(task.Attempt, stopped);
         var children = row.Subagent is not null && evt.ToolKey is { } toolKey && activity is not null
             ? ActivityTimeline.Children(activity.Rows, toolKey)
-            : (IReadOnlyList<ActivityRow>)Array.Empty<ActivityRow>();
+            : Array.Empty<ActivityRow>();
         return new StepRowModel(key,
             row.Subagent is not null ? StepSymbol.Subagent : StepWords.Symbol(evt.Kind),
             row.Subagent?.Name ?? StepWords.ToolTitle(evt.Title),
@@ -1825,13 +1824,13 @@ public static partial class Screens
         var agents = (fleet?.Agents ?? []).Where(a => words.Length == 0 || s.Names.Matches(a.Name, words, culture))
             .Select(a =>
             {
-                var s1 = s.StatusOf(a.Name, now);
+                var status = s.StatusOf(a.Name, now);
                 var (waiting, _) = WaitingRequest(s, a);
                 return waiting is null
                     ? new SearchAgentRow(a.Name, s.Names.Label(a.Name), ChatLine.Preview(a.Name, a.Last, fleet!.Tasks, fleet.UiFeatures),
-                        MarkLook.Of(s.MarkOf(a.Name), s1.MarkState)) { Role = s.Names.Role(a.Name) }
+                        MarkLook.Of(s.MarkOf(a.Name), status.MarkState)) { Role = s.Names.Role(a.Name) }
                     : new SearchAgentRow(a.Name, s.Names.Label(a.Name), waiting.Title,
-                        MarkLook.Of(s.MarkOf(a.Name), s1.MarkState)) { NeedsYou = true, Role = s.Names.Role(a.Name) };
+                        MarkLook.Of(s.MarkOf(a.Name), status.MarkState)) { NeedsYou = true, Role = s.Names.Role(a.Name) };
             }).ToList();
         var raw = fleet is null ? new List<MobileTaskHead>() : s.AllTasks().OrderByDescending(t => Activity.ActivityTime(t)).ThenByDescending(t => t.Id).ToList();
         // An empty query lists every agent and the 20 most recent tasks. Otherwise titles match

@@ -1344,9 +1344,9 @@ public sealed class SharedLinkEngine
         }
 
         // Keeps the newest 2000: at 2050 messages, the oldest 50 are removed.
-        if (conversation.Messages.Count > 2000)
+        if (conversation.Messages.Count > SharedConversation.Kept)
         {
-            conversation.Messages.RemoveRange(0, conversation.Messages.Count - 2000);
+            conversation.Messages.RemoveRange(0, conversation.Messages.Count - SharedConversation.Kept);
         }
 
         conversation.Replying = message.Flag("replying") == true;
@@ -1522,7 +1522,7 @@ public sealed class SharedLinkEngine
 
         // Reads a big-endian 32-bit value. A first byte of 128 or more makes it negative, which
         // the width < 1 and height < 1 tests then reject.
-        int Side(int at) => (int)png[at] << 24 | png[at + 1] << 16 | png[at + 2] << 8 | png[at + 3];
+        int Side(int at) => png[at] << 24 | png[at + 1] << 16 | png[at + 2] << 8 | png[at + 3];
         var width = Side(16);
         // Height is read only once the width has passed, and both must lie in 1..128.
         if (width < 1 || width > LogoSide || Side(20) is var height && (height < 1 || height > LogoSide))

@@ -170,7 +170,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
                 return false;
             // A waiting key refused before is not tried again until WaitsRetry has passed since
             // that refusal.
-            if (hold.WaitsRefused is { } before && before.Item1 == waiting && clock.Uptime - before.Item2 < WaitsRetry.TotalSeconds)
+            if (hold.WaitsRefused is { } before && before.Part == waiting && clock.Uptime - before.Retry < WaitsRetry.TotalSeconds)
                 return false;
             // Switches the hand to the waiting key and returns true.
             keyHold = hold with { Hand = new KeyHand.Waiting(waiting) };
@@ -191,7 +191,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     /// </summary>
     public async Task<OwnerAnswer<T>?> OwnerGetAsync<T>(
         string route, JsonTypeInfo<T> type, IReadOnlyList<(string Name, string Value)>? query = null,
-        int limit = 16 * 1024 * 1024, CancellationToken cancel = default)
+        int limit = HubClient.OwnerReadLimit, CancellationToken cancel = default)
         where T : class
     {
         var call = Call() ?? throw new InvalidOperationException("this PC is not the owner's computer of a hub that it read");
@@ -215,7 +215,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     public async Task<OwnerAnswer<T>?> OwnerGetAsync<T>(
         OwnerCall call, string route, JsonTypeInfo<T> type,
         IReadOnlyList<(string Name, string Value)>? query = null,
-        int limit = 16 * 1024 * 1024, CancellationToken cancel = default)
+        int limit = HubClient.OwnerReadLimit, CancellationToken cancel = default)
         where T : class =>
         Regenerated(await client.OwnerGetAsync(call, route, type, query, limit, cancel));
 

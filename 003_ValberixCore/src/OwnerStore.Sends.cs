@@ -141,7 +141,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             // a hub-change failure, and a stored one only when it came from another place or is
             // older than 2700 (Created 1000, Time 3701 gives 2701, so it is re-uploaded).
             if ((fresh.File is not null || fresh.Failure != "Not sent. The hub connection changed.") &&
-                (fresh.File is not { } kept || fresh.Place == here && fleet.Time - kept.Created <= 2700)) continue;
+                (fresh.File is not { } kept || fresh.Place == here && fleet.Time - kept.Created <= StoreState.UploadStaysFor)) continue;
             // Stop if the hub place changed during earlier uploads in this loop.
             if (State.FilesPlace != here) return "Not sent. The hub connection changed.";
             var cleared = false;
@@ -160,7 +160,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         }
         if (Cancelled()) return "";
         var after = State;
-        if (after.FilesWait(composer)) return after.FileWaitWords(composer)?.Item1;
+        if (after.FilesWait(composer)) return after.FileWaitWords(composer)?.Words;
         var still = FilesOnTheirWay(after, composer);
         return after.Staged.GetValueOrDefault(composer) is { } list && list.Any(f =>
             f.Failure == "Not sent. The hub connection changed." && !(f.Id is { } id && still.Contains(id)))
@@ -196,7 +196,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             HoldPress(need, choice);
             return Task.CompletedTask;
         }
-        Update(x => x.PressBrowseDropped ? x.WithMessage(Settings.ChoiceNotDelivered) : x with { Failure = Settings.PressRefused });
+        Update(x => x.PressBrowseDropped ? x.WithMessage(PressWords.ChoiceNotDelivered) : x with { Failure = PressWords.PressRefused });
         var cancel = new CancellationTokenSource();
         var token = cancel.Token;
         // Continuations run asynchronously, not inline on the polling thread that completes it.
