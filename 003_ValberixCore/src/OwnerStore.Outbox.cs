@@ -151,7 +151,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
              s.AnswersTaken.ContainsKey(command.Target)))
                 return null;
         // The clarify limit is measured by NeedClarify.Length, not by string length.
-        if (command?.Kind == "need_clarify" && NeedClarify.Length(clean) > 2000)
+        if (command?.Kind == "need_clarify" && NeedClarify.Length(clean) > NeedClarify.Most)
             return null;
         // Leaving a card on later is one request per open card, and only
         // while no answer for it waits or is taken.
@@ -221,7 +221,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
     StoreState WithClaims(StoreState s) =>
         WithOutbox(s, s.OutboxOrder, s.OutboxLanes,
             ImmutableHashSet.ToImmutableHashSet(claims.Keys
-                .Concat(readyLine.Where(r => Ready(s, r)).Select(r => r.Item1))));
+                .Concat(readyLine.Where(r => Ready(s, r)).Select(r => r.Scope))));
 
     static StoreState ApplyLoadedOutbox(StoreState s, IReadOnlyList<PendingRequest> loaded)
     {
@@ -413,7 +413,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             }
             // A lane that holds a slot, or waits ready, will drain whatever is appended. A lane
             // that is neither, but already has a pending head, is not joined; the caller retries.
-            bool hot = claims.ContainsKey(scope) || readyLine.Any(r => r.Item1 == scope && Ready(state, r));
+            bool hot = claims.ContainsKey(scope) || readyLine.Any(r => r.Scope == scope && Ready(state, r));
             if (!hot && state.PendingIn(scope) is not null)
                 return null;
             // The turn is given up before the save, so the next ticket can proceed even if the
@@ -472,7 +472,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
         bool committedChat = draft is not null
             && ChatQuote.Compose(newState.QuotesFor(chatPlace),
                 newState.Drafts.GetValueOrDefault(draft, "")) == request.Text;
-        long? worker = request.Command is { Kind: "steer" } c ? c.Target : (long?)null;
+        long? worker = request.Command is { Kind: "steer" } c ? c.Target : null;
         bool committedGuidance = worker.HasValue && ChatQuote.Compose(
                 newState.QuotesFor("task:" + worker.Value),
                 newState.GuidanceDrafts.GetValueOrDefault(worker.Value, "")) == request.Text;
@@ -518,7 +518,7 @@ public sealed partial class OwnerStore : IAsyncDisposable
             return 0; // lane already flowing / budget full — not a ready-line failure
         long n = ++claimNumbers;
         // A scope that gets a slot stops waiting in the ready line.
-        readyLine.RemoveAll(r => r.Item1 == scope);
+        readyLine.RemoveAll(r => r.Scope == scope);
         claims[scope] = n;
         return n;
     }
@@ -530,13 +530,13 @@ public sealed partial class OwnerStore : IAsyncDisposable
     {
         // Another lane's ready request that holds no slot goes before this one. This scope then
         // claims nothing and waits.
-        long claim = readyLine.Any(r => r.Item1 != scope && !claims.ContainsKey(r.Item1) && Ready(state, r))
+        long claim = readyLine.Any(r => r.Scope != scope && !claims.ContainsKey(r.Scope) && Ready(state, r))
             ? 0
             : ClaimLocked(scope);
-        readyLine.RemoveAll(r => r.Item1 == scope && !Ready(state, r));
+        readyLine.RemoveAll(r => r.Scope == scope && !Ready(state, r));
         // Each scope has at most one ready-line entry, headed by this request.
         if (claim == 0 && !claims.ContainsKey(scope) &&
-            readyLine.All(r => r.Item1 != scope))
+            readyLine.All(r => r.Scope != scope))
             readyLine.Add((scope, head));
         return claim;
     }
