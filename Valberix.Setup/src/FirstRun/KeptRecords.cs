@@ -127,12 +127,13 @@ public sealed class KeptRecords<T> where T : class, IKeptRecord<T> {
             return null;
         }
         // change receives the Read form, so another launch's running record arrives cut off and is
-        // written back that way. Write takes the lock anew.
+        // written back that way. Write runs under the same lock, so no other change comes between the
+        // read and the write, and its Changed is raised while this lock is held.
         updated = change(Read(found));
+        Write(updated);
 
         }
 
-        Write(updated);
         return updated;
     }
 

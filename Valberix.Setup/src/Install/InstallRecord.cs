@@ -210,7 +210,7 @@ public sealed class InstallLog
             return;
         }
         // Strings shorter than 8 characters are never hidden. Secrets given once the try has ended
-        // are ignored, because ending clears hides.
+        // are ignored.
         hides.AddRange(secrets.Where(s => s.Length >= 8));
     }
 
@@ -303,7 +303,6 @@ public sealed class InstallLog
         next.Outcome = InstallOutcome.Done;
         next.Ended = at;
         Commit(next);
-        hides.Clear();
         return true;
     }
 
@@ -340,10 +339,8 @@ public sealed class InstallLog
             WaitsForNetwork = waitsForNetwork,
             Says = says is null ? null : Kept(says),
         };
-        // Says was already built from Kept in the with-expression above, so the secrets are still
-        // in hides when it runs. Clearing them before building next would let secrets reach the
-        // keep.
-        hides.Clear();
+        // Hides stays after a Done or Stop, so the words of a later Stop still have the secrets
+        // taken out.
         Commit(next);
         return previous.Outcome != next.Outcome
             || previous.Ended != next.Ended

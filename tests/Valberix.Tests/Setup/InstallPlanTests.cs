@@ -26,4 +26,15 @@ public sealed class InstallPlanTests
         Assert.Empty(plan.Redactions);
         Assert.IsType<StepAction.Run>(plan.Steps.Single(s => s.Id == "network").Action);
     }
+
+    [Fact]
+    public void AHiddenSecretStaysOutOfTheWordsOfAStopAfterTheTryEnded()
+    {
+        var log = new InstallLog(InstallKind.Join, "https://hub.invalid", Server.Host, "app", DateTimeOffset.UnixEpoch);
+        log.Hide(["tskey-auth-k1234"]);
+        Assert.True(log.Done(DateTimeOffset.UnixEpoch));
+
+        Assert.True(log.Stop(InstallStop.StepFailed, "The key tskey-auth-k1234 was refused."));
+        Assert.Equal("The key (not shown) was refused.", log.Record.Says);
+    }
 }

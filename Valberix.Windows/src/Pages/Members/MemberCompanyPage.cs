@@ -115,8 +115,10 @@ internal sealed class MemberCompanyPage : IMemberPage
 
     private void Draw(MemberLinkView view, List<SharedDeviceAdded> other)
     {
-        // Each draw rebuilds the whole form from scratch.
+        // Each draw rebuilds the whole form from scratch, under the company's name.
         form.Children.Clear();
+        title.Text = view.Link.Company?.Name ?? MemberWords.COMPANY_WORD;
+        form.Children.Add(title);
 
         foreach (Fleet.MemberBranch branch in MemberFleet.Branches(view.Link))
             DrawBranch(branch);
