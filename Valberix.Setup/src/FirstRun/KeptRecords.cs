@@ -119,8 +119,6 @@ public sealed class KeptRecords<T> where T : class, IKeptRecord<T> {
     /// <summary>Reads one record under this instance's lock and writes its change.</summary>
     /// <returns>The record after the method, null if there was none.</returns>
     public T? Update(System.Guid id, System.Func<T, T> change) {
-        T updated;
-
         lock (gate) {
 
         if (!Loaded().TryGetValue(id, out var found)) {
@@ -129,12 +127,11 @@ public sealed class KeptRecords<T> where T : class, IKeptRecord<T> {
         // change receives the Read form, so another launch's running record arrives cut off and is
         // written back that way. Write runs under the same lock, so no other change comes between the
         // read and the write, and its Changed is raised while this lock is held.
-        updated = change(Read(found));
+        var updated = change(Read(found));
         Write(updated);
+        return updated;
 
         }
-
-        return updated;
     }
 
     /// <summary>Removes the records that match.</summary>
