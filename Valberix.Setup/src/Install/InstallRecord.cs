@@ -201,7 +201,7 @@ public sealed class InstallLog
 
     /// <summary>
     /// Holds the same press as something that is not written into what is
-    /// kept, until the standing try has ended.
+    /// kept, from now until a Cancel, also in the words of a Stop after the try ended.
     /// </summary>
     public void Hide(IEnumerable<string> secrets)
     {

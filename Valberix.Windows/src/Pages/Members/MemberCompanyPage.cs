@@ -125,7 +125,7 @@ internal sealed class MemberCompanyPage : IMemberPage
         DrawApps(view);
         DrawDevices(other);
         if (view.Link.Phase == SharedLinkPhase.Active)
-            DrawLeave(view.Link.Company?.Name ?? MemberWords.COMPANY_WORD, view.Link.CompanyLeaveAsked.HasValue);
+            DrawLeave(title.Text, view.Link.CompanyLeaveAsked.HasValue);
         else
         {
             // A link no longer shared has nothing to leave: it is only forgotten on this PC.
